@@ -1,0 +1,143 @@
+using System;
+
+namespace calrivio
+{
+    public class NumByteArray
+    {
+        #region Member Area
+        public int Length
+        {
+            get
+            {
+                return m_l;
+            }
+        }
+
+        public byte[] Data
+        {
+            get
+            {
+                return m_r;
+            }
+        }
+
+        private byte[] m_r = new byte[10];
+        private int m_l = 0;
+        #endregion
+
+        #region Interface Function Area
+        public void SetData(short value)
+        {
+            m_l = 2;
+
+            for (int i = 0; i < m_l; i++)
+            {
+                m_r[i] = (byte)(value >> (i * 8));
+            }
+        }
+
+        public void SetData(int value)
+        {
+            m_l = 4;
+
+            for (int i = 0; i < m_l; i++)
+            {
+                m_r[i] = (byte)(value >> (i * 8));
+            }
+        }
+
+        public void SetData(long value)
+        {
+            m_l = 8;
+
+            for (int i = 0; i < m_l; i++)
+            {
+                m_r[i] = (byte)(value >> (i * 8));
+            }
+        }
+
+        public unsafe void SetData(float value)
+        {
+            m_l = 4;
+
+            byte* pValue = (byte*)(&value);
+
+            for (int i = 0; i < m_l; i++)
+            {
+                m_r[i] = pValue[i];
+            }
+        }
+
+        public unsafe void SetData(double value)
+        {
+            m_l = 8;
+
+            byte* pValue = (byte*)(&value);
+
+            for (int i = 0; i < m_l; i++)
+            {
+                m_r[i] = pValue[i];
+            }
+        }
+
+        #endregion
+    }
+
+    public static class TmpBitConverter
+    {
+        private static NumByteArray m_array = new NumByteArray();
+
+        public static NumByteArray GetBytes(short value)
+        {
+            m_array.SetData(value);
+
+            return m_array;
+        }
+
+        public static NumByteArray GetBytes(int value)
+        {
+            m_array.SetData(value);
+
+            return m_array;
+        }
+
+        public static NumByteArray GetBytes(long value)
+        {
+            m_array.SetData(value);
+
+            return m_array;
+        }
+
+        public static NumByteArray GetBytes(float value)
+        {
+            m_array.SetData(value);
+
+            return m_array;
+        }
+
+        public static NumByteArray GetBytes(double value)
+        {
+            m_array.SetData(value);
+
+            return m_array;
+        }
+
+        [CLSCompliant(false)]
+        public static NumByteArray GetBytes(UInt16 value)
+        {
+            return GetBytes((Int16)value);
+        }
+
+        [CLSCompliant(false)]
+        public static NumByteArray GetBytes(UInt32 value)
+        {
+            return GetBytes((Int32)value);
+        }
+
+        [CLSCompliant(false)]
+        public static NumByteArray GetBytes(UInt64 value)
+        {
+            return GetBytes((Int64)value);
+        }
+    }
+}

@@ -1,0 +1,78 @@
+using calrivio.UpdateEngine;
+using calrivio.Common;
+
+namespace calrivio.Common
+{
+    public class Help_Update
+    {
+        public static CUpdateEngine GetUpdateEngine()
+        {
+            return (CUpdateEngine)Api.GetUpdateEngine();
+        }
+
+        public static IDownloadEngine GetDownloadEngine()
+        {
+            return GetUpdateEngine().GetDownloadEngine();
+        }
+
+        public static IEventEngine GetEventEngine()
+        {
+            return GetUpdateEngine().GetEventEngine();
+        }
+
+        public static CoroutinePoolExecutor GetCoroutinePool()
+        {
+            return GetUpdateEngine().GetCoroutinePool();
+        }
+
+        public static CTimerManager GetTimerAxis()
+        {
+            return GetUpdateEngine().GetTimerAxis();
+        }
+
+        public static void TraceLn(string szFormat)
+        {
+            TRACE.TraceLn(szFormat);
+        }
+
+        public static void WarningLn(string szFormat)
+        {
+            TRACE.WarningLn(szFormat);
+        }
+
+        public static void ErrorLn(string szFormat)
+        {
+            TRACE.ErrorLn(szFormat);
+        }
+
+        public static string CheckFileExit(string szPath, string szFilename)
+        {
+            string szMd5 = string.Empty;
+            if (string.IsNullOrEmpty(szFilename))
+            {
+                return szMd5;
+            }
+            string _szFilename = string.Empty;
+            _szFilename = string.Format("{0}/{1}{2}", System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase, szPath, szFilename);
+            if (CFile.Exists(_szFilename))
+            {
+                szMd5 = HashHelper.ComputeCRC32(_szFilename);
+            }
+
+            return szMd5;
+        }
+    }
+
+    public class CDownloadInfo
+    {
+        public byte[] TaskHash;
+        public ulong nTotalBytes;
+        public ulong nCompleteBytes;
+        public int nTotalSource;
+        public int nActiveSource;
+        public DownloadTaskState nState;
+        public string szErrorMsg;
+        public uint nP2SBytes;
+        public uint nP2PBytes;
+    }
+}

@@ -1,0 +1,78 @@
+using System;
+
+namespace calrivio.FileSystem
+{
+    public class CAsyncFileResult : CAsyncIoResultImp
+    {
+        public CAsyncFileResult()
+        {
+
+        }
+
+        public CAsyncFileResult(EMAsyncIoType opType, IAsyncIoHandler handler)
+            : base(opType, handler)
+        {
+        }
+
+
+        #region 数据设置
+
+        /// <summary>
+        /// This always reports zero and SetOffsetBytes stores nothing, so any offset read back here
+        /// is zero.
+        /// </summary>
+        public UInt64 GetOffsetBytes()
+        {
+            return 0;
+        }
+
+        //字节偏移
+        public void SetOffsetBytes(UInt64 offset)
+        {
+        }
+
+        public void SetUserData(object userData)
+        {
+            m_objUserData = userData;
+        }
+
+        public object GetUserData()
+        {
+            return m_objUserData;
+        }
+
+        public bool SetContinueReadOffset(int offset)
+        {
+            // The limit checked is the table length, not the buffer size in bytes.
+            if (GetBufferList() == null ||
+                GetBufferList().Length < offset)
+            {
+                return false;
+            }
+
+            m_dwContinueReadOffset = offset;
+
+            return true;
+        }
+
+        //获取的偏移位置（断开状态转换）
+        public int GetContinueReadOffset()
+        {
+            return m_dwContinueReadOffset;
+        }
+
+        #endregion
+
+        public override void Release()
+        {
+            base.Release();
+        }
+
+        #region 数据成员
+
+        int m_dwContinueReadOffset;
+        object m_objUserData;
+
+        #endregion
+    }
+}

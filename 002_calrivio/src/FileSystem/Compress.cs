@@ -1,0 +1,243 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using calrivio.Common;
+using System.IO;
+using SevenZip.Compression.LZMA;
+
+namespace calrivio.FileSystem
+{
+    public class Compress
+    {
+        /// <summary>
+        /// Indexed directly by the mask value, so entry order must match COMPRESS_TYPE: slot 0
+        /// none, 1 LZMA, 2 BZIP2.
+        /// </summary>
+        CompressFunsTable[] g_compressFuncTable;
+        CMutex s_mutex;
+        bool m_bRet;
+        int LZMA_PROP_SIZE = 5;
+        public Compress()
+        {
+            g_compressFuncTable = new CompressFunsTable[]{
+                new CompressFunsTable
+                {
+                    mask = (UInt32)COMPRESS_TYPE.COMPRESS_TYPE_NONE,
+                    compress = this.emptyCompress,
+                    Asyncompress=this.AsynemptyCompress,
+                    decompress = this.emptyCompress
+
+                },
+                new CompressFunsTable
+                {
+                    mask = (UInt32)COMPRESS_TYPE.COMPRESS_TYPE_LZMA,
+                    compress = this.compress_lzma,
+                    Asyncompress = this.Asyndecompress_lzma,
+                    decompress = this.decompress_lzma
+
+                },
+                new CompressFunsTable
+                {
+                    mask = (UInt32)COMPRESS_TYPE.COMPRESS_TYPE_BZIP2,
+                    compress = this.compress_zlib,
+                    Asyncompress = this.Asyndecompress_zlib,
+                    decompress = this.decompress_zlib
+
+                },
+	        };
+            s_mutex = new CMutex();
+        }
+        public bool Docompress(MemoryStream outBuffer, MemoryStream inBuffer, uint mask)
+        {            
+            // Only validates arguments; masks 0 to 2 pass, and nothing is compressed or written to
+            // outBuffer.
+            if ((outBuffer == null || inBuffer == null) || mask >= 3)
+            {
+                return false;
+            }
+            return true;
+
+        }
+
+        /// <summary>
+        /// Masks of 3 or more return false before indexing the three-entry table.
+        /// </summary>
+        public bool Decompress(MemoryStream outBuffer, MemoryStream inBuffer, uint mask)
+        {
+            if ((outBuffer == null || inBuffer == null) || mask >= 3) return false;
+            COMPRESS_FUNS decompressFuns = g_compressFuncTable[mask].decompress;
+            if (decompressFuns != null)
+            {
+                s_mutex.Lock();
+                
+                // On success this returns while s_mutex is still held; the unlock below runs only
+                // when the decoder returns false.
+                var ret = decompressFuns(outBuffer, inBuffer);
+                if (ret)
+                {
+                    
+                    return true;
+                }
+                s_mutex.Unlock();
+            }
+            return false;
+        }
+       
+        /// <summary>
+        /// Coroutine form of Decompress; the result is read afterwards through GetRet rather than
+        /// returned.
+        /// </summary>
+        public System.Collections.IEnumerator AsynDecompress(MemoryStream outBuffer, MemoryStream inBuffer, uint mask, Int32 nMaxTick)
+        {
+            if ((outBuffer == null || inBuffer == null) || mask >= 3)
+            {
+                m_bRet = false;
+                yield break;
+            }
+
+            ASYNCOMPRESS_FUNS decompressFuns = g_compressFuncTable[mask].Asyncompress;
+            if (decompressFuns != null)
+            {
+                s_mutex.Lock();
+                // s_mutex stays held across the yield, so it is locked for the whole time the
+                // nested enumerator runs.
+                yield return new WaitForIEnumerator(decompressFuns(outBuffer, inBuffer, nMaxTick));
+                s_mutex.Unlock();
+                m_bRet = true;
+            }
+        }
+
+        /// <summary>
+        /// Used for both directions of mask 0. Copies min(in, out) bytes from the start of
+        /// inBuffer's backing array, ignoring its position; an empty outBuffer gives a zero-byte
+        /// copy.
+        /// </summary>
+        private bool emptyCompress(MemoryStream outBuffer, MemoryStream inBuffer)
+        {
+            uint size = (uint)(inBuffer.Length < outBuffer.Length ? inBuffer.Length : outBuffer.Length);
+            byte[] Temp = new byte[size];
+            System.Buffer.BlockCopy(inBuffer.GetBuffer(), 0, Temp, 0, (Int32)size);
+            outBuffer.Write(Temp, 0, (Int32)size);
+            return true;
+        }
+
+        private System.Collections.IEnumerator AsynemptyCompress(MemoryStream outBuffer, MemoryStream inBuffer, Int32 nMaxTick)
+        {
+            uint size = (uint)(inBuffer.Length < outBuffer.Length ? inBuffer.Length : outBuffer.Length);
+            byte[] Temp = new byte[size];
+            System.Buffer.BlockCopy(inBuffer.GetBuffer(), 0, Temp, 0, (Int32)size);
+            outBuffer.Write(Temp, 0, (Int32)size);
+            m_bRet = true;
+            yield break;
+        }
+
+        /// <summary>
+        /// Despite the name, this writes BZip2 with block size 9, and the "true" argument makes
+        /// BZip2 close both streams when it finishes.
+        /// </summary>
+        private bool compress_zlib(MemoryStream outBuffer, MemoryStream inBuffer)
+        {            
+            ICSharpCode.SharpZipLib.BZip2.BZip2.Compress(inBuffer, outBuffer, true, 9);
+            return true;
+        }
+        private bool decompress_zlib(MemoryStream outBuffer, MemoryStream inBuffer)
+        {
+            ICSharpCode.SharpZipLib.BZip2.BZip2.Decompress(inBuffer, outBuffer, true);
+            return true;
+        }
+        private System.Collections.IEnumerator Asyndecompress_zlib(MemoryStream outBuffer, MemoryStream inBuffer, Int32 nMaxTick)
+        {
+
+            ICSharpCode.SharpZipLib.BZip2.BZip2.Decompress(inBuffer, outBuffer, true);
+            m_bRet = true;
+            yield break;
+        }
+
+        /// <summary>
+        /// Writes the 5-byte LZMA property header first, which the decoders below read back before
+        /// decoding.
+        /// </summary>
+        private bool compress_lzma(MemoryStream outBuffer, MemoryStream inBuffer)
+        {
+            SevenZip.CoderPropID[] propIDs = 
+	        {
+		        SevenZip.CoderPropID.DictionarySize,
+		        SevenZip.CoderPropID.PosStateBits,
+		        SevenZip.CoderPropID.LitContextBits,
+		        SevenZip.CoderPropID.LitPosBits,
+		        SevenZip.CoderPropID.Algorithm,
+		        SevenZip.CoderPropID.NumFastBytes,
+		        SevenZip.CoderPropID.MatchFinder,
+		        SevenZip.CoderPropID.EndMarker,
+	        };
+            object[] properties = 
+	        {
+		        (Int32)(23), 2, 3, 2, (Int32)(1), (Int32)(32), "bt4", true
+	        };
+
+            if (outBuffer == null || inBuffer == null)
+            {
+                return false;
+            }
+            SevenZip.Compression.LZMA.Encoder enc = new SevenZip.Compression.LZMA.Encoder();
+            enc.SetCoderProperties(propIDs, properties);
+            enc.WriteCoderProperties(outBuffer);
+            enc.Code(inBuffer, outBuffer, -1, -1, null);
+            return true;
+        }
+
+        /// <summary>
+        /// Mirrors decompress_lzma but yields while decoding so the caller can spread the work over
+        /// several frames, bounded by nMaxTick.
+        /// </summary>
+        private System.Collections.IEnumerator Asyndecompress_lzma(MemoryStream outBuffer, MemoryStream inBuffer, Int32 nMaxTick)
+        {
+            if ((outBuffer == null || inBuffer == null))
+            {
+                m_bRet = false;
+                yield break;
+            }
+            SevenZip.Compression.LZMA.Decoder dec = new SevenZip.Compression.LZMA.Decoder();
+            byte[] prop = new byte[LZMA_PROP_SIZE];
+            // Reads the header from the start of the backing buffer, so inBuffer must hold at
+            // least LZMA_PROP_SIZE bytes at offset 0.
+            Array.Copy(inBuffer.GetBuffer(), prop, LZMA_PROP_SIZE);
+            dec.SetDecoderProperties(prop);
+
+            // Skips the property header so the decoder starts at the compressed payload.
+            inBuffer.Seek((Int64)(LZMA_PROP_SIZE), SeekOrigin.Begin);
+
+            yield return new WaitForIEnumerator(dec.AsynCode(inBuffer, outBuffer, inBuffer.Length, outBuffer.Length, (calrivio.Common.ICodeProgress)null, nMaxTick));
+
+            m_bRet = true;
+        }
+
+        private bool decompress_lzma(MemoryStream outBuffer, MemoryStream inBuffer)
+        {
+            if ((outBuffer == null || inBuffer == null))
+            {
+                return false;
+            }
+            SevenZip.Compression.LZMA.Decoder dec = new SevenZip.Compression.LZMA.Decoder();
+            byte[] prop = new byte[LZMA_PROP_SIZE];
+            Array.Copy(inBuffer.GetBuffer(), prop, LZMA_PROP_SIZE);
+            dec.SetDecoderProperties(prop);
+
+            inBuffer.Seek((Int64)(LZMA_PROP_SIZE), SeekOrigin.Begin);
+            // The output length passed is outBuffer's current length, not a decompressed size
+            // taken from the stream.
+            dec.Code(inBuffer, outBuffer, inBuffer.Length, outBuffer.Length, (calrivio.Common.ICodeProgress)null);
+
+            return true;
+        }
+
+        /// <summary>
+        /// Holds the result of the most recent AsynDecompress or asynchronous decoder run; it is
+        /// shared by all calls on this instance.
+        /// </summary>
+        public bool GetRet()
+        {
+            return m_bRet;
+        }
+    }
+}

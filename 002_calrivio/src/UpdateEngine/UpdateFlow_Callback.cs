@@ -1,0 +1,114 @@
+using System;
+using calrivio.Common;
+using System.Threading;
+
+namespace calrivio.UpdateEngine
+{
+    /// <summary>
+    /// Runs the project's execute list after updating and then unblocks the engine for the next
+    /// flow.
+    /// </summary>
+    public class UpdateFlow_Callback : IUpdateFlow
+    {
+        private Int32 m_nProject;
+        private Thread m_hWaitThread;
+        private EventWaitHandle m_hWaitEvent;
+        private System.Object m_hWaitProcess;
+        private Int32 m_nCallIndex;
+
+        public UpdateFlow_Callback(Int32 id)
+        {
+            m_nProject = id;
+            m_hWaitThread = null;
+            m_hWaitEvent = null;
+            m_hWaitProcess = null;
+            m_nCallIndex = 0;
+        }
+
+        void CallbackThreadProc(System.Object pParam)
+        {
+            UpdateFlow_Callback pFlow = (UpdateFlow_Callback)pParam;
+            OnExecute();
+        }
+
+        public bool CanExit()
+        {
+            return true;
+        }
+
+        /// <summary>
+        /// Always returns true. Command failures are reported through OutputErrorMsg, and in that
+        /// case NextFlow is not called, so the engine stays blocked.
+        /// </summary>
+        public bool Run()
+        {
+            TRACE.TraceLn("UpdateFlow_Callback running...");
+            calrivio.Common.Help_Update.GetUpdateEngine().OutputLog(calrivio.Common.UpdateDef.UPDATE_MSG_CALLBACK_APPLICATION);
+            OnExecute();
+
+            return true;
+        }
+
+        public void OnExecute()
+        {
+            UPDATE_PROJECT pInfo = Singleton<UpdateScheme>.Instance.GetProjectInfo(m_nProject);
+            if (pInfo == null)
+            {
+                return;
+            }
+
+            for (Int32 i = 0; i < pInfo.strExecuteList.Count; ++i)
+            {
+                string szLine = pInfo.strExecuteList[i];
+                ICommand pCommand = CommandFactory.GetCommandFactory().CreateCommand(szLine);
+                // Stops at the first invalid or failing command. The commands after it are not
+                // run.
+                if (null == pCommand || !pCommand.Parse(szLine))
+                {
+                    string status = String.Format(UpdateDef.UPDATE_MSG_EXECUTE_ERROR, Api._GT("命令格式不合法!"));
+                    Help_Update.GetUpdateEngine().OutputErrorMsg(status, C_ERROR_CODE._DEFAULT_ERROR);
+                    return;
+                }
+
+                if (!pCommand.Execute())
+                {
+                    string status = String.Format(UpdateDef.UPDATE_MSG_EXECUTE_ERROR, pCommand.GetError());
+                    Help_Update.GetUpdateEngine().OutputErrorMsg(status, C_ERROR_CODE._DEFAULT_ERROR);
+                    return;
+                }
+                // A Run command ends the list here and keeps the process handle. NextFlow is not
+                // called, so the queue waits.
+                if (pCommand.GetCommandName() == UpdateDef.COMMAND_RUN)
+                {
+                    m_hWaitProcess = ((Command_Run)pCommand).GetProcessHandle();
+                    m_hWaitThread = new Thread(new ParameterizedThreadStart(CallbackThreadProc));
+                    return;
+                }
+            }
+
+            Help_Update.GetUpdateEngine().NextFlow();
+        }
+
+        /// <summary>
+        /// Aborts the wait thread if one was created.
+        /// </summary>
+        public void Release()
+        {
+            if (m_hWaitThread != null)
+            {
+                m_hWaitThread.Abort();
+                m_hWaitThread = null;
+            }
+        }
+
+        // IUpateFlowFlagInterface.
+        public void SetFlag(EMUpateFlowFlag flag, bool bState)
+        {
+
+        }
+        public bool GetFlag(EMUpateFlowFlag flag)
+        {
+            return false;
+        }
+    }
+}
