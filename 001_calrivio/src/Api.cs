@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.IO;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using cPath = calrivio.CPath;
 
 namespace calrivio
 {
@@ -135,11 +136,6 @@ namespace calrivio
             m_startDataTimeTick = DateTime.Now.Ticks;
             gSbInt = new StringBuilder(33);
             gSbString = new StringBuilder(1024);
-            // gStrInt is read from the builder's non-public "_str" field, and StringToNumber
-            // parses the digits written into gSbInt through it. On a runtime without a field of
-            // that name, GetField returns null and GetValue throws here.
-            FieldInfo fi = gSbInt.GetType().GetField("_str", BindingFlags.Instance | BindingFlags.NonPublic);
-            gStrInt = (string)fi.GetValue(gSbInt);
         }
 
         private static long m_startDataTimeTick = 0;
@@ -413,7 +409,7 @@ namespace calrivio
         }
 
         // 得到xml文件节点  "DataConfig/Physics/physics_base_set"
-        public static XMLNode GetXmlReaderByPath(string szPath, bool bDecrypt)
+        public static XMLNode GetXmlReaderByPath(string szPath, bool bDecrypt = false)
         {
             if (string.IsNullOrEmpty(szPath))
             {
@@ -448,7 +444,7 @@ namespace calrivio
             return xmlReader;
         }
         // 不使用resources那一套
-        public static XMLNode GetXmlReaderByPathEx(string szPath, bool bDecrypt)
+        public static XMLNode GetXmlReaderByPathEx(string szPath, bool bDecrypt = false)
         {
             if (string.IsNullOrEmpty(szPath))
             {
@@ -745,10 +741,9 @@ namespace calrivio
                 {
                     continue;
                 }
-                // The zero character marks where the current token ends in the text read through
-                // gStrInt.
+                // The zero character marks where the current token ends.
                 gSbInt.Append('\0');
-                if (StringExtensions.TryGetNumber(gStrInt, out num, parseFunc))
+                if (StringExtensions.TryGetNumber(gSbInt.ToString(), out num, parseFunc))
                 {
                     lstOut.Add(num);
                 }

@@ -235,7 +235,7 @@ namespace calrivio
                     {
                         if (!childDF.ToString().Contains("$") && !childDF.ToString().Contains("Boot"))
                         {
-                            DeleteFiles(df.ToString() + "\\" + childDF.ToString());
+                            DeleteFiles(childDF.FullName);
                         }
                     }
                 }

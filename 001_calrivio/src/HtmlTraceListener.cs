@@ -68,6 +68,7 @@ namespace calrivio
             if (m_traceThread == null)
             {
                 m_traceThread = new Thread(new ThreadStart(this.run));
+                m_traceThread.IsBackground = true;
             }
 
             // Start throws if Create is called twice, because the thread object is reused once it
@@ -174,9 +175,9 @@ namespace calrivio
             }
             if (m_traceThread != null && m_traceThread.IsAlive)
             {
-                // Abort can stop run partway through a write to the file; CloseLogFile then
+                // run writes what is queued once more after the flag and ends; CloseLogFile then
                 // flushes whatever remains in the buffer.
-                m_traceThread.Abort();
+                m_traceThread.Join();
             }
             CloseLogFile();
         }
@@ -184,8 +185,12 @@ namespace calrivio
         public void run()
         {
             STraceMsg traceMsg = null;
+            // The flag is read before the queue is taken, so the last pass sees every message
+            // queued before the flag was set.
+            bool bExit = false;
             do
             {
+                bExit = m_bThreadExit;
                 Thread.Sleep(20);
 
                 STraceMsg[] stackTraceMsgs = null;
@@ -220,7 +225,7 @@ namespace calrivio
                     m_curTickCount = Environment.TickCount;
                 }
             }
-            while (!m_bThreadExit);
+            while (!bExit);
         }
 
         public void PushMsg(string szMsg, EMTraceLevel nLevel, DateTime time)

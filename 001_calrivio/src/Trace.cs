@@ -224,8 +224,12 @@ namespace calrivio
             public void run()
             {
                 STraceMsg traceMsg = null;
+                // The flag is read before the queue is taken, so the last pass sees every message
+                // queued before the flag was set.
+                bool bExit = false;
                 do
                 {
+                    bExit = m_bThreadExit;
                     // Wakes about every 20 ms and takes the whole queue in one locked swap, so
                     // producers wait only for the copy and never for listener I/O.
                     Thread.Sleep(20);
@@ -256,7 +260,7 @@ namespace calrivio
                         }
                     }
                 }
-                while (!m_bThreadExit);
+                while (!bExit);
             }
 
             public void AddMsg(string szMsg, EMTraceLevel nLevel, DateTime time)
@@ -285,6 +289,7 @@ namespace calrivio
             {
                 m_traceThreadClass = new TraceThread();
                 m_traceThread = new Thread(new ThreadStart(m_traceThreadClass.run));
+                m_traceThread.IsBackground = true;
             }
 
             /// <summary>
@@ -317,16 +322,18 @@ namespace calrivio
                 if (m_traceThreadClass != null)
                 {
                     m_traceThreadClass.m_bThreadExit = true;
-                    // Listeners are closed before the thread is aborted, so a batch in progress
-                    // can reach a listener that is already closed.
-                    m_traceThreadClass.RemoveAllListener();
                 }
 
                 if (m_traceThread != null && m_traceThread.IsAlive)
                 {
-                    // Abort follows the flag in case the thread is asleep or busy inside a
-                    // listener.
-                    m_traceThread.Abort();
+                    // The thread hands out what is queued once more after the flag, then ends;
+                    // the listeners are closed after that, so they receive every message.
+                    m_traceThread.Join();
+                }
+
+                if (m_traceThreadClass != null)
+                {
+                    m_traceThreadClass.RemoveAllListener();
                 }
             }
 
