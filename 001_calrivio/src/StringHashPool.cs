@@ -19,9 +19,12 @@ public class StringHashPool
         Dictionary<int, string> tempHash = new Dictionary<int, string>();
 		//支持热更新
         List<string> tempStrList = new List<string>(strs.Length);
+        HashSet<string> lowerStrs = new HashSet<string>();
 		for (int i=0; i<strs.Length; ++i) 
 		{
-			tempStrList.Add(strs[i]);
+			//只差大小写的路径hash总相同，只放一次，否则冲突处理永不结束
+			if (lowerStrs.Add(strs[i].ToLower()))
+				tempStrList.Add(strs[i]);
 		}
 
         // Every path gets its own offset chain starting at 0, so FindHash can reproduce the result
