@@ -20,10 +20,10 @@ namespace calrivio
 
 
         /// <summary>
-        /// This buffer is static, so all instances read into it. Its contents stay valid only until
-        /// the next BeginRead.
+        /// Each instance reads into its own buffer, so requests at once do not overwrite each
+        /// other. Its contents stay valid only until the next BeginRead.
         /// </summary>
-        private static byte[] _data = new byte[BUFFER_SIZE];
+        private byte[] _data = new byte[BUFFER_SIZE];
 
         private string m_strFileUrl;
         private HTTP_Response_Handler m_pHandler;
@@ -113,6 +113,8 @@ namespace calrivio
                     if (m_pHandler != null)
                         m_pHandler.OnError(0, m_strFileUrl);
                     response.Close();
+                    m_Timer.Dispose();
+                    this.Release();
                 }
                 else
                 {
@@ -120,6 +122,8 @@ namespace calrivio
                         m_pHandler.OnError(0, m_strFileUrl);
 
                     response.Close();
+                    m_Timer.Dispose();
+                    this.Release();
                 }
             }
             catch (WebException e)
@@ -128,6 +132,8 @@ namespace calrivio
                     m_pHandler.OnError(0, m_strFileUrl);
                 TRACE.ErrorLn(string.Format("CHTTPWebRequest AsyncCallback Fail:{0}, m_strFileUrl={1}",
                     e.Message, m_strFileUrl));
+                m_Timer.Dispose();
+                this.Release();
             }
 
         }
@@ -138,7 +144,7 @@ namespace calrivio
             Stream resStream = ar.AsyncState as Stream;
             if (resStream == null)
             {
-                TRACE.ErrorLn(string.Format("CHTTPWebRequest ReceivedData resStream==null: m_strFileUrl={0}}", m_strFileUrl));
+                TRACE.ErrorLn(string.Format("CHTTPWebRequest ReceivedData resStream==null: m_strFileUrl={0}", m_strFileUrl));
                 return;
             }
 
