@@ -80,7 +80,7 @@ namespace calrivio.DownloadEngine
                 dispInfo.m_PipeList.Add( pipe );
                 dispInfo.m_PieceSize = DISPATCH_PIECE_SIZE;
 
-                dispInfo.m_UndownloadRanges = task.GetDataManagerPtr().GetUndownloadRanges();
+                dispInfo.m_UndownloadRanges = new range_queue( task.GetDataManagerPtr().GetUndownloadRanges() );
                 // Ceiling division. A total of 40000 bytes gives (40000 + 16383) / 16384 = 3
                 // pieces. The cast keeps only the low 32 bits of the total size.
                 dispInfo.m_PieceNum = ((uint)task.GetDataManagerPtr().GetTotalSize() + DISPATCH_PIECE_SIZE - 1) / DISPATCH_PIECE_SIZE;
@@ -153,7 +153,7 @@ namespace calrivio.DownloadEngine
                 //如果没超过，验证是否还更新
                 if( dispInfo.m_UndownloadRanges.all_range_length() <= dispInfo.m_PendingRanges.all_range_length() )
                 {
-                    dispInfo.m_UndownloadRanges = task.GetDataManagerPtr().GetUndownloadRanges();
+                    dispInfo.m_UndownloadRanges = new range_queue( task.GetDataManagerPtr().GetUndownloadRanges() );
                 }
                 else
                 {
@@ -203,9 +203,9 @@ namespace calrivio.DownloadEngine
                     pipe.GetRemoteDataRanges( ref remoteRanges );
                     remoteRanges.same( dispInfo.m_UndownloadRanges );
 
-                    //从优先队列中取数据
+                    //从优先队列给出的起始块开始，逐块取数据
                     Dictionary<byte, uint> dictPriority = dispInfo.m_PriorityIndex;
-                    foreach( KeyValuePair<byte, uint> kvp in dictPriority )
+                    for( uint pieceIndex = dictPriority[0]; pieceIndex < dispInfo.m_PieceNum; ++pieceIndex )
                     {
                         // The check comes before adding, so the total can pass the target by up to
                         // one piece.
@@ -214,7 +214,6 @@ namespace calrivio.DownloadEngine
                             break;
                         }
 
-                        uint pieceIndex = kvp.Value;
                         // The range starts at the piece offset; piece 3 starts at byte 49152.
                         range r = new range( pieceIndex * pieceSize, pieceSize );
 

@@ -5,7 +5,7 @@ namespace calrivio.DownloadEngine
     /// Holds the resumable state of one download: total size, finished and missing byte ranges, and
     /// the file hash.
     /// </summary>
-    public class DownloadTaskSetting
+    public class DownloadTaskSetting : IDataManager
     {
         private ulong m_nTotalSize;
         private range_queue m_CompeleteRanges;
@@ -51,6 +51,14 @@ namespace calrivio.DownloadEngine
         public void SetCompeletedRanges(range_queue CompleteRanges)
         {
             m_CompeleteRanges = CompleteRanges;
+        }
+
+        /// <summary>
+        /// True once no byte is left undownloaded.
+        /// </summary>
+        public bool IsAllCompleted()
+        {
+            return m_UnDownloadRanges != null && m_UnDownloadRanges.all_range_length() == 0;
         }
 
         public range_queue GetUndownloadRanges()

@@ -38,7 +38,7 @@ namespace calrivio.FileSystem
             int f_len = (int)f.Length;
             m_asynfile = AsynIoFrame.CreateAsyncFile();
             if (m_asynfile == null) return false;
-            bool ret = m_asynfile.Open(m_path.str, EMOpenMode.EM_ASYNC_OPEN_READ | EMOpenMode.EM_ASYNC_OPEN_WRITE, this);
+            bool ret = m_asynfile.Open(m_path.str, EMOpenMode.EM_ASYNC_OPEN_READ, this);
 
             if (ret == true)
             {
@@ -61,7 +61,7 @@ namespace calrivio.FileSystem
             if (len >= Marshal.SizeOf(header))
             {
 
-                Api.BytesToStruct(data, header);
+                header = (EncodeFileStreamHeader)Api.BytesToStruct(data, typeof(EncodeFileStreamHeader));
                 if (header.id == 'H' && header.ver == 1)
                 {
                     uint flags = header.flags;
@@ -99,14 +99,15 @@ namespace calrivio.FileSystem
                             // Decryption runs on whichever buffer holds the payload. It must
                             // finish before decompression, because decompression reads from ms.
                             Encrypt.decrypt(ref data1, (uint)ms.Length, key, (flags & 0x0f000) >> 12);
-                            ms.Write(data1, 0, data1.Length);
+                            ms.Write(data1, 0, (int)ms.Length);
                             ms.Flush();
+                            ms.Seek(0, SeekOrigin.Begin);
                         }
                         else
                         {
                             byte[] data1 = m_stream.GetBuffer();
                             Encrypt.decrypt(ref data1, (uint)m_stream.Length, key, (flags & 0x0f000) >> 12);
-                            m_stream.Write(data1, 0, data1.Length);
+                            m_stream.Write(data1, 0, (int)m_stream.Length);
                             m_stream.Flush();
                         }
                     }
@@ -117,7 +118,7 @@ namespace calrivio.FileSystem
                         Cmprs.Decompress(m_stream, ms, (flags & 0x0f00) >> 8);
                     }
                     // must be do
-                    m_stream.Seek(0, SeekOrigin.Current);
+                    m_stream.Seek(0, SeekOrigin.Begin);
                     ms.Close();
                     ms.Dispose();
 
@@ -149,10 +150,8 @@ namespace calrivio.FileSystem
 
         public void HandleReadFailed(IAsyncFile file, uint err, ulong pos, int expect_bytes, object userdata)
         {
-            // On failure the sink still receives OnRequest, with a null stream. The sink is
-            // captured before Close, which clears m_sink.
-            Close();
-
+            // On failure the sink still receives OnRequest, with a null stream, before Release
+            // clears m_sink.
             if (m_sink != null) m_sink.OnRequest(null, userdata);
             Release();
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 
 using calrivio.Common;
 
@@ -10,7 +11,7 @@ namespace calrivio.FileSystem
     {
         public CAsyncFileDevice()
         {
-            // The count starts at one for the creator, but nothing shown here changes or reads it.
+            // The count starts at one for the creator; every result adds one while it is alive.
             m_dwRef = 1;
 
             this.m_pendingList = new CSwappingList<CAsyncFileResult>();
@@ -34,31 +35,28 @@ namespace calrivio.FileSystem
         public IAsyncIoResult CreateAsyncIoResult(EMAsyncIoType iotype = EMAsyncIoType.ASYN_IO_UNKOWN, IAsyncIoHandler handler = null)
         {
             CAsyncFileResult result = new CAsyncFileResult(iotype, handler);
-            // The result is queued before the reactor event is signalled, so the loop thread can
-            // find it in OnEvent.
-            this.m_pendingList.Add(result);
+            // The result completes through the read/write callback only, so it is not queued for
+            // the reactor.
             result.SetAsyncDevice(this);
 
-            CReactor.GetEvent().Set();
             return result;
         }
 
         #region IAsyncIoDevice interface
         public void ReleaseRef(bool bForce = false)
         {
-            // Create must have succeeded before this is called, because m_fs is used without a
-            // null check.
-            m_fs.Dispose();
-            m_fs.Close();
-
-            m_fs = null;
-            m_pReader = null;
-            m_pWriter = null;
+            // The file is closed when the creator and every pending result have let go, or at once
+            // when forced.
+            if (Interlocked.Decrement(ref m_dwRef) > 0 && !bForce)
+            {
+                return;
+            }
+            Close();
         }
 
         public void AddRef()
         {
-
+            Interlocked.Increment(ref m_dwRef);
         }
 #endregion
 
@@ -90,7 +88,7 @@ namespace calrivio.FileSystem
             try
             {
                 ///同时支持下读写
-                m_fs = System.IO.File.Open(path, fileMode, fileAccess);  //不能用File.Create,它会清空文件
+                m_fs = System.IO.File.Open(path, fileMode, fileAccess, FileShare.ReadWrite);  //不能用File.Create,它会清空文件
             }
             catch (System.Exception e)
             {
@@ -110,10 +108,19 @@ namespace calrivio.FileSystem
 
         public void Close()
         {
+            // Create must have succeeded before this is called, because m_fs is used without a
+            // null check.
+            m_fs.Dispose();
+            m_fs.Close();
+
+            m_fs = null;
+            m_pReader = null;
+            m_pWriter = null;
         }
 
         /// <summary>
-        /// Only the stored position changes; the FileStream position itself is left where it is.
+        /// Only the stored position changes; each read and write takes its file offset from its
+        /// result, so the FileStream position is not used.
         /// </summary>
         public void SeekTo(UInt64 pos)
         {
@@ -127,7 +134,7 @@ namespace calrivio.FileSystem
 
         public UInt64 GetSize()
         {
-            return 0;
+            return (UInt64)m_fs.Length;
         }
 
         public void OnEvent()

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 
 using calrivio.Common;
 
@@ -19,11 +20,11 @@ namespace calrivio.FileSystem
 
             FileStream fs = ((FileStream)m_pDevice.GetHandle());
 
-            // The read lands at the continue offset inside the buffer but still asks for the full
-            // buffer length. The FileStream's own position decides where in the file the data
-            // comes from.
-            IAsyncResult r = fs.BeginRead(buff.buf, result.GetContinueReadOffset(),
-                buff.len, AsyncReadCallback, result);
+            // The read lands at the continue offset inside the buffer and fills the rest of it,
+            // from the result's file offset; the FileStream's own position is not used.
+            IAsyncResult r = TaskToAsyncResult.Begin(RandomAccess.ReadAsync(fs.SafeFileHandle,
+                new Memory<byte>(buff.buf, result.GetContinueReadOffset(), buff.len - result.GetContinueReadOffset()),
+                (long)result.GetOffsetBytes()).AsTask(), AsyncReadCallback, result);
 
             return true;
         }
@@ -31,27 +32,28 @@ namespace calrivio.FileSystem
         public void AsyncReadCallback(IAsyncResult ar)
         {
             CAsyncFileResult result = (CAsyncFileResult)ar.AsyncState;
-            CAsyncIoBuffer buff = result.GetBufferList()[0];
 
-            FileStream fs = ((FileStream)m_pDevice.GetHandle());
-
-            if (!ar.IsCompleted)
+            try
             {
-                Help_Update.WarningLn("read data failed! error ");
-
-                // EndRead is called on both paths, so the async operation is always completed. Its
-                // byte count is not stored on the result.
-                fs.EndRead(ar);
-
-                result.GetHandler().HandleIoComplete(result);
+                int bytes = TaskToAsyncResult.End<int>(ar);
+                result.SetTransferredBytes(bytes);
+                // Nothing more to read before the buffer is full: the file ends too early.
+                if (bytes == 0)
+                {
+                    result.SetErrorCode(ERROR_HANDLE_EOF);
+                }
             }
-            else
+            catch (Exception e)
             {
-                fs.EndRead(ar);
-
-                result.GetHandler().HandleIoComplete(result);
+                Help_Update.WarningLn("read data failed! error " + e.Message);
+                result.SetErrorCode(ERROR_READ_FAULT);
             }
+
+            result.GetHandler().HandleIoComplete(result);
         }
+
+        private const UInt32 ERROR_HANDLE_EOF = 38;
+        private const UInt32 ERROR_READ_FAULT = 30;
 
         private IAsyncIoDevice m_pDevice;
     };

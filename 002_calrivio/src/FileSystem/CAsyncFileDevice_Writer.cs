@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Threading.Tasks;
 
 using calrivio.Common;
 
@@ -12,9 +14,8 @@ namespace calrivio.FileSystem
         }
 
         /// 都是单缓存
-        public bool Write(byte[] data, int nLen, IAsyncIoHandler handler)
+        public bool Write(byte[] data, int nLen, IAsyncIoHandler handler, object userdata = null)
         {
-            // Creating the result also queues it on the device and wakes the reactor.
             CAsyncFileResult result = (CAsyncFileResult)m_pDevice.CreateAsyncIoResult(EMAsyncIoType.ASYN_IO_WRITE, handler);
             result.PrepareBuffer(nLen);
 
@@ -25,8 +26,11 @@ namespace calrivio.FileSystem
             Buffer.BlockCopy(data, 0, buff.buf, 0, nLen); //拷贝到异步写出缓冲
 
             result.SetOffsetBytes(((CAsyncFileDevice)m_pDevice).GetCurPos());
+            result.SetUserData(userdata);
 
-            IAsyncResult r = ((System.IO.FileStream)m_pDevice.GetHandle()).BeginWrite(buff.buf, 0, result.GetBufferList()[0].len, AsyncWriteCallback, result);
+            // Written at the result's file offset; the FileStream's own position is not used.
+            IAsyncResult r = TaskToAsyncResult.Begin(RandomAccess.WriteAsync(((FileStream)m_pDevice.GetHandle()).SafeFileHandle,
+                new ReadOnlyMemory<byte>(buff.buf, 0, buff.len), (long)result.GetOffsetBytes()).AsTask(), AsyncWriteCallback, result);
             return true;
         }
 
@@ -34,23 +38,22 @@ namespace calrivio.FileSystem
         {
             CAsyncFileResult result = (CAsyncFileResult)ar.AsyncState;
 
-            if (!ar.IsCompleted)
+            try
             {
-                Help_Update.WarningLn("write data failed! error ");
-
-                ((System.IO.FileStream)m_pDevice.GetHandle()).EndWrite(ar);
-
-                ((System.IO.FileStream)m_pDevice.GetHandle()).Close();
-
-                result.GetHandler().HandleIoComplete(result);
+                TaskToAsyncResult.End(ar);
+                result.SetTransferredBytes(result.GetBufferList()[0].len);
             }
-            else
+            catch (Exception e)
             {
-                ((System.IO.FileStream)m_pDevice.GetHandle()).EndWrite(ar);
-                result.GetHandler().HandleIoComplete(result);
+                Help_Update.WarningLn("write data failed! error " + e.Message);
+                result.SetErrorCode(ERROR_WRITE_FAULT);
             }
+
+            result.GetHandler().HandleIoComplete(result);
 
         }
+
+        private const UInt32 ERROR_WRITE_FAULT = 29;
 
         private IAsyncIoDevice m_pDevice;
     };

@@ -18,17 +18,17 @@ namespace calrivio.FileSystem
         #region 数据设置
 
         /// <summary>
-        /// This always reports zero and SetOffsetBytes stores nothing, so any offset read back here
-        /// is zero.
+        /// File offset where the next read or write of this result starts.
         /// </summary>
         public UInt64 GetOffsetBytes()
         {
-            return 0;
+            return m_Offset;
         }
 
         //字节偏移
         public void SetOffsetBytes(UInt64 offset)
         {
+            m_Offset = offset;
         }
 
         public void SetUserData(object userData)
@@ -43,9 +43,8 @@ namespace calrivio.FileSystem
 
         public bool SetContinueReadOffset(int offset)
         {
-            // The limit checked is the table length, not the buffer size in bytes.
             if (GetBufferList() == null ||
-                GetBufferList().Length < offset)
+                GetBufferList()[0].len < offset)
             {
                 return false;
             }
@@ -72,6 +71,7 @@ namespace calrivio.FileSystem
 
         int m_dwContinueReadOffset;
         object m_objUserData;
+        UInt64 m_Offset;
 
         #endregion
     }

@@ -38,7 +38,7 @@ namespace calrivio.FileSystem
 
             m_asynfile = AsynIoFrame.CreateAsyncFile();
             if (m_asynfile == null) return false;
-            bool ret = m_asynfile.Open(m_path.str, EMOpenMode.EM_ASYNC_OPEN_READ | EMOpenMode.EM_ASYNC_OPEN_WRITE, this);
+            bool ret = m_asynfile.Open(m_path.str, EMOpenMode.EM_ASYNC_OPEN_READ, this);
 
             if (ret == true)
             {
@@ -58,7 +58,7 @@ namespace calrivio.FileSystem
             // The decode thread receives the original byte array. The local stream is released
             // immediately, so decoding does not depend on this object.
             if (m_sink != null)
-                Singleton<CDecodeThread>.Instance.AddDecompress(m_sink, data, len, len, 0, 0, (int)userdata);
+                Singleton<CDecodeThread>.Instance.AddDecompress(m_sink, data, len, len, 0, 0, Convert.ToInt32(userdata));
 
 
             //asyn end
@@ -74,7 +74,6 @@ namespace calrivio.FileSystem
         /// </summary>
         public void HandleReadFailed(IAsyncFile file, uint err, ulong pos, int expect_bytes, object userdata)
         {
-            Close();
             if (m_sink != null) m_sink.OnRequest(null, userdata);
             Release();
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 
 using calrivio.Common;
 
@@ -49,7 +50,11 @@ namespace calrivio.FileSystem
 
         public UInt64 Size()
         {
-            return 0;
+            if (this.m_pDevice == null)
+            {
+                return 0;
+            }
+            return m_pDevice.GetSize();
         }
 
         public bool Read(UInt64 pos, Int32 expect_bytes, object userdata = null)
@@ -59,8 +64,8 @@ namespace calrivio.FileSystem
                 return false;
             }
 
-            // The position is recorded before the read starts, although the device does not use it
-            // to move the stream.
+            // The device position follows the request; the read itself starts at the result's
+            // offset.
             m_pDevice.SeekTo(pos);
 
             CAsyncFileResult result = (CAsyncFileResult)m_pDevice.CreateAsyncIoResult(EMAsyncIoType.ASYN_IO_READ, this);
@@ -87,7 +92,7 @@ namespace calrivio.FileSystem
 
             m_pDevice.SeekTo(pos);
 
-            bool bret = m_pDevice.GetWriter().Write(data, len, this);
+            bool bret = m_pDevice.GetWriter().Write(data, len, this, userdata);
             return bret;
         }
 
@@ -118,6 +123,7 @@ namespace calrivio.FileSystem
             // dropped without a callback.
             if (pDevice == null || m_pHandler == null)
             {
+                pResult.Release();
                 return;
             }
 
@@ -147,9 +153,6 @@ namespace calrivio.FileSystem
                                 AddRef();
                                 return;
                             }
-
-                            ((System.IO.FileStream)m_pDevice.GetHandle()).Close();
-                            ((System.IO.FileStream)m_pDevice.GetHandle()).Dispose();
 
                             // The buffer is detached from the result before the callback, so
                             // Release at the end cannot clear the array handed to the caller.
@@ -215,11 +218,13 @@ namespace calrivio.FileSystem
         //释放小IO
         public void ReleaseRef()
         {
+            Interlocked.Decrement(ref m_dwRef);
         }
 
         //增加小IO
         public void AddRef()
         {
+            Interlocked.Increment(ref m_dwRef);
         }
 
         private volatile int m_dwRef;

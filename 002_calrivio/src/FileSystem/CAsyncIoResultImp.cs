@@ -188,6 +188,12 @@ namespace calrivio.FileSystem
             }
             // After Release the table is gone, so the result must not be used again.
             m_BuffList = null;
+
+            // The device count taken in SetAsyncDevice is given back here.
+            if (m_pDevice != null)
+            {
+                m_pDevice.ReleaseRef();
+            }
         }
 
         #region 数据成员

@@ -45,7 +45,7 @@ namespace calrivio.FileSystem
         {
             BlockInfo bf = new BlockInfo();
 
-            Api.BytesToStruct(data, bf);
+            bf = (BlockInfo)Api.BytesToStruct(data, typeof(BlockInfo));
             // The block header is followed by the payload. bf.size includes the header, so the
             // payload length is bf.size minus the header size.
             int iDataLen = (int)bf.size - Marshal.SizeOf(bf);
@@ -69,13 +69,13 @@ namespace calrivio.FileSystem
                 byte[] data1 = new byte[data.Length - Marshal.SizeOf(bf)];
                 Buffer.BlockCopy(data, Marshal.SizeOf(bf), data1, 0, data.Length - Marshal.SizeOf(bf));
                 Singleton<CDecodeThread>.Instance.AddDecompress(m_sink, data1, (int)m_block.cSize,
-                   (int)m_block.fSize, m_block.flags, m_block.seek, (int)m_userdata);
+                   (int)m_block.fSize, m_block.flags, m_block.seek, Convert.ToInt32(m_userdata));
             }
         }
         public void OnReadFailed()
         {
-            Close();
             if (m_sink != null) m_sink.OnRequest(null, m_userdata);
+            Close();
         }
         public bool Request(IAsyncStreamSink sink, System.Object userdata = null)
         {

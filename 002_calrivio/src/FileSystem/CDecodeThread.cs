@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
 using calrivio.Common;
 namespace calrivio.FileSystem
 {
-    class CDecodeThread : Singleton<CDecodeThread>, IRunnable,IDecodeMnanger
+    class CDecodeThread : Singleton<CDecodeThread>, IRunnable,IDecodeMnanger, ICallbackWorker
     {
         //decode 消息队列
         producer_consumer_queue<DECODE_REQ> m_decodeList;
@@ -22,15 +24,101 @@ namespace calrivio.FileSystem
         Dictionary<UInt32, UInt32> m_reportList;
         System.Threading.AutoResetEvent m_event = new System.Threading.AutoResetEvent(false);
 
+        public CDecodeThread()
+        {
+            m_decodeList = new producer_consumer_queue<DECODE_REQ>();
+            m_finishList = new producer_consumer_queue<DECODE_REQ>();
+            m_decompressList = new producer_consumer_queue<DECOMPRESS_REQ>();
+            m_decompressedList = new producer_consumer_queue<DECOMPRESS_REQ>();
+            m_reportList = new Dictionary<UInt32, UInt32>();
+            m_FileWriter = new FileWriter();
+            // 完成的结果随主线程每帧的 DispatchCallback 交出
+            Singleton<CallbackDispatcher>.Instance.AddCallbackWorker(this);
+
+            System.Threading.Thread thread = new System.Threading.Thread(run);
+            thread.IsBackground = true;
+            thread.Start();
+        }
+
         ~CDecodeThread()
         {
             m_bEable = false;
             m_event.Close();
             m_event = null;
         }
+
+        /// <summary>
+        /// 工作线程: 取请求, 解密解压, 放进完成队列, 由主线程 HandleFinished 交给接收者
+        /// </summary>
         public void run()
         {
+            DECOMPRESS_REQ dec_req = new DECOMPRESS_REQ();
+            DECODE_REQ dreq = new DECODE_REQ();
+            while (m_bEable)
+            {
+                m_event.WaitOne(100);
 
+                while (m_decompressList.pop(ref dec_req))
+                {
+                    dec_req.pContent = Decompress(dec_req.pContent, dec_req.fLen, dec_req.flag, dec_req.seek);
+                    m_decompressedList.push(dec_req);
+                }
+
+                while (m_decodeList.pop(ref dreq))
+                {
+                    // 原样保存 (仍是编码的), 交给接收者的是解码后的数据
+                    if (dreq.bSave && m_strDataDir != null)
+                    {
+                        m_FileWriter.SaveFile(m_strDataDir + dreq.name, dreq.pContent);
+                    }
+                    if (dreq.bDecode)
+                    {
+                        dreq.pContent = DecodeFile(dreq.pContent);
+                    }
+                    m_finishList.push(dreq);
+                }
+            }
+        }
+
+        /// <summary>
+        /// 'H' 头的编码文件: 载荷按头里的标志解密解压; 没有这个头的数据原样返回
+        /// </summary>
+        private byte[] DecodeFile(byte[] data)
+        {
+            int hsize = Marshal.SizeOf(typeof(EncodeFileStreamHeader));
+            if (data.Length < hsize)
+            {
+                return data;
+            }
+            EncodeFileStreamHeader header = (EncodeFileStreamHeader)Api.BytesToStruct(data, typeof(EncodeFileStreamHeader));
+            if (header.id != 'H' || header.ver != 1)
+            {
+                return data;
+            }
+            byte[] payload = new byte[data.Length - hsize];
+            System.Buffer.BlockCopy(data, hsize, payload, 0, payload.Length);
+            return Decompress(payload, header.fsize, header.flags, StringHash.hashString(EMPkgStruct_Def.KEY_BLOCK_BUFFER));
+        }
+
+        /// <summary>
+        /// 先解密 (flag 12-15 位, 密钥 key) 再解压 (flag 8-11 位) 到 fLen 字节
+        /// </summary>
+        private byte[] Decompress(byte[] data, UInt32 fLen, UInt32 flag, UInt32 key)
+        {
+            UInt32 cryptMask = (flag & EMPkgStruct_Def.EMPKG_CRY_MASK) >> 12;
+            UInt32 compMask = (flag & EMPkgStruct_Def.EMPKG_COM_MASK) >> 8;
+            if (cryptMask != 0)
+            {
+                Encrypt.decrypt(ref data, (UInt32)data.Length, key, cryptMask);
+            }
+            if (compMask == 0)
+            {
+                return data;
+            }
+            MemoryStream outBuffer = new MemoryStream();
+            outBuffer.SetLength(fLen);
+            new Compress().Decompress(outBuffer, new MemoryStream(data, 0, data.Length, false, true), compMask);
+            return outBuffer.ToArray();
         }
         public void release()
         {
@@ -47,8 +135,7 @@ namespace calrivio.FileSystem
         public void AddReportInfo(string path)
         {
             UInt32 id = Utility.GetFileID(path);
-            // Dictionary.Add throws if the same file ID is reported twice; m_reportList is never
-            // assigned in this class.
+            // Dictionary.Add throws if the same file ID is reported twice.
             m_reportList.Add(id, (UInt32)path.Length);
         }
 
@@ -73,9 +160,8 @@ namespace calrivio.FileSystem
 
             System.Buffer.BlockCopy(pContent, 0, require.pContent, 0, pContent.Length);
             m_decodeList.push(require);
-            // count() was just raised by the push, so this test is never true here and the event
-            // is not set.
-            if (m_event != null && m_decodeList.count() == 0)
+            // The worker is woken when this request is the only one waiting.
+            if (m_event != null && m_decodeList.count() == 1)
             {
 
                 m_event.Set();
@@ -145,6 +231,17 @@ namespace calrivio.FileSystem
                     break;
                 }
             }
+        }
+
+        public int GetHandlePriority()
+        {
+            return 0;
+        }
+
+        public bool HandleCallback(uint size, uint priority)
+        {
+            HandleFinished();
+            return m_finishList.count() == 0 && m_decompressedList.count() == 0;
         }
 
         public bool DelFile(string name)

@@ -88,9 +88,7 @@ namespace calrivio.FileSystem
                     stream = sys.Get(pFileName);
                     if (stream == null)
                     {
-                        // The first file system returning null ends the search, so later systems
-                        // and the local disk are not tried.
-                        return null;
+                        continue;
                     }
                     if (stream.Open(flags))
                     {
@@ -260,12 +258,23 @@ namespace calrivio.FileSystem
         }
 
         /// <summary>
-        /// Returns an empty stream, and the file is not read.
+        /// Reads the whole file through the engine (packages first, then disk), optionally followed
+        /// by a terminating zero, positioned at the start. A missing file gives an empty stream.
         /// </summary>
         public static MemoryStream ReadTextFileToMemoryStream(string filename,Boolean add_terminating_char= false)
         {
             MemoryStream ms = new MemoryStream();
-            
+            CStream stream = GetFileEngine().Open(filename);
+            if (stream == null)
+                return ms;
+
+            byte[] data = new byte[stream.Length];
+            stream.Read(data, 0, data.Length);
+            stream.Release();
+            ms.Write(data, 0, data.Length);
+            if (add_terminating_char)
+                ms.WriteByte(0);
+            ms.Seek(0, SeekOrigin.Begin);
             return ms;
         }
     }

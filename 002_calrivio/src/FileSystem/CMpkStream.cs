@@ -374,6 +374,9 @@ namespace calrivio.FileSystem
                         }
                         else
                         {
+                            // The compressed length is what the compressor wrote.
+                            compSize = (uint)Temp.Length;
+                            compBuf = Temp.GetBuffer();
                             if (compSize >= size * 0.8)
                             {
                                 compBuf = null;
@@ -487,6 +490,9 @@ namespace calrivio.FileSystem
                         }
                         else
                         {
+                            // The compressed length is what the compressor wrote.
+                            compSize = (uint)Temp.Length;
+                            compBuf = Temp.GetBuffer();
                             if (compSize >= size * 0.8)
                             {
                                 compSize = 0;

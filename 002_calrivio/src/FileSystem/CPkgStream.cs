@@ -10,8 +10,8 @@ namespace calrivio.FileSystem
     public class CPkgStream : CStream
     {
         /// <summary>
-        /// Source archive stream; it is closed together with this stream, so ownership passes here
-        /// once SetStreamInfo accepts it.
+        /// Source archive stream, shared with the package and the other streams of it; it stays
+        /// open when this stream closes.
         /// </summary>
         private CStream m_stream;
         private PkgBlock m_block;
@@ -62,12 +62,13 @@ namespace calrivio.FileSystem
             {
                 return false;
             }
-            // An already open stream is closed first, which also disposes m_memStream, so a reused
-            // instance has no memory stream afterwards.
+            // An already open stream is closed first, and a reused instance gets a new memory
+            // stream for the new entry.
             if (IsOpen())
             {
                 Close();
             }
+            m_memStream = new System.IO.MemoryStream();
             m_stream = stream;
             m_block  = block;
             return true;
@@ -346,7 +347,6 @@ namespace calrivio.FileSystem
         {
             if (m_stream != null)
             {
-                m_stream.Close();
                 m_stream = null;
             }
             if (m_memStream != null)
@@ -450,6 +450,9 @@ namespace calrivio.FileSystem
                     }
                     else
                     {
+                        // The compressed length is what the compressor wrote.
+                        compSize = (UInt32)Temp.Length;
+                        compBuf = Temp.GetBuffer();
                         // Compression only counts when it saves at least 20%; otherwise the plain
                         // bytes are written and the header flags record no compression.
                         if (compSize >= (size * 0.8))
@@ -722,6 +725,9 @@ namespace calrivio.FileSystem
                         }
                         else
                         {
+                            // The compressed length is what the compressor wrote.
+                            compSize = (UInt32)Temp.Length;
+                            compBuf = Temp.GetBuffer();
                             if (compSize >= (size * 0.8))
                             {
                                 compSize = 0;

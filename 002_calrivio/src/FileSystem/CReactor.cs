@@ -89,6 +89,9 @@ namespace calrivio.FileSystem
             // wake-up.
             myResetEvent.WaitOne();
 
+            // Queued registrations join the list before the handlers are polled.
+            OnEvent();
+
             // Every handler is polled on each wake-up; a device hands out at most one result per
             // poll.
             for (int i = 0; i < m_listHandlers.Count; ++i)

@@ -4,8 +4,8 @@ using calrivio.Common;
 namespace calrivio.FileSystem
 {
     /// <summary>
-    /// Every member is a placeholder: lookups succeed without doing anything, Get always returns
-    /// null, and the encode flag is only stored and read back.
+    /// A disk folder: names are relative to it. With the encode flag set, Request decodes 'H'
+    /// files (CAsyncEncodeFileStream); otherwise it hands over the raw bytes (CAsyncFileStream).
     /// </summary>
     class CStdFileSystem : IFileSystem
     {
@@ -23,10 +23,26 @@ namespace calrivio.FileSystem
         { return m_isEncode; }
 
         public  bool Request(string streamName, IAsyncStreamSink sink, Object userdata, uint priority)
-        { return true; }
-        public  bool Open(string streamSysPath) { return true; }
-        public  bool Find(string streamName) { return true; }
-        public  CStream Get(string streamName) { return null; }
+        {
+            if (!Find(streamName))
+                return false;
+            if (m_isEncode)
+                return new CAsyncEncodeFileStream(m_path.str + streamName).Request(sink, userdata);
+            return new CAsyncFileStream(m_path.str + streamName).Request(sink, userdata);
+        }
+        public  bool Open(string streamSysPath)
+        {
+            m_path = new CPath(streamSysPath, false);
+            m_path.addTailSlash();
+            return CPath.IsDirectory(m_path.str);
+        }
+        public  bool Find(string streamName) { return CPath.IsFile(m_path.str + streamName); }
+        public  CStream Get(string streamName)
+        {
+            if (!Find(streamName))
+                return null;
+            return new CFileStream(m_path.str + streamName);
+        }
         public  bool Close() { return true; }
         public  void Release() { }
     }

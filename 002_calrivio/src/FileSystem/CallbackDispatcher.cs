@@ -67,6 +67,11 @@ namespace calrivio.FileSystem
 
         public void RemoveCallbackWorker(ICallbackWorker worker)
         {
+            // The slot is emptied rather than removed, so a worker may remove itself while
+            // DispatchCallback walks the list; the null is dropped after that walk.
+            int i = m_WorkerList.IndexOf(worker);
+            if (i >= 0)
+                m_WorkerList[i] = null;
         }
 
         /// <summary>

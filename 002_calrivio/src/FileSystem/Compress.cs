@@ -49,13 +49,14 @@ namespace calrivio.FileSystem
         }
         public bool Docompress(MemoryStream outBuffer, MemoryStream inBuffer, uint mask)
         {            
-            // Only validates arguments; masks 0 to 2 pass, and nothing is compressed or written to
-            // outBuffer.
+            // Compresses the whole of inBuffer, whatever its position, into outBuffer from its
+            // position on; masks of 3 or more return false.
             if ((outBuffer == null || inBuffer == null) || mask >= 3)
             {
                 return false;
             }
-            return true;
+            inBuffer.Seek(0, SeekOrigin.Begin);
+            return g_compressFuncTable[mask].compress(outBuffer, inBuffer);
 
         }
 
@@ -132,23 +133,24 @@ namespace calrivio.FileSystem
         }
 
         /// <summary>
-        /// Despite the name, this writes BZip2 with block size 9, and the "true" argument makes
-        /// BZip2 close both streams when it finishes.
+        /// Despite the name, this writes BZip2 with block size 9. Both streams stay open, since
+        /// callers read them afterwards.
         /// </summary>
         private bool compress_zlib(MemoryStream outBuffer, MemoryStream inBuffer)
         {            
-            ICSharpCode.SharpZipLib.BZip2.BZip2.Compress(inBuffer, outBuffer, true, 9);
+            ICSharpCode.SharpZipLib.BZip2.BZip2.Compress(inBuffer, outBuffer, false, 9);
             return true;
         }
         private bool decompress_zlib(MemoryStream outBuffer, MemoryStream inBuffer)
         {
-            ICSharpCode.SharpZipLib.BZip2.BZip2.Decompress(inBuffer, outBuffer, true);
+            inBuffer.Seek(0, SeekOrigin.Begin);
+            ICSharpCode.SharpZipLib.BZip2.BZip2.Decompress(inBuffer, outBuffer, false);
             return true;
         }
         private System.Collections.IEnumerator Asyndecompress_zlib(MemoryStream outBuffer, MemoryStream inBuffer, Int32 nMaxTick)
         {
-
-            ICSharpCode.SharpZipLib.BZip2.BZip2.Decompress(inBuffer, outBuffer, true);
+            inBuffer.Seek(0, SeekOrigin.Begin);
+            ICSharpCode.SharpZipLib.BZip2.BZip2.Decompress(inBuffer, outBuffer, false);
             m_bRet = true;
             yield break;
         }

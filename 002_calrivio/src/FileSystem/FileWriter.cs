@@ -12,15 +12,34 @@ namespace calrivio.FileSystem
         public FileWriter() { }
         ~FileWriter() { }
         /// <summary>
-        /// Both helpers only return false and never touch the disk.
+        /// Replaces the file with data by one asynchronous write; the completion releases the file.
         /// </summary>
-        bool SaveFile(string name, byte[] data)
+        public bool SaveFile(string name, byte[] data)
         {
-            return false;
+            DelFile(name);
+            CPath.CreateDirectoryRecursive(new CPath(name).getParentDir());
+
+            IAsyncFile file = AsynIoFrame.CreateAsyncFile();
+            if (!file.Open(name, EMOpenMode.WRITE, this))
+            {
+                return false;
+            }
+            // An empty file is complete once created; there is nothing to write.
+            if (data.Length == 0)
+            {
+                file.Release();
+                return true;
+            }
+            return file.Write(0, data, data.Length);
         }
-        bool DelFile(string name)
+        public bool DelFile(string name)
         {
-            return false;
+            if (!CFile.Exists(name))
+            {
+                return false;
+            }
+            CFile.Delete(name);
+            return true;
         }
         public virtual void HandleReadSuccess(IAsyncFile file, UInt64 pos, byte[] data, Int32 len, object userdata)
         {

@@ -72,13 +72,11 @@ namespace calrivio.FileSystem
                 UInt32 nTotalCount = m_nPushCount - m_nPopCount;
                 if (nTotalCount > 10000)
                 {
-                    // Marshal.SizeOf throws for types that have no marshalable layout, so T must
-                    // have one or this log line fails.
-                    Help_Update.ErrorLn("Queue busying, count=" + nTotalCount.ToString() + " type=" + System.Runtime.InteropServices.Marshal.SizeOf(typeof(T)).ToString());
+                    Help_Update.ErrorLn("Queue busying, count=" + nTotalCount.ToString() + " type=" + typeof(T).Name);
                 }
                 else
                 {
-                    Help_Update.WarningLn("Queue busying, count=" + nTotalCount.ToString() + " type=" + System.Runtime.InteropServices.Marshal.SizeOf(typeof(T)).ToString());
+                    Help_Update.WarningLn("Queue busying, count=" + nTotalCount.ToString() + " type=" + typeof(T).Name);
                 }
 
             }

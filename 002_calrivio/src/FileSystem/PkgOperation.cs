@@ -29,16 +29,11 @@ namespace calrivio.FileSystem
         private bool m_needFlush;
 
         /// <summary>
-        /// Returns one shared instance. Clear resets the shared reference, so the next call after a
-        /// close or release builds a fresh object.
+        /// Returns a new operation on each call, since callers keep two packages open at once.
         /// </summary>
         public static IPkgOperation CreatePkgOperation()
         {
-            if (s_pPkgOperation == null)
-            {
-                s_pPkgOperation = new PkgOperation();
-            }
-            return s_pPkgOperation;
+            return new PkgOperation();
         }
 
         public PkgOperation()
@@ -95,7 +90,6 @@ namespace calrivio.FileSystem
             m_workPath = null;
             m_isMemoryPkg = false;
             m_buffer = null;
-            s_pPkgOperation = null;
         }
 
         public void Release()
@@ -152,12 +146,13 @@ namespace calrivio.FileSystem
             m_fsPkg.Write(pHead, 0, pHead.Length);
 
             m_filePos += (uint)(pHead.Length);
+            m_header.lstOff = m_filePos;
 
             AddNameToFileList(EMPkgStruct_Def.PKG_LIST_FILE_NAME);
             m_aBlock.Add(new PkgBlock());
             AddHashItem(hashItem);
 
-            if (dir != string.Empty) CPath.BrowseDirectory(dir, "", new DIRPROC(this.DIRPROC), new FILEPROC(this.FILEPROC), null, (int)(CPath.FILE_ATTRIBUTE.FILE_ATTRIBUTE_FILE | CPath.FILE_ATTRIBUTE.FILE_ATTRIBUTE_DIRECTORY), true);
+            if (dir != string.Empty) CPath.BrowseDirectory(dir, "", new DIRPROC(this.DIRPROC), new FILEPROC(this.FILEPROC), this, (int)(CPath.FILE_ATTRIBUTE.FILE_ATTRIBUTE_FILE | CPath.FILE_ATTRIBUTE.FILE_ATTRIBUTE_DIRECTORY), true);
 
             m_needFlush = true;
             FlushPackage();
@@ -458,12 +453,13 @@ namespace calrivio.FileSystem
             }
             else
             {
-                extPath = m_workPath;
+                extPath = new CPath(m_workPath);
                 extPath.addTailSlash();
                 extPath.str = extPath.str + name;
             }
 
-            yield return new WaitForIEnumerator(ExtractStream(stream, m_aHash[pos].blkIndex, extPath.str, name, cryptMask, compressMask));
+            // extPath is the whole target file name, so no stream name is appended to it.
+            yield return new WaitForIEnumerator(ExtractStream(stream, m_aHash[pos].blkIndex, extPath.str, string.Empty, cryptMask, compressMask));
         }
 
         public System.Collections.IEnumerator ExtractStreamToDir(CStream stream, string name, string dir = "",
@@ -523,7 +519,8 @@ namespace calrivio.FileSystem
                 {
                     basePath += System.IO.Path.DirectorySeparatorChar;
                 }
-                string fullPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(basePath, relativeName));
+                // '\' counts as a separator too, since the streams save names with it turned into '/'.
+                string fullPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(basePath, relativeName.Replace('\\', '/')));
                 return fullPath.Length > basePath.Length &&
                        fullPath.StartsWith(basePath, System.StringComparison.OrdinalIgnoreCase);
             }
@@ -751,11 +748,11 @@ namespace calrivio.FileSystem
                 }
                 if (name[dwSize - 1] == '\r' || name[dwSize - 1] == '\n')
                 {
-                    name.Remove(dwSize - 1, 1);
+                    name = name.Remove(dwSize - 1, 1);
                 }
-                if (name[dwSize - 2] == '\r' || name[dwSize - 2] == '\n')
+                if (dwSize > 1 && (name[dwSize - 2] == '\r' || name[dwSize - 2] == '\n'))
                 {
-                    name.Remove(dwSize - 2, 1);
+                    name = name.Remove(dwSize - 2, 1);
                 }
                 m_aFileList.Add(name);
             }
@@ -1009,12 +1006,11 @@ namespace calrivio.FileSystem
                 if (str_len > length)
                 {
                     path.str = strfile;
-                    path.str.Remove(length, 1);
+                    path.str = path.str.Remove(length);
 
                     if (path.str == olddir.str && strfile[0 + length] == '/')
                     {
-                        file = newdir;
-                        file.str = file.str + strfile[0 + length];
+                        file.str = newdir.str + strfile.Substring(length);
                         InnerRenameStream(m_aFileList[i], file.str, false);
                     }
                 }
@@ -1231,6 +1227,9 @@ namespace calrivio.FileSystem
                     }
                     else
                     {
+                        // The compressed length is where the compressor stopped writing.
+                        tSize = (uint)compressBuffer.Position;
+                        tBuffer = compressBuffer.GetBuffer();
                         if (m_optimization && tSize >= (uint)(cSize * m_RatioWaterLine))
                         {
                             tBuffer = null;
@@ -1603,12 +1602,13 @@ namespace calrivio.FileSystem
                     {
                         return false;
                     }
-                    if (m_aFileList[BlockIndex] == name)
+                    if (m_aFileList[BlockIndex] != name)
                     {
                         return false;
                     }
 
                     m_aFileList[BlockIndex] = newName;
+                    m_needFlush = true;
                     // The old entry has to go before the new one is added; otherwise both keys
                     // would resolve to the same block.
                     m_aHash.Remove(m_aHash[index]);
@@ -1655,6 +1655,7 @@ namespace calrivio.FileSystem
                 PkgBlock block = m_aBlock[BlockIndex];
                 block.flags &= ~(uint)(EMPKG.PKG_BLOCK_EXIST);
                 m_aBlock[BlockIndex] = block;
+                m_needFlush = true;
 
                 if (refresh)
                 {
@@ -1724,11 +1725,11 @@ namespace calrivio.FileSystem
                 }
                 if (name[dwSize - 1] == '\r' || name[dwSize - 1] == '\n')
                 {
-                    name.Remove(dwSize - 1, 1);
+                    name = name.Remove(dwSize - 1, 1);
                 }
-                if (name[dwSize - 2] == '\r' || name[dwSize - 2] == '\n')
+                if (dwSize > 1 && (name[dwSize - 2] == '\r' || name[dwSize - 2] == '\n'))
                 {
-                    name.Remove(dwSize - 2, 1);
+                    name = name.Remove(dwSize - 2, 1);
                 }
                 m_aFileList.Add(name);
             }
@@ -2313,7 +2314,5 @@ namespace calrivio.FileSystem
 
         bool m_bRet;
         public bool GetRet() { return m_bRet; }
-
-        static IPkgOperation s_pPkgOperation;
     }
 }

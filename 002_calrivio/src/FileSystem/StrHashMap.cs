@@ -21,9 +21,8 @@ namespace calrivio.FileSystem
             }
             else
             {
-                // Greater only when both parts are larger, so the order is not consistent and
-                // lookups in the sorted tree can miss.
-                if (l.name1 > r.name1 && l.name2 > r.name2)
+                // name1 first, then name2, so the order is consistent for the sorted tree.
+                if (l.name1 > r.name1 || (l.name1 == r.name1 && l.name2 > r.name2))
                 {
                     return 1;
                 }

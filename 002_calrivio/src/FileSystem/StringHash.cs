@@ -78,6 +78,14 @@ namespace calrivio.FileSystem
         }
 
         /// <summary>
+        /// 加密用的key，hash类型3
+        /// </summary>
+        public static UInt32 hashString(String str)
+        {
+            return hashString(str, 3);
+        }
+
+        /// <summary>
         /// Classic djb2 (start 5381, ret*33 + byte), masked to 31 bits so the result stays
         /// non-negative as Int32.
         /// </summary>

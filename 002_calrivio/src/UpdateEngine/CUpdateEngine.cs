@@ -95,6 +95,8 @@ namespace calrivio.UpdateEngine
         // CREATE & DESTROY .. ..
         public bool Create()
         {
+            // Help_Update finds the engine through Api, so it is registered before anything uses it.
+            Api.SetUpdateEngine(this);
             m_TaskSchedule = new List<IUpdateFlow>();
             m_RemoteVersion = new REMOTE_VERSION();
             m_RemoteVersionList = new Dictionary<Int32, REMOTE_VERSION>();
@@ -634,6 +636,7 @@ namespace calrivio.UpdateEngine
             CommandFactory.GetCommandFactory().RegisterCommand(new Command_CleanFragment());
             CommandFactory.GetCommandFactory().RegisterCommand(new Command_Setup());
             CommandFactory.GetCommandFactory().RegisterCommand(new Command_UpdateBuiltInAsset());
+            CommandFactory.GetCommandFactory().RegisterCommand(new Command_Help());
 
 
             {

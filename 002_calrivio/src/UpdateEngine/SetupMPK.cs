@@ -438,6 +438,8 @@ namespace calrivio.UpdateEngine
             UPDATE_PROJECT pProject = Singleton<UpdateScheme>.Instance.GetProjectInfo(nCurProjectIndex);
             if (pProject == null)
             {
+                Help_Update.GetUpdateEngine().OutputErrorMsg(string.Format(UpdateDef.UPDATE_MSG_EXECUTE_ERROR, Api._GT("数据丢失")), 1);
+                pMpk.ClosePackage();
                 yield break;
             }
             int LatestVersion = (int)pProject.nLocalVersion;
@@ -512,9 +514,9 @@ namespace calrivio.UpdateEngine
                     }
                     else
                     {
-                        // Stops installing further entries after a failed merge. The completion
-                        // steps after the loop still run.
-                        break;
+                        // A failed merge ends the install; MergeMPK has output the error.
+                        pMpk.ClosePackage();
+                        yield break;
                     }
                 }
                 else
@@ -565,12 +567,13 @@ namespace calrivio.UpdateEngine
 
                     //内容异步化
                     yield return new WaitForIEnumerator(pMpk.ExtractStreamToDir(pStream, res_name, setup_dir.str, exFlag, comFlag));
-                    // A failed extraction stops the loop, as a failed merge does.
+                    // A failed extraction ends the install, as a failed merge does.
                     if (!pMpk.GetRet())
                     {
                         Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("安装资源文件失败!"), 1);
                         Console.WriteLine(string.Format("安装资源文件失败!请确定文件是否被占用或重起后再更新![{0}/{1}]", setup_dir.str, res_name));
-                        break;
+                        pMpk.ClosePackage();
+                        yield break;
                     }
 
                     //incr count
@@ -609,12 +612,12 @@ namespace calrivio.UpdateEngine
             }
 
             TRACE.TraceLn("SetupMPK:CheckValidity 开始验证");
-            // The reload acts as the validity check. If it fails, the install ends without
-            // notifying the process handle.
+            // The reload acts as the validity check. If it fails, the install ends with the error
+            // and the process handle is not resumed.
             yield return new WaitForIEnumerator(Singleton<ResourceConfigManager>.Instance.ReloadAssetBundleInfo());
             if (!Singleton<ResourceConfigManager>.Instance.GetReloadSucc())
             {
-                Help_Update.GetUpdateEngine().OutputMsg(UpdateDef.UPDATE_MSG_VALIDITY_ERROR);
+                Help_Update.GetUpdateEngine().OutputErrorMsg(UpdateDef.UPDATE_MSG_VALIDITY_ERROR, 1);
                 Help_Update.ErrorLn("SetupMPK ReloadAssetBundleInfo Fail , szMpkName=" + szMpkName);
                 yield break;
             }
@@ -637,8 +640,10 @@ namespace calrivio.UpdateEngine
 
             GC.Collect();
 
-            // Only reached on the success path. Every early exit above returns without this event.
-            m_hProcess.OnEvent(null);
+            // Only reached on the success path: the flow goes on with its list. Every failure above
+            // has output its error, which ends the update there.
+            if (m_hProcess != null)
+                m_hProcess.OnEvent(null);
         }
 
         //检查资源配置信息

@@ -500,10 +500,9 @@ namespace calrivio.UpdateEngine
             m_hProcess = Handle;
         }
 
-        //用plist配置运行参数。目前停用，因为增加了新的Execute的Yield方法（2012.05.28）
         public override bool Execute()
         {
-            return true;
+            return DoStart();
         }
 
         private bool DoStart()
@@ -516,9 +515,10 @@ namespace calrivio.UpdateEngine
                 return false;
             }
 
-            // Starting is handed to the injected flow, which must be set through SetProcessHandle
-            // first.
-            m_hProcess.OnEvent(null);
+            // Starting is handed to the injected flow, so an execute list goes on. A callback list
+            // sets no flow.
+            if (m_hProcess != null)
+                m_hProcess.OnEvent(null);
 
             return true;
         }
@@ -555,10 +555,9 @@ namespace calrivio.UpdateEngine
             m_hProcess = Handle;
         }
 
-        //用plist配置运行参数。目前停用，因为增加了新的Execute的Yield方法（2012.05.28）
         public override bool Execute()
         {
-            return true;
+            return DoStart();
         }
 
         private bool DoStart()
@@ -570,7 +569,8 @@ namespace calrivio.UpdateEngine
                 return false;
             }
 
-            m_hProcess.OnEvent(null);
+            if (m_hProcess != null)
+                m_hProcess.OnEvent(null);
 
             return true;
         }
@@ -1000,8 +1000,7 @@ namespace calrivio.UpdateEngine
 
         public override bool Execute()
         {
-            // m_hProcess must be set through SetProcessHandle before Execute, because it is
-            // notified after the copy.
+            // m_hProcess, when set through SetProcessHandle, is notified after the copy.
             if (!DoCopy())
             {
                 Help_Update.ErrorLn("Command_Replace DoCopy Fail!");
@@ -1012,7 +1011,8 @@ namespace calrivio.UpdateEngine
             // see that a restart is needed.
             Help_Update.GetUpdateEngine().SetNeedReStart(true);
 
-            m_hProcess.OnEvent(null);
+            if (m_hProcess != null)
+                m_hProcess.OnEvent(null);
 
             return true;
         }

@@ -336,7 +336,6 @@ namespace calrivio.UpdateEngine
             schemeDir = string.Format("{0}{1}", schemefilepath.str, schemeDir);
             string scheme_file = string.Format("{0}/{1}", schemeDir, schemeFile);
 
-            SecurityParser sp = new SecurityParser();
             SecurityElement rootNode = new SecurityElement(UpdateDef.UPDATE_ROOT_NAME);
 
             for (int i = 0; i < m_ProjectList.Count; ++i)
@@ -345,28 +344,28 @@ namespace calrivio.UpdateEngine
 
                 SecurityElement projectNode = new SecurityElement(UpdateDef.UPDATE_PROJECT_NAME);
 
-                projectNode.AddAttribute(UpdateDef.UPDATE_ATTR_NAME, pjt.strName);
+                projectNode.AddAttribute(UpdateDef.UPDATE_ATTR_NAME, SecurityElement.Escape(pjt.strName));
                 if (pjt.strAlias.Length > 1)
                 {
-                    projectNode.AddAttribute(UpdateDef.UPDATE_ATTR_ALIAS, pjt.strAlias);
+                    projectNode.AddAttribute(UpdateDef.UPDATE_ATTR_ALIAS, SecurityElement.Escape(pjt.strAlias));
                 }
                 if (pjt.strShowName.Length > 1)
                 {
-                    projectNode.AddAttribute(UpdateDef.UPDATE_ATTR_SHOWNAME, pjt.strShowName);
+                    projectNode.AddAttribute(UpdateDef.UPDATE_ATTR_SHOWNAME, SecurityElement.Escape(pjt.strShowName));
                 }
 
                 SecurityElement VersionNode = new SecurityElement(UpdateDef.UPDATE_ATTR_REMOTEVER);
-                VersionNode.AddAttribute(UpdateDef.UPDATE_ATTR_URL, pjt.strRemoteUrl);
+                VersionNode.AddAttribute(UpdateDef.UPDATE_ATTR_URL, SecurityElement.Escape(pjt.strRemoteUrl));
                 projectNode.AddChild(VersionNode);
 
                 SecurityElement BackupNode = new SecurityElement(UpdateDef.UPDATE_ATTR_BACKUPURL);
-                BackupNode.AddAttribute(UpdateDef.UPDATE_ATTR_URL, pjt.strBackupUrl);
+                BackupNode.AddAttribute(UpdateDef.UPDATE_ATTR_URL, SecurityElement.Escape(pjt.strBackupUrl));
                 projectNode.AddChild(BackupNode);
 
 
                 SecurityElement VersionLocalNode = new SecurityElement(UpdateDef.UPDATE_ATTR_LOCALVER);
                 VersionLocalNode.AddAttribute(UpdateDef.UPDATE_ATTR_VERSION, pjt.nLocalVersion.ToString());
-                VersionLocalNode.AddAttribute(UpdateDef.UPDATE_ATTR_TORRENT, pjt.strTorrentFile);
+                VersionLocalNode.AddAttribute(UpdateDef.UPDATE_ATTR_TORRENT, SecurityElement.Escape(pjt.strTorrentFile));
                 projectNode.AddChild(VersionLocalNode);
 
                 SecurityElement VersionVerifyNode = new SecurityElement(UpdateDef.UPDATE_ATTR_VERIFIEDVER);
@@ -374,29 +373,29 @@ namespace calrivio.UpdateEngine
                 projectNode.AddChild(VersionVerifyNode);
 
                 SecurityElement TempDir = new SecurityElement(UpdateDef.UPDATE_ATTR_TEMPDIR);
-                TempDir.AddAttribute(UpdateDef.UPDATE_ATTR_DIR, pjt.strTempDir);
+                TempDir.AddAttribute(UpdateDef.UPDATE_ATTR_DIR, SecurityElement.Escape(pjt.strTempDir));
                 projectNode.AddChild(TempDir);
 
                 SecurityElement BannerNode = new SecurityElement(UpdateDef.UPDATE_ATTR_BANNER);
-                BannerNode.AddAttribute(UpdateDef.UPDATE_ATTR_URL, pjt.strBannerUrl);
+                BannerNode.AddAttribute(UpdateDef.UPDATE_ATTR_URL, SecurityElement.Escape(pjt.strBannerUrl));
                 projectNode.AddChild(BannerNode);
 
                 SecurityElement VersionInfoNode = new SecurityElement(UpdateDef.UPDATE_ATTR_VERSIONINFO);
-                VersionInfoNode.AddAttribute(UpdateDef.UPDATE_ATTR_URL, pjt.strVersionInfo);
+                VersionInfoNode.AddAttribute(UpdateDef.UPDATE_ATTR_URL, SecurityElement.Escape(pjt.strVersionInfo));
                 projectNode.AddChild(VersionInfoNode);
 
                 SecurityElement DistrictLimitNode = new SecurityElement(UpdateDef.UPDATE_ATTR_DISTRICT_LIMIT);
-                DistrictLimitNode.AddAttribute(UpdateDef.UPDATE_ATTR_NAME, pjt.strDistrictLimit);
+                DistrictLimitNode.AddAttribute(UpdateDef.UPDATE_ATTR_NAME, SecurityElement.Escape(pjt.strDistrictLimit));
                 projectNode.AddChild(DistrictLimitNode);
 
                 SecurityElement DistrictAllowNode = new SecurityElement(UpdateDef.UPDATE_ATTR_DISTRICT_ALLOW);
-                DistrictAllowNode.AddAttribute(UpdateDef.UPDATE_ATTR_NAME, pjt.strDistrictAllow);
+                DistrictAllowNode.AddAttribute(UpdateDef.UPDATE_ATTR_NAME, SecurityElement.Escape(pjt.strDistrictAllow));
                 projectNode.AddChild(DistrictAllowNode);
 
                 for (int j = 0; j < pjt.strExecuteList.Count; ++j)
                 {
                     SecurityElement CallbackNode = new SecurityElement(UpdateDef.UPDATE_ATTR_CALLBACK);
-                    CallbackNode.AddAttribute(UpdateDef.UPDATE_ATTR_COMMAND, pjt.strExecuteList[j]);
+                    CallbackNode.AddAttribute(UpdateDef.UPDATE_ATTR_COMMAND, SecurityElement.Escape(pjt.strExecuteList[j]));
                     projectNode.AddChild(CallbackNode);
                 }
                 rootNode.AddChild(projectNode);
