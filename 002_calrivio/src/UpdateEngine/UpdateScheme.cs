@@ -624,6 +624,7 @@ namespace calrivio.UpdateEngine
                 if (node2 == null)
                 {
                     Help_Update.ErrorLn("CVersionVerify VerifyVersion:node==null,szVersionInfoURL=" + szVersionInfoURL);
+                    pHandler.onVersionMatchFailed(nVersion, szVersionInfoURL);
                     return;
                 }
                 int tt = VerifyProject(node2, nVersion);

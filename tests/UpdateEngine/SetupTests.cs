@@ -1,0 +1,79 @@
+using System.IO;
+using calrivio.UpdateEngine;
+using Xunit;
+
+namespace calrivio.Tests.UpdateEngine
+{
+    public class SetupTests
+    {
+        // an execute flow whose list installs a patch package (plain files and an inner data.mpk merged into
+        // the local one, or written over localData), then goes on through an exec to a setvar
+        private static void Install(CommandEngineScope scope, string localData)
+        {
+            string dir = scope.m_dir;
+            Directory.CreateDirectory(dir + "/game");
+            if (localData == null)
+                scope.Package("game/data.mpk", "old", "old", "keep", "old");
+            else
+                File.WriteAllText(dir + "/game/data.mpk", localData);
+            Directory.CreateDirectory(dir + "/patch/sub");
+            File.Move(scope.Package("data.mpk", "keep", "new", "added", "added"), dir + "/patch/data.mpk");
+            File.WriteAllText(dir + "/patch/readme", "r");
+            File.WriteAllText(dir + "/patch/sub/conf", "c");
+            CommandEngineScope.PackDir(dir + "/patch", dir + "/patch.mpk");
+
+            Singleton<UpdateScheme>.Instance.SetDownloadDir(dir + "/");
+            Singleton<UpdateScheme>.Instance.SetSchemeVar("%UE7DONE%", "no");
+            scope.m_engine.SetCurrentProject(0);
+            REMOTE_VERSION ver = new REMOTE_VERSION();
+            ver.nVersion = 2;
+            ver.strExecuteList.AddRange(new[] { "setup %DOWNLOAD_DIR%patch.mpk " + dir + "/game", "exec %CALLBACK_DIR%Game.exe updateok", "setvar %UE7DONE% yes" });
+            scope.m_engine.SetRemoteVersion(ver);
+            Assert.True(new UpdateFlow_Execute(0).Run());
+        }
+
+        private static string Done()
+        {
+            string done = "%UE7DONE%";
+            Singleton<UpdateScheme>.Instance.ReplaceVariables(ref done);
+            return done;
+        }
+
+        [Fact]
+        public void SetupInstallsFilesMergesTheInnerPackageAndResumesTheFlow()
+        {
+            using CommandEngineScope scope = new CommandEngineScope();
+            int firstRun = IniHelper.PlayerPrefGetInt("AppFristRun", 0);
+            try
+            {
+                Install(scope, null);
+                CommandEngineScope.Pump(() => Done() == "yes");
+                string game = scope.m_dir + "/game/";
+                Assert.Equal("r c", File.ReadAllText(game + "readme") + " " + File.ReadAllText(game + "sub/conf"));
+                Assert.Equal("added=added,keep=new,old=old", CommandEngineScope.Entries(game + "data.mpk"));
+                Assert.Equal(0, scope.m_engine.GetLastError());
+                // the list ended by saving the scheme at the new version
+                Assert.Equal(2, Singleton<UpdateScheme>.Instance.GetUpdateSchemeVer(false));
+            }
+            finally
+            {
+                IniHelper.PlayerPrefSetInt("AppFristRun", firstRun);
+            }
+        }
+
+        [Fact]
+        public void AFailedMergeEndsTheInstallWithItsErrorAndDoesNotResumeTheFlow()
+        {
+            using CommandEngineScope scope = new CommandEngineScope();
+            Install(scope, "not a package");
+            CommandEngineScope.Pump(() => scope.m_engine.GetLastError() != 0);
+            for (int i = 0; i < 20; i++)
+            {
+                CoroutineManager.Instance.Update();
+            }
+            Assert.Contains(scope.m_dir + "/game/data.mpk", scope.m_engine.GetLastErrorMsg());
+            Assert.Equal("no", Done());
+            Assert.Equal(1, Singleton<UpdateScheme>.Instance.GetUpdateSchemeVer(false));
+        }
+    }
+}
