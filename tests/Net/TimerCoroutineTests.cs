@@ -57,7 +57,9 @@ namespace calrivio.Tests.Net
             Assert.True(ticks[0] - start >= 40);
             for (int i = 1; i < ticks.Count; i++)
             {
-                Assert.True(ticks[i] - ticks[i - 1] >= 40, "gap " + (ticks[i] - ticks[i - 1]));
+                // Dispatch schedules from the tick read when it starts, so a reading taken inside
+                // OnTimer can be one millisecond late.
+                Assert.True(ticks[i] - ticks[i - 1] >= 39, "gap " + (ticks[i] - ticks[i - 1]));
             }
             Assert.Equal(2, sink.Count(2));
             Assert.Equal(0, sink.Count(3));
