@@ -576,7 +576,7 @@ namespace calrivio.FileSystem
 
         public bool AddMpk(string sourceFilename, bool replaceExist, PKGPROC proc)
         {
-            bool ret = true;
+            bool ret = false;
 
             IPkgOperation pkg = CreatePkgOperation();
             if (pkg != null)
@@ -594,7 +594,7 @@ namespace calrivio.FileSystem
 
         public bool AddMemoryMpk(byte[] data, uint len, bool replaceExist, PKGPROC proc)
         {
-            bool ret = true;
+            bool ret = false;
 
             IPkgOperation pkg = CreatePkgOperation();
             if (pkg != null)
@@ -812,16 +812,21 @@ namespace calrivio.FileSystem
                 {
                     continue;
                 }
+                // Without replaceExist a stream this package already has is kept as it is.
+                if (!replaceExist && FindStream(filename) >= 0)
+                {
+                    continue;
+                }
 
                 CStream stream = pMpk.OpenStream(filename);
                 if (stream != null)
                 {
                     uint size = stream.Length;
-                    // Empty streams are passed through with a null buffer and need no disk
+                    // Empty streams are passed through with an empty buffer and need no disk
                     // estimate.
                     if (size == 0)
                     {
-                        if (!(bResult = InnerAddStream(filename, (MemoryStream)null, true, false)))
+                        if (!(bResult = InnerAddStream(filename, new MemoryStream(), true, false)))
                         {
                             Help_Update.WarningLn("innerAddMpk, innerAddStream1 failed, stream:" + filename);
                             ret = false;
@@ -1202,7 +1207,9 @@ namespace calrivio.FileSystem
             byte[] pBuffer = buffer.GetBuffer();
             uint size = (uint)buffer.Length;
             int cSize = (int)buffer.Length;
-            uint compressMask = m_compressMask;
+            // An empty payload is stored uncompressed, and its flags say so, since readers want a
+            // non-zero stored size for a compressed entry.
+            uint compressMask = (size != 0) ? m_compressMask : 0;
             uint cryptMask = m_cryptMask;
 
             // A zero-length payload skips compression and encryption but still gets a block and a
@@ -2173,6 +2180,7 @@ namespace calrivio.FileSystem
             PkgOperation pTempPkg = new PkgOperation();
             if (!pTempPkg.CreatePackage("", tempFilename, EMCryptType.CRYPT_TYPE_EMPTY, EMCompressType.COMP_TYPE_EMPTY))
             {
+                pOldPkg.ClosePackage();
                 return EMPkgResult.PR_ERR_CREATE_PACKAGE;
             }
             pTempPkg.SetRatioWaterLine(ratioWaterLine);
@@ -2212,7 +2220,8 @@ namespace calrivio.FileSystem
                 uint size = inStream.Length;
                 tmpBuf = ReserveBuffer(tmpBuf, ref tmpBufSize, (int)size);
 
-                if (!(inStream.Read(tmpBuf, 0, (int)size) > 0))
+                // An empty stream reads 0 bytes and is still copied.
+                if (size != 0 && !(inStream.Read(tmpBuf, 0, (int)size) > 0))
                 {
                     ret = EMPkgResult.PR_ERR_READ_STREAM;
                     break;
@@ -2265,9 +2274,12 @@ namespace calrivio.FileSystem
                 tmpBuf = null;
             }
 
-            // On failure only the temporary package is deleted; the original is left as it was.
+            // On failure only the temporary package is deleted; the original is left as it was,
+            // and both are closed so the original opens again.
             if (ret != EMPkgResult.PR_OK)
             {
+                pOldPkg.ClosePackage();
+                pTempPkg.ClosePackage();
                 if (CFile.Exists(tempFilename))
                 {
                     CFile.Delete(tempFilename);
