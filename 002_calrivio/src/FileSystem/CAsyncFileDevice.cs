@@ -116,6 +116,8 @@ namespace calrivio.FileSystem
             m_fs = null;
             m_pReader = null;
             m_pWriter = null;
+
+            Singleton<CReactor>.Instance.UnRegisterEventHandler(this);
         }
 
         /// <summary>

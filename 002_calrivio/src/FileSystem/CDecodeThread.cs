@@ -117,7 +117,19 @@ namespace calrivio.FileSystem
             }
             MemoryStream outBuffer = new MemoryStream();
             outBuffer.SetLength(fLen);
-            new Compress().Decompress(outBuffer, new MemoryStream(data, 0, data.Length, false, true), compMask);
+            // 坏数据: 接收者得到 null
+            try
+            {
+                if (!new Compress().Decompress(outBuffer, new MemoryStream(data, 0, data.Length, false, true), compMask))
+                {
+                    return null;
+                }
+            }
+            catch (Exception e)
+            {
+                Help_Update.WarningLn("decompress failed: " + e.Message);
+                return null;
+            }
             return outBuffer.ToArray();
         }
         public void release()
@@ -135,8 +147,7 @@ namespace calrivio.FileSystem
         public void AddReportInfo(string path)
         {
             UInt32 id = Utility.GetFileID(path);
-            // Dictionary.Add throws if the same file ID is reported twice.
-            m_reportList.Add(id, (UInt32)path.Length);
+            m_reportList[id] = (UInt32)path.Length;
         }
 
         public Dictionary<UInt32, UInt32> GetReportInfo()
@@ -218,7 +229,7 @@ namespace calrivio.FileSystem
             {
                 if (dec_req.sink != null)
                 {
-                    CMemoryStream stream = new CMemoryStream(dec_req.pContent);
+                    CMemoryStream stream = dec_req.pContent == null ? null : new CMemoryStream(dec_req.pContent);
                     
                     dec_req.sink.OnRequest(stream, dec_req.userdata);
                 }

@@ -84,10 +84,10 @@ namespace calrivio.FileSystem
                 return false;
             }
 
-            // The loop blocks until some producer calls Set. Because the event is an
-            // AutoResetEvent, several Set calls made before the wait all collapse into a single
+            // The loop waits at most wait ms for some producer to call Set. Because the event is
+            // an AutoResetEvent, several Set calls made before the wait all collapse into a single
             // wake-up.
-            myResetEvent.WaitOne();
+            myResetEvent.WaitOne(wait);
 
             // Queued registrations join the list before the handlers are polled.
             OnEvent();

@@ -71,12 +71,10 @@ namespace calrivio.FileSystem
             {
                 s_mutex.Lock();
                 
-                // On success this returns while s_mutex is still held; the unlock below runs only
-                // when the decoder returns false.
                 var ret = decompressFuns(outBuffer, inBuffer);
                 if (ret)
                 {
-                    
+                    s_mutex.Unlock();
                     return true;
                 }
                 s_mutex.Unlock();

@@ -175,7 +175,7 @@ namespace calrivio.FileSystem
         }
         public void release_read_permission()
         {
-            m_nReadBlock = 0;
+            System.Threading.Volatile.Write(ref m_nReadBlock, 0);
         }
         public bool acquire_write_permission()
         {
@@ -185,7 +185,7 @@ namespace calrivio.FileSystem
         }
         public void release_write_permission()
         {
-            m_nWriteBlock = 0;
+            System.Threading.Volatile.Write(ref m_nWriteBlock, 0);
         }
     }
 }

@@ -142,10 +142,11 @@ namespace calrivio.FileSystem
     }
 
     /// <summary>
-    /// 为了兼容linux的调用先加空操作的锁
+    /// 互斥锁 (不可重入; Unlock 可在另一线程, 协程跨帧持有也可)
     /// </summary>
     public class CMutex
     {
+        private SemaphoreSlim m_sem = new SemaphoreSlim(1, 1);
         public CMutex()
         {
         }
@@ -154,9 +155,11 @@ namespace calrivio.FileSystem
         }
         public void Lock()
         {
+            m_sem.Wait();
         }
         public void Unlock()
         {
+            m_sem.Release();
         }
     }
 }
