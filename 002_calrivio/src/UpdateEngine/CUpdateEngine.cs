@@ -533,7 +533,8 @@ namespace calrivio.UpdateEngine
         {
             m_MsgPool.Clear();
 
-            m_RemoteVersion.nVersion = 0;
+            // 新的对象：原来的可能是版本列表中的一项
+            m_RemoteVersion = new REMOTE_VERSION();
 
             TRACE.TraceLn("CUpdateEngine Start.....");
             SetProgress(0);
@@ -549,7 +550,7 @@ namespace calrivio.UpdateEngine
         {
             if (!bRet)
             {
-                OutputMsg(UpdateDef.UPDATE_MSG_READ_SCHEME_FAILED);
+                OutputErrorMsg(UpdateDef.UPDATE_MSG_READ_SCHEME_FAILED);
                 TRACE.TraceLn(UpdateDef.UPDATE_MSG_READ_SCHEME_FAILED);
                 return;
             }
@@ -706,7 +707,7 @@ namespace calrivio.UpdateEngine
                 {
                     m_bChocked = true;
                     m_bUpdateOK = true; // let it be finished.
-                    Help_Update.GetUpdateEngine().OutputErrorMsg(UpdateDef.UPDATE_MSG_CALLBACK_APPLICATION, C_ERROR_CODE._DEFAULT_ERROR);
+                    Help_Update.GetUpdateEngine().OutputErrorMsg(UpdateDef.UPDATE_MSG_CALLBACK_APPLICATION, C_ERROR_CODE._NO_ERROR);
                 }
                 else
                 {
@@ -1067,8 +1068,8 @@ namespace calrivio.UpdateEngine
         //在版本更新的不弹出窗口的设置
         public void SetCheckConfirmFlag()
         {
-            // Only an UpdateFlow_CheckConfirm flow gets its confirm flag cleared. Any other
-            // current flow is left unchanged.
+            // Only an UpdateFlow_CheckConfirm flow is told its wait is over (it acts on
+            // EM_FLOW_TIMEOUT). Any other current flow is left unchanged.
             if (!IsCheckConfirm())
                 return;
             IUpdateFlow pCurFlow = GetCurrentFlow();
@@ -1076,7 +1077,7 @@ namespace calrivio.UpdateEngine
             {
                 return;
             }
-            pCurFlow.SetFlag(EMUpateFlowFlag.CheckConfirm, false);
+            pCurFlow.SetFlag(EMUpateFlowFlag.EM_FLOW_TIMEOUT, true);
         }
 
         /// <summary>

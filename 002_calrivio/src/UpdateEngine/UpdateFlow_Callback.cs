@@ -90,13 +90,13 @@ namespace calrivio.UpdateEngine
         }
 
         /// <summary>
-        /// Aborts the wait thread if one was created.
+        /// Drops the wait thread if one was created; it is never started, so there is nothing to
+        /// abort.
         /// </summary>
         public void Release()
         {
             if (m_hWaitThread != null)
             {
-                m_hWaitThread.Abort();
                 m_hWaitThread = null;
             }
         }

@@ -102,12 +102,14 @@ namespace calrivio.UpdateEngine
             }
             pRemoteVer.nVersion = 0;
             Help_Update.GetUpdateEngine().SetLastestVersion(0);
-            string strDistrict = Singleton<UpdateIni>.Instance.GetString("Login", "server", "");
+            string strDistrict = Singleton<UpdateIni>.Instance.GetString("Login", "District", "");
             ulong totalFileSize = 0;
 
             CPath path = new CPath(info.strTempDir);
             path.normalize();
             info.strTempDir = path.str;
+            // 已下载的检查和UpdateFlow_Download的下载目录相同：更新根目录+以'/'结尾的临时目录
+            string strCheckDir = Singleton<UpdateScheme>.Instance.GetRootDir() + (path.str == string.Empty || path.str.EndsWith("/") ? path.str : path.str + "/");
             Dictionary<int, REMOTE_VERSION> lstVersion = Help_Update.GetUpdateEngine().GetRemoteVersionList();
             foreach (KeyValuePair<int, REMOTE_VERSION> item in lstVersion)
             {
@@ -133,7 +135,7 @@ namespace calrivio.UpdateEngine
                         //服务器下载资源的URL
                         string strName = ver.strHttpResources[0].Substring(ver.strHttpResources[0].LastIndexOf('/') + 1);
 
-                        string strHash = Help_Update.CheckFileExit(path.str,strName);
+                        string strHash = Help_Update.CheckFileExit(strCheckDir, strName);
                         if (!string.IsNullOrEmpty(strHash) && ver.strFileHash == strHash)
                         {
                             continue;
@@ -239,13 +241,13 @@ namespace calrivio.UpdateEngine
                 Help_Update.ErrorLn("UpdateFlow_CheckNew SetUpdateInfo pRemoteVer==null");
             }
             Help_Update.GetUpdateEngine().SetRemoteVersion(ver);
-            if (pRemoteVer.strBanner != string.Empty)
+            if (ver.strBanner != string.Empty)
             {
-                Help_Update.GetUpdateEngine().SetBanner(pRemoteVer.strBanner);
+                Help_Update.GetUpdateEngine().SetBanner(ver.strBanner);
             }
-            if (pRemoteVer.strName != string.Empty)
+            if (ver.strName != string.Empty)
             {
-                Help_Update.GetUpdateEngine().SetProjectName(pRemoteVer.strName);
+                Help_Update.GetUpdateEngine().SetProjectName(ver.strName);
             }
         }
             

@@ -57,7 +57,8 @@ namespace calrivio.UpdateEngine
             if (pRemoteVer.strHttpResources.Count > 0)
             {
                 string strName = pRemoteVer.strHttpResources[0].Substring(pRemoteVer.strHttpResources[0].LastIndexOf('/') + 1);
-                string strHash = Help_Update.CheckFileExit(path.str, strName);
+                // 和下面的下载目录相同：更新根目录+以'/'结尾的临时目录
+                string strHash = Help_Update.CheckFileExit(Singleton<UpdateScheme>.Instance.GetRootDir() + project.strTempDir, strName);
                 if (!string.IsNullOrEmpty(strHash) && pRemoteVer.strFileHash == strHash)
                 {
                     string dir = Singleton<UpdateScheme>.Instance.GetRootDir() + project.strTempDir;
@@ -211,7 +212,7 @@ namespace calrivio.UpdateEngine
                             Help_Update.GetUpdateEngine().OutputMsg(szMsg);
                             Help_Update.GetUpdateEngine().SetProgress(100);
                             Help_Update.GetUpdateEngine().SetDownloadedBytes(0);
-                            Help_Update.GetUpdateEngine().AddCompletedBytes(m_nCompleteBytes);
+                            Help_Update.GetUpdateEngine().AddCompletedBytes(pInfo.nCompleteBytes);
                             Help_Update.GetUpdateEngine().AddFlow(new UpdateFlow_Execute(m_nProject));
                             Help_Update.GetUpdateEngine().NextFlow();
                         }

@@ -37,7 +37,8 @@ namespace calrivio.UpdateEngine
             string CallbackPath = string.Empty;
             string DownloadPath = string.Empty;
             string CallbackCmd = string.Empty;
-            string UpdateBaseDir = string.Empty;
+            // 更新根目录（方案的工作副本和下载都在这里，相对工作目录）由宿主的设置给出
+            string UpdateBaseDir = Singleton<GameIni>.Instance.GetString("UpdateDir", string.Empty);
             string dataBaseDir = string.Empty;
             string WindowsDir = string.Empty;
             string SystemDir = string.Empty;
@@ -533,7 +534,7 @@ namespace calrivio.UpdateEngine
             {
                 CPath schemefilepath = new CPath("", true);
                 CPath.ToggleFullPath(ref schemefilepath);
-                path = string.Format("{0}/{1}", schemefilepath.str, m_szName);
+                path = m_szPath;
                 xn = Api.GetXmlReaderByPath(path);
             }
 
