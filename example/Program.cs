@@ -37,6 +37,8 @@ namespace calrivio.Example
 
         private int Run()
         {
+            // 客户端在自己的目录里运行：按原样使用%UPDATE_DIR%路径的命令相对当前目录
+            Directory.SetCurrentDirectory(AppContext.BaseDirectory);
             Api.Init();
             CUpdateEngine engine = new CUpdateEngine();
             Api.SetUpdateEngine(engine);

@@ -28,6 +28,9 @@ namespace calrivio
         private string m_strFileUrl;
         private HTTP_Response_Handler m_pHandler;
         private int           m_nTimeoutCount;
+        // 响应的Content-Length（服务器没给时为-1）和已收到的字节数，用来算进度
+        private long          m_nContentLength = -1;
+        private long          m_nRecvBytes = 0;
         Timer m_Timer;
         public CHTTPWebRequest() :base()
         {
@@ -103,6 +106,7 @@ namespace calrivio
                 // catch below reports the same way.
                 if (response != null && response.StatusCode == System.Net.HttpStatusCode.OK)
                 {
+                    m_nContentLength = response.ContentLength;
                     Stream stream = response.GetResponseStream();
                     // The stream is passed as the async state, so ReceivedData can keep reading
                     // from it.
@@ -160,6 +164,8 @@ namespace calrivio
             if (size > 0)
             {
                 m_nTimeoutCount = 0;
+                m_nRecvBytes += size;
+                float fProgress = m_nContentLength > 0 ? (float)((double)m_nRecvBytes / m_nContentLength) : 0.0f;
                 if (m_pHandler != null)
                 {
                     // The handler must copy what it needs before returning, because the next
@@ -167,7 +173,7 @@ namespace calrivio
                     try
                     {
                         //每次读取buffer长度的数据,需要处理流.这里的_data是HTTPS中的Buffer,需要每次清空
-                        m_pHandler.OnDataStream(_data, (uint)size, 0.0f,m_strFileUrl);
+                        m_pHandler.OnDataStream(_data, (uint)size, fProgress,m_strFileUrl);
                     }
                     catch (Exception e)
                     {

@@ -154,9 +154,11 @@ namespace calrivio.Tests.Download
             Assert.True(dl.StartDownloadTask(a));
             CDownloadInfo info = null;
             Assert.True(host.Pump(() => (info = dl.GetDownloadInfo(a)).nCompleteBytes > 0));
-            // the server holds the rest back: the counters have grown during the transfer
+            // the server holds the rest back: the counters have grown during the transfer, and the
+            // size is known from the response's length
             Assert.Equal(DownloadTaskState.enStarted, info.nState);
             Assert.True(info.nCompleteBytes < Size && info.nP2SBytes > 0 && info.nActiveSource == 1);
+            Assert.Equal((ulong)Size, info.nTotalBytes);
             server.Gate.Set();
             Assert.True(host.Pump(() => (info = dl.GetDownloadInfo(a)).nState != DownloadTaskState.enStarted));
             Assert.Equal(DownloadTaskState.enFinished, info.nState);

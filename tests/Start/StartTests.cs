@@ -129,7 +129,7 @@ namespace calrivio.Tests.Start
         {
             using (UpdateHost host = new UpdateHost())
             {
-                host.Schemes(3);
+                host.Schemes(2);
                 host.Publish(3, Patch(3, "b.txt"));
                 host.Start();
                 Assert.True(host.RunToEnd());
@@ -139,6 +139,8 @@ namespace calrivio.Tests.Start
                 host.Publish(5, UpdateHost.Package("block.txt", "block"), "", "block_list.xml");
                 host.Engine.SetBlockinfo(host.Url);
                 Assert.True(host.Engine.RequestBlockDownload("block"));
+                // the bytes of the update before are not counted again
+                Assert.Equal(0, host.Engine.GetTotalProgress());
                 Assert.True(host.RunToEnd());
                 Assert.True(host.Engine.IsUpdateOK(), host.Engine.GetLastErrorMsg());
                 Assert.Equal("block", File.ReadAllText(Game + "block.txt"));
@@ -277,6 +279,31 @@ namespace calrivio.Tests.Start
                 Assert.Equal("yes", Var("%FORCED%"));
                 Assert.False(host.Requested("2.mpk") || host.Requested("3.mpk"));
                 Assert.Contains("<local_version ver=\"2\"", File.ReadAllText(WorkingCopy));
+            }
+        }
+
+        [Fact]
+        public void TheExampleHostRunsUpdateDirCommandsInItsOwnFolder()
+        {
+            using (UpdateHost host = new UpdateHost())
+            {
+                string szCallback = "RemoveFile %UPDATE_DIR%game/data.mpk a.txt";
+                File.WriteAllText(UpdateHost.Base + "UpdateScheme.xml", host.Scheme(1, "version_list.xml", szCallback));
+                File.WriteAllText(WorkingCopy, host.Scheme(1, "version_list.xml", szCallback));
+                host.Publish(2, Patch(2, "a.txt"));
+                string cwd = Directory.GetCurrentDirectory();
+                TextWriter output = System.Console.Out;
+                Directory.SetCurrentDirectory(Path.GetTempPath());
+                try
+                {
+                    Assert.Equal(0, calrivio.Example.Program.Main(new string[0]));
+                }
+                finally
+                {
+                    Directory.SetCurrentDirectory(cwd);
+                    System.Console.SetOut(output);
+                }
+                Assert.Equal("", calrivio.Tests.UpdateEngine.CommandEngineScope.Entries(Game + "data.mpk"));
             }
         }
 

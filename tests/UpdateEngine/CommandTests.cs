@@ -70,10 +70,17 @@ namespace calrivio.Tests.UpdateEngine
 
                 // messages to the player; messageex only below its version
                 Assert.Equal("hello", Run("message hello 1 0").GetError());
+                // a quoted value may hold spaces, and the value after it is read whole
+                Assert.Equal("update ready", Run("message \"update ready\" 1 0").GetError());
+                Run("setvar \"%UE7Q%\" \"%UE7%/a b\"");
+                string quoted = "%UE7Q%";
+                Singleton<UpdateScheme>.Instance.ReplaceVariables(ref quoted);
+                Assert.Equal(dir + "/a b", quoted);
                 Run("messageex old 1 1 0 http://127.0.0.1:1/n 4");
                 Run("messageex new 1 1 0 http://127.0.0.1:1/n 5");
                 Run("exit");
-                Assert.Equal(new[] { "EMMessageType_Message hello  False True", "EMMessageType_Message new http://127.0.0.1:1/n True False",
+                Assert.Equal(new[] { "EMMessageType_Message hello  False True", "EMMessageType_Message update ready  False True",
+                    "EMMessageType_Message new http://127.0.0.1:1/n True False",
                     "EMMessageType_ReStart 游戏更新完成请重新登录游戏  False False" },
                     scope.m_messages.ConvertAll(m => string.Join(" ", m.Type, m.szMessage, m.szUrl, m.bQuit, m.bLoc)));
 
@@ -107,6 +114,7 @@ namespace calrivio.Tests.UpdateEngine
             Assert.Equal("Parameter not enough!", cmd.GetError());
             Assert.NotSame(cmd, CommandFactory.Instance.CreateCommand("setvar onlykey"));
             Assert.False(CommandFactory.Instance.CreateCommand("wait").Parse("wait 10 20"));
+            Assert.False(CommandFactory.Instance.CreateCommand("wait").Parse("wait abc"));
             Assert.Null(CommandFactory.Instance.CreateCommand("nosuch 1"));
 
             Assert.Equal("The command not exist!", Run("help nosuch", false).GetError());

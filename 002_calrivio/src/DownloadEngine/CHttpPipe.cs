@@ -29,6 +29,8 @@ namespace calrivio.DownloadEngine
             private bool m_bEnd = false;
             private bool m_bError = false;
             private uint m_dwError = 0;
+            // 最近一段数据到达时的进度（已收字节/响应长度），长度未知时为0
+            private float m_fProgress = 0.0f;
 
             public bool OnDataStream(byte[] pData, uint dwLen, float fProgress, string url)
             {
@@ -40,6 +42,7 @@ namespace calrivio.DownloadEngine
                     if (!m_bEnd && !m_bError)
                     {
                         m_DataList.Add(data);
+                        m_fProgress = fProgress;
                     }
                 }
                 return true;
@@ -75,9 +78,10 @@ namespace calrivio.DownloadEngine
             }
 
             /// <summary>
-            /// Hands over the data kept so far and tells whether the request has ended or failed.
+            /// Hands over the data kept so far, the progress after it, and tells whether the request
+            /// has ended or failed.
             /// </summary>
-            public List<byte[]> Take(out bool bEnd, out bool bError, out uint dwError)
+            public List<byte[]> Take(out bool bEnd, out bool bError, out uint dwError, out float fProgress)
             {
                 lock (m_Lock)
                 {
@@ -86,6 +90,7 @@ namespace calrivio.DownloadEngine
                     bEnd = m_bEnd;
                     bError = m_bError;
                     dwError = m_dwError;
+                    fProgress = m_fProgress;
                     return dataList;
                 }
             }
@@ -181,8 +186,8 @@ namespace calrivio.DownloadEngine
         }
 
         /// <summary>
-        /// The server has the whole file, [0, size). The size is known only once a GET has ended,
-        /// so until then nothing is offered to the dispatcher.
+        /// The server has the whole file, [0, size). The size is known once the response gives its
+        /// length or a GET has ended, so until then nothing is offered to the dispatcher.
         /// </summary>
         public void GetRemoteDataRanges(ref range_queue ranges)
         {
@@ -209,7 +214,8 @@ namespace calrivio.DownloadEngine
             bool bEnd;
             bool bError;
             uint dwError;
-            List<byte[]> dataList = receiver.Take(out bEnd, out bError, out dwError);
+            float fProgress;
+            List<byte[]> dataList = receiver.Take(out bEnd, out bError, out dwError, out fProgress);
             for (int i = 0; i < dataList.Count; ++i)
             {
                 byte[] data = dataList[i];
@@ -230,6 +236,12 @@ namespace calrivio.DownloadEngine
                     // 任务在处理数据时关闭了管道
                     return;
                 }
+            }
+
+            if (fProgress > 0 && m_Task.GetDataManagerPtr().GetTotalSize() == 0)
+            {
+                // 响应给出了长度：已收字节除以进度就是文件大小，结束时再按收到的字节数定准
+                Singleton<CHttpDownloadEventCenter>.Instance.OnGetFileSize(m_Task, (ulong)Math.Round(m_nRecvPos / (double)fProgress));
             }
 
             if (bError)

@@ -211,6 +211,8 @@ namespace calrivio.UpdateEngine
             m_bNeedReStart = false;
             m_nProgress = 0;
             m_totalBytesNeedDownload = 0;
+            m_DownloadedBytes = 0;
+            m_CompletedBytes = 0;
             Singleton<UpdateScheme>.Instance.SetUpdateSchemeName(m_szUpdateSchemeName, EMUpdateSchemeType.BlockDownload);
             OnStart();
             return true;

@@ -209,11 +209,15 @@ namespace calrivio.UpdateEngine
                     }
                     else if (Param.m_Type == calrivio.Common.Parameter.TYPE.INT)
                     {
-                        // Only the text up to the first space is converted. Non-numeric text makes
-                        // Convert.ToInt32 throw instead of returning false.
+                        // Only the text up to the first space is converted. Non-numeric text is
+                        // rejected like any other malformed parameter.
                         string value = cmd.Substring(begin_segment);
                         string[] arr = value.Split(new char[] { ' ' });
-                        Param.m_nValue = Convert.ToInt32(arr[0]);
+                        if (!int.TryParse(arr[0], out Param.m_nValue))
+                        {
+                            m_Output = "Invalid parameter in ^" + value;
+                            return false;
+                        }
                         // Clearing Param ensures that each declared value takes exactly one
                         // segment.
                         Param = null;
@@ -238,6 +242,9 @@ namespace calrivio.UpdateEngine
 
                 //丢弃已处理的参数值字串和紧接着的空白符
                 cmd = cmd.Substring(begin_segment + segment_len);
+                // A quoted value's closing quote goes with its segment.
+                if (cmd[0] == '"')
+                    cmd = cmd.Substring(1);
             }
 
             //不定参必须全部到齐
