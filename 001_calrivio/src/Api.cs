@@ -1851,7 +1851,7 @@ public static string HexString2BinString(string hexString,int nlength)
         // 国际化
         public static string _GT(string szValue)
         {
-            return szValue;
+            return Singleton<mo>.Instance.gettext_ucs2(szValue);
         }
         // 国际化age
         public static string _NGT(string szValue)
@@ -1865,11 +1865,12 @@ public static string HexString2BinString(string hexString,int nlength)
         // 转text
         public static string getText(string utf8_str, int utf8_len, uint type)
         {
-            return utf8_str;
+            return Singleton<mo>.Instance.getText(utf8_str, utf8_len, type);
         }
 
         public static void PrintfMO(uint type, string strDes = "")
         {
+            Singleton<mo>.Instance.Printf(type, strDes);
         }
 
         /// <summary>

@@ -44,15 +44,34 @@ namespace calrivio.Tests.Core
             mo missing = new mo();
             Assert.Equal("hello", missing.getText("hello"));
 
-            File.WriteAllBytes(Path.Combine(dir, "test.mo"),
-                Catalogue((1, "hello", "bonjour"), (2, "cancel", "annuler"), (4, "ok", "d'accord")));
+            File.WriteAllBytes(Path.Combine(dir, "test.mo"), Catalogue((1, "hello", "bonjour"), (2, "cancel", "annuler"),
+                (4, "ok", "d'accord"), (1, "打开游戏资源文件失败!", "cannot open the package")));
             File.WriteAllText(Path.Combine(dir, "locale.ini"), "[Intl]\nmofile=" + Path.Combine(dir, "test.mo") + "\n");
+            // the program's translator, loaded again as the catalogue is now in place
             mo text = Singleton<mo>.Instance;
-            Assert.Equal("bonjour", text.getText("hello"));
-            Assert.Equal("annuler", text.getText("cancel", 6, 2));
-            Assert.Equal("cancel", text.getText("cancel", 5, 2));
-            Assert.Equal("d'accord", text.gettext_utf8("ok", int.MaxValue, 1));
-            Assert.Equal("other", text.gettext_ucs2("other"));
+            text.Release();
+            text.Init();
+            try
+            {
+                Assert.Equal("bonjour", Api._GT("hello"));
+                Assert.Equal("annuler", Api.getText("cancel", 6, 2));
+                Assert.Equal("cancel", text.getText("cancel", 5, 2));
+                Assert.Equal("d'accord", text.gettext_utf8("ok", int.MaxValue, 1));
+                Assert.Equal("other", text.gettext_ucs2("other"));
+
+                // the engine's own messages
+                calrivio.UpdateEngine.Command_RemoveFile cmd = new calrivio.UpdateEngine.Command_RemoveFile();
+                Assert.True(cmd.Parse("RemoveFile " + dir + "/none.mpk b"));
+                Assert.False(cmd.Execute());
+                Assert.Equal("cannot open the package", cmd.GetError());
+            }
+            finally
+            {
+                File.Delete(Path.Combine(dir, "locale.ini"));
+                File.Delete(Path.Combine(dir, "test.mo"));
+                text.Release();
+                text.Init();
+            }
         }
     }
 }

@@ -66,6 +66,7 @@ namespace calrivio.Tests.Pkg
                 IPkgOperation pkg = PkgOperation.CreatePkgOperation();
                 Assert.True(pkg.CreatePackage("", env.P("p.mpk"), EMCryptType.CRYPT_TYPE_DEFAULT, EMCompressType.COMP_TYPE_EMPTY));
                 Assert.True(pkg.AddStream("data/f.bin", env.P("patch")));
+                Assert.True(pkg.AddStream("data/g.bin", env.P("patch")));
                 pkg.ClosePackage();
                 byte[] bytes = File.ReadAllBytes(env.P("p.mpk"));
                 Assert.True(pkg.OpenPackage(bytes, (uint)bytes.Length));
@@ -83,6 +84,14 @@ namespace calrivio.Tests.Pkg
                 PkgEnv.Run(pkg.ExtractStreamToDir(new CMpkStream(), "data/f.bin", env.P("game/")));
                 Assert.True(pkg.GetRet());
                 Assert.Equal(newData, File.ReadAllBytes(env.P("game/data/f.bin")));
+
+                // One stream object serves the folder's patch entries one after another.
+                File.WriteAllBytes(env.P("game/data/f.bin"), oldData);
+                File.WriteAllBytes(env.P("game/data/g.bin"), oldData);
+                PkgEnv.Run(pkg.ExtractDir(new CMpkStream(), "data", env.P("game/")));
+                Assert.True(pkg.GetRet());
+                Assert.Equal(newData, File.ReadAllBytes(env.P("game/data/f.bin")));
+                Assert.Equal(newData, File.ReadAllBytes(env.P("game/data/g.bin")));
                 pkg.ClosePackage();
             }
         }

@@ -47,6 +47,7 @@ namespace calrivio.FileSystem
                 if (block.cSize != block.fSize) return false;
             }
             if (IsOpen()) Close();
+            m_memStream = new MemoryStream();
 
             m_stream = stream;
             m_block = block;
@@ -212,9 +213,9 @@ namespace calrivio.FileSystem
 
         public override bool Close()
         {
+            // The package's stream is shared with the package and its other streams: it stays open.
             if (null != m_stream) 
             {
-                m_stream.Close();
                 m_stream = null;
             }
 
