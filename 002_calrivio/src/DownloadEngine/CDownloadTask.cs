@@ -183,7 +183,8 @@ namespace calrivio.DownloadEngine
         }
 
         /// <summary>
-        /// The size is known once a response gives its length or a GET has ended: beyond it nothing is left to download.
+        /// The size is known once a response gives its length or a GET has ended: beyond it nothing
+        /// is left to download.
         /// </summary>
         public void OnGetFileSize(IDispatchableTask task, ulong nFileSize)
         {
