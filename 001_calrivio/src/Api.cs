@@ -324,9 +324,9 @@ namespace calrivio
 
         public static void setThisGameWorldName(string szGameWorldName, bool bAgreeReset)
         {
-            // A non-empty name that differs from the current one is only accepted with
-            // bAgreeReset. A null or empty name always passes.
-            if (!string.IsNullOrEmpty(szGameWorldName) && !gThisGameWorldName.Equals(szGameWorldName) && !bAgreeReset)
+            // Once a name is set, a non-empty name that differs from it is only accepted with
+            // bAgreeReset. Setting the first name, or a null or empty one, always passes.
+            if (!string.IsNullOrEmpty(gThisGameWorldName) && !string.IsNullOrEmpty(szGameWorldName) && !gThisGameWorldName.Equals(szGameWorldName) && !bAgreeReset)
             {
                 TRACE.ErrorLn("setThisGameWorldName, gameworldid not support reset, old=" + gThisGameWorldName + " new=" + szGameWorldName);
                 return;

@@ -158,6 +158,9 @@ namespace calrivio
             catch(Exception e)
             {
                 TRACE.ErrorLn("CConnection::Connect catch a exception ex=" + e.Message);
+                m_bIsConnecting = false;
+                pSocket.Close();
+                return false;
             }
            return true;
         }
@@ -358,17 +361,23 @@ namespace calrivio
                 }
                 else
                 {
-                    if (nLen <= MAX_NET_PACKAGE_SIZE)
+                    // What one receive returns is handed on in pieces of at most MAX_NET_PACKAGE_SIZE.
+                    for (int nOffset = 0; nOffset < nLen; nOffset += MAX_NET_PACKAGE_SIZE)
                     {
-                        byte[] packbyte = new byte[nLen];
-                        Array.Copy(m_RecvData, packbyte, nLen);
+                        byte[] packbyte = new byte[Math.Min(nLen - nOffset, MAX_NET_PACKAGE_SIZE)];
+                        Array.Copy(m_RecvData, nOffset, packbyte, 0, packbyte.Length);
                         m_InfoList.PushRecvData(packbyte);
                     }
                 }
 
-                m_Socket.BeginReceive(m_RecvData, m_nDataCurLen, m_RecvData.Length - m_nDataCurLen,
-                    SocketFlags.None, recvCallBack, m_Socket);
+                workSocket.BeginReceive(m_RecvData, m_nDataCurLen, m_RecvData.Length - m_nDataCurLen,
+                    SocketFlags.None, recvCallBack, workSocket);
 
+            }
+            catch (ObjectDisposedException)
+            {
+                // Close or Release ended the socket while this receive was pending.
+                m_bConnected = false;
             }
             catch (SocketException e)
             {

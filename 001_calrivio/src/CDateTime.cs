@@ -47,7 +47,7 @@ namespace calrivio
             if (Year < 0) return false;
             if (Week < 1) return false;
             DateTime dt = new DateTime(Year, 1, 1);
-            dt = dt.AddDays(Week*7);
+            dt = dt.AddDays((Week - 1)*7);
             BgnDate = dt.AddDays(1 - ((dt.DayOfWeek == 0) ? 7 : (int) dt.DayOfWeek));
             EndDate = BgnDate.AddDays(6);
 

@@ -195,10 +195,13 @@ namespace calrivio
             {
                 if (m_Timer != null)
                     m_Timer.Dispose();
+                // Closing the stream gives the response's connection back.
+                resStream.Close();
                 // Completion passes length 0, because the body has already been delivered through
-                // OnDataStream.
-                if (m_pHandler != null)
-                    m_pHandler.OnResponse(_data, 0, m_strFileUrl);
+                // OnDataStream. The handler is read once, since the timer thread may release it.
+                HTTP_Response_Handler pHandler = m_pHandler;
+                if (pHandler != null)
+                    pHandler.OnResponse(_data, 0, m_strFileUrl);
 
                 this.Release();
             }
@@ -213,8 +216,10 @@ namespace calrivio
             if (m_nTimeoutCount * REQUESTINTERVA > REQUESTTIMEOUT)
             {
                 m_Timer.Dispose();
-                if (m_pHandler != null)
-                    m_pHandler.OnError(6, m_strFileUrl);
+                // Read once: the read thread may release the handler at the same moment.
+                HTTP_Response_Handler pHandler = m_pHandler;
+                if (pHandler != null)
+                    pHandler.OnError(6, m_strFileUrl);
 
                 this.Release();
             }

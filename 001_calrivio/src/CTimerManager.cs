@@ -191,7 +191,7 @@ namespace calrivio
 			// Dispatch ignores dwTimeOut; timing comes only from the tick count.
 			int currTick = Api.GetTickCount();
 			//10毫秒之内不用重复检测
-			if (currTick < mLastUpdateTick + 10)
+			if (currTick - mLastUpdateTick < 10)
 				return;
 
 			mLastUpdateTick = currTick;
@@ -217,7 +217,7 @@ namespace calrivio
                 // Example: with lastCheckTick 1000 and interval 500, the timer fires on the first
                 // pass at tick 1500 or later. Since lastCheckTick is then set to the current tick,
                 // not to the due time, lateness carries into later firings.
-                if (currTick >= pInfo.lastCheckTick + pInfo.interval)
+                if (currTick - pInfo.lastCheckTick >= pInfo.interval)
                 {
                     // The handler runs before the count is lowered, so during OnTimer the
                     // remainCount it sees still includes this call.

@@ -247,7 +247,7 @@ public class ReferenceCounter<T>
         foreach (var pairs in referenceRecord)
         {
             var rd = pairs.Value;
-            if (rd.refCount == 0)
+            if (rd.refCount == 0 && rd.removeMode != RecordRemoveMode.NeverRemove)
             {
                 removeList.Add(pairs.Key);
             }

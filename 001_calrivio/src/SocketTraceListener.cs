@@ -68,8 +68,9 @@ namespace calrivio
             if (level < m_nLevel)
                 return;
 
-            // Messages that arrive while the socket is not connected are dropped, not queued.
-            if (!m_clientSocket.Connected)
+            // Messages that arrive while the socket is not connected, or after Close, are dropped,
+            // not queued.
+            if (m_clientSocket == null || !m_clientSocket.Connected)
                 return;
 
             string content = time.ToString("HH:mm.ss") + " " + msg;
@@ -83,18 +84,22 @@ namespace calrivio
         }
         private void StartSend()
         {
-            if (!m_clientSocket.Connected)
+            if (m_clientSocket == null || !m_clientSocket.Connected)
                 return;
 
             // Only one BeginSend runs at a time; the completion callback starts the next one, so
-            // packets go out in queue order.
-            if (IsSendingMsg()) return;
+            // packets go out in queue order. The checks, the dequeue and setting the flag hold the
+            // queue lock together, so a second caller cannot take the same message.
+            LogInfo info;
+            lock (m_sendQuene)
+            {
+                if (IsSendingMsg()) return;
 
-            // The check and the dequeue are separate locks; a second caller can empty the queue in
-            // between, and the text passed to GetBytes is then null.
-            if (GetMsgEnqueueCount() == 0) return;
+                if (GetMsgEnqueueCount() == 0) return;
 
-            LogInfo info = MsgDequene();
+                info = MsgDequene();
+                SetSendFlag(true);
+            }
 
             byte[] buf = System.Text.Encoding.UTF8.GetBytes(info.text);
             SendLogMsg(buf, buf.Length, info.level);
@@ -102,7 +107,7 @@ namespace calrivio
 
         private void SendLogMsg(byte[] data, int length, EMTraceLevel level)
         {
-            if (!m_clientSocket.Connected)
+            if (m_clientSocket == null || !m_clientSocket.Connected)
             {
                 return;
             }
@@ -152,6 +157,9 @@ namespace calrivio
                 StartSend();
             }
             catch (SocketException)
+            {
+            }
+            catch (ObjectDisposedException)
             {
             }
         }

@@ -278,15 +278,16 @@ namespace calrivio
                 nodelist = m_mapSafeSink[keyvalue];
 
                 // Scans from the end and removes only the last matching entry. If that entry is
-                // mid-call (m_nCallCount > 0), it is only flagged, and Fire purges it once the
-                // call unwinds. Returns true even when nothing matched.
+                // mid-call (m_nCallCount > 0), or any Fire is walking a list, it is only flagged,
+                // and Fire purges it once the call unwinds or when it next reaches it. Returns true
+                // even when nothing matched.
                 for (int i = nodelist.Count - 1; i >= 0; --i)
                 {
                     SSubscibeInfo<IEventSink> subNode = nodelist[i];
 
                     if (subNode.pSink == pSink)
                     {
-                        if (subNode.m_nCallCount == 0)
+                        if (subNode.m_nCallCount == 0 && m_nFireLayerNum == 0)
                         {
                             nodelist.RemoveAt(i);
                             subNode.Clean();

@@ -145,6 +145,20 @@ namespace calrivio.Tests.Core
             Assert.Equal("", CDateTime.ConvertUtcTimeSecToCurZoneTimeString(0));
             Assert.Equal("", CDateTime.GetDateTimeString(new DateTime(1979, 1, 1)));
             Assert.Equal("2020-05-06[07.08.09]", CDateTime.GetDateTimeFileName(new DateTime(2020, 5, 6, 7, 8, 9)));
+            // 2024 starts on a Monday: week 1 is its first seven days, as YearOfWeek numbers them.
+            Assert.True(CDateTime.GetWeekDateRange(2024, 1, out DateTime bgn, out DateTime end));
+            Assert.Equal(new DateTime(2024, 1, 1), bgn);
+            Assert.Equal(new DateTime(2024, 1, 7), end);
+            Assert.Equal(1, CDateTime.YearOfWeek(end));
+
+            // The first world name needs no reset; a different one later does.
+            Api.setThisGameWorldName("", false);
+            Api.setThisGameWorldName("north", false);
+            Assert.Equal("north", Api.getThisGameWorldName());
+            Api.setThisGameWorldName("south", false);
+            Assert.Equal("north", Api.getThisGameWorldName());
+            Api.setThisGameWorldName("south", true);
+            Assert.Equal("south", Api.getThisGameWorldName());
 
             Assert.Equal(7u, Api.SetBitValue(7, 0, true));
             Assert.Equal(0x7FFFFFFFu, Api.SetBitValue(uint.MaxValue, 32, false));

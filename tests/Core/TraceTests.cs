@@ -66,6 +66,12 @@ namespace calrivio.Tests.Core
             }
             module.RemoveocketTraceListener();
             module.Release();
+
+            // A message traced after Close is dropped.
+            SocketTraceListener closed = new SocketTraceListener("127.0.0.1", (ushort)port);
+            Assert.True(closed.create(EMTraceLevel.Info));
+            closed.Close();
+            closed.onTrace(DateTime.Now, "after close", EMTraceLevel.Info);
             server.Stop();
         }
 

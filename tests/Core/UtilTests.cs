@@ -111,8 +111,12 @@ namespace calrivio.Tests.Core
             counter.ReleaseReference("keep");
             counter.ClearUnusedRecords();
             Assert.Equal(new[] { "b", "c", "a" }, removed);
+            counter.RetainReference("d");
+            counter.ReleaseReference("d");
+            // RemoveUnusedItems takes "d" but keeps the NeverRemove record at zero references.
             counter.RemoveUnusedItems();
-            Assert.Equal(0, counter.GetRecordCount());
+            Assert.Equal(new[] { "b", "c", "a", "d" }, removed);
+            Assert.Equal(1, counter.GetRecordCount());
         }
 
         [Fact]

@@ -120,6 +120,29 @@ namespace calrivio.Tests.Net
         }
 
         [Fact]
+        public void UnpackedReceivesHandOnEveryByteInPiecesOfTheMaximumSize()
+        {
+            TestEnv.Init();
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            IConnectionManager manager = CConnectionManager.Create();
+            NetSink sink = new NetSink();
+            IConnection conn = manager.NewConnection(sink, false);
+            Assert.True(conn.Connect("127.0.0.1", port));
+            using TcpClient server = listener.AcceptTcpClient();
+            listener.Stop();
+            Pump(manager, () => sink.m_events.Contains("connected"));
+
+            byte[] data = Enumerable.Range(0, 40000).Select(i => (byte)(i * 13)).ToArray();
+            server.GetStream().Write(data, 0, data.Length);
+            Pump(manager, () => sink.m_recv.Sum(r => r.Length) == data.Length);
+            Assert.Equal(data, sink.m_recv.SelectMany(r => r).ToArray());
+            Assert.All(sink.m_recv, r => Assert.True(r.Length <= CConnection.MAX_NET_PACKAGE_SIZE));
+            conn.Release();
+        }
+
+        [Fact]
         public void RefusedConnectReachesOnErrorAndTheManagerHoldsTwoConnections()
         {
             TestEnv.Init();

@@ -79,12 +79,24 @@ namespace calrivio.Tests.Net
             engine.FireExecute(3, 1, 0, "y");
             engine.FireExecute(3, 1, 0, "z");
             Assert.Equal(new[] { "self", "ev2 exec 3/0 y", "ev2 exec 3/0 z" }, log);
+
+            // A sink that unsubscribes an earlier one in its call: the one after it still runs.
+            log.Clear();
+            Sink first = new Sink(log, "first"), last = new Sink(log, "last");
+            UnsubscribingSink other = new UnsubscribingSink(engine, log) { m_target = first };
+            engine.Subscibe((IEventExecuteSink)first, 4, 1, 0, "first");
+            engine.Subscibe((IEventExecuteSink)other, 4, 1, 0, "other");
+            engine.Subscibe((IEventExecuteSink)last, 4, 1, 0, "last");
+            engine.FireExecute(4, 1, 0, "w");
+            engine.FireExecute(4, 1, 0, "v");
+            Assert.Equal(new[] { "first exec 4/0 w", "self", "last exec 4/0 w", "self", "last exec 4/0 v" }, log);
         }
 
         private class UnsubscribingSink : IEventExecuteSink
         {
             private CEventEngine m_engine;
             private List<string> m_log;
+            public IEventExecuteSink m_target;
 
             public UnsubscribingSink(CEventEngine engine, List<string> log)
             {
@@ -95,7 +107,7 @@ namespace calrivio.Tests.Net
             public void OnExecute(ushort wEventID, byte bSrcType, uint dwSrcID, object pContext)
             {
                 m_log.Add("self");
-                m_engine.UnSubscibe(this, wEventID, bSrcType, dwSrcID);
+                m_engine.UnSubscibe(m_target ?? this, wEventID, bSrcType, dwSrcID);
             }
         }
 

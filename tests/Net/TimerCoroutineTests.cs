@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -63,6 +64,39 @@ namespace calrivio.Tests.Net
             }
             Assert.Equal(2, sink.Count(2));
             Assert.Equal(0, sink.Count(3));
+        }
+
+        [Fact]
+        public void TimersKeepTheirIntervalsWhenTheTickCountWraps()
+        {
+            TestEnv.Init();
+            // The tick count starts 30 ms short of int.MaxValue, so it wraps below zero during the run.
+            FieldInfo start = typeof(Api).GetField("m_startDataTimeTick", BindingFlags.NonPublic | BindingFlags.Static);
+            start.SetValue(null, System.DateTime.Now.Ticks - (int.MaxValue - 30L) * 10000);
+            try
+            {
+                CTimerManager timers = new CTimerManager();
+                timers.Create();
+                TimerSink sink = new TimerSink();
+                timers.AddTimer(sink, 1, 20, "wrap");
+                System.DateTime limit = System.DateTime.Now.AddSeconds(5);
+                while (sink.Count(1) < 4 && System.DateTime.Now < limit)
+                {
+                    timers.Dispatch();
+                    Thread.Sleep(2);
+                }
+                Assert.True(Api.GetTickCount() < 0);
+                List<int> ticks = sink.m_ticks[1];
+                Assert.Equal(4, ticks.Count);
+                for (int i = 1; i < ticks.Count; i++)
+                {
+                    Assert.True(ticks[i] - ticks[i - 1] >= 19, "gap " + (ticks[i] - ticks[i - 1]));
+                }
+            }
+            finally
+            {
+                Api.Init();
+            }
         }
 
         [Fact]
