@@ -50,6 +50,23 @@ namespace calrivio.Tests.Pkg
 
                 PkgEnv.Run(pkg.ExtractStreamToDir(stream, "missing", env.P("to/")));
                 Assert.False(pkg.GetRet());
+
+                // Without a target name each stream goes under the work folder, which the first
+                // extraction leaves as it was for the next.
+                string work = Path.Combine(Api.GetWorkDir(), "x") + "/";
+                try
+                {
+                    PkgEnv.Run(pkg.ExtractStream(stream, "a.txt"));
+                    Assert.True(pkg.GetRet());
+                    PkgEnv.Run(pkg.ExtractStream(stream, "d/b.txt"));
+                    Assert.True(pkg.GetRet());
+                    Assert.Equal(PkgEnv.Data(0, 2000), File.ReadAllBytes(work + "a.txt"));
+                    Assert.Equal(PkgEnv.Data(1, 2001), File.ReadAllBytes(work + "d/b.txt"));
+                }
+                finally
+                {
+                    Directory.Delete(work, true);
+                }
                 pkg.ClosePackage();
             }
         }
@@ -117,6 +134,22 @@ namespace calrivio.Tests.Pkg
                 Assert.Equal(PkgEnv.Data(1, 2001), Decode(env.P("h/d/b.txt"), 0x4200, 2001));
                 pkg.ClosePackage();
             }
+        }
+
+        [Fact]
+        public void DecryptUndoesTheMapAndXorStepsInTheReverseOrder()
+        {
+            TestEnv.Init();
+            uint key = StringHash.hashString(EMPkgStruct_Def.KEY_BLOCK_BUFFER, 3);
+            // The map tables are placeholders, so the map step's own round trip is the reference;
+            // the XOR step on top of it has to cancel out.
+            byte[] mapOnly = PkgEnv.Data(1, 37);
+            Assert.True(Encrypt.encrypt(ref mapOnly, 37, key, 2));
+            Assert.True(Encrypt.decrypt(ref mapOnly, 37, key, 2));
+            byte[] both = PkgEnv.Data(1, 37);
+            Assert.True(Encrypt.encrypt(ref both, 37, key, 6));
+            Assert.True(Encrypt.decrypt(ref both, 37, key, 6));
+            Assert.Equal(mapOnly, both);
         }
     }
 }

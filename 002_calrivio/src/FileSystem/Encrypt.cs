@@ -60,8 +60,8 @@ namespace calrivio.FileSystem
         }
 
         /// <summary>
-        /// Uses the same forward order as encrypt, which only inverts encrypt while each step is
-        /// its own inverse or at most one step runs.
+        /// Runs the steps in the reverse of encrypt's order, so the last step applied is undone
+        /// first.
         /// </summary>
         public static bool decrypt(ref byte[] buffer, UInt32 size, UInt32 key, UInt32 mask)
         {
@@ -71,7 +71,7 @@ namespace calrivio.FileSystem
                 return true;
 
             bool flag = false;
-            for (Int32 i = 1; i < g_cryptFuncTable.Length; ++i)
+            for (Int32 i = g_cryptFuncTable.Length - 1; i >= 1; --i)
             {
                 if ((mask & g_cryptFuncTable[i].mask) == g_cryptFuncTable[i].mask)
                 {
