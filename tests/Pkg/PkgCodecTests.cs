@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using calrivio.Common;
 using calrivio.FileSystem;
 using Xunit;
@@ -93,6 +94,167 @@ namespace calrivio.Tests.Pkg
                 Assert.Equal(newData, File.ReadAllBytes(env.P("game/data/f.bin")));
                 Assert.Equal(newData, File.ReadAllBytes(env.P("game/data/g.bin")));
                 pkg.ClosePackage();
+            }
+        }
+
+        /// <summary>
+        /// An in-memory package of one entry, made by PkgOperation; returns its bytes and the
+        /// entry's block.
+        /// </summary>
+        private static byte[] OneEntry(PkgEnv env, EMCryptType crypt, byte[] data, out PkgBlock block)
+        {
+            IPkgOperation pkg = PkgOperation.CreatePkgOperation();
+            Assert.True(pkg.CreatePackage("", env.P("one.pkg"), crypt, EMCompressType.COMP_TYPE_EMPTY));
+            Assert.True(pkg.AddStream("e.bin", PkgEnv.Buffer(data), 0, true, false));
+            Assert.True(pkg.FlushPackage());
+            block = pkg.GetStreamInfo("e.bin");
+            pkg.ClosePackage();
+            return File.ReadAllBytes(env.P("one.pkg"));
+        }
+
+        /// <summary>
+        /// An uncompressed entry stored as a chain of blocks of the given payload sizes, behind a
+        /// zeroed package header; other bytes follow the chain.
+        /// </summary>
+        private static byte[] Chain(out PkgBlock block, out byte[] data, params int[] sizes)
+        {
+            MemoryStream ms = new MemoryStream();
+            MemoryStream plain = new MemoryStream();
+            ms.Write(new byte[40], 0, 40);
+            uint prev = 0;
+            for (int i = 0; i < sizes.Length; i++)
+            {
+                uint pos = (uint)ms.Length;
+                uint next = (i + 1 < sizes.Length) ? pos + 12 + (uint)sizes[i] : 0;
+                ms.Write(Api.StructToBytes(new BlockInfo { size = 12 + (uint)sizes[i], prevPos = prev, nextPos = next }), 0, 12);
+                byte[] part = PkgEnv.Data(10 + i, sizes[i]);
+                ms.Write(part, 0, part.Length);
+                plain.Write(part, 0, part.Length);
+                prev = pos;
+            }
+            ms.Write(PkgEnv.Data(99, 400), 0, 400);
+            data = plain.ToArray();
+            block = new PkgBlock { flags = 1, fOffset = 40, fSize = (uint)data.Length, cSize = (uint)data.Length };
+            return ms.ToArray();
+        }
+
+        /// <summary>
+        /// Opens the entry on both stream kinds, at once and through the coroutine, and checks that
+        /// each gives back exactly the data.
+        /// </summary>
+        private static void OpensTo(byte[] bytes, PkgBlock blk, byte[] data, string what)
+        {
+            foreach (CStream s in new CStream[] { new CPkgStream(), new CMpkStream() })
+            {
+                for (int asyn = 0; asyn < 2; asyn++)
+                {
+                    Assert.True(s.SetStreamInfo(new CMemoryStream(bytes), ref blk), what);
+                    if (asyn == 0)
+                    {
+                        Assert.True(s.Open(), what);
+                    }
+                    else
+                    {
+                        PkgEnv.Run(s.AsynOpen());
+                        Assert.True(s.GetRet(), what);
+                    }
+                    byte[] back = new byte[data.Length + 300];
+                    Assert.Equal(data.Length, s.Read(back, 0, back.Length));
+                    Assert.Equal(data, back.AsSpan(0, data.Length).ToArray());
+                }
+            }
+        }
+
+        [Fact]
+        public void AChainedEntryReadsEachBlockAtItsOwnSize()
+        {
+            using (PkgEnv env = new PkgEnv())
+            {
+                // A last block shorter than the first, one longer, and a tail of more than 12 bytes.
+                foreach (int[] sizes in new[] { new[] { 300, 5 }, new[] { 100, 150 }, new[] { 300, 100 } })
+                {
+                    byte[] bytes = Chain(out PkgBlock blk, out byte[] data, sizes);
+                    OpensTo(bytes, blk, data, string.Join(",", sizes));
+                }
+            }
+        }
+
+        [Fact]
+        public void AnEncryptedEntryShorterThan256BytesKeepsItsLength()
+        {
+            using (PkgEnv env = new PkgEnv())
+            {
+                byte[] data = PkgEnv.Data(6, 100);
+                byte[] bytes = OneEntry(env, EMCryptType.CRYPT_TYPE_DEFAULT, data, out PkgBlock blk);
+                OpensTo(bytes, blk, data, "xor");
+                // The map cipher decodes in place; its placeholder table gives zeros.
+                bytes = OneEntry(env, (EMCryptType)2, data, out blk);
+                OpensTo(bytes, blk, new byte[100], "map");
+            }
+        }
+
+        [Fact]
+        public void ReadStringEndsALineAtCrLfCrOrLf()
+        {
+            using (PkgEnv env = new PkgEnv())
+            {
+                byte[] bytes = OneEntry(env, EMCryptType.CRYPT_TYPE_EMPTY, Encoding.ASCII.GetBytes("one\ntwo\r\nthree\rfour"), out PkgBlock blk);
+                foreach (CStream s in new CStream[] { new CPkgStream(), new CMpkStream() })
+                {
+                    Assert.True(s.SetStreamInfo(new CMemoryStream(bytes), ref blk));
+                    Assert.True(s.Open());
+                    foreach (string line in new[] { "one", "two", "three", "four" })
+                    {
+                        int len = 64;
+                        Assert.True(s.ReadString(out string str, ref len));
+                        Assert.Equal(line, str);
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void AnAsynSaveOfAStreamThatIsNotOpenWritesNothing()
+        {
+            using (PkgEnv env = new PkgEnv())
+            {
+                File.WriteAllBytes(env.P("keep.bin"), PkgEnv.Data(8, 100));
+                foreach (CStream s in new CStream[] { new CPkgStream(), new CMpkStream() })
+                {
+                    PkgEnv.Run(s.AsynSave(env.m_dir, "keep.bin"));
+                    Assert.False(s.GetRet());
+                    Assert.Equal(PkgEnv.Data(8, 100), File.ReadAllBytes(env.P("keep.bin")));
+                    PkgEnv.Run(s.AsynSave(env.m_dir, "gone.bin"));
+                    Assert.False(s.GetRet());
+                    Assert.False(File.Exists(env.P("gone.bin")));
+                }
+            }
+        }
+
+        [Fact]
+        public void AnMpkStreamSavedWithACompressionFlagIsStoredCompressed()
+        {
+            using (PkgEnv env = new PkgEnv())
+            {
+                byte[] data = PkgEnv.Data(5, 3000);
+                byte[] bytes = OneEntry(env, EMCryptType.CRYPT_TYPE_EMPTY, data, out PkgBlock blk);
+                CMpkStream s = new CMpkStream();
+                Assert.True(s.SetStreamInfo(new CMemoryStream(bytes), ref blk));
+                Assert.True(s.Open());
+                Assert.True(s.Save(env.m_dir, "c.lz", 0x0100));
+                PkgEnv.Run(s.AsynSave(env.m_dir, "d.lz", 0x0100));
+                Assert.True(s.GetRet());
+                foreach (string name in new[] { "c.lz", "d.lz" })
+                {
+                    byte[] enc = File.ReadAllBytes(env.P(name));
+                    Assert.Equal(0x0100u, BitConverter.ToUInt32(enc, 12));
+                    Assert.True(enc.Length < data.Length / 2, name);
+                    byte[] body = enc.AsSpan(16).ToArray();
+                    MemoryStream plain = new MemoryStream();
+                    plain.SetLength(data.Length);
+                    Assert.True(new Compress().Decompress(plain, new MemoryStream(body, 0, body.Length, false, true), 1));
+                    Assert.Equal(data, plain.ToArray());
+                }
             }
         }
 

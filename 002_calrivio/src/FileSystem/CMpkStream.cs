@@ -73,7 +73,7 @@ namespace calrivio.FileSystem
             if( m_blkInfo.size != Marshal.SizeOf( m_blkInfo ) + m_block.cSize )
             {
                 Help_Update.WarningLn("Data error, size:" + m_blkInfo.size + ",actual size:" + (Marshal.SizeOf(m_blkInfo) + m_block.cSize).ToString() + "," + m_path.str );
-                if (Math.Abs((long)(m_blkInfo.size - m_block.cSize)) > 256)
+                if (Math.Abs((long)m_blkInfo.size - m_block.cSize) > 256)
                 {
                     return false;
                 }
@@ -89,14 +89,13 @@ namespace calrivio.FileSystem
                 curBuf = decompStream.GetBuffer();
             }
              
-            byte[] Temp = new byte[blkInfo.size - Marshal.SizeOf(blkInfo)];
             while( nextBlockPos > 0 )
             {
                 m_stream.Seek( nextBlockPos, SeekOrigin.Begin );
                 m_stream.Read<BlockInfo>(ref blkInfo);
-                m_stream.Read(Temp, 0, Temp.Length); 
+                // Each block carries its own payload size, which can differ from the first block's.
+                m_stream.Read(curBuf, nIndex, (int)blkInfo.size - Marshal.SizeOf(blkInfo));
 
-                Buffer.BlockCopy(Temp, 0, curBuf, nIndex, Temp.Length);
                 nIndex += (int)blkInfo.size - Marshal.SizeOf(blkInfo);
                 nextBlockPos = (int)blkInfo.nextPos;
             }
@@ -107,14 +106,14 @@ namespace calrivio.FileSystem
                 {
                     byte[] buff = decompStream.GetBuffer();
                     Encrypt.decrypt(ref buff, (uint)decompStream.Length, m_block.seek, ( m_block.flags & (uint)EMBlockFlag.BLOCK_CRYPT_MASK ) >> 12 );
-                    decompStream.Write(buff, 0, buff.Length);
+                    decompStream.Write(buff, 0, (int)decompStream.Length);
                     decompStream.Flush();
                 }
                 else
                 {
                     byte[] buff = m_memStream.GetBuffer();
                     Encrypt.decrypt(ref buff, (uint)m_memStream.Length, m_block.seek, (m_block.flags & (uint)EMBlockFlag.BLOCK_CRYPT_MASK) >> 12);
-                    m_memStream.Write(buff, 0, buff.Length); 
+                    m_memStream.Write(buff, 0, (int)m_memStream.Length); 
                     m_memStream.Flush();
                 }
             }
@@ -150,7 +149,7 @@ namespace calrivio.FileSystem
             if (m_blkInfo.size != Marshal.SizeOf(m_blkInfo) + m_block.cSize)
             {
                 Help_Update.WarningLn("Data error, size:" + m_blkInfo.size + ",actual size:" + (Marshal.SizeOf(m_blkInfo) + m_block.cSize).ToString() + "," + m_path.str);
-                if (Math.Abs((long)(m_blkInfo.size - m_block.cSize)) > 256)
+                if (Math.Abs((long)m_blkInfo.size - m_block.cSize) > 256)
                 {
                     m_bRet = false;
                     yield break;
@@ -167,14 +166,13 @@ namespace calrivio.FileSystem
                 curBuf = decompStream.GetBuffer();
             }
 
-            byte[] Temp = new byte[blkInfo.size - Marshal.SizeOf(blkInfo)];
             while (nextBlockPos > 0)
             {
                 m_stream.Seek(nextBlockPos, SeekOrigin.Begin);
                 m_stream.Read<BlockInfo>(ref blkInfo);
-                m_stream.Read(Temp, 0, Temp.Length);
+                // Each block carries its own payload size, which can differ from the first block's.
+                m_stream.Read(curBuf, nIndex, (int)blkInfo.size - Marshal.SizeOf(blkInfo));
 
-                Buffer.BlockCopy(Temp, 0, curBuf, nIndex, Temp.Length);
                 nIndex += (int)blkInfo.size - Marshal.SizeOf(blkInfo);
                 nextBlockPos = (int)blkInfo.nextPos;
             }
@@ -185,14 +183,14 @@ namespace calrivio.FileSystem
                 {
                     byte[] buff = decompStream.GetBuffer();
                     Encrypt.decrypt(ref buff, (uint)decompStream.Length, m_block.seek, (m_block.flags & (uint)EMBlockFlag.BLOCK_CRYPT_MASK) >> 12);
-                    decompStream.Write(buff, 0, buff.Length);
+                    decompStream.Write(buff, 0, (int)decompStream.Length);
                     decompStream.Flush();
                 }
                 else
                 {
                     byte[] buff = m_memStream.GetBuffer();
                     Encrypt.decrypt(ref buff, (uint)m_memStream.Length, m_block.seek, (m_block.flags & (uint)EMBlockFlag.BLOCK_CRYPT_MASK) >> 12);
-                    m_memStream.Write(buff, 0, buff.Length);
+                    m_memStream.Write(buff, 0, (int)m_memStream.Length);
                     m_memStream.Flush();
                 }
             }
@@ -297,7 +295,7 @@ namespace calrivio.FileSystem
 
         public override IEnumerator AsynSave(string Path, string newName)
         {
-            if (!IsOpen()) m_bRet = false;
+            if (!IsOpen()) { m_bRet = false; yield break; }
             if (!IsWithinBase(Path, newName)) { m_bRet = false; yield break; }
 
             string szName = newName.Replace("\\", "/");
@@ -517,6 +515,7 @@ namespace calrivio.FileSystem
                             Help_Update.WarningLn("encrypt failed, stream:" + m_path.str + ", size:" + bufSize.ToString());
                             compBuf = null;
                             m_bRet = false;
+                            yield break;
                         }
                     }
                 }
@@ -628,7 +627,7 @@ namespace calrivio.FileSystem
             Close(); 
         }
         // 读取字符串
-        public override bool ReadString(out string str, ref int length)	//读取字符串（遇两字节换行符\r\n），str无\r\n部分,引用length为读取靠outStr
+        public override bool ReadString(out string str, ref int length)	//读取字符串（遇换行符\r\n、\r或\n），str无换行符部分,引用length为读取靠outStr
         {
             if (0 == length)
             {
@@ -657,6 +656,10 @@ namespace calrivio.FileSystem
                         }
                         break;
                     }
+                    break;
+                }
+                if (ch[0] == 10) //单独的\n也是行尾
+                {
                     break;
                 }
 

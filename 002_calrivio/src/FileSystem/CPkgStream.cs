@@ -119,11 +119,12 @@ namespace calrivio.FileSystem
             }
 
             // A mismatch here is only warned about; the read still goes on while size and cSize
-            // differ by at most 256, e.g. size 300 with cSize 100 gives 200 and passes.
+            // differ by at most 256 either way, e.g. a chain's first block of size 112 with cSize
+            // 140 gives -28 and passes.
             if ((UInt32)m_blkInfo.size != Marshal.SizeOf(m_blkInfo) + m_block.cSize )
             {
                 calrivio.Common.Help_Update.WarningLn("Data error, size:"+m_blkInfo.size.ToString()+",actual size:"+( Marshal.SizeOf(m_blkInfo)+m_block.cSize ).ToString()+","+m_path.str);
-                if(Math.Abs(m_blkInfo.size-m_block.cSize) > 0x100)
+                if(Math.Abs((Int64)m_blkInfo.size-m_block.cSize) > 0x100)
                 {
                     // 允许256误差
                     return false;
@@ -142,10 +143,6 @@ namespace calrivio.FileSystem
                 curBuf = decompStream.GetBuffer();
             }
 
-            // The scratch buffer takes the first block's payload size, and every later block
-            // copies that same length, so the chain relies on each block's payload fitting it.
-            Byte[] Temp = new Byte[blkInfo.size - Marshal.SizeOf(blkInfo)];
-
             // 从文件当前位置开始读
             while (nextBlockPos > 0)
             {
@@ -159,16 +156,14 @@ namespace calrivio.FileSystem
                 // Rejects a negative payload, a write past the target length or the buffer end,
                 // and an empty block that still links onward, which would otherwise loop without
                 // progress.
-                if (nBlockData < 0 || (Int64)nIndex + nBlockData > nLimit || (Int64)nIndex + Temp.Length > curBuf.Length || (blkInfo.nextPos > 0 && nBlockData == 0))
+                if (nBlockData < 0 || (Int64)nIndex + nBlockData > nLimit || (Int64)nIndex + nBlockData > curBuf.Length || (blkInfo.nextPos > 0 && nBlockData == 0))
                 {
                     return false;
                 }
 
                 // 读取数据
-                m_stream.Read(Temp, 0, Temp.Length);
-                System.Buffer.BlockCopy(Temp, 0, curBuf, nIndex, Temp.Length);
-                // The index advances by this block's own payload size, which can differ from the
-                // scratch length just copied.
+                // Each block carries its own payload size, which can differ from the first block's.
+                m_stream.Read(curBuf, nIndex, (Int32)nBlockData);
                 nIndex += (Int32)( blkInfo.size - Marshal.SizeOf(blkInfo));
 
                 // 读取下一块数据位置
@@ -186,14 +181,14 @@ namespace calrivio.FileSystem
 					// The key is the entry's seek value; the algorithm comes from the cipher bits
 					// shifted down by 12.
 					Encrypt.decrypt( ref buff, (UInt32)decompStream.Length, (UInt32)m_block.seek, ( m_block.flags & EMPkgStruct_Def.EMPKG_CRY_MASK ) >> 12 );
-                    decompStream.Write(buff, 0, buff.Length);
+                    decompStream.Write(buff, 0, (Int32)decompStream.Length);
                     decompStream.Flush();
                 }
                 else
                 {
                     Byte[] buff = m_memStream.GetBuffer();
 					Encrypt.decrypt( ref buff, (UInt32)m_memStream.Length, (UInt32)m_block.seek, ( m_block.flags & EMPkgStruct_Def.EMPKG_CRY_MASK ) >> 12 );
-                    m_memStream.Write( buff, 0, buff.Length );
+                    m_memStream.Write( buff, 0, (Int32)m_memStream.Length );
                     m_memStream.Flush();
                 }
             }
@@ -262,7 +257,7 @@ namespace calrivio.FileSystem
             if ((UInt32)m_blkInfo.size != Marshal.SizeOf(m_blkInfo) + m_block.cSize)
             {
                 calrivio.Common.Help_Update.WarningLn("Data error, size:" + m_blkInfo.size.ToString() + ",actual size:" + (Marshal.SizeOf(m_blkInfo) + m_block.cSize).ToString() + "," + m_path.str);
-                if (Math.Abs(m_blkInfo.size - m_block.cSize) > 0x100)
+                if (Math.Abs((Int64)m_blkInfo.size - m_block.cSize) > 0x100)
                 {
                     // 允许256误差
                     m_bRet = false;
@@ -280,8 +275,6 @@ namespace calrivio.FileSystem
                 curBuf = decompStream.GetBuffer();
             }
 
-            Byte[] Temp = new Byte[blkInfo.size - Marshal.SizeOf(blkInfo)];
-
             // 从文件当前位置开始读
             while (nextBlockPos > 0)
             {
@@ -292,15 +285,14 @@ namespace calrivio.FileSystem
 
                 Int64 nLimit     = ((m_block.flags & EMPkgStruct_Def.EMPKG_COM_MASK) != 0) ? decompStream.Length : m_memStream.Length;
                 Int64 nBlockData = (Int64)blkInfo.size - Marshal.SizeOf(blkInfo);
-                if (nBlockData < 0 || (Int64)nIndex + nBlockData > nLimit || (Int64)nIndex + Temp.Length > curBuf.Length || (blkInfo.nextPos > 0 && nBlockData == 0))
+                if (nBlockData < 0 || (Int64)nIndex + nBlockData > nLimit || (Int64)nIndex + nBlockData > curBuf.Length || (blkInfo.nextPos > 0 && nBlockData == 0))
                 {
                     m_bRet = false;
                     yield break;
                 }
 
                 // 读取数据
-                m_stream.Read(Temp, 0, Temp.Length);
-                System.Buffer.BlockCopy(Temp, 0, curBuf, nIndex, Temp.Length);
+                m_stream.Read(curBuf, nIndex, (Int32)nBlockData);
                 nIndex += (Int32)(blkInfo.size - Marshal.SizeOf(blkInfo));
 
                 // 读取下一块数据位置
@@ -314,14 +306,14 @@ namespace calrivio.FileSystem
                 {
                     Byte[] buff = decompStream.GetBuffer();
                     Encrypt.decrypt(ref buff, (UInt32)decompStream.Length, (UInt32)m_block.seek, (m_block.flags & EMPkgStruct_Def.EMPKG_CRY_MASK) >> 12);
-                    decompStream.Write(buff, 0, buff.Length);
+                    decompStream.Write(buff, 0, (Int32)decompStream.Length);
                     decompStream.Flush();
                 }
                 else
                 {
                     Byte[] buff = m_memStream.GetBuffer();
                     Encrypt.decrypt(ref buff, (UInt32)m_memStream.Length, (UInt32)m_block.seek, (m_block.flags & EMPkgStruct_Def.EMPKG_CRY_MASK) >> 12);
-                    m_memStream.Write(buff, 0, buff.Length);
+                    m_memStream.Write(buff, 0, (Int32)m_memStream.Length);
                     m_memStream.Flush();
                 }
             }
@@ -630,6 +622,11 @@ namespace calrivio.FileSystem
                     //结束符
                     break;
                 }
+                else if (r[0] == '\n')
+                {
+                    // A lone LF ends a line as well.
+                    break;
+                }
                 else
                 {
                     content[i++] = r[0];
@@ -654,6 +651,11 @@ namespace calrivio.FileSystem
         //==================================  All asynchronize op ==============================
         public override System.Collections.IEnumerator AsynSave(String Path, String newName)
         {
+            if (!IsOpen())
+            {
+                m_bRet = false;
+                yield break;
+            }
             String szFileName = String.Format("{0}{1}", Path, newName).Replace("\\", "/");
             CPath path = new CPath(szFileName);
             String szPath = path.getParentDir();
@@ -749,9 +751,9 @@ namespace calrivio.FileSystem
                         {
                             calrivio.Common.Help_Update.WarningLn("encrypt failed, stream:" + m_path.str + ", size:" + bufSize.ToString());
                             compBuf = null;
-                            // After a failed encrypt m_bRet is set false, but the header and data
-                            // are still written, and the write result overwrites it.
+                            // A failed encrypt ends the save: nothing is written.
                             m_bRet = false;
+                            yield break;
                         }
                     }
                 }
