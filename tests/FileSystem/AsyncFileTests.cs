@@ -49,6 +49,8 @@ namespace calrivio.Tests.FileSystem
             public List<string> m_log = new List<string>();
             public List<byte[]> m_data = new List<byte[]>();
             public int m_thread;
+            public string m_line;
+            public string m_saveTo;
 
             private void Got(string what, byte[] data)
             {
@@ -82,6 +84,10 @@ namespace calrivio.Tests.FileSystem
                 byte[] b = null;
                 if (stream != null)
                 {
+                    if (m_saveTo != null)
+                    {
+                        Assert.True(stream.Save(m_saveTo, "saved" + userdata));
+                    }
                     b = new byte[stream.Length];
                     Assert.Equal(b.Length, stream.Read(b, 0, b.Length));
                 }
@@ -90,6 +96,9 @@ namespace calrivio.Tests.FileSystem
 
             public void OnDecode(CStream stream, object userdata)
             {
+                int n = 512;
+                stream.ReadString(out m_line, ref n);
+                stream.SeekToBegin();
                 Got("decode " + userdata, null);
             }
 
@@ -114,6 +123,8 @@ namespace calrivio.Tests.FileSystem
             Assert.True(file.Open(m_dir + "a.bin", EMOpenMode.READ | EMOpenMode.WRITE, h));
             Assert.True(file.Write(0, Encoding.ASCII.GetBytes("0123456789"), 10, "w1"));
             Pump(() => h.m_log.Count == 1);
+            // a running reactor completes nothing a second time
+            Assert.True(Singleton<CReactor>.Instance.HandleEvents(0));
             Assert.True(file.Write(4, Encoding.ASCII.GetBytes("abc"), 3, "w2"));
             Pump(() => h.m_log.Count == 2);
             Assert.Equal(10UL, file.Size());
@@ -126,14 +137,17 @@ namespace calrivio.Tests.FileSystem
             Pump(() => h.m_log.Count == 4);
             Assert.True(file.Read(8, 5, "r3"));
             Pump(() => h.m_log.Count == 5);
-            Assert.Equal(new[] { "write 0 10 w1", "write 4 3 w2", "read 2 6 r1", "read 0 2 r2", "readfail r3" }, h.m_log);
+            // a read of no bytes completes, empty
+            Assert.True(file.Read(3, 0, "r4"));
+            Pump(() => h.m_log.Count == 6);
+            Assert.Equal(new[] { "write 0 10 w1", "write 4 3 w2", "read 2 6 r1", "read 0 2 r2", "readfail r3", "read 3 0 r4" }, h.m_log);
             file.Release();
 
             IAsyncFile missing = AsynIoFrame.CreateAsyncFile();
             Assert.True(missing.Open(m_dir + "missing.bin", EMOpenMode.READ, h));
             Assert.True(missing.Read(0, 4, 9));
-            Pump(() => h.m_log.Count == 6);
-            Assert.Equal("readfail 9", h.m_log[5]);
+            Pump(() => h.m_log.Count == 7);
+            Assert.Equal("readfail 9", h.m_log[6]);
             missing.Release();
         }
 
@@ -179,6 +193,45 @@ namespace calrivio.Tests.FileSystem
             Assert.Equal(new[] { "request 3", "decode 5", "request 5" }, sink.m_log);
             Assert.Equal(s_text, sink.Text(0));
             Assert.Equal(s_text, sink.Text(2));
+            Assert.Equal("a line of the test text", sink.m_line);
+
+            // encrypted (XOR) and smaller than the stream's buffer; plain (served raw); empty; each
+            // saved. Then the map cipher, decrypted in place: its table is a placeholder, so only
+            // the length is checked.
+            byte[] small = Encoding.UTF8.GetBytes("a small text");
+            byte[] payload = (byte[])small.Clone();
+            Assert.True(Encrypt.encrypt(ref payload, (uint)payload.Length, StringHash.hashString(EMPkgStruct_Def.KEY_BLOCK_BUFFER, 3), 4));
+            byte[] hfile = new byte[16 + payload.Length];
+            Buffer.BlockCopy(new uint[] { 72, 1, (uint)small.Length, 0x4000 }, 0, hfile, 0, 16);
+            Buffer.BlockCopy(payload, 0, hfile, 16, payload.Length);
+            File.WriteAllBytes(m_dir + "small.bin", hfile);
+            File.WriteAllBytes(m_dir + "empty.bin", new byte[0]);
+            sink.m_saveTo = m_dir + "saved/";
+            Assert.True(new CAsyncEncodeFileStream(m_dir + "small.bin").Request(sink, 6));
+            Pump(() => sink.m_log.Count == 5);
+            Assert.True(new CAsyncEncodeFileStream(m_dir + "raw.txt").Request(sink, 7));
+            Pump(() => sink.m_log.Count == 7);
+            Assert.True(new CAsyncEncodeFileStream(m_dir + "empty.bin").Request(sink, 8));
+            Pump(() => sink.m_log.Count == 9);
+            Assert.Equal(new[] { "a small text", s_text, "" }, new[] { 4, 6, 8 }.Select(sink.Text));
+            Assert.Equal(small, File.ReadAllBytes(m_dir + "saved/saved6"));
+            Assert.Equal(s_text, File.ReadAllText(m_dir + "saved/saved7"));
+            Buffer.BlockCopy(new uint[] { 0x2000 }, 0, hfile, 12, 4);
+            File.WriteAllBytes(m_dir + "map.bin", hfile);
+            sink.m_saveTo = null;
+            Assert.True(new CAsyncEncodeFileStream(m_dir + "map.bin").Request(sink, 9));
+            Pump(() => sink.m_log.Count == 11);
+            Assert.Equal(small.Length, sink.m_data[10].Length);
+
+            // a failed read still reaches the sink, with no stream
+            CAsyncFileStream rawFail = new CAsyncFileStream(m_dir + "raw.txt");
+            Assert.True(rawFail.Request(sink, 10));
+            rawFail.HandleReadFailed(null, 38, 0, s_text.Length, 10);
+            CAsyncEncodeFileStream encFail = new CAsyncEncodeFileStream(m_dir + "enc.bin");
+            Assert.True(encFail.Request(sink, 11));
+            encFail.HandleReadFailed(null, 38, 0, enc.Length, 11);
+            Assert.Equal(new[] { "request 10", "request 11" }, sink.m_log.Skip(11));
+            Assert.Equal(new byte[][] { null, null }, sink.m_data.Skip(11));
         }
 
         [Fact]
@@ -218,6 +271,18 @@ namespace calrivio.Tests.FileSystem
                 Assert.False(fe.Request("x.txt", sink, 3));
                 Assert.Equal(new[] { s_text, "disk c", "mem m", s_text, "disk c" }, Enumerable.Range(0, 5).Select(sink.Text));
                 Assert.Equal("request 2", sink.m_log[4]);
+
+                // no userdata; then the package cut short on disk: the sink hears of the failure
+                Assert.True(fe.Request("b.txt", sink));
+                Pump(() => sink.m_log.Count == 6);
+                using (FileStream cut = new FileStream(m_dir + "p.mpk", FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+                {
+                    cut.SetLength(0);
+                }
+                Assert.True(fe.Request("a.txt", sink, 4));
+                Pump(() => sink.m_log.Count == 7);
+                Assert.Equal(new[] { "request 0", "request 4" }, sink.m_log.Skip(5));
+                Assert.Equal(new[] { "pkg b", null }, new[] { 5, 6 }.Select(sink.Text));
             }
             finally
             {
@@ -260,6 +325,16 @@ namespace calrivio.Tests.FileSystem
             string saved = m_dir + "saved//h.bin";
             Pump(() => File.Exists(saved) && new FileInfo(saved).Length == hfile.Length);
             Assert.Equal(hfile, File.ReadAllBytes(saved));
+
+            // each request wakes the worker: ten in a row take far less than its 100 ms idle wait each
+            int start = Environment.TickCount;
+            for (int i = 0; i < 10; i++)
+            {
+                dt.AddDecode("r.bin", plain, sink, 5, 6, false, false);
+                Pump(() => sink.m_log.Count == 5 + i);
+            }
+            Assert.True(Environment.TickCount - start < 500, "slow wake");
+            Assert.Equal(s_text, sink.Text(13));
         }
     
         [Fact]
@@ -274,6 +349,28 @@ namespace calrivio.Tests.FileSystem
             Pump(() => new FileInfo(m_dir + "old.txt").Length == 3 && new FileInfo(m_dir + "sub/new.txt").Length == 2);
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(m_dir + "old.txt"));
             Assert.Equal(new byte[] { 4, 5 }, File.ReadAllBytes(m_dir + "sub/new.txt"));
+        }
+
+        [Fact]
+        public void FileStreamSavesOverALongerFileAndReadsLineFeedLines()
+        {
+            TestEnv.Init();
+            File.WriteAllText(m_dir + "lines.txt", "one\ntwo\r\nthree");
+            File.WriteAllText(m_dir + "old.txt", "a much longer old content");
+            CFileStream fs = new CFileStream(m_dir + "lines.txt");
+            Assert.True(fs.Save(m_dir, "old.txt"));
+            Assert.Equal("one\ntwo\r\nthree", File.ReadAllText(m_dir + "old.txt"));
+            Assert.True(fs.Open());
+            List<string> lines = new List<string>();
+            string line;
+            int len = 512;
+            while (fs.ReadString(out line, ref len))
+            {
+                lines.Add(line);
+                len = 512;
+            }
+            fs.Close();
+            Assert.Equal(new[] { "one", "two", "three" }, lines);
         }
     }
 }

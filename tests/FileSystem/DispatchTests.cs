@@ -162,6 +162,34 @@ namespace calrivio.Tests.FileSystem
         }
 
         [Fact]
+        public void QueuesCountNothingAfterClearAndTakeALongBacklog()
+        {
+            TestEnv.Init();
+            CSwappingList<int> list = new CSwappingList<int>();
+            list.Add(1);
+            list.Add(2);
+            list.Clear();
+            Assert.Equal(0, list.Count());
+            list.Add(3);
+            int v;
+            Assert.True(list.Get(out v));
+            Assert.Equal(3, v);
+            Assert.False(list.Get(out v));
+
+            // the backlog warning (over 2048 waiting) fires only 10 s after the host's start
+            while (Api.GetTickCount() <= 10000)
+            {
+                Thread.Sleep(100);
+            }
+            producer_consumer_queue_ex<List<int>> queue = new producer_consumer_queue_ex<List<int>>();
+            for (int i = 0; i < 2050; i++)
+            {
+                Assert.True(queue.push_ex(new List<int>()));
+            }
+            Assert.Equal(2050u, queue.count());
+        }
+
+        [Fact]
         public void DecompressLetsGoOfItsLock()
         {
             TestEnv.Init();

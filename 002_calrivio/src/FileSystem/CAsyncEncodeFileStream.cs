@@ -206,9 +206,9 @@ namespace calrivio.FileSystem
             if (m_stream == null)
                 return false;
 
-            // Saves the whole underlying buffer, so it relies on the buffer length matching the
-            // data length.
-            CMemoryStream mem = new CMemoryStream((m_stream.GetBuffer()));
+            // Saves a copy of the data, which works for every buffer, exposable or not, and holds
+            // exactly Length bytes.
+            CMemoryStream mem = new CMemoryStream((m_stream.ToArray()));
             return mem.Save(Path, newName);
         }
 
@@ -314,11 +314,13 @@ namespace calrivio.FileSystem
             byte[] temp = new byte[length];
             byte[] byte1 = new byte[1];
             int i = 0;
-            // Reads one line. It stops at CR, and swallows an LF that directly follows it. A lone
-            // LF stays in the line. At most length-1 bytes are taken so the terminating zero fits,
-            // and length returns the byte count.
+            // Reads one line. It stops at LF, or at CR and swallows an LF that directly follows it.
+            // At most length-1 bytes are taken so the terminating zero fits, and length returns
+            // the byte count.
             while (Read(byte1, 0, 1) > 0)
             {
+                if (byte1[0] == '\n')
+                    break;
                 if (byte1[0] == '\r')
                 {
                     if (1 == Read(byte1, 0, 1))

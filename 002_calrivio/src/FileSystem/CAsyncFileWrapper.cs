@@ -75,10 +75,16 @@ namespace calrivio.FileSystem
             }
 
             // A single buffer of exactly expect_bytes is filled; a count of zero leaves no buffer
-            // list.
+            // list, so that read completes at once with no data.
             result.PrepareBuffer(expect_bytes);
             result.SetOffsetBytes(pos);
             result.SetUserData(userdata);
+
+            if (expect_bytes == 0)
+            {
+                HandleIoComplete(result);
+                return true;
+            }
 
             return m_pDevice.GetReader().Read(result, this);
         }
@@ -134,7 +140,8 @@ namespace calrivio.FileSystem
                     case EMAsyncIoType.ASYN_IO_READ:
                         {
                             CAsyncIoBuffer[] buflist = result.GetBufferList();
-                            byte[] buf = buflist[0].buf;
+                            // A read of zero bytes has no buffer list and hands over an empty array.
+                            byte[] buf = buflist == null ? new byte[0] : buflist[0].buf;
                             Int32 bytes = result.GetTransferredBytes();
                             UInt64 offset = result.GetOffsetBytes();
                             object userdata = result.GetUserData();
@@ -143,7 +150,7 @@ namespace calrivio.FileSystem
                             // A short read is reissued for the remaining space. For example, with
                             // a buffer of 100, a continue offset of 0 and 40 bytes transferred,
                             // the next read fills bytes 40 to 99.
-                            if (bytes < (Int32)buflist[0].len - continue_read_offset)
+                            if (bytes < buf.Length - continue_read_offset)
                             {
                                 //继续服务
                                 result.SetContinueReadOffset(continue_read_offset + bytes);

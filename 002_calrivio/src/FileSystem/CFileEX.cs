@@ -14,8 +14,9 @@ namespace calrivio.FileSystem
         internal const UInt32 FILEF_CREATEONLY = 0x200;
 
         /// <summary>
-        /// By default the file is read-write, opened or created, with no sharing. Setting both
-        /// share flags leaves only Write, because the second flag replaces the first.
+        /// By default the file is read-write, opened or created, with no sharing; CREATEONLY empties
+        /// an existing file. Setting both share flags leaves only Write, because the second flag
+        /// replaces the first.
         /// </summary>
         public static FileStream Open(string path, UInt32 flags)
         {
@@ -44,7 +45,7 @@ namespace calrivio.FileSystem
             if ((flags & FILEF_OPENONLY) == FILEF_OPENONLY)
                 mode = FileMode.Open;
             else if ((flags & FILEF_CREATEONLY) == FILEF_CREATEONLY)
-                mode = FileMode.OpenOrCreate;
+                mode = FileMode.Create;
 
 
             FileStream fileStreram = null;

@@ -310,10 +310,12 @@ namespace calrivio.FileSystem
             byte[] temp = new byte[length];
             byte[] byte1 = new byte[1];
             int i = 0;
-            // Line reader: CR or CRLF ends a line, and at most length-1 bytes are stored before
-            // the terminating zero.
+            // Line reader: LF, CR or CRLF ends a line, and at most length-1 bytes are stored
+            // before the terminating zero.
             while (Read(byte1, 0, 1) > 0)
             {
+                if (byte1[0] == '\n')
+                    break;
                 if (byte1[0] == '\r')
                 {
                     if (1 == Read(byte1, 0, 1))

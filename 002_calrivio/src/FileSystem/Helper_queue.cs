@@ -134,9 +134,14 @@ namespace calrivio.FileSystem
         {
             if (acquire_write_permission())
             {
-                push(data);
-
-                release_write_permission();
+                try
+                {
+                    push(data);
+                }
+                finally
+                {
+                    release_write_permission();
+                }
                 return true;
             }
             else

@@ -123,6 +123,7 @@ namespace calrivio.FileSystem
         {
             m_backList.Clear();
             m_frontList.Clear();
+            m_nCount = 0;
         }
 
         private void Swap()
