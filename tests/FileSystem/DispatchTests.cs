@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using calrivio.FileSystem;
 using Xunit;
@@ -177,10 +178,7 @@ namespace calrivio.Tests.FileSystem
             Assert.False(list.Get(out v));
 
             // the backlog warning (over 2048 waiting) fires only 10 s after the host's start
-            while (Api.GetTickCount() <= 10000)
-            {
-                Thread.Sleep(100);
-            }
+            typeof(Api).GetField("m_startDataTimeTick", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.Now.Ticks - 11 * TimeSpan.TicksPerSecond);
             producer_consumer_queue_ex<List<int>> queue = new producer_consumer_queue_ex<List<int>>();
             for (int i = 0; i < 2050; i++)
             {
