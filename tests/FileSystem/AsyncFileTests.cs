@@ -360,17 +360,20 @@ namespace calrivio.Tests.FileSystem
             CFileStream fs = new CFileStream(m_dir + "lines.txt");
             Assert.True(fs.Save(m_dir, "old.txt"));
             Assert.Equal("one\ntwo\r\nthree", File.ReadAllText(m_dir + "old.txt"));
-            Assert.True(fs.Open());
-            List<string> lines = new List<string>();
-            string line;
-            int len = 512;
-            while (fs.ReadString(out line, ref len))
+            foreach (CStream s in new CStream[] { fs, new CMemoryStream(File.ReadAllBytes(m_dir + "lines.txt")) })
             {
-                lines.Add(line);
-                len = 512;
+                Assert.True(s.Open());
+                List<string> lines = new List<string>();
+                string line;
+                int len = 512;
+                while (s.ReadString(out line, ref len))
+                {
+                    lines.Add(line);
+                    len = 512;
+                }
+                s.Close();
+                Assert.Equal(new[] { "one", "two", "three" }, lines);
             }
-            fs.Close();
-            Assert.Equal(new[] { "one", "two", "three" }, lines);
         }
     }
 }

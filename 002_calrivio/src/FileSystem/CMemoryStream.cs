@@ -232,10 +232,12 @@ namespace calrivio.FileSystem
             byte[] temp = new byte[length];
             byte[] byte1 = new byte[1];
             int i = 0;
-            // Line reader: CR or CRLF ends a line, and at most length-1 bytes are stored before
-            // the terminating zero. Nothing is null-checked, so it throws once Close has run.
+            // Line reader: LF, CR or CRLF ends a line, and at most length-1 bytes are stored
+            // before the terminating zero. Nothing is null-checked, so it throws once Close has run.
             while (Read(byte1, 0, 1) > 0)
             {
+                if (byte1[0] == '\n')
+                    break;
                 if (byte1[0] == '\r')
                 {
                     if (1 == Read(byte1, 0, 1))
