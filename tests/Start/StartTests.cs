@@ -87,6 +87,31 @@ namespace calrivio.Tests.Start
         }
 
         [Fact]
+        public void ANewerShippedSchemeRestartsOnceAndTheNextStartUpdates()
+        {
+            using (UpdateHost host = new UpdateHost())
+            {
+                File.WriteAllText(UpdateHost.Base + "UpdateScheme.xml", host.Scheme(2));
+                File.WriteAllText(WorkingCopy, host.Scheme(1));
+                host.Publish(3, Patch(3, "b.txt"));
+                host.Start();
+                string szRestart = "1,26," + EMMessageType.EMMessageType_MessageBox_ReStart;
+                Assert.True(host.Pump(() => host.Events.Contains(szRestart)));
+                Assert.False(host.Requested("version_list.xml"));
+
+                // the player restarts: an ordinary start from the shipped scheme
+                ((calrivio.DownloadEngine.CDownloadEngine)host.Engine.GetDownloadEngine()).Release();
+                host.Engine.Release();
+                host.Events.Clear();
+                host.Start();
+                Assert.True(host.RunToEnd());
+                Assert.True(host.Engine.IsUpdateOK(), host.Engine.GetLastErrorMsg());
+                Assert.DoesNotContain(szRestart, host.Events);
+                Assert.Contains("<local_version ver=\"3\"", File.ReadAllText(WorkingCopy));
+            }
+        }
+
+        [Fact]
         public void Job4_MissingPackageEndsWithTheDownloadError()
         {
             using (UpdateHost host = new UpdateHost())
@@ -101,6 +126,50 @@ namespace calrivio.Tests.Start
                 Assert.NotEqual(C_ERROR_CODE._NO_ERROR, host.Engine.GetLastError());
                 Assert.StartsWith(string.Format(UpdateDef.UPDATE_MSG_DOWNLOAD_ERROR, ""), host.Engine.GetLastErrorMsg());
                 Assert.Contains("1,26," + EMMessageType.MBT_YESNO, host.Events);
+            }
+        }
+
+        [Fact]
+        public void ADownloadFailingWhenThereIsNoRemoteVersionEndsWithTheDownloadError()
+        {
+            using (UpdateHost host = new UpdateHost())
+            {
+                host.Schemes(1);
+                host.Publish(2, Patch(2, "a.txt"));
+                host.Files.Remove("2.mpk");
+                host.GatePath = "2.mpk";
+                host.Start();
+                Assert.True(host.Pump(() => host.Requested("2.mpk")));
+                host.Engine.SetRemoteVersion(null);
+                host.Gate.Set();
+                Assert.True(host.RunToEnd());
+                Assert.StartsWith(string.Format(UpdateDef.UPDATE_MSG_DOWNLOAD_ERROR, ""), host.Engine.GetLastErrorMsg());
+            }
+        }
+
+        [Fact]
+        public void AVersionWithATorrentEndsWithAnError()
+        {
+            using (UpdateHost host = new UpdateHost())
+            {
+                host.Schemes(1);
+                host.Publish(2, Patch(2, "a.txt"), "torrent=\"2.torrent\"");
+                host.Start();
+                Assert.True(host.RunToEnd());
+                Assert.Equal(UpdateDef.UPDATE_MSG_FAILED, host.Engine.GetLastErrorMsg());
+                Assert.False(host.Requested("2.mpk"));
+            }
+            // the same after the size prompt is confirmed
+            using (UpdateHost host = new UpdateHost("ReleaseVer=1\n"))
+            {
+                host.Schemes(1);
+                host.Publish(2, Patch(2, "a.txt"), "torrent=\"2.torrent\"");
+                host.Start();
+                Assert.True(host.Pump(() => host.Engine.GetCurrentFlow() is UpdateFlow_CheckConfirm));
+                host.Engine.SetCheckConfirmFlag();
+                Assert.True(host.RunToEnd());
+                Assert.Equal(UpdateDef.UPDATE_MSG_FAILED, host.Engine.GetLastErrorMsg());
+                Assert.False(host.Requested("2.mpk"));
             }
         }
 
@@ -308,19 +377,20 @@ namespace calrivio.Tests.Start
         }
 
         [Fact]
-        public void RunInTheCallbackListWaitsAndLaterFlowsStillRun()
+        public void RunInTheCallbackListGoesOnWithTheCommandsAfterItAndLaterFlowsStillRun()
         {
             using (UpdateHost host = new UpdateHost())
             {
-                File.WriteAllText(UpdateHost.Base + "UpdateScheme.xml", host.Scheme(2, "version_list.xml", "run Game.exe"));
-                File.WriteAllText(WorkingCopy, host.Scheme(2, "version_list.xml", "run Game.exe"));
+                // callbacks: run Game.exe, then setvar %CALLBACK_RAN% yes
+                string szScheme = host.Scheme(2).Replace("<callback ", "<callback command=\"run Game.exe\"/><callback ");
+                File.WriteAllText(UpdateHost.Base + "UpdateScheme.xml", szScheme);
+                File.WriteAllText(WorkingCopy, szScheme);
                 host.Publish(2, Patch(2, "a.txt"));
                 host.Start();
-                Assert.True(host.Pump(() => host.Engine.GetCurrentFlow() is UpdateFlow_Callback));
-                host.Pump(() => false, 1000);
-                Assert.False(host.Engine.IsUpdateOK());
+                Assert.True(host.RunToEnd());
+                Assert.True(host.Engine.IsUpdateOK(), host.Engine.GetLastErrorMsg());
+                Assert.Equal("yes", Var("%CALLBACK_RAN%"));
 
-                // the next flow releases the waiting callback flow
                 bool bCalled = false;
                 host.Engine.CheckNewVersion(() => bCalled = true);
                 Assert.True(host.Pump(() => bCalled));

@@ -6,18 +6,18 @@ namespace calrivio.Tests.UpdateEngine
 {
     public class SetupTests
     {
-        // an execute flow whose list installs a patch package (plain files and an inner data.mpk merged into
-        // the local one, or written over localData), then goes on through an exec to a setvar
-        private static void Install(CommandEngineScope scope, string localData)
+        // an execute flow whose list installs a patch package (plain files and an inner package, inner, merged
+        // into the local one, or written over localData, kept as localName), then goes on through an exec to a setvar
+        private static void Install(CommandEngineScope scope, string localData, string localName = "data.mpk", string inner = "data.mpk")
         {
             string dir = scope.m_dir;
             Directory.CreateDirectory(dir + "/game");
             if (localData == null)
                 scope.Package("game/data.mpk", "old", "old", "keep", "old");
             else
-                File.WriteAllText(dir + "/game/data.mpk", localData);
+                File.WriteAllText(dir + "/game/" + localName, localData);
             Directory.CreateDirectory(dir + "/patch/sub");
-            File.Move(scope.Package("data.mpk", "keep", "new", "added", "added"), dir + "/patch/data.mpk");
+            File.Move(scope.Package(inner, "keep", "new", "added", "added"), dir + "/patch/" + inner);
             File.WriteAllText(dir + "/patch/readme", "r");
             File.WriteAllText(dir + "/patch/sub/conf", "c");
             CommandEngineScope.PackDir(dir + "/patch", dir + "/patch.mpk");
@@ -74,6 +74,34 @@ namespace calrivio.Tests.UpdateEngine
             Assert.Contains(scope.m_dir + "/game/data.mpk", scope.m_engine.GetLastErrorMsg());
             Assert.Equal("no", Done());
             Assert.Equal(1, Singleton<UpdateScheme>.Instance.GetUpdateSchemeVer(false));
+        }
+
+        [Fact]
+        public void ASyncMarkerWhereAPatchPackageGoesEndsTheInstallWithItsError()
+        {
+            using CommandEngineScope scope = new CommandEngineScope();
+            Install(scope, "", "data.nm!", "data_patch.mpk");
+            CommandEngineScope.Pump(() => scope.m_engine.GetLastError() != 0);
+            for (int i = 0; i < 20; i++)
+            {
+                CoroutineManager.Instance.Update();
+            }
+            Assert.Contains("[" + scope.m_dir + "/game/data_patch.mpk]", scope.m_engine.GetLastErrorMsg());
+            Assert.False(File.Exists(scope.m_dir + "/game/data_patch.mpk"));
+            Assert.Equal("no", Done());
+
+            // the same check over the application base
+            string marker = calrivio.Api.GetWorkDir() + "/ue7.nm!";
+            Assert.False(new SetupMPK().has_nm_file());
+            File.WriteAllText(marker, "");
+            try
+            {
+                Assert.True(new SetupMPK().has_nm_file());
+            }
+            finally
+            {
+                File.Delete(marker);
+            }
         }
     }
 }

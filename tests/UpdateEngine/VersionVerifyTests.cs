@@ -98,5 +98,12 @@ namespace calrivio.Tests.UpdateEngine
             verify.VerifyVersion(8, file, local);
             Assert.Equal(new[] { "match 7", "failed 8 " + file }, local.m_calls);
         }
+
+        [Fact]
+        public void GetFileVersionAnswersTheVersionOfAFile()
+        {
+            string path = typeof(CVersionVerify).Assembly.Location;
+            Assert.Equal(System.Diagnostics.FileVersionInfo.GetVersionInfo(path).FileVersion, ((CVersionVerify)CVersionVerify.CreateVersionVerify()).GetFileVersion(path));
+        }
     }
 }

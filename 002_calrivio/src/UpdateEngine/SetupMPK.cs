@@ -91,7 +91,8 @@ namespace calrivio.UpdateEngine
             string dir = Api.GetWorkDir();
             bool bRet = false;
 
-            CPath.BrowseDirectoryEx(dir, "", new DirFileProc(this.dirFileProc), bRet, 1, false, false);
+            // The browse stops (answers false) at a marker file; bRet is passed by value and stays as is.
+            bRet = Directory.Exists(dir) && !CPath.BrowseDirectoryEx(dir, "", new DirFileProc(this.dirFileProc), bRet, 1, false, false);
 
             return bRet;
         }
@@ -101,7 +102,7 @@ namespace calrivio.UpdateEngine
         {
             bool bRet = false;
 
-            CPath.BrowseDirectoryEx(patch_dir, "", new DirFileProc(this.dirFileProc), bRet, 1, false, false);
+            bRet = Directory.Exists(patch_dir) && !CPath.BrowseDirectoryEx(patch_dir, "", new DirFileProc(this.dirFileProc), bRet, 1, false, false);
 
             return bRet;
         }
@@ -124,7 +125,7 @@ namespace calrivio.UpdateEngine
                 // written and the install fails.
                 if (patch_is_nm_status(patch_dir.str))
                 {
-                    msg = string.Format(Api._GT("系统检测到网吧同步过程还未结束，此时不能进行更新操作，请稍等再试，或找网吧管理员进行更新！[{1}]"), target_file);
+                    msg = string.Format(Api._GT("系统检测到网吧同步过程还未结束，此时不能进行更新操作，请稍等再试，或找网吧管理员进行更新！[{0}]"), target_file);
                     Help_Update.GetUpdateEngine().OutputErrorMsg(msg, 1);
                     Help_Update.ErrorLn("CheckMPK failed:" + target_file);
 

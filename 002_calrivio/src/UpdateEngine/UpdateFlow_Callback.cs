@@ -57,7 +57,8 @@ namespace calrivio.UpdateEngine
                 return;
             }
 
-            for (Int32 i = 0; i < pInfo.strExecuteList.Count; ++i)
+            // A list resumed after a Run command goes on from the command after it.
+            for (Int32 i = m_nCallIndex; i < pInfo.strExecuteList.Count; ++i)
             {
                 string szLine = pInfo.strExecuteList[i];
                 ICommand pCommand = CommandFactory.GetCommandFactory().CreateCommand(szLine);
@@ -76,12 +77,14 @@ namespace calrivio.UpdateEngine
                     Help_Update.GetUpdateEngine().OutputErrorMsg(status, C_ERROR_CODE._DEFAULT_ERROR);
                     return;
                 }
-                // A Run command ends the list here and keeps the process handle. NextFlow is not
-                // called, so the queue waits.
+                // A Run command hands the rest of the list to the wait thread, which goes on with
+                // the command after it and then calls NextFlow.
                 if (pCommand.GetCommandName() == UpdateDef.COMMAND_RUN)
                 {
+                    m_nCallIndex = i + 1;
                     m_hWaitProcess = ((Command_Run)pCommand).GetProcessHandle();
                     m_hWaitThread = new Thread(new ParameterizedThreadStart(CallbackThreadProc));
+                    m_hWaitThread.Start(this);
                     return;
                 }
             }
@@ -90,8 +93,8 @@ namespace calrivio.UpdateEngine
         }
 
         /// <summary>
-        /// Drops the wait thread if one was created; it is never started, so there is nothing to
-        /// abort.
+        /// Drops the wait thread if one was created; it ends by itself with the list, so it is not
+        /// aborted.
         /// </summary>
         public void Release()
         {

@@ -37,6 +37,8 @@ namespace calrivio.UpdateEngine
             if (null == pRemoteVer)
             {
                 Help_Update.ErrorLn("UpdateFlow_CheckConfirm :OnTimer pRemoteVer==null");
+                Help_Update.GetUpdateEngine().OutputErrorMsg(UpdateDef.UPDATE_MSG_FAILED, C_ERROR_CODE._DEFAULT_ERROR);
+                return;
             }
             if (!CheckPartnerInfo(pRemoteVer))
             {
@@ -54,6 +56,8 @@ namespace calrivio.UpdateEngine
                 Help_Update.GetUpdateEngine().NextFlow();
                 return;
             }
+            // A torrent cannot be downloaded here: the update fails instead of waiting.
+            Help_Update.GetUpdateEngine().OutputErrorMsg(UpdateDef.UPDATE_MSG_FAILED, C_ERROR_CODE._DEFAULT_ERROR);
         }
         public bool GetFlag(EMUpateFlowFlag flag)
         {

@@ -76,6 +76,11 @@ namespace calrivio.UpdateEngine
                             Help_Update.GetUpdateEngine().AddFlow(new UpdateFlow_Download(m_nProject));
                             Help_Update.GetUpdateEngine().NextFlow();
                         }
+                        else
+                        {
+                            // A torrent cannot be downloaded here: the update fails instead of waiting.
+                            return false;
+                        }
                     }
                 }
                 
@@ -99,6 +104,7 @@ namespace calrivio.UpdateEngine
             if (null == pRemoteVer)
             {
                 Help_Update.ErrorLn("UpdateFlow_CheckNew CheckVersion pRemoteVer==null");
+                return false;
             }
             pRemoteVer.nVersion = 0;
             Help_Update.GetUpdateEngine().SetLastestVersion(0);

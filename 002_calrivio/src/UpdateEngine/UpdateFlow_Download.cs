@@ -44,6 +44,7 @@ namespace calrivio.UpdateEngine
             if (null == pRemoteVer)
             {
                 Help_Update.ErrorLn("UpdateFlow_Download Run pRemoteVer==null");
+                return false;
             }
             int nVersion = pRemoteVer.nVersion;
 
@@ -122,7 +123,10 @@ namespace calrivio.UpdateEngine
             }
             else
             {
+                // No task could be made (a torrent, which no engine here downloads, or a URL that
+                // is not http): the download fails here instead of polling nothing.
                 kill_process("yzonline_update.exe");
+                return false;
             }
             for (int i = 0; i < pRemoteVer.strHttpResources.Count; i++)
             {
@@ -226,7 +230,7 @@ namespace calrivio.UpdateEngine
                             {
                                 Help_Update.ErrorLn("UpdateFlow_Execute OnTimer pRemoteVer==null");
                             }
-                            int nVersion = pRemoteVer.nVersion;
+                            int nVersion = null == pRemoteVer ? 0 : pRemoteVer.nVersion;
 
                             string strMsg = string.Format(UpdateDef.UPDATE_MSG_DOWNLOAD_ERROR, Api._GT("\\n请检查网络连接是否正常点击确认重试"));
                             Help_Update.GetUpdateEngine().OutputErrorMsg(string.Format(UpdateDef.UPDATE_MSG_DOWNLOAD_ERROR, Api._GT(",请检查网络连接是否正常点击确认重试")), 1);

@@ -42,6 +42,8 @@ namespace calrivio.UpdateEngine
             if (null == pRemoteVer)
             {
                 Help_Update.ErrorLn("UpdateFlow_Execute OnEvent pRemoteVer==null");
+                Help_Update.GetUpdateEngine().OutputErrorMsg(string.Format(UpdateDef.UPDATE_MSG_EXECUTE_ERROR, Api._GT("数据丢失")), 1);
+                return;
             }
             if (pRemoteVer.bPartnerJump)
             {

@@ -91,9 +91,10 @@ namespace calrivio.UpdateEngine
             InitAssetDatas();
             Singleton<ResourceConfigManager>.Instance.InitMpk();
 
-            // Runs when the flag passed in is false: stale dlls, config files and block configs
-            // are removed and the player is asked to restart, so the update check below is
-            // skipped.
+            // Runs when the flag passed in is false (the shipped scheme is newer than the working
+            // copy): stale dlls, config files and block configs are removed, the working copy is
+            // replaced by the shipped scheme so the next start is an ordinary one, and the player
+            // is asked to restart, so the update check below is skipped.
             if (!m_bIsFristInstall)
             {
                 // Set to 0 before the deletes and the restart.
@@ -102,6 +103,10 @@ namespace calrivio.UpdateEngine
                 DeleteDll();
                 DeleteConfigDatas();
                 DeleteBlockConfig();
+                string szShipped, szWorking;
+                GetAssetBundlePath(UpdateDef.UPDATE_SCHEME_FILE + ".xml", out szShipped);
+                GetAssetBundlePath(Singleton<UpdateScheme>.Instance.GetRootDir() + UpdateDef.UPDATE_SCHEME_FILE + ".xml", out szWorking);
+                File.Copy(szShipped, szWorking, true);
                 DoReStart();
                 yield break;
             }

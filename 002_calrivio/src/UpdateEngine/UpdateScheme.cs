@@ -672,7 +672,8 @@ namespace calrivio.UpdateEngine
                 return "";
             }
 
-            if (nVerInfoSize <= 0 || nVerInfoSize >= s_szVersionInfo.Length)
+            // FileVersionInfo reads the version info whole; there is no buffer whose size limits it.
+            if (nVerInfoSize <= 0)
             {
                 return "";
             }
