@@ -16,7 +16,7 @@ namespace calrivio
         private const int BUFFER_SIZE = 128 * 1024;
 
         private const int REQUESTTIMEOUT = 20000;
-        private const int REQUESTINTERVA = 1000;
+        private const int REQUESTINTERVAL = 1000;
 
 
         /// <summary>
@@ -75,7 +75,7 @@ namespace calrivio
             // The first tick fires at once (due time 0), then once a second. With 20000 ms and
             // 1000 ms, the 21st tick raises OnError(6). That is about 20 s after start with no
             // data, or about 21 s after the last chunk.
-            m_Timer = new Timer(CheckTimeOut, null,0, REQUESTINTERVA);
+            m_Timer = new Timer(CheckTimeOut, null,0, REQUESTINTERVAL);
             IAsyncResult result = request.BeginGetResponse(AsyncCallback, request);
             if (result == null)
             {
@@ -213,7 +213,7 @@ namespace calrivio
         private void CheckTimeOut(object state)
         {
             m_nTimeoutCount++;
-            if (m_nTimeoutCount * REQUESTINTERVA > REQUESTTIMEOUT)
+            if (m_nTimeoutCount * REQUESTINTERVAL > REQUESTTIMEOUT)
             {
                 m_Timer.Dispose();
                 // Read once: the read thread may release the handler at the same moment.

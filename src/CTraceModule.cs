@@ -74,7 +74,7 @@ namespace calrivio
         {
             // At most one socket listener exists at a time; the previous one is removed and closed
             // first.
-            RemoveocketTraceListener();
+            RemoveSocketTraceListener();
             m_socketTraceListener = new SocketTraceListener(ip, nPort);
             if (!m_socketTraceListener.create(EMTraceLevel.Info))
             {
@@ -86,7 +86,7 @@ namespace calrivio
             }
         }
 
-        public void RemoveocketTraceListener()
+        public void RemoveSocketTraceListener()
         {
             if (null == m_socketTraceListener)
                 return;

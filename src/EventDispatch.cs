@@ -67,7 +67,7 @@ namespace calrivio
         }
 
         /// <summary>Unregister all event handlers of an event. </summary>
-        public void ClearEventListenesr(uint eventID, uint? subID = null)
+        public void ClearEventListeners(uint eventID, uint? subID = null)
         {
             var key = GenerateEventKey(eventID, subID);
             mHandlers.Remove(key);

@@ -2,7 +2,7 @@ namespace calrivio
 {
     public class GameFastEvent
     {
-        public enum EMEventLisenler
+        public enum EMEventListener
         {
             UI = 0,
             Lua = 1,
@@ -15,21 +15,21 @@ namespace calrivio
 
         public GameFastEvent()
         {
-            m_Eventlistener = new IGameFastEventlistener[(int) EMEventLisenler.Max];
+            m_Eventlistener = new IGameFastEventlistener[(int) EMEventListener.Max];
         }
 
         ~GameFastEvent()
         {
         }
 
-        public void Set(EMEventLisenler nType, IGameFastEventlistener user)
+        public void Set(EMEventListener nType, IGameFastEventlistener user)
         {
             m_Eventlistener[(int) nType] = user;
         }
 
         public void FireFastEvent(uint dwEventID, object pContext = null, uint dwNum1 = 0, uint dwNum2 = 0, uint dwNum3 = 0)
         {
-            for (var i = 0; i < (int) EMEventLisenler.Max; i++)
+            for (var i = 0; i < (int) EMEventListener.Max; i++)
             {
                 IGameFastEventlistener user = m_Eventlistener[i];
                 if (user == null)

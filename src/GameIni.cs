@@ -10,7 +10,7 @@ namespace calrivio
     public class GameIni
     {
         // 应用的标识（原先由宿主程序给出）
-        public static string ApplicationIdentier = "calrivio";
+        public static string ApplicationIdentifier = "calrivio";
 
         private string m_szPath;
         private Dictionary<string, string> m_dicValue = new Dictionary<string, string>();

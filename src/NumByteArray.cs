@@ -9,7 +9,7 @@ namespace calrivio
         {
             get
             {
-                return m_l;
+                return m_nLength;
             }
         }
 
@@ -17,66 +17,66 @@ namespace calrivio
         {
             get
             {
-                return m_r;
+                return m_data;
             }
         }
 
-        private byte[] m_r = new byte[10];
-        private int m_l = 0;
+        private byte[] m_data = new byte[10];
+        private int m_nLength = 0;
         #endregion
 
         #region Interface Function Area
         public void SetData(short value)
         {
-            m_l = 2;
+            m_nLength = 2;
 
-            for (int i = 0; i < m_l; i++)
+            for (int i = 0; i < m_nLength; i++)
             {
-                m_r[i] = (byte)(value >> (i * 8));
+                m_data[i] = (byte)(value >> (i * 8));
             }
         }
 
         public void SetData(int value)
         {
-            m_l = 4;
+            m_nLength = 4;
 
-            for (int i = 0; i < m_l; i++)
+            for (int i = 0; i < m_nLength; i++)
             {
-                m_r[i] = (byte)(value >> (i * 8));
+                m_data[i] = (byte)(value >> (i * 8));
             }
         }
 
         public void SetData(long value)
         {
-            m_l = 8;
+            m_nLength = 8;
 
-            for (int i = 0; i < m_l; i++)
+            for (int i = 0; i < m_nLength; i++)
             {
-                m_r[i] = (byte)(value >> (i * 8));
+                m_data[i] = (byte)(value >> (i * 8));
             }
         }
 
         public unsafe void SetData(float value)
         {
-            m_l = 4;
+            m_nLength = 4;
 
             byte* pValue = (byte*)(&value);
 
-            for (int i = 0; i < m_l; i++)
+            for (int i = 0; i < m_nLength; i++)
             {
-                m_r[i] = pValue[i];
+                m_data[i] = pValue[i];
             }
         }
 
         public unsafe void SetData(double value)
         {
-            m_l = 8;
+            m_nLength = 8;
 
             byte* pValue = (byte*)(&value);
 
-            for (int i = 0; i < m_l; i++)
+            for (int i = 0; i < m_nLength; i++)
             {
-                m_r[i] = pValue[i];
+                m_data[i] = pValue[i];
             }
         }
 

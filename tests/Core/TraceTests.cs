@@ -64,7 +64,7 @@ namespace calrivio.Tests.Core
                 Assert.Equal((byte)EMTraceLevel.Info, head[2]);
                 Assert.EndsWith(" to collector", Encoding.UTF8.GetString(text));
             }
-            module.RemoveocketTraceListener();
+            module.RemoveSocketTraceListener();
             module.Release();
 
             // A message traced after Close is dropped.

@@ -132,7 +132,7 @@ namespace calrivio.Tests.Net
             dispatch.GenerateEvent(5, new Args { m_value = 3 }, 4);
             dispatch.UnRegEventHandler(5, onSub, 3);
             dispatch.GenerateEvent(5, new Args { m_value = 4 }, 3);
-            dispatch.ClearEventListenesr(5);
+            dispatch.ClearEventListeners(5);
             dispatch.GenerateEvent(5, new Args { m_value = 5 });
             Assert.Equal(new[] { "sub 1", "all 1", "all 2", "all 3", "all 4" }, log);
 
@@ -163,9 +163,9 @@ namespace calrivio.Tests.Net
         {
             TestEnv.Init();
             FastListener lua = new FastListener();
-            GameFastEvent.Instance.Set(GameFastEvent.EMEventLisenler.Lua, lua);
+            GameFastEvent.Instance.Set(GameFastEvent.EMEventListener.Lua, lua);
             GameFastEvent.Instance.FireFastEvent(7, "ctx", 1, 2, 3);
-            GameFastEvent.Instance.Set(GameFastEvent.EMEventLisenler.Lua, null);
+            GameFastEvent.Instance.Set(GameFastEvent.EMEventListener.Lua, null);
             GameFastEvent.Instance.FireFastEvent(8);
             Assert.Equal(new[] { "7 ctx 123" }, lua.m_log);
         }

@@ -292,7 +292,7 @@ namespace calrivio.UpdateEngine
                 string szDataFileName = string.Empty;
                 // This is a relative path, so it depends on the working directory; a missing file
                 // is skipped.
-                szDataFileName = string.Format("{0}/{1}/files/{2}.dll", "data/data", GameIni.ApplicationIdentier, ResourceConfigManager.m_RequiredDllNames[i]);
+                szDataFileName = string.Format("{0}/{1}/files/{2}.dll", "data/data", GameIni.ApplicationIdentifier, ResourceConfigManager.m_RequiredDllNames[i]);
 
                 if (File.Exists(szDataFileName))
                 {
