@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.IO;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using cPath = calrivio.CPath;
 
 namespace calrivio
 {
@@ -128,8 +126,8 @@ namespace calrivio
 
         /// <summary>
         /// Must run before StringToNumber, StringToString or anything that calls them, since
-        /// gSbInt, gSbString and gStrInt stay null until then. It also resets the origin that
-        /// GetTickCount measures from.
+        /// gSbInt and gSbString stay null until then. It also resets the origin that GetTickCount
+        /// measures from.
         /// </summary>
         public static void Init()
         {
@@ -381,7 +379,7 @@ namespace calrivio
             if (string.IsNullOrEmpty(szFileName))
                 return null;
 
-            string strPath = cPath.GetXmlFile(szFileName);
+            string strPath = CPath.GetXmlFile(szFileName);
             if (string.IsNullOrEmpty(strPath))
                 return null;
 
@@ -418,14 +416,14 @@ namespace calrivio
             }
 
             // Existence is checked on szPath plus ".xml", but the file parsed is the one
-            // cPath.GetXmlFileByPath resolves.
+            // CPath.GetXmlFileByPath resolves.
             if (!System.IO.File.Exists(szPath + ".xml"))
             {
                 TRACE.ErrorLn("GetXmlReaderByPath Non-Existent :" + szPath);
                 return null;
             }
 
-            string strPath = cPath.GetXmlFileByPath(szPath);
+            string strPath = CPath.GetXmlFileByPath(szPath);
             if (string.IsNullOrEmpty(strPath))
             {
                 return null;
@@ -498,7 +496,7 @@ namespace calrivio
 
         public static int GetCurUtcTimeSec(double hours)
         {
-            TimeSpan curSpan = DateTime.UtcNow.AddHours(CDateTime.nServerTimeZone) - DateTime.Parse("1970-01-01");
+            TimeSpan curSpan = DateTime.UtcNow.AddHours(CDateTime.nServerTimeZone) - CDateTime.DateTime1970;
             int curSec = (int)curSpan.TotalSeconds;
             return curSec;
         }
@@ -511,7 +509,7 @@ namespace calrivio
         public static uint ConvertCurZoneTimeToUtcTimeSec(DateTime CurZoneTime)
         {
             double seconds_diff = CDateTime.nServerTimeZone * 60 * 60;
-            uint time_uint = Convert.ToUInt32((CurZoneTime - DateTime.Parse("1970-01-01")).TotalSeconds - seconds_diff);
+            uint time_uint = Convert.ToUInt32((CurZoneTime - CDateTime.DateTime1970).TotalSeconds - seconds_diff);
             return time_uint;
         }
 
@@ -617,7 +615,6 @@ namespace calrivio
             return days;
         }
         static private StringBuilder gSbInt = null;
-        static private string gStrInt = null;
         static private StringBuilder gSbString = null;
         private const char BlankSpace = ' ';
         [Obsolete("use StringToString instead")]
