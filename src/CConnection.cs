@@ -43,7 +43,7 @@ namespace calrivio
             m_pEventHandler = null;
             m_pManager = null;
 
-            m_RecvData = new byte[65536];
+            m_RecvData = new byte[SimplePacker.MAX_NET_BUFFER];
             m_nDataCurLen = 0;
 
             m_nManagerID = -1;

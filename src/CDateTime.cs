@@ -67,10 +67,9 @@ namespace calrivio
 
         public static DateTime ConvertUtcTimeSecToCurZoneTime(UInt32 UtcTimeSec)
         {
-            double OffTime = nServerTimeZone;
             DateTime dt = DateTime1970;
             dt = dt.AddSeconds(UtcTimeSec);
-            return dt.AddHours(OffTime);
+            return dt.AddHours(nServerTimeZone);
         }
 
         public static DateTime ConvertCurZoneTimeToServerZoneTime(DateTime curZoneTime)

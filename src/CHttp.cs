@@ -18,7 +18,7 @@ namespace calrivio
         /// </summary>
         public bool Request(EMHTTP_METHOD requestType,string  szUrl, HTTP_Response_Handler pHandler)
         {
-            if ((int)requestType < (int)(EMHTTP_METHOD.EMHTTP_METHOD_WWW) ||(int)requestType >= (int)(EMHTTP_METHOD.EMHTTP_METHOD_MAX))
+            if (requestType < EMHTTP_METHOD.EMHTTP_METHOD_WWW || requestType >= EMHTTP_METHOD.EMHTTP_METHOD_MAX)
             {
                 TRACE.ErrorLn("CHttp Request failed! UnKnow requestType.");
                 return false;

@@ -22,7 +22,7 @@ namespace calrivio
         {
             get
             {
-                object[] arr = new object[(dict.Count)];
+                object[] arr = new object[dict.Count];
                 dict.CopyTo(arr, 0);
                 return arr;
             }

@@ -11,11 +11,11 @@ namespace calrivio
         {
             get
             {
-                if (EnumEqualityComparer<TEnum>.defaultComparer == null)
+                if (defaultComparer == null)
                 {
-                    EnumEqualityComparer<TEnum>.defaultComparer = new EnumEqualityComparer<TEnum>();
+                    defaultComparer = new EnumEqualityComparer<TEnum>();
                 }
-                return EnumEqualityComparer<TEnum>.defaultComparer;
+                return defaultComparer;
             }
         }
 

@@ -67,7 +67,7 @@ namespace calrivio
                         MiniLZO.Decompress(recvData, 2, nLen, m_DecompressData, ref nDataLen);
 
                         byte[] packbyte = new byte[nDataLen];
-                        Array.Copy(m_DecompressData, 0, packbyte, 0, (long)nDataLen);
+                        Array.Copy(m_DecompressData, 0, packbyte, 0, nDataLen);
                         PushRecvData(packbyte, infoList);
                     }
                 }
@@ -96,7 +96,7 @@ namespace calrivio
                         MiniLZO.Decompress(m_CopyData, nOffset + 2, nLen, m_DecompressData, ref nDataLen);
 
                         byte[] packbyte = new byte[nDataLen];
-                        Array.Copy(m_DecompressData, 0, packbyte, 0, (long)(nDataLen));
+                        Array.Copy(m_DecompressData, 0, packbyte, 0, nDataLen);
                         PushRecvData(packbyte, infoList);
                     }
                 }

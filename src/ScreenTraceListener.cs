@@ -21,8 +21,7 @@ namespace calrivio
         /// </summary>
         public override void onTrace(DateTime time, string msg, EMTraceLevel level)
         {
-            string content = msg;
-            PushMsg(content);
+            PushMsg(msg);
         }
 
         public void PushMsg(params object[] objs)

@@ -124,8 +124,7 @@ namespace calrivio
             mem.SetLength(0);
             mem.Seek(0, SeekOrigin.Begin);
             mem.Write(temp, 0, temp.Length);           //写入网络消息包的头信息
-            byte level2 = (byte)level;
-            mem.WriteByte(level2);                 //写入trace类型
+            mem.WriteByte((byte)level);                 //写入trace类型
 
             mem.Write(data, 0, length);        //写入网络消息包,data字节数组为字符串
 

@@ -71,7 +71,7 @@ namespace calrivio
         {
             ulong value1 = (_key.m_dwSrcID & 0xffffffff) << 32;
             ulong value2 = (uint)((_key.m_wEventID & 0xffff) << 16);
-            ulong value3 = (byte)(_key.m_srcType);
+            ulong value3 = _key.m_srcType;
 
             _value = value1 + value2 + value3;
         }
@@ -150,7 +150,7 @@ namespace calrivio
     internal class TEventEngine
     {
         // 事件订阅表, Key:EventID, Val:EventKey
-        System.Collections.Generic.Dictionary<ulong, System.Collections.Generic.List<SSubscibeInfo<IEventSink>>> m_mapSafeSink;
+        Dictionary<ulong, List<SSubscibeInfo<IEventSink>>> m_mapSafeSink;
 
         // Fire调用层数限定, 避免事件触发造成死循环
         int m_nFireLayerNum;
@@ -203,7 +203,7 @@ namespace calrivio
             }
 
             SEventKey key = new SEventKey();
-            key._key.m_wEventID = (wEventID);
+            key._key.m_wEventID = wEventID;
             key._key.m_srcType = bSrcType;
             key._key.m_dwSrcID = dwSrcID;
             key.Init();
@@ -266,7 +266,7 @@ namespace calrivio
                 return false;
 
             SEventKey key = new SEventKey();
-            key._key.m_wEventID = (wEventID);
+            key._key.m_wEventID = wEventID;
             key._key.m_srcType = bSrcType;
             key._key.m_dwSrcID = dwSrcID;
             key.Init();
@@ -312,7 +312,7 @@ namespace calrivio
         public bool Fire(ushort wEventID, byte bSrcType, uint dwSrcID, System.Object pContext)
         {
             SEventKey key = new SEventKey();
-            key._key.m_wEventID = (wEventID);
+            key._key.m_wEventID = wEventID;
             key._key.m_srcType = bSrcType;
             key._key.m_dwSrcID = dwSrcID;
             key.Init();
@@ -351,7 +351,7 @@ namespace calrivio
         // 用于调试：以日志格式打印所有订阅信息
         public void OutputSubscibeEventStatInfo(bool bExecuteCenter)
         {
-            Dictionary<int, int> listSubscibeStat = new System.Collections.Generic.Dictionary<int, int>();
+            Dictionary<int, int> listSubscibeStat = new Dictionary<int, int>();
 
             if (bExecuteCenter)
             {
