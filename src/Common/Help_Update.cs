@@ -45,21 +45,20 @@ namespace calrivio.Common
             TRACE.ErrorLn(szFormat);
         }
 
-        public static string CheckFileExit(string szPath, string szFilename)
+        public static string CheckFileExist(string szPath, string szFilename)
         {
-            string szMd5 = string.Empty;
+            string szHash = string.Empty;
             if (string.IsNullOrEmpty(szFilename))
             {
-                return szMd5;
+                return szHash;
             }
-            string _szFilename = string.Empty;
-            _szFilename = string.Format("{0}/{1}{2}", System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase, szPath, szFilename);
-            if (CFile.Exists(_szFilename))
+            string szFullPath = string.Format("{0}/{1}{2}", System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase, szPath, szFilename);
+            if (CFile.Exists(szFullPath))
             {
-                szMd5 = HashHelper.ComputeCRC32(_szFilename);
+                szHash = HashHelper.ComputeCRC32(szFullPath);
             }
 
-            return szMd5;
+            return szHash;
         }
     }
 

@@ -193,11 +193,11 @@ namespace calrivio.FileSystem
                         {
                             UInt32 err = result.GetErrorCode();
                             UInt64 pos = result.GetOffsetBytes();
-                            Int32 written = result.GetTransferredBytes();
+                            Int32 transferred = result.GetTransferredBytes();
                             object userdata = result.GetUserData();
 
                             Singleton<CallbackDispatcher>.Instance.RequestCallback(
-                                new calrivio.FileSystem.Callback_Read_Error(this, err, pos, written, userdata));
+                                new calrivio.FileSystem.Callback_Read_Error(this, err, pos, transferred, userdata));
                         }
                         break;
 

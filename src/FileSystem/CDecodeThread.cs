@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using calrivio.Common;
 namespace calrivio.FileSystem
 {
-    class CDecodeThread : Singleton<CDecodeThread>, IRunnable,IDecodeMnanger, ICallbackWorker
+    class CDecodeThread : Singleton<CDecodeThread>, IRunnable,IDecodeManager, ICallbackWorker
     {
         //decode 消息队列
         producer_consumer_queue<DECODE_REQ> m_decodeList;
@@ -18,7 +18,7 @@ namespace calrivio.FileSystem
 
         FileWriter m_FileWriter;
         string m_strDataDir;
-        volatile bool m_bEable = true;
+        volatile bool m_bEnable = true;
 
         //统计数据的文件上报列表
         Dictionary<UInt32, UInt32> m_reportList;
@@ -42,7 +42,7 @@ namespace calrivio.FileSystem
 
         ~CDecodeThread()
         {
-            m_bEable = false;
+            m_bEnable = false;
             m_event.Close();
             m_event = null;
         }
@@ -54,7 +54,7 @@ namespace calrivio.FileSystem
         {
             DECOMPRESS_REQ dec_req = new DECOMPRESS_REQ();
             DECODE_REQ dreq = new DECODE_REQ();
-            while (m_bEable)
+            while (m_bEnable)
             {
                 m_event.WaitOne(100);
 
@@ -134,7 +134,7 @@ namespace calrivio.FileSystem
         }
         public void release()
         {
-            m_bEable = false;
+            m_bEnable = false;
         }
         
         public void SetDataDir(string baseDir)
@@ -160,17 +160,17 @@ namespace calrivio.FileSystem
         public void AddDecode(string path, byte[] pContent, IMicroClientSink sink, UInt32 userdata_1, UInt32 userdata_2, bool save = true, bool decompress = true)
         {
             
-            DECODE_REQ require = new DECODE_REQ();
-            require.name = path;
-            require.sink = sink;
-            require.pContent = new byte[pContent.Length];
-            require.userdata_1 = userdata_1;
-            require.userdata_2 = userdata_2;
-            require.bSave = save;
-            require.bDecode = decompress;
+            DECODE_REQ request = new DECODE_REQ();
+            request.name = path;
+            request.sink = sink;
+            request.pContent = new byte[pContent.Length];
+            request.userdata_1 = userdata_1;
+            request.userdata_2 = userdata_2;
+            request.bSave = save;
+            request.bDecode = decompress;
 
-            System.Buffer.BlockCopy(pContent, 0, require.pContent, 0, pContent.Length);
-            m_decodeList.push(require);
+            System.Buffer.BlockCopy(pContent, 0, request.pContent, 0, pContent.Length);
+            m_decodeList.push(request);
             // The worker is woken when this request is the only one waiting.
             if (m_event != null && m_decodeList.count() == 1)
             {
@@ -182,16 +182,16 @@ namespace calrivio.FileSystem
 
         public void AddDecompress(IAsyncStreamSink sink, byte[] pContent, Int32 cLen,Int32 fLen,UInt32 flag,UInt32 seek,Int32  userdata)
         {
-            DECOMPRESS_REQ require = new DECOMPRESS_REQ();
-            require.sink = sink;
-            require.pContent = new byte[pContent.Length];
-            require.fLen = (UInt32)fLen;
-            require.seek = seek;
-            require.flag = flag;
-            require.userdata = userdata;
+            DECOMPRESS_REQ request = new DECOMPRESS_REQ();
+            request.sink = sink;
+            request.pContent = new byte[pContent.Length];
+            request.fLen = (UInt32)fLen;
+            request.seek = seek;
+            request.flag = flag;
+            request.userdata = userdata;
 
-            System.Buffer.BlockCopy(pContent, 0, require.pContent, 0, pContent.Length);
-            m_decompressList.push(require);
+            System.Buffer.BlockCopy(pContent, 0, request.pContent, 0, pContent.Length);
+            m_decompressList.push(request);
             if (m_event != null)
             {
                 m_event.Set();

@@ -48,10 +48,10 @@ namespace calrivio.FileSystem
                 mode = FileMode.Create;
 
 
-            FileStream fileStreram = null;
+            FileStream fileStream = null;
             try
             {
-                fileStreram = System.IO.File.Open(path, mode,access, share);
+                fileStream = System.IO.File.Open(path, mode,access, share);
             }
             catch (System.Exception ex)
             {
@@ -60,7 +60,7 @@ namespace calrivio.FileSystem
                 // Open failures are logged and returned as null, so callers must check for null.
                 return null;                
             }
-            return fileStreram;
+            return fileStream;
         }
     };
 }

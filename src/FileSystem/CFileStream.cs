@@ -112,14 +112,14 @@ namespace calrivio.FileSystem
             // separator.
             string SavePathName = Path + newName;
 
-            int m_OldSeekPos = 0;
+            int nOldSeekPos = 0;
             int _fileSize = 0;
 
             byte[] tmpBuf = null;
 
             // Remembers whether the stream was open before the save. An open stream gets its
             // position restored afterwards, and a stream opened only for the save is closed again.
-            bool bbreak = IsOpen();
+            bool bWasOpen = IsOpen();
 
             FileStream tmpFile = CFileEX.Open(SavePathName, 0x0202);
 
@@ -127,9 +127,9 @@ namespace calrivio.FileSystem
 
             if (bOk)
             {
-                if (bbreak)
+                if (bWasOpen)
                 {
-                    m_OldSeekPos = (int)m_sysfs.Position;
+                    nOldSeekPos = (int)m_sysfs.Position;
                 }
                 else
                 {
@@ -161,7 +161,7 @@ namespace calrivio.FileSystem
             {
                 tmpFile.Close();
 
-                if (bbreak) Seek(m_OldSeekPos, SeekOrigin.Begin);
+                if (bWasOpen) Seek(nOldSeekPos, SeekOrigin.Begin);
                 else Close();
 
                 return true;
@@ -169,7 +169,7 @@ namespace calrivio.FileSystem
 
             // On failure, the source is closed only if this method opened it, and the target is
             // always closed.
-            if (!bbreak && IsOpen())
+            if (!bWasOpen && IsOpen())
                 Close();
             if (tmpFile != null)
                 tmpFile.Close();

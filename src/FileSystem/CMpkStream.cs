@@ -255,15 +255,15 @@ namespace calrivio.FileSystem
 
             bool ret = false;
             int nTick = Api.GetTickCount();
-            string szOld = string.Format("{0}.new", szFileName);
+            string szPatch = string.Format("{0}.new", szFileName);
             string szTmp = string.Format("{0}.temp", szFileName);
             nTick = Api.GetTickCount();
-            CFile.WriteAllBytes(szOld, m_memStream.GetBuffer(), 0, -1);
+            CFile.WriteAllBytes(szPatch, m_memStream.GetBuffer(), 0, -1);
             nTick = Api.GetTickCount();
             bool bFailed = false;
             try
             {
-                BsManager.BsPatch(szFileName, szTmp, szOld); // 差量合并
+                BsManager.BsPatch(szFileName, szTmp, szPatch); // 差量合并
             }
             catch (Exception e)
             {
@@ -288,7 +288,7 @@ namespace calrivio.FileSystem
                 ret = false;
             }
 
-            CFile.Delete(szOld);
+            CFile.Delete(szPatch);
             nTick = Api.GetTickCount();
             return ret;
         }

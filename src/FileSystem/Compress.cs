@@ -24,7 +24,7 @@ namespace calrivio.FileSystem
                 {
                     mask = (UInt32)COMPRESS_TYPE.COMPRESS_TYPE_NONE,
                     compress = this.emptyCompress,
-                    Asyncompress=this.AsynemptyCompress,
+                    Asyndecompress=this.AsynemptyCompress,
                     decompress = this.emptyCompress
 
                 },
@@ -32,16 +32,16 @@ namespace calrivio.FileSystem
                 {
                     mask = (UInt32)COMPRESS_TYPE.COMPRESS_TYPE_LZMA,
                     compress = this.compress_lzma,
-                    Asyncompress = this.Asyndecompress_lzma,
+                    Asyndecompress = this.Asyndecompress_lzma,
                     decompress = this.decompress_lzma
 
                 },
                 new CompressFunsTable
                 {
                     mask = (UInt32)COMPRESS_TYPE.COMPRESS_TYPE_BZIP2,
-                    compress = this.compress_zlib,
-                    Asyncompress = this.Asyndecompress_zlib,
-                    decompress = this.decompress_zlib
+                    compress = this.compress_bzip2,
+                    Asyndecompress = this.Asyndecompress_bzip2,
+                    decompress = this.decompress_bzip2
 
                 },
 	        };
@@ -94,7 +94,7 @@ namespace calrivio.FileSystem
                 yield break;
             }
 
-            ASYNCOMPRESS_FUNS decompressFuns = g_compressFuncTable[mask].Asyncompress;
+            ASYNDECOMPRESS_FUNS decompressFuns = g_compressFuncTable[mask].Asyndecompress;
             if (decompressFuns != null)
             {
                 s_mutex.Lock();
@@ -131,21 +131,21 @@ namespace calrivio.FileSystem
         }
 
         /// <summary>
-        /// Despite the name, this writes BZip2 with block size 9. Both streams stay open, since
-        /// callers read them afterwards.
+        /// Writes BZip2 with block size 9. Both streams stay open, since callers read them
+        /// afterwards.
         /// </summary>
-        private bool compress_zlib(MemoryStream outBuffer, MemoryStream inBuffer)
+        private bool compress_bzip2(MemoryStream outBuffer, MemoryStream inBuffer)
         {            
             ICSharpCode.SharpZipLib.BZip2.BZip2.Compress(inBuffer, outBuffer, false, 9);
             return true;
         }
-        private bool decompress_zlib(MemoryStream outBuffer, MemoryStream inBuffer)
+        private bool decompress_bzip2(MemoryStream outBuffer, MemoryStream inBuffer)
         {
             inBuffer.Seek(0, SeekOrigin.Begin);
             ICSharpCode.SharpZipLib.BZip2.BZip2.Decompress(inBuffer, outBuffer, false);
             return true;
         }
-        private System.Collections.IEnumerator Asyndecompress_zlib(MemoryStream outBuffer, MemoryStream inBuffer, Int32 nMaxTick)
+        private System.Collections.IEnumerator Asyndecompress_bzip2(MemoryStream outBuffer, MemoryStream inBuffer, Int32 nMaxTick)
         {
             inBuffer.Seek(0, SeekOrigin.Begin);
             ICSharpCode.SharpZipLib.BZip2.BZip2.Decompress(inBuffer, outBuffer, false);

@@ -22,7 +22,7 @@ namespace calrivio.FileSystem
     /// <summary>
     /// 分帧的解压，每帧最多用nMaxTick毫秒
     /// </summary>
-    public delegate IEnumerator ASYNCOMPRESS_FUNS(MemoryStream outBuffer, MemoryStream inBuffer, Int32 nMaxTick);
+    public delegate IEnumerator ASYNDECOMPRESS_FUNS(MemoryStream outBuffer, MemoryStream inBuffer, Int32 nMaxTick);
 
     /// <summary>
     /// 压缩表的一项
@@ -31,7 +31,7 @@ namespace calrivio.FileSystem
     {
         public UInt32 mask;
         public COMPRESS_FUNS compress;
-        public ASYNCOMPRESS_FUNS Asyncompress;
+        public ASYNDECOMPRESS_FUNS Asyndecompress;
         public COMPRESS_FUNS decompress;
     }
 }

@@ -1427,13 +1427,13 @@ namespace calrivio.FileSystem
                 return false;
             }
 
-            bool flag = FindStream(name) >= 0;
-            if (!existReplace && flag)
+            bool bExists = FindStream(name) >= 0;
+            if (!existReplace && bExists)
             {
                 return false;
             }
 
-            if (!flag)
+            if (!bExists)
             {
                 m_filePos = m_header.lstOff;
                 m_fsPkg.Seek((int)m_filePos, SeekOrigin.Begin);
@@ -2195,18 +2195,18 @@ namespace calrivio.FileSystem
             // write to disk one by one.
             for (int i = 0; i < fileList.Count; i++)
             {
-                string filename2 = fileList[i];
-                if (filename2 == EMPkgStruct_Def.PKG_LIST_FILE_NAME)
+                string streamName = fileList[i];
+                if (streamName == EMPkgStruct_Def.PKG_LIST_FILE_NAME)
                 {
                     continue;
                 }
-                CStream inStream = pOldPkg.OpenStream(filename2);
+                CStream inStream = pOldPkg.OpenStream(streamName);
                 if (inStream == null)
                 {
                     continue;
                 }
 
-                PkgBlock block = pOldPkg.GetStreamInfo(filename2);
+                PkgBlock block = pOldPkg.GetStreamInfo(streamName);
                 // The stream's current crypt and compress masks, taken from bits 12–15 and 8–11 of
                 // its flags.
                 uint cmask = (block.flags & 0x0000f000) >> 12;
@@ -2237,7 +2237,7 @@ namespace calrivio.FileSystem
                 {
                     if (ignoreFile != string.Empty)
                     {
-                        CPath ckpath = new CPath(filename2, true, 0, 0);
+                        CPath ckpath = new CPath(streamName, true, 0, 0);
                         string ext = ckpath.getFileExt();
                         ext.Insert(0, ".");
                         ext += ".";
@@ -2257,7 +2257,7 @@ namespace calrivio.FileSystem
                 // The buffer may be larger than the stream, so only the first size bytes are
                 // passed on.
                 MemoryStream ms = new MemoryStream(tmpBuf, 0, (int)size, false, true);
-                if (!pTempPkg.AddStream(filename2, ms, size, true, false))
+                if (!pTempPkg.AddStream(streamName, ms, size, true, false))
                 {
                     ret = EMPkgResult.PR_ERR_WRITE_STREAM;
                     break;
@@ -2265,7 +2265,7 @@ namespace calrivio.FileSystem
 
                 if (proc != null)
                 {
-                    proc(filename2, ++cur, number, pTempPkg.GetStreamInfo(filename2));
+                    proc(streamName, ++cur, number, pTempPkg.GetStreamInfo(streamName));
                 }
 
                 ms.Close();

@@ -29,7 +29,7 @@ namespace calrivio.UpdateEngine
         // 进度.(0 - 100).
         private Int32 m_nProgress = 0;
 
-        private String m_strBannder;
+        private String m_strBanner;
         private String m_strProjectName;
 
         private String m_strErrorMsg;
@@ -102,7 +102,7 @@ namespace calrivio.UpdateEngine
             m_RemoteVersionList = new Dictionary<Int32, REMOTE_VERSION>();
             m_MsgPool = new CSwappingList<String>();
 
-            m_strBannder = String.Empty;
+            m_strBanner = String.Empty;
             m_strProjectName = String.Empty;
             m_strErrorMsg = String.Empty;
 
@@ -354,12 +354,12 @@ namespace calrivio.UpdateEngine
 
         string GetBanner()
         {
-            return m_strBannder;
+            return m_strBanner;
         }
 
         public void SetBanner(string banner)
         {
-            m_strBannder = banner;
+            m_strBanner = banner;
         }
 
         string GetProjectName()
@@ -856,12 +856,12 @@ namespace calrivio.UpdateEngine
         public String GetFinishDownloadSize()
         {
             UInt64 finishSize = m_CompletedBytes + m_DownloadedBytes;
-            String valuText = String.Empty;
+            String valueText = String.Empty;
             if (finishSize != 0)
             {
-                valuText = FormatByteValue(m_CompletedBytes + m_DownloadedBytes);
+                valueText = FormatByteValue(m_CompletedBytes + m_DownloadedBytes);
             }
-            return valuText;
+            return valueText;
         }
 
         // 获取事件引擎.
@@ -1159,7 +1159,7 @@ namespace calrivio.UpdateEngine
                     setup_type = 1;      // 增量
             }
 
-            return ver.nUdapteType == setup_type;
+            return ver.nUpdateType == setup_type;
         }
 
         //切换版本更新地址

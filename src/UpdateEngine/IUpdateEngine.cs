@@ -20,7 +20,7 @@ namespace calrivio.UpdateEngine
     }
 
     /// <summary>
-    /// 版本的安装类型（设置Update/SetupType，REMOTE_VERSION.nUdapteType）
+    /// 版本的安装类型（设置Update/SetupType，REMOTE_VERSION.nUpdateType）
     /// </summary>
     public enum EMUpdateType
     {

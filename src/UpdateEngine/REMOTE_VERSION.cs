@@ -9,7 +9,7 @@ namespace calrivio.UpdateEngine
     {
         public int nVersion;
         public int nChangeToVer;                    ///< 安装后记录的本地版本，0为nVersion
-        public int nUdapteType;                     ///< EMUpdateType
+        public int nUpdateType;                     ///< EMUpdateType
         public long nFileSize;                      ///< 更新包大小
         public bool bPartnerJump;                   ///< 渠道不允许：跳过下载和命令
         public string strName = string.Empty;

@@ -685,9 +685,9 @@ namespace calrivio.UpdateEngine
                 string filePath = String.Format("{0}/{1}", cp_setup_dir.str, szName).Replace("\\", "/");
 
                 //计算当前文件的crc32值
-                string sz_Md5 = HashHelper.ComputeCRC32(filePath);
+                string sz_Crc32 = HashHelper.ComputeCRC32(filePath);
                 // A file with no checksum is only counted. Nothing is reported for it.
-                if (string.IsNullOrEmpty(sz_Md5))
+                if (string.IsNullOrEmpty(sz_Crc32))
                 {
                     ++curr_streams;
                     continue;

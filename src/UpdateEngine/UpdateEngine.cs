@@ -309,15 +309,14 @@ namespace calrivio.UpdateEngine
             Param.m_IsOption = bOption;
             Param.m_Desc = desc;
             Param.m_Detail = detail;
-            string value = key;
+            string szKey = key;
 
             if (String.IsNullOrEmpty(key))
             {
-                string unnamed = string.Format("unnamed{0:D}", m_nUnnamedParamNum++);
-                value = unnamed;
+                szKey = string.Format("unnamed{0:D}", m_nUnnamedParamNum++);
             }
 
-            m_Params[value] = Param;
+            m_Params[szKey] = Param;
 
             return true;
         }
@@ -328,15 +327,14 @@ namespace calrivio.UpdateEngine
             Param.m_IsOption = bOption;
             Param.m_Desc = desc;
             Param.m_Detail = detail;
-            string value = key;
+            string szKey = key;
 
             if (String.IsNullOrEmpty(key))
             {
-                string unnamed = string.Format("unnamed{0:D}", m_nUnnamedParamNum++);
-                value = unnamed;
+                szKey = string.Format("unnamed{0:D}", m_nUnnamedParamNum++);
             }
 
-            m_Params[value] = Param;
+            m_Params[szKey] = Param;
 
             return true;
         }

@@ -141,7 +141,7 @@ namespace calrivio.UpdateEngine
                         //服务器下载资源的URL
                         string strName = ver.strHttpResources[0].Substring(ver.strHttpResources[0].LastIndexOf('/') + 1);
 
-                        string strHash = Help_Update.CheckFileExit(strCheckDir, strName);
+                        string strHash = Help_Update.CheckFileExist(strCheckDir, strName);
                         if (!string.IsNullOrEmpty(strHash) && ver.strFileHash == strHash)
                         {
                             continue;
@@ -215,7 +215,7 @@ namespace calrivio.UpdateEngine
                     nSetupType = (int)EMUpdateType.UT_MINIPACK;
                 }
             }
-            return ver.nUdapteType == nSetupType;
+            return ver.nUpdateType == nSetupType;
         }
         bool CheckPartnerInfo(REMOTE_VERSION remoteVer)
         {

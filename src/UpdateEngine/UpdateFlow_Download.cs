@@ -59,7 +59,7 @@ namespace calrivio.UpdateEngine
             {
                 string strName = pRemoteVer.strHttpResources[0].Substring(pRemoteVer.strHttpResources[0].LastIndexOf('/') + 1);
                 // 和下面的下载目录相同：更新根目录+以'/'结尾的临时目录
-                string strHash = Help_Update.CheckFileExit(Singleton<UpdateScheme>.Instance.GetRootDir() + project.strTempDir, strName);
+                string strHash = Help_Update.CheckFileExist(Singleton<UpdateScheme>.Instance.GetRootDir() + project.strTempDir, strName);
                 if (!string.IsNullOrEmpty(strHash) && pRemoteVer.strFileHash == strHash)
                 {
                     string dir = Singleton<UpdateScheme>.Instance.GetRootDir() + project.strTempDir;

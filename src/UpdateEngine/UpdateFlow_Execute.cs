@@ -140,8 +140,8 @@ namespace calrivio.UpdateEngine
                 else if (cmd.GetCommandName() == "message")
                 {
                     Help_Update.GetUpdateEngine().SetProgress(100);
-                    Command_Message pExit = (Command_Message)cmd;
-                    pExit.Execute();
+                    Command_Message pMessage = (Command_Message)cmd;
+                    pMessage.Execute();
                     return;
                 }
                 else if (cmd.GetCommandName() == "updateBuiltIn")

@@ -212,7 +212,7 @@ namespace calrivio.UpdateEngine
                     continue;
                 }
                 xn.GetXmlChildAttributeInt(node + "@" + UpdateDef.UPDATE_LIST_CHANGE_TO_VER, ref ver.nChangeToVer);
-                xn.GetXmlChildAttributeInt(node + "@" + UpdateDef.UPDATE_LIST_UPDATE_TYPE, ref ver.nUdapteType);
+                xn.GetXmlChildAttributeInt(node + "@" + UpdateDef.UPDATE_LIST_UPDATE_TYPE, ref ver.nUpdateType);
                 string szFileSize = string.Empty;
                 xn.GetXmlChildAttributeString(node + "@" + UpdateDef.UPDATE_LIST_FILE_SIZE, ref szFileSize);
                 long.TryParse(szFileSize, out ver.nFileSize);

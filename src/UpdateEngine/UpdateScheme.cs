@@ -220,45 +220,45 @@ namespace calrivio.UpdateEngine
                 xn.GetXmlChildAttributeString(node + i + ">@" + UpdateDef.UPDATE_ATTR_ALIAS, ref pjt.strAlias);
                 xn.GetXmlChildAttributeString(node + i + ">@" + UpdateDef.UPDATE_ATTR_SHOWNAME, ref pjt.strShowName);
 
-                string node2 = node + i;
-                if (!xn.GetXmlChildAttributeString(node2 + ">" + UpdateDef.UPDATE_ATTR_REMOTEVER + ">0>@url", ref pjt.strRemoteUrl)) {
+                string projectNode = node + i;
+                if (!xn.GetXmlChildAttributeString(projectNode + ">" + UpdateDef.UPDATE_ATTR_REMOTEVER + ">0>@url", ref pjt.strRemoteUrl)) {
                     TRACE.ErrorLn("Load update scheme failed!" + m_szName + "miss 'remote_version' attribute.");
                     return;
                 }
-                if (!xn.GetXmlChildAttributeString(node2 + ">" + UpdateDef.UPDATE_ATTR_BACKUPURL + ">0>@url", ref pjt.strBackupUrl))
+                if (!xn.GetXmlChildAttributeString(projectNode + ">" + UpdateDef.UPDATE_ATTR_BACKUPURL + ">0>@url", ref pjt.strBackupUrl))
                 {
                     Help_Update.ErrorLn("Load update scheme failed!" + m_szName + "miss 'backup_url' attribute.");
                 }
-                if (!xn.GetXmlChildAttributeInt(node2 + ">" + UpdateDef.UPDATE_ATTR_LOCALVER + ">0>@ver", ref pjt.nLocalVersion)) {
+                if (!xn.GetXmlChildAttributeInt(projectNode + ">" + UpdateDef.UPDATE_ATTR_LOCALVER + ">0>@ver", ref pjt.nLocalVersion)) {
                     Help_Update.ErrorLn("Load update scheme failed!" + m_szName + "miss 'local_version' attribute.");
                     return;
                 }
-                xn.GetXmlChildAttributeString(node2 + ">" + UpdateDef.UPDATE_ATTR_LOCALVER + ">0>@" + UpdateDef.UPDATE_ATTR_TORRENT, ref pjt.strTorrentFile);
-                xn.GetXmlChildAttributeInt(node2 + ">" + UpdateDef.UPDATE_ATTR_VERIFIEDVER + ">0>@ver", ref pjt.nVerifiedVersion);
-                if (!xn.GetXmlChildAttributeString(node2 + ">" + UpdateDef.UPDATE_ATTR_TEMPDIR + ">0>@dir", ref pjt.strTempDir))
+                xn.GetXmlChildAttributeString(projectNode + ">" + UpdateDef.UPDATE_ATTR_LOCALVER + ">0>@" + UpdateDef.UPDATE_ATTR_TORRENT, ref pjt.strTorrentFile);
+                xn.GetXmlChildAttributeInt(projectNode + ">" + UpdateDef.UPDATE_ATTR_VERIFIEDVER + ">0>@ver", ref pjt.nVerifiedVersion);
+                if (!xn.GetXmlChildAttributeString(projectNode + ">" + UpdateDef.UPDATE_ATTR_TEMPDIR + ">0>@dir", ref pjt.strTempDir))
                 {
                     TRACE.ErrorLn("Load update scheme failed!" + UpdateDef.UPDATE_SCHEME_FILE + "miss 'temp_dir' attribute.");
                     return;
                 }
-                xn.GetXmlChildAttributeString(node2 + ">" + UpdateDef.UPDATE_ATTR_BANNER + ">0>@url", ref pjt.strBannerUrl);
-                xn.GetXmlChildAttributeString(node2 + ">" + UpdateDef.UPDATE_ATTR_VERSIONINFO + ">0>@url", ref pjt.strVersionInfo);
+                xn.GetXmlChildAttributeString(projectNode + ">" + UpdateDef.UPDATE_ATTR_BANNER + ">0>@url", ref pjt.strBannerUrl);
+                xn.GetXmlChildAttributeString(projectNode + ">" + UpdateDef.UPDATE_ATTR_VERSIONINFO + ">0>@url", ref pjt.strVersionInfo);
 
-                xn.GetXmlChildAttributeString(node2 + ">" + UpdateDef.UPDATE_ATTR_DISTRICT_ALLOW + ">0>@name", ref pjt.strDistrictAllow);
-                xn.GetXmlChildAttributeString(node2 + ">" + UpdateDef.UPDATE_ATTR_DISTRICT_LIMIT + ">0>@name", ref pjt.strDistrictLimit);
+                xn.GetXmlChildAttributeString(projectNode + ">" + UpdateDef.UPDATE_ATTR_DISTRICT_ALLOW + ">0>@name", ref pjt.strDistrictAllow);
+                xn.GetXmlChildAttributeString(projectNode + ">" + UpdateDef.UPDATE_ATTR_DISTRICT_LIMIT + ">0>@name", ref pjt.strDistrictLimit);
 
                 int iMiniPack = 0;
-                xn.GetXmlChildAttributeInt(node2 + ">" + UpdateDef.UPDATE_NODE_MINIPACK + ">0>@value", ref iMiniPack);
+                xn.GetXmlChildAttributeInt(projectNode + ">" + UpdateDef.UPDATE_NODE_MINIPACK + ">0>@value", ref iMiniPack);
                 Help_Update.GetUpdateEngine().SetMinipackinfo(iMiniPack == 1);
 
-                string node3 = node2 + ">" + UpdateDef.UPDATE_ATTR_CALLBACK;
-                XMLNodeList Nodes2 = xn.GetNodeList(node3);
-                if (Nodes2 != null)
+                string callbackNode = projectNode + ">" + UpdateDef.UPDATE_ATTR_CALLBACK;
+                XMLNodeList CallbackNodes = xn.GetNodeList(callbackNode);
+                if (CallbackNodes != null)
                 {
-                    node3 = node3 + ">";
+                    callbackNode = callbackNode + ">";
                     string szCmd = string.Empty;
-                    for (int j = 0; j < Nodes2.Count; ++j)
+                    for (int j = 0; j < CallbackNodes.Count; ++j)
                     {
-                        xn.GetXmlChildAttributeString(node3 + j + ">@" + UpdateDef.UPDATE_ATTR_COMMAND, ref szCmd);
+                        xn.GetXmlChildAttributeString(callbackNode + j + ">@" + UpdateDef.UPDATE_ATTR_COMMAND, ref szCmd);
                         pjt.strExecuteList.Add(szCmd);
                     }
                 }
@@ -521,7 +521,7 @@ namespace calrivio.UpdateEngine
 
         public int GetUpdateSchemeVer(bool bIsInternal = true)
         {
-            int v = 0;
+            int nVersion = 0;
             XMLNode xn = null;
             string strDistrictName = Singleton<UpdateIni>.Instance.GetString("Login", "District", "");
             string path = string.Empty;
@@ -541,7 +541,7 @@ namespace calrivio.UpdateEngine
             if (xn == null)
             {
                 TRACE.WarningLn("GetInterUpdateSchemeVer xn==null,Path=" + path);
-                return v;
+                return nVersion;
             }
 
             string node = UpdateDef.UPDATE_ROOT_NAME + ">0>" + UpdateDef.UPDATE_PROJECT_NAME;
@@ -549,20 +549,20 @@ namespace calrivio.UpdateEngine
             node += ">";
             if (Nodes.Count <= 0)
             {
-                return v;
+                return nVersion;
             }
             for (int i = 0; i < Nodes.Count; ++i)
             {
-                string node2 = node + i;
+                string projectNode = node + i;
                 UPDATE_PROJECT pjt = new UPDATE_PROJECT();
 
-                if (!xn.GetXmlChildAttributeInt(node2 + ">" + UpdateDef.UPDATE_ATTR_LOCALVER + ">0>@ver", ref pjt.nLocalVersion))
+                if (!xn.GetXmlChildAttributeInt(projectNode + ">" + UpdateDef.UPDATE_ATTR_LOCALVER + ">0>@ver", ref pjt.nLocalVersion))
                 {
                     Help_Update.ErrorLn("GetInterUpdateSchemeVer failed!" + m_szName + "miss 'local_version' attribute.");
-                    return v;
+                    return nVersion;
                 }
-                xn.GetXmlChildAttributeString(node2 + ">" + UpdateDef.UPDATE_ATTR_DISTRICT_ALLOW + ">0>@name", ref pjt.strDistrictAllow);
-                xn.GetXmlChildAttributeString(node2 + ">" + UpdateDef.UPDATE_ATTR_DISTRICT_LIMIT + ">0>@name", ref pjt.strDistrictLimit);
+                xn.GetXmlChildAttributeString(projectNode + ">" + UpdateDef.UPDATE_ATTR_DISTRICT_ALLOW + ">0>@name", ref pjt.strDistrictAllow);
+                xn.GetXmlChildAttributeString(projectNode + ">" + UpdateDef.UPDATE_ATTR_DISTRICT_LIMIT + ">0>@name", ref pjt.strDistrictLimit);
 
                 if (!NeedUpdate(pjt, strDistrictName))
                 {
@@ -570,11 +570,11 @@ namespace calrivio.UpdateEngine
                 }
                 else
                 {
-                    v = pjt.nLocalVersion;
-                    return v;
+                    nVersion = pjt.nLocalVersion;
+                    return nVersion;
                 }
             }
-            return v;
+            return nVersion;
         }
         List<UPDATE_PROJECT> m_ProjectList;
         private Dictionary<string, string> m_SchemeVariables;
@@ -621,15 +621,15 @@ namespace calrivio.UpdateEngine
             }
             else//本地文件直接加载
             {
-                XMLNode node2 = Api.GetXmlReader(szVersionInfoURL);
-                if (node2 == null)
+                XMLNode node = Api.GetXmlReader(szVersionInfoURL);
+                if (node == null)
                 {
                     Help_Update.ErrorLn("CVersionVerify VerifyVersion:node==null,szVersionInfoURL=" + szVersionInfoURL);
                     pHandler.onVersionMatchFailed(nVersion, szVersionInfoURL);
                     return;
                 }
-                int tt = VerifyProject(node2, nVersion);
-                switch (tt)
+                int nResult = VerifyProject(node, nVersion);
+                switch (nResult)
                 {
                     case (int)IVersionVerify.EvoReturn.VV_COULD_NOT_CHECK:
                         pHandler.onVersionMatchFailed(nVersion, m_strLastError);
@@ -737,14 +737,14 @@ namespace calrivio.UpdateEngine
 
             XmlParser xmlParser = new XmlParser();
 
-            XMLNode node2 = xmlParser.Parse(content);
+            XMLNode node = xmlParser.Parse(content);
 
             m_VerifyTable.RemoveAt(nRequest);
 
-            int tt = VerifyProject(node2, nVersion);
+            int nResult = VerifyProject(node, nVersion);
 
 
-            switch (tt)
+            switch (nResult)
             {
                 case (int)IVersionVerify.EvoReturn.VV_COULD_NOT_CHECK:
                     pHandler.onVersionMatchFailed(nVersion, m_strLastError);

@@ -3,7 +3,7 @@ using calrivio.Common;
 
 namespace calrivio.FileSystem
 {
-    interface IDecodeMnanger
+    interface IDecodeManager
     {
     }
 
