@@ -26,7 +26,7 @@ namespace calrivio.FileSystem
         {
 
         }
-        public bool Request(IAsyncStreamSink sink, System.Object userdata = null)
+        public bool Request(IAsyncStreamSink sink, Object userdata = null)
         {
             // A request already in flight, or data already loaded, counts as success, so a second
             // call neither restarts the read nor replaces the sink.

@@ -60,20 +60,20 @@ namespace calrivio.FileSystem
         }
 #endregion
 
-        public bool Create(string path, calrivio.Common.EMOpenMode mode)
+        public bool Create(string path, EMOpenMode mode)
         {
             // READ alone gives Read access, WRITE adds Write, and no flag at all falls back to
             // ReadWrite. Every case opens with OpenOrCreate so that existing content is kept.
             FileAccess fileAccess = 0;
             FileMode fileMode = 0;
 
-            if ((calrivio.Common.EMOpenMode.READ & mode) == calrivio.Common.EMOpenMode.READ)
+            if ((EMOpenMode.READ & mode) == EMOpenMode.READ)
             {
                 fileAccess = FileAccess.Read;
                 fileMode = FileMode.OpenOrCreate;
             }
 
-            if ((calrivio.Common.EMOpenMode.WRITE & mode) == calrivio.Common.EMOpenMode.WRITE)
+            if ((EMOpenMode.WRITE & mode) == EMOpenMode.WRITE)
             {
                 fileAccess |= FileAccess.Write;
                 fileMode = FileMode.OpenOrCreate;
@@ -88,9 +88,9 @@ namespace calrivio.FileSystem
             try
             {
                 ///同时支持下读写
-                m_fs = System.IO.File.Open(path, fileMode, fileAccess, FileShare.ReadWrite);  //不能用File.Create,它会清空文件
+                m_fs = File.Open(path, fileMode, fileAccess, FileShare.ReadWrite);  //不能用File.Create,它会清空文件
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 Help_Update.ErrorLn("CreateDirectoryRecursive Fail: " + e.ToString());
                 return false;

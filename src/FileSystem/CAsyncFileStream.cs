@@ -24,7 +24,7 @@ namespace calrivio.FileSystem
         {
 
         }
-        public bool Request(IAsyncStreamSink sink, System.Object userdata = null)
+        public bool Request(IAsyncStreamSink sink, Object userdata = null)
         {
             if (m_asynfile != null || m_stream != null)
                 return true;

@@ -166,7 +166,7 @@ namespace calrivio.FileSystem
                             result.SetBuffer(null, 0);
 
                             Singleton<CallbackDispatcher>.Instance.RequestCallback(
-                                new calrivio.FileSystem.Callback_Read(this,
+                                new Callback_Read(this,
                                     offset - (UInt64)continue_read_offset, buf, buf.Length, userdata));
                         }
                         break;
@@ -179,7 +179,7 @@ namespace calrivio.FileSystem
                             object userdata = result.GetUserData();
 
                             Singleton<CallbackDispatcher>.Instance.RequestCallback(
-                                new calrivio.FileSystem.Callback_Write(this, err, pos, written, userdata));
+                                new Callback_Write(this, err, pos, written, userdata));
                         }
                         break;
                 }
@@ -197,7 +197,7 @@ namespace calrivio.FileSystem
                             object userdata = result.GetUserData();
 
                             Singleton<CallbackDispatcher>.Instance.RequestCallback(
-                                new calrivio.FileSystem.Callback_Read_Error(this, err, pos, transferred, userdata));
+                                new Callback_Read_Error(this, err, pos, transferred, userdata));
                         }
                         break;
 
@@ -209,7 +209,7 @@ namespace calrivio.FileSystem
                             object userdata = result.GetUserData();
 
                             Singleton<CallbackDispatcher>.Instance.RequestCallback(
-                                new calrivio.FileSystem.Callback_Write(this, err, pos, written, userdata));
+                                new Callback_Write(this, err, pos, written, userdata));
                         }
                         break;
                 }

@@ -77,7 +77,7 @@ namespace calrivio.FileSystem
             if (m_sink != null) m_sink.OnRequest(null, m_userdata);
             Close();
         }
-        public bool Request(IAsyncStreamSink sink, System.Object userdata = null)
+        public bool Request(IAsyncStreamSink sink, Object userdata = null)
         {
             // m_stream is never assigned here, so this early return only applies if something else
             // fills it.

@@ -96,7 +96,7 @@ namespace calrivio.FileSystem
                 return data;
             }
             byte[] payload = new byte[data.Length - hsize];
-            System.Buffer.BlockCopy(data, hsize, payload, 0, payload.Length);
+            Buffer.BlockCopy(data, hsize, payload, 0, payload.Length);
             return Decompress(payload, header.fsize, header.flags, StringHash.hashString(EMPkgStruct_Def.KEY_BLOCK_BUFFER));
         }
 
@@ -169,7 +169,7 @@ namespace calrivio.FileSystem
             request.bSave = save;
             request.bDecode = decompress;
 
-            System.Buffer.BlockCopy(pContent, 0, request.pContent, 0, pContent.Length);
+            Buffer.BlockCopy(pContent, 0, request.pContent, 0, pContent.Length);
             m_decodeList.push(request);
             // The worker is woken when this request is the only one waiting.
             if (m_event != null && m_decodeList.count() == 1)
@@ -190,7 +190,7 @@ namespace calrivio.FileSystem
             request.flag = flag;
             request.userdata = userdata;
 
-            System.Buffer.BlockCopy(pContent, 0, request.pContent, 0, pContent.Length);
+            Buffer.BlockCopy(pContent, 0, request.pContent, 0, pContent.Length);
             m_decompressList.push(request);
             if (m_event != null)
             {

@@ -51,12 +51,12 @@ namespace calrivio.FileSystem
             FileStream fileStream = null;
             try
             {
-                fileStream = System.IO.File.Open(path, mode,access, share);
+                fileStream = File.Open(path, mode,access, share);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 
-                calrivio.Common.Help_Update.ErrorLn("CreateFile '" + path + "' failed, error id=" +ex.ToString()+ ", mode=" + mode.ToString() + ", access="+access.ToString() +"share ="+share.ToString());                
+                Help_Update.ErrorLn("CreateFile '" + path + "' failed, error id=" +ex.ToString()+ ", mode=" + mode.ToString() + ", access="+access.ToString() +"share ="+share.ToString());                
                 // Open failures are logged and returned as null, so callers must check for null.
                 return null;                
             }

@@ -362,7 +362,7 @@ namespace calrivio.FileSystem
                     {
                         compSize = size * 2 + 1024;
                         compBuf = new byte[compSize];
-                        var Temp = new System.IO.MemoryStream((int)compSize);
+                        var Temp = new MemoryStream((int)compSize);
                         var com = new Compress( );
                         if ( !com.Docompress(Temp, m_memStream, compMask ) )
                         {
@@ -479,7 +479,7 @@ namespace calrivio.FileSystem
                     {
                         compSize = size * 2 + 1024;
                         compBuf = new byte[compSize];
-                        var Temp = new System.IO.MemoryStream((int)compSize);
+                        var Temp = new MemoryStream((int)compSize);
                         var com = new Compress();
                         if (!com.Docompress(Temp, m_memStream, compMask))
                         {
@@ -684,7 +684,7 @@ namespace calrivio.FileSystem
         private static bool IsWithinBase(string basePath, string name)
         {
             if (string.IsNullOrEmpty(name)) return true;
-            if (string.IsNullOrEmpty(basePath) && System.IO.Path.IsPathRooted(name)) return false;
+            if (string.IsNullOrEmpty(basePath) && Path.IsPathRooted(name)) return false;
             foreach (string part in name.Split('/', '\\'))
             {
                 if (part == "..") return false;

@@ -123,7 +123,7 @@ namespace calrivio.FileSystem
             // 140 gives -28 and passes.
             if ((UInt32)m_blkInfo.size != Marshal.SizeOf(m_blkInfo) + m_block.cSize )
             {
-                calrivio.Common.Help_Update.WarningLn("Data error, size:"+m_blkInfo.size.ToString()+",actual size:"+( Marshal.SizeOf(m_blkInfo)+m_block.cSize ).ToString()+","+m_path.str);
+                Help_Update.WarningLn("Data error, size:"+m_blkInfo.size.ToString()+",actual size:"+( Marshal.SizeOf(m_blkInfo)+m_block.cSize ).ToString()+","+m_path.str);
                 if(Math.Abs((Int64)m_blkInfo.size-m_block.cSize) > 0x100)
                 {
                     // 允许256误差
@@ -256,7 +256,7 @@ namespace calrivio.FileSystem
             }
             if ((UInt32)m_blkInfo.size != Marshal.SizeOf(m_blkInfo) + m_block.cSize)
             {
-                calrivio.Common.Help_Update.WarningLn("Data error, size:" + m_blkInfo.size.ToString() + ",actual size:" + (Marshal.SizeOf(m_blkInfo) + m_block.cSize).ToString() + "," + m_path.str);
+                Help_Update.WarningLn("Data error, size:" + m_blkInfo.size.ToString() + ",actual size:" + (Marshal.SizeOf(m_blkInfo) + m_block.cSize).ToString() + "," + m_path.str);
                 if (Math.Abs((Int64)m_blkInfo.size - m_block.cSize) > 0x100)
                 {
                     // 允许256误差
@@ -375,7 +375,7 @@ namespace calrivio.FileSystem
             {
                 if (!CPath.CreateDirectoryRecursive(szPath))
                 {
-                    calrivio.Common.Help_Update.WarningLn("CPkgStream Save:CreateDirectoryRecursive:" + szPath);
+                    Help_Update.WarningLn("CPkgStream Save:CreateDirectoryRecursive:" + szPath);
                 }
             }
             if (CFile.Exists(szFileName))
@@ -388,9 +388,9 @@ namespace calrivio.FileSystem
             {
                 ret = fs.Open(514);
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
-                calrivio.Common.Help_Update.WarningLn(e.Message);
+                Help_Update.WarningLn(e.Message);
             }
             Int32 nBefore = (Int32)fs.Length;
             // Only Length bytes are written, since GetBuffer may return a larger backing array.
@@ -436,7 +436,7 @@ namespace calrivio.FileSystem
                     Compress compress    = new Compress();
                     if (!compress.Docompress(Temp, m_memStream, compMask))
                     {
-                        calrivio.Common.Help_Update.WarningLn("compress failed, PkgStream:" + m_path.str + ", size:" + size.ToString());
+                        Help_Update.WarningLn("compress failed, PkgStream:" + m_path.str + ", size:" + size.ToString());
                         compSize  = 0;
                         compMask  = 0;
                     }
@@ -468,7 +468,7 @@ namespace calrivio.FileSystem
                     // with hash type 3.
                     if (!Encrypt.encrypt(ref bufPtr, bufSize, StringHash.hashString(EMPkgStruct_Def.KEY_BLOCK_BUFFER,3), cryptMask))
                     {
-                        calrivio.Common.Help_Update.WarningLn("encrypt failed, stream:" + m_path.str + ", size:" + bufSize.ToString());
+                        Help_Update.WarningLn("encrypt failed, stream:" + m_path.str + ", size:" + bufSize.ToString());
                         compBuf = null;
                         return false;
                     }
@@ -663,7 +663,7 @@ namespace calrivio.FileSystem
             {
                 if (!CPath.CreateDirectoryRecursive(szPath))
                 {
-                    calrivio.Common.Help_Update.WarningLn("CPkgStream AsynSave:CreateDirectoryRecursive:" + szPath);
+                    Help_Update.WarningLn("CPkgStream AsynSave:CreateDirectoryRecursive:" + szPath);
                 }
             }
             if (CFile.Exists(szFileName))
@@ -680,12 +680,12 @@ namespace calrivio.FileSystem
             m_bRet = bIsOpen & bIsWrite;
             if (!bIsOpen)
             {
-                calrivio.Common.Help_Update.ErrorLn("CPkgStream AsynSave: Open Fail,szFileName=" + szFileName);
+                Help_Update.ErrorLn("CPkgStream AsynSave: Open Fail,szFileName=" + szFileName);
             }
 
             if (!bIsWrite)
             {
-                calrivio.Common.Help_Update.ErrorLn("CPkgStream AsynSave: Write Fail,szFileName=" + szFileName);
+                Help_Update.ErrorLn("CPkgStream AsynSave: Write Fail,szFileName=" + szFileName);
             }
 
             fs.Close();
@@ -721,7 +721,7 @@ namespace calrivio.FileSystem
                         Compress compress = new Compress();
                         if (!compress.Docompress(Temp, m_memStream, compMask))
                         {
-                            calrivio.Common.Help_Update.WarningLn("compress failed, PkgStream:" + m_path.str + ", size:" + size.ToString());
+                            Help_Update.WarningLn("compress failed, PkgStream:" + m_path.str + ", size:" + size.ToString());
                             compSize = 0;
                             compMask = 0;
                         }
@@ -749,7 +749,7 @@ namespace calrivio.FileSystem
                     {
                         if (!Encrypt.encrypt(ref bufPtr, bufSize, StringHash.hashString(EMPkgStruct_Def.KEY_BLOCK_BUFFER, 3), cryptMask))
                         {
-                            calrivio.Common.Help_Update.WarningLn("encrypt failed, stream:" + m_path.str + ", size:" + bufSize.ToString());
+                            Help_Update.WarningLn("encrypt failed, stream:" + m_path.str + ", size:" + bufSize.ToString());
                             compBuf = null;
                             // A failed encrypt ends the save: nothing is written.
                             m_bRet = false;

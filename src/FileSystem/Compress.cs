@@ -115,7 +115,7 @@ namespace calrivio.FileSystem
         {
             uint size = (uint)(inBuffer.Length < outBuffer.Length ? inBuffer.Length : outBuffer.Length);
             byte[] Temp = new byte[size];
-            System.Buffer.BlockCopy(inBuffer.GetBuffer(), 0, Temp, 0, (Int32)size);
+            Buffer.BlockCopy(inBuffer.GetBuffer(), 0, Temp, 0, (Int32)size);
             outBuffer.Write(Temp, 0, (Int32)size);
             return true;
         }
@@ -124,7 +124,7 @@ namespace calrivio.FileSystem
         {
             uint size = (uint)(inBuffer.Length < outBuffer.Length ? inBuffer.Length : outBuffer.Length);
             byte[] Temp = new byte[size];
-            System.Buffer.BlockCopy(inBuffer.GetBuffer(), 0, Temp, 0, (Int32)size);
+            Buffer.BlockCopy(inBuffer.GetBuffer(), 0, Temp, 0, (Int32)size);
             outBuffer.Write(Temp, 0, (Int32)size);
             m_bRet = true;
             yield break;
@@ -207,7 +207,7 @@ namespace calrivio.FileSystem
             // Skips the property header so the decoder starts at the compressed payload.
             inBuffer.Seek((Int64)(LZMA_PROP_SIZE), SeekOrigin.Begin);
 
-            yield return new WaitForIEnumerator(dec.AsynCode(inBuffer, outBuffer, inBuffer.Length, outBuffer.Length, (calrivio.Common.ICodeProgress)null, nMaxTick));
+            yield return new WaitForIEnumerator(dec.AsynCode(inBuffer, outBuffer, inBuffer.Length, outBuffer.Length, (ICodeProgress)null, nMaxTick));
 
             m_bRet = true;
         }
@@ -226,7 +226,7 @@ namespace calrivio.FileSystem
             inBuffer.Seek((Int64)(LZMA_PROP_SIZE), SeekOrigin.Begin);
             // The output length passed is outBuffer's current length, not a decompressed size
             // taken from the stream.
-            dec.Code(inBuffer, outBuffer, inBuffer.Length, outBuffer.Length, (calrivio.Common.ICodeProgress)null);
+            dec.Code(inBuffer, outBuffer, inBuffer.Length, outBuffer.Length, (ICodeProgress)null);
 
             return true;
         }

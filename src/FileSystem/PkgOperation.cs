@@ -513,14 +513,14 @@ namespace calrivio.FileSystem
             }
             try
             {
-                string basePath = System.IO.Path.GetFullPath(string.IsNullOrEmpty(baseDir) ? "." : baseDir);
-                if (!basePath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()) &&
-                    !basePath.EndsWith(System.IO.Path.AltDirectorySeparatorChar.ToString()))
+                string basePath = Path.GetFullPath(string.IsNullOrEmpty(baseDir) ? "." : baseDir);
+                if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()) &&
+                    !basePath.EndsWith(Path.AltDirectorySeparatorChar.ToString()))
                 {
-                    basePath += System.IO.Path.DirectorySeparatorChar;
+                    basePath += Path.DirectorySeparatorChar;
                 }
                 // '\' counts as a separator too, since the streams save names with it turned into '/'.
-                string fullPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(basePath, relativeName.Replace('\\', '/')));
+                string fullPath = Path.GetFullPath(Path.Combine(basePath, relativeName.Replace('\\', '/')));
                 return fullPath.Length > basePath.Length &&
                        fullPath.StartsWith(basePath, System.StringComparison.OrdinalIgnoreCase);
             }

@@ -53,7 +53,7 @@ namespace calrivio.FileSystem
             }
 
             // The same table is also copied as 64-bit words into s_TempBuff for makeMap.
-            System.Buffer.BlockCopy(gHashBuffer, 0, s_TempBuff, 0, gHashBuffer.Length * 4);
+            Buffer.BlockCopy(gHashBuffer, 0, s_TempBuff, 0, gHashBuffer.Length * 4);
             gHashBufferInited = true;
         }
 
@@ -118,7 +118,7 @@ namespace calrivio.FileSystem
             Byte[] pTempByte = new Byte[size];
 
             //以8字节为单位处理数据
-            System.Buffer.BlockCopy(buffer, 0, pTemp, 0, (int)size);
+            Buffer.BlockCopy(buffer, 0, pTemp, 0, (int)size);
             UInt32 nData = size >> 3; 
             UInt32 nRest = size & 0x7;  //余数
             UInt32 i = 0;
@@ -134,7 +134,7 @@ namespace calrivio.FileSystem
                 pTemp[(int)i++] = r;
 
             }
-            System.Buffer.BlockCopy(pTemp,0,pTempByte,0,(int)size);
+            Buffer.BlockCopy(pTemp,0,pTempByte,0,(int)size);
             //处理最后的不规则长度，按字节为单位进行处理
             i = 0;
             while (nRest-- != 0)

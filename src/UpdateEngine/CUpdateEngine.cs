@@ -451,7 +451,7 @@ namespace calrivio.UpdateEngine
                 Help_Update.ErrorLn("InitEnvironment failed! m_pTrace.Create() == false!");
                 return false;
             }
-            calrivio.FileSystem.AsynIoFrame.Initialize();
+            AsynIoFrame.Initialize();
 
             string szDistrict = Singleton<UpdateIni>.Instance.GetString("Login", "District", "");
             if (szDistrict.Length <= 0)
@@ -506,7 +506,7 @@ namespace calrivio.UpdateEngine
                 // at this point, so the next tick reports finished.
                 if (false == bNeedDownLoadUpdate)
                 {
-                    calrivio.Common.Help_Update.GetUpdateEngine().NextFlow();
+                    Help_Update.GetUpdateEngine().NextFlow();
                 }
                 else
                 {
@@ -1086,7 +1086,7 @@ namespace calrivio.UpdateEngine
         /// Queues a GetLast check for the current project with confirmation turned off. Because
         /// AddFlow inserts at the front, it runs before already queued flows.
         /// </summary>
-        public void CheckNewVersion(System.Action CallBack = null)
+        public void CheckNewVersion(Action CallBack = null)
         {
             UpdateFlow_GetLast pCheckNew = new UpdateFlow_GetLast(m_nCurProject, CallBack);
             pCheckNew.SetFlag(EMUpateFlowFlag.CheckConfirm, false);

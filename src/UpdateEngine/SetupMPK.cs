@@ -254,7 +254,7 @@ namespace calrivio.UpdateEngine
                 pStream.Release();
             }
 
-            System.IO.FileInfo file = new System.IO.FileInfo(target_file);
+            FileInfo file = new FileInfo(target_file);
             long nFileSize = file.Length;
             // Flags the fragment cleanup only when the wasted share is large both in bytes and as
             // a proportion: a 1 GB file at ratio 0.25 gives 256 MB, which is over 128 MB and over
@@ -482,7 +482,7 @@ namespace calrivio.UpdateEngine
                     continue;
                 }
                 //文件覆盖判定，MPK文件都是采用追加方式更新的，所以追加MPK会导致显示目录很大
-                if (m_bOverwrite == false && System.IO.File.Exists(szFullName))
+                if (m_bOverwrite == false && File.Exists(szFullName))
                 {
                     continue;
                 }
@@ -732,12 +732,12 @@ namespace calrivio.UpdateEngine
                         szFullName = string.Format("{0}Data/{1}", cp_setup_dir.str, pListInfo.szMain);
                     }
 
-                    if (System.IO.File.Exists(szFullName))
+                    if (File.Exists(szFullName))
                     {
                         // A delete that fails is logged as a warning and does not stop the loop.
                         try
                         {
-                            System.IO.File.Delete(szFullName);
+                            File.Delete(szFullName);
                         }
                         catch (Exception ex)
                         {
@@ -765,11 +765,11 @@ namespace calrivio.UpdateEngine
             string szAssetBundleListAddFileName = string.Format("Data\\{0}", "2");
             GetAssetBundlePath(szAssetBundleListAddFileName, out szDesFileName);
 
-            bool bIsExists = System.IO.File.Exists(szDesFileName);
+            bool bIsExists = File.Exists(szDesFileName);
             // Any existing copy is removed first so the extraction writes a fresh file.
             if (bIsExists)
             {
-                System.IO.File.Delete(szDesFileName);
+                File.Delete(szDesFileName);
             }
 
             //always extract directly
@@ -824,11 +824,11 @@ namespace calrivio.UpdateEngine
         {
             // Expects '/' separators. A name without '/' makes Substring throw.
             string sz_Path = szDesFileName.Substring(0, szDesFileName.LastIndexOf("/"));
-            if (!System.IO.Directory.Exists(sz_Path))
+            if (!Directory.Exists(sz_Path))
             {
                 try
                 {
-                    System.IO.Directory.CreateDirectory(sz_Path);
+                    Directory.CreateDirectory(sz_Path);
                 }
                 catch (Exception ex)
                 {

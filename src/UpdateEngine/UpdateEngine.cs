@@ -12,9 +12,9 @@ using calrivio.FileSystem;
 
 namespace calrivio.UpdateEngine
 {
-    public class Command : calrivio.Common.ICommand
+    public class Command : ICommand
     {
-        Dictionary<string, calrivio.Common.Parameter> m_Params;
+        Dictionary<string, Parameter> m_Params;
         string m_Name;                              ///< 命令名
         protected string m_Output;                  ///< Error信息
         string m_Format;                            ///< 命令格式
@@ -38,9 +38,9 @@ namespace calrivio.UpdateEngine
             m_Format = m_Name;
             m_Format += ' ';
 
-            foreach (KeyValuePair<string, calrivio.Common.Parameter> Pair in m_Params)
+            foreach (KeyValuePair<string, Parameter> Pair in m_Params)
             {
-                calrivio.Common.Parameter Para = Pair.Value;
+                Parameter Para = Pair.Value;
                 string Key = Pair.Key;
                 // Square brackets mark optional parameters and round brackets mark required ones.
                 m_Format += Para.m_IsOption ? '[' : '(';
@@ -55,7 +55,7 @@ namespace calrivio.UpdateEngine
                 }
 
                 //是开关选项则值部分为空
-                if (calrivio.Common.Parameter.TYPE.OPTION != Para.m_Type)
+                if (Parameter.TYPE.OPTION != Para.m_Type)
                 {
                     m_Format += Para.m_Desc;
                 }
@@ -88,9 +88,9 @@ namespace calrivio.UpdateEngine
             m_Detail += "\r\n";
             m_Detail += "\r\n";
 
-            foreach (KeyValuePair<string, calrivio.Common.Parameter> Pair in m_Params)
+            foreach (KeyValuePair<string, Parameter> Pair in m_Params)
             {
-                calrivio.Common.Parameter Para = Pair.Value;
+                Parameter Para = Pair.Value;
                 string Key = Pair.Key;
                 m_Detail += '-';
                 // Positional entries are listed by their description, because their "unnamed" key
@@ -114,7 +114,7 @@ namespace calrivio.UpdateEngine
             cmd_str += '\0';
 
             string cmd = cmd_str;
-            calrivio.Common.Parameter Param = null;
+            Parameter Param = null;
             int nUnnamedNum = 0;
             while (GetNextSegment(cmd, ref begin_segment, ref segment_len))
             {
@@ -160,7 +160,7 @@ namespace calrivio.UpdateEngine
                         //无名参数//参数吸收后面的子串拼凑成字符串
                         m_Params[key].m_Selected = true;
                         //非开关选项
-                        if (calrivio.Common.Parameter.TYPE.OPTION != m_Params[key].m_Type)
+                        if (Parameter.TYPE.OPTION != m_Params[key].m_Type)
                         {
                             Param = m_Params[key];
                             //丢弃命令名和紧接着的空白符
@@ -180,11 +180,11 @@ namespace calrivio.UpdateEngine
                             return false;
                         }
 
-                        calrivio.Common.Parameter UnnamedParam = m_Params[unnamed];
+                        Parameter UnnamedParam = m_Params[unnamed];
                         UnnamedParam.m_Selected = true;
                         // A positional slot cannot be a switch, because a switch has no value to
                         // consume.
-                        if (calrivio.Common.Parameter.TYPE.OPTION == UnnamedParam.m_Type)
+                        if (Parameter.TYPE.OPTION == UnnamedParam.m_Type)
                         {
                             //开关选项
                             m_Output = "Invalid parameter in ^";
@@ -207,7 +207,7 @@ namespace calrivio.UpdateEngine
                         m_Output = cmd.Substring(begin_segment);
                         return false;
                     }
-                    else if (Param.m_Type == calrivio.Common.Parameter.TYPE.INT)
+                    else if (Param.m_Type == Parameter.TYPE.INT)
                     {
                         // Only the text up to the first space is converted. Non-numeric text is
                         // rejected like any other malformed parameter.
@@ -222,7 +222,7 @@ namespace calrivio.UpdateEngine
                         // segment.
                         Param = null;
                     }
-                    else if (Param.m_Type == calrivio.Common.Parameter.TYPE.STRING)
+                    else if (Param.m_Type == Parameter.TYPE.STRING)
                     {
                         Param.m_strValue = string.Empty;
                         string value = cmd.Substring(begin_segment);
@@ -248,7 +248,7 @@ namespace calrivio.UpdateEngine
             }
 
             //不定参必须全部到齐
-            foreach (KeyValuePair<string, calrivio.Common.Parameter> Pair in m_Params)
+            foreach (KeyValuePair<string, Parameter> Pair in m_Params)
             {
                 if (false == Pair.Value.m_IsOption && false == Pair.Value.m_Selected)
                 {
@@ -287,7 +287,7 @@ namespace calrivio.UpdateEngine
         /// The base returns null. Each concrete command returns a new, unparsed instance of its own
         /// type.
         /// </summary>
-        public virtual calrivio.Common.ICommand Clone()
+        public virtual ICommand Clone()
         {
             return null;
         }
@@ -297,7 +297,7 @@ namespace calrivio.UpdateEngine
             m_Name = name;
             m_Desc = desc;
             m_nUnnamedParamNum = 0;
-            m_Params = new Dictionary<string, calrivio.Common.Parameter>();
+            m_Params = new Dictionary<string, Parameter>();
         }
 
         #region protected function
@@ -305,7 +305,7 @@ namespace calrivio.UpdateEngine
         //申明无名参数参数.无名参数的key申明成""或返回eUpdate_SUCCESS.
         protected bool DeclareStrParam(string key, string defval, bool bOption, string desc, string detail)
         {
-            calrivio.Common.Parameter Param = new calrivio.Common.Parameter(defval);
+            Parameter Param = new Parameter(defval);
             Param.m_IsOption = bOption;
             Param.m_Desc = desc;
             Param.m_Detail = detail;
@@ -323,7 +323,7 @@ namespace calrivio.UpdateEngine
 
         protected bool DeclareIntParam(string key, int defval, bool bOption, string desc, string detail)
         {
-            calrivio.Common.Parameter Param = new calrivio.Common.Parameter(defval);
+            Parameter Param = new Parameter(defval);
             Param.m_IsOption = bOption;
             Param.m_Desc = desc;
             Param.m_Detail = detail;
@@ -345,13 +345,13 @@ namespace calrivio.UpdateEngine
         /// </summary>
         protected bool GetIntParam(string key, ref int value)
         {
-            calrivio.Common.Parameter Param = null;
+            Parameter Param = null;
             if (!m_Params.TryGetValue(key, out Param))
             {
                 return false;
             }
 
-            if (Param.m_Type != calrivio.Common.Parameter.TYPE.INT)
+            if (Param.m_Type != Parameter.TYPE.INT)
             {
                 return false;
             }
@@ -363,13 +363,13 @@ namespace calrivio.UpdateEngine
 
         protected bool GetStrParam(string key, ref string value)
         {
-            calrivio.Common.Parameter Param = null;
+            Parameter Param = null;
             if (!m_Params.TryGetValue(key, out Param))
             {
                 return false;
             }
 
-            if (Param.m_Type != calrivio.Common.Parameter.TYPE.STRING)
+            if (Param.m_Type != Parameter.TYPE.STRING)
             {
                 return false;
             }
@@ -385,13 +385,13 @@ namespace calrivio.UpdateEngine
         /// </summary>
         protected bool IsOptionOpen(string key)
         {
-            calrivio.Common.Parameter Param = null;
+            Parameter Param = null;
             if (!m_Params.TryGetValue(key, out Param))
             {
                 return false;
             }
 
-            if (calrivio.Common.Parameter.TYPE.OPTION != Param.m_Type)
+            if (Parameter.TYPE.OPTION != Param.m_Type)
             {
                 return false;
             }
@@ -494,7 +494,7 @@ namespace calrivio.UpdateEngine
             return m_hProcess;
         }
 
-        public override calrivio.Common.ICommand Clone()
+        public override ICommand Clone()
         {
             return new Command_Run();
         }
@@ -549,7 +549,7 @@ namespace calrivio.UpdateEngine
             return m_hProcess;
         }
 
-        public override calrivio.Common.ICommand Clone()
+        public override ICommand Clone()
         {
             return new Command_Exec();
         }
@@ -589,7 +589,7 @@ namespace calrivio.UpdateEngine
         {
         }
 
-        public override calrivio.Common.ICommand Clone()
+        public override ICommand Clone()
         {
             return new Command_SaveScheme();
         }
@@ -616,7 +616,7 @@ namespace calrivio.UpdateEngine
             DeclareStrParam("", "", false, "path", Api._GT("路径."));
         }
 
-        public override calrivio.Common.ICommand Clone()
+        public override ICommand Clone()
         {
             return new Command_SetCurDir();
         }
@@ -645,7 +645,7 @@ namespace calrivio.UpdateEngine
         {
         }
 
-        public override calrivio.Common.ICommand Clone()
+        public override ICommand Clone()
         {
             return new Command_Exit();
         }
@@ -656,13 +656,13 @@ namespace calrivio.UpdateEngine
         /// </summary>
         public override bool Execute()
         {
-            calrivio.Common.SUpdateMessage msg = default(calrivio.Common.SUpdateMessage);
-            msg.Type = calrivio.Common.EMMessageType.EMMessageType_ReStart;
+            SUpdateMessage msg = default(SUpdateMessage);
+            msg.Type = EMMessageType.EMMessageType_ReStart;
             msg.szMessage = Api._GT("游戏更新完成请重新登录游戏");
             TRACE.TraceLn("Command_Exit: Execute   EMMessageType_ReStart");
             // The message goes out as a MessageUpdate event on the client message id, the same
             // channel the message commands use.
-            Help_Update.GetEventEngine().FireExecute((ushort)calrivio.Common.Net_Event_MsgId.Net_MsgID_Client_R, (byte)calrivio.Common.UltNetUpdateEvent.MessageUpdate, 0, msg);
+            Help_Update.GetEventEngine().FireExecute((ushort)Net_Event_MsgId.Net_MsgID_Client_R, (byte)UltNetUpdateEvent.MessageUpdate, 0, msg);
             return true;
         }
     }
@@ -676,7 +676,7 @@ namespace calrivio.UpdateEngine
             DeclareStrParam("", "", false, "name", Api._GT("互斥体名称."));
         }
 
-        public override calrivio.Common.ICommand Clone()
+        public override ICommand Clone()
         {
             return new Command_Mutex();
         }
@@ -696,7 +696,7 @@ namespace calrivio.UpdateEngine
             DeclareStrParam("", "", false, "name", Api._GT("进程名"));
         }
 
-        public override calrivio.Common.ICommand Clone()
+        public override ICommand Clone()
         {
             return new Command_CheckSingleton();
         }
@@ -731,7 +731,7 @@ namespace calrivio.UpdateEngine
             DeclareStrParam("", "", true, "url", "URL.");
         }
 
-        public override calrivio.Common.ICommand Clone()
+        public override ICommand Clone()
         {
             return new Command_Message();
         }
@@ -766,13 +766,13 @@ namespace calrivio.UpdateEngine
             GetStrParam("unnamed4", ref szUrl);
 
             // bQuit and bLoc are true only for exactly 1; any other number counts as false.
-            calrivio.Common.SUpdateMessage msg = default(calrivio.Common.SUpdateMessage);
-            msg.Type = calrivio.Common.EMMessageType.EMMessageType_Message;
+            SUpdateMessage msg = default(SUpdateMessage);
+            msg.Type = EMMessageType.EMMessageType_Message;
             msg.szMessage = szMessage;
             msg.szUrl = szUrl;
             msg.bQuit = (1 == iIsQuit) ? true : false;
             msg.bLoc = (1 == iLoc) ? true : false;
-            Help_Update.GetEventEngine().FireExecute((ushort)calrivio.Common.Net_Event_MsgId.Net_MsgID_Client_R, (byte)calrivio.Common.UltNetUpdateEvent.MessageUpdate, 0, msg);
+            Help_Update.GetEventEngine().FireExecute((ushort)Net_Event_MsgId.Net_MsgID_Client_R, (byte)UltNetUpdateEvent.MessageUpdate, 0, msg);
 
             // After the message event, a confirm flow is queued and the engine advanced, so the
             // update waits on the player's answer.
@@ -801,7 +801,7 @@ namespace calrivio.UpdateEngine
             DeclareIntParam("", 1, false, "ver", Api._GT("小于这个版本才执行"));
         }
 
-        public override calrivio.Common.ICommand Clone()
+        public override ICommand Clone()
         {
             return new Command_MessageEx();
         }
@@ -846,13 +846,13 @@ namespace calrivio.UpdateEngine
                 return true;
             }
 
-            calrivio.Common.SUpdateMessage msg = default(calrivio.Common.SUpdateMessage);
-            msg.Type = calrivio.Common.EMMessageType.EMMessageType_Message;
+            SUpdateMessage msg = default(SUpdateMessage);
+            msg.Type = EMMessageType.EMMessageType_Message;
             msg.szMessage = szMessage;
             msg.szUrl = szUrl;
             msg.bQuit = (1 == iIsQuit) ? true : false;
             msg.bLoc = (1 == iLoc) ? true : false;
-            Help_Update.GetEventEngine().FireExecute((ushort)calrivio.Common.Net_Event_MsgId.Net_MsgID_Client_R, (byte)calrivio.Common.UltNetUpdateEvent.MessageUpdate, 0, msg);
+            Help_Update.GetEventEngine().FireExecute((ushort)Net_Event_MsgId.Net_MsgID_Client_R, (byte)UltNetUpdateEvent.MessageUpdate, 0, msg);
 
             UpdateFlow_CheckConfirm flow = new UpdateFlow_CheckConfirm(0, true);
             Help_Update.GetUpdateEngine().AddFlow(flow);
@@ -868,7 +868,7 @@ namespace calrivio.UpdateEngine
     public class Command_Message_Check_lua : Command
     {
         [DllImport("tolua", EntryPoint = "luaL_newstate", CallingConvention = CallingConvention.Cdecl)]
-        public static extern System.IntPtr luaL_newstate();
+        public static extern IntPtr luaL_newstate();
 
         public Command_Message_Check_lua()
             : base("messagechecklua", Api._GT("输出信息"))
@@ -880,7 +880,7 @@ namespace calrivio.UpdateEngine
             DeclareStrParam("", "", false, "url", "URL.");
         }
 
-        public override calrivio.Common.ICommand Clone()
+        public override ICommand Clone()
         {
             return new Command_Message_Check_lua();
         }
@@ -935,13 +935,13 @@ namespace calrivio.UpdateEngine
                 return true;
             }
 
-            calrivio.Common.SUpdateMessage msg = default(calrivio.Common.SUpdateMessage);
-            msg.Type = calrivio.Common.EMMessageType.EMMessageType_Message;
+            SUpdateMessage msg = default(SUpdateMessage);
+            msg.Type = EMMessageType.EMMessageType_Message;
             msg.szMessage = szMessage;
             msg.szUrl = szUrl;
             msg.bQuit = (1 == iIsQuit) ? true : false;
             msg.bLoc = (1 == iLoc) ? true : false;
-            Help_Update.GetEventEngine().FireExecute((ushort)calrivio.Common.Net_Event_MsgId.Net_MsgID_Client_R, (byte)calrivio.Common.UltNetUpdateEvent.MessageUpdate, 0, msg);
+            Help_Update.GetEventEngine().FireExecute((ushort)Net_Event_MsgId.Net_MsgID_Client_R, (byte)UltNetUpdateEvent.MessageUpdate, 0, msg);
 
             UpdateFlow_CheckConfirm flow = new UpdateFlow_CheckConfirm(0, true);
             Help_Update.GetUpdateEngine().AddFlow(flow);
@@ -962,7 +962,7 @@ namespace calrivio.UpdateEngine
             DeclareIntParam("", 1000, false, "time", Api._GT("等待时间(毫秒)"));
         }
 
-        public override calrivio.Common.ICommand Clone()
+        public override ICommand Clone()
         {
             return new Command_Wait();
         }
@@ -980,7 +980,7 @@ namespace calrivio.UpdateEngine
             int start = Api.GetTickCount();
             while (Api.GetTickCount() - start < iWaitInMS)
             {
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
             }
 
             return true;
@@ -998,7 +998,7 @@ namespace calrivio.UpdateEngine
         {
         }
 
-        public override calrivio.Common.ICommand Clone()
+        public override ICommand Clone()
         {
             return new Command_Replace();
         }
@@ -1076,7 +1076,7 @@ namespace calrivio.UpdateEngine
             DeclareStrParam("", "", false, "file", Api._GT("文件路径."));
         }
 
-        public override calrivio.Common.ICommand Clone()
+        public override ICommand Clone()
         {
             return new Command_Remove();
         }
@@ -1114,7 +1114,7 @@ namespace calrivio.UpdateEngine
             DeclareIntParam("", 0, true, "flag", Api._GT("0 设置游戏配置 1设置自动更新配置"));
         }
 
-        public override calrivio.Common.ICommand Clone()
+        public override ICommand Clone()
         {
             return new Command_SetConfig();
         }
@@ -1175,7 +1175,7 @@ namespace calrivio.UpdateEngine
             DeclareStrParam("", "", false, "value", Api._GT("值"));
         }
 
-        public override calrivio.Common.ICommand Clone()
+        public override ICommand Clone()
         {
             return new Command_SetVar();
         }
@@ -1220,7 +1220,7 @@ namespace calrivio.UpdateEngine
             DeclareStrParam("", "", false, "command", Api._GT("执行命令"));
         }
 
-        public override calrivio.Common.ICommand Clone()
+        public override ICommand Clone()
         {
             return new Command_CheckFile();
         }
@@ -1261,7 +1261,7 @@ namespace calrivio.UpdateEngine
 
             // The whole command string is passed on, so it must begin with the nested command's
             // own name for Parse to accept it.
-            calrivio.Common.ICommand cmd = CommandFactory.Instance.CreateCommand(szCommand);
+            ICommand cmd = CommandFactory.Instance.CreateCommand(szCommand);
 
             // An unknown or unparsable nested command still counts as success for checkfile. The
             // nested command's own result is not reported either.
@@ -1290,7 +1290,7 @@ namespace calrivio.UpdateEngine
             DeclareIntParam("", 0, false, "setuptype", Api._GT("安装类型"));
         }
 
-        public override calrivio.Common.ICommand Clone()
+        public override ICommand Clone()
         {
             return new Command_SetSetupType();
         }
@@ -1339,7 +1339,7 @@ namespace calrivio.UpdateEngine
 
             FilloutPath(ref szDir);
 
-            calrivio.Common.IPkgOperation pkgOper = PkgOperation.CreatePkgOperation();
+            IPkgOperation pkgOper = PkgOperation.CreatePkgOperation();
 
             if (pkgOper == null)
             {
@@ -1369,7 +1369,7 @@ namespace calrivio.UpdateEngine
             return true;
         }
 
-        public override calrivio.Common.ICommand Clone()
+        public override ICommand Clone()
         {
             return new Command_RemoveDir();
         }
@@ -1402,7 +1402,7 @@ namespace calrivio.UpdateEngine
 
             FilloutPath(ref szFile);
 
-            calrivio.Common.IPkgOperation pkgOper = PkgOperation.CreatePkgOperation();
+            IPkgOperation pkgOper = PkgOperation.CreatePkgOperation();
 
             if (pkgOper == null)
             {
@@ -1434,7 +1434,7 @@ namespace calrivio.UpdateEngine
             return true;
         }
 
-        public override calrivio.Common.ICommand Clone()
+        public override ICommand Clone()
         {
             return new Command_RemoveFile();
         }
@@ -1474,7 +1474,7 @@ namespace calrivio.UpdateEngine
 
             FilloutPath(ref szDesName);
 
-            calrivio.Common.IPkgOperation pkgOper = PkgOperation.CreatePkgOperation();
+            IPkgOperation pkgOper = PkgOperation.CreatePkgOperation();
 
             if (pkgOper == null)
             {
@@ -1503,7 +1503,7 @@ namespace calrivio.UpdateEngine
             return true;
         }
 
-        public override calrivio.Common.ICommand Clone()
+        public override ICommand Clone()
         {
             return new Command_Rename();
         }

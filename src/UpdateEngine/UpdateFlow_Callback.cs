@@ -13,7 +13,7 @@ namespace calrivio.UpdateEngine
         private Int32 m_nProject;
         private Thread m_hWaitThread;
         private EventWaitHandle m_hWaitEvent;
-        private System.Object m_hWaitProcess;
+        private Object m_hWaitProcess;
         private Int32 m_nCallIndex;
 
         public UpdateFlow_Callback(Int32 id)
@@ -25,7 +25,7 @@ namespace calrivio.UpdateEngine
             m_nCallIndex = 0;
         }
 
-        void CallbackThreadProc(System.Object pParam)
+        void CallbackThreadProc(Object pParam)
         {
             UpdateFlow_Callback pFlow = (UpdateFlow_Callback)pParam;
             OnExecute();
@@ -43,7 +43,7 @@ namespace calrivio.UpdateEngine
         public bool Run()
         {
             TRACE.TraceLn("UpdateFlow_Callback running...");
-            calrivio.Common.Help_Update.GetUpdateEngine().OutputLog(calrivio.Common.UpdateDef.UPDATE_MSG_CALLBACK_APPLICATION);
+            Help_Update.GetUpdateEngine().OutputLog(UpdateDef.UPDATE_MSG_CALLBACK_APPLICATION);
             OnExecute();
 
             return true;

@@ -2,7 +2,7 @@ using calrivio.Common;
 
 namespace calrivio.UpdateEngine
 {
-    public class UpdateFlow_CheckConfirm : calrivio.Common.IUpdateFlow
+    public class UpdateFlow_CheckConfirm : IUpdateFlow
     {
         int m_nProject;
         bool m_bIsForce;

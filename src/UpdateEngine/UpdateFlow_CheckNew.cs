@@ -275,7 +275,7 @@ namespace calrivio.UpdateEngine
                 string szSizeFormat = Help_Update.GetUpdateEngine().FormatByteValue(totalBytes);
                 string szText = string.Format(Api._GT("有新版本需要更新（下载大小{0}）\n\n需要更新后才能进入游戏\n\n点击确认开始下载"), szSizeFormat);
                 SUpdateMessage msg = new SUpdateMessage();
-                msg.Type = calrivio.Common.EMMessageType.MBT_OK;
+                msg.Type = EMMessageType.MBT_OK;
                 msg.szMessage = szText;
                 msg.szUrl = string.Empty;
                 Help_Update.GetEventEngine().FireExecute(2, 26, 0u, msg);

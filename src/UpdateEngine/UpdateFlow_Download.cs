@@ -110,7 +110,7 @@ namespace calrivio.UpdateEngine
                 string strLocalDir = Singleton<UpdateScheme>.Instance.GetRootDir() + project.strTempDir;
                 strTorrentFile = strLocalDir + strTorrentFile;
             }
-            if (m_dwTaskID != System.UInt32.MaxValue)
+            if (m_dwTaskID != UInt32.MaxValue)
             {
                 if (!Help_Update.GetDownloadEngine().StartDownloadTask(m_dwTaskID))
                 {

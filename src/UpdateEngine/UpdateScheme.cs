@@ -663,7 +663,7 @@ namespace calrivio.UpdateEngine
 
             uint dwVerInfoSize = 0;
 
-            System.IO.FileInfo fileInfo = new System.IO.FileInfo(szFileName);
+            FileInfo fileInfo = new FileInfo(szFileName);
             long nVerInfoSize = fileInfo.Length;
 
             System.Diagnostics.FileVersionInfo iFileVer = System.Diagnostics.FileVersionInfo.GetVersionInfo(szFileName);
@@ -724,7 +724,7 @@ namespace calrivio.UpdateEngine
                 Help_Update.ErrorLn("CVersionVerify OnResponse:pContent==null");
                 return;
             }
-            string content = System.Text.Encoding.UTF8.GetString(pContent);
+            string content = Encoding.UTF8.GetString(pContent);
 
             int nRequest = FindVerifyRequest(url);
             if (nRequest < 0)
