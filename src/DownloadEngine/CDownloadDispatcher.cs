@@ -226,7 +226,7 @@ namespace calrivio.DownloadEngine
                         }
 
                         requestRanges.Add( filter );
-                        allLength += (uint)( filter.all_range_length() );
+                        allLength += (uint)filter.all_range_length();
 
                         remoteRanges.Subtract( filter );
                         // Taken bytes are removed from undownloaded so the next pipe in the same

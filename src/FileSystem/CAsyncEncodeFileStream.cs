@@ -208,7 +208,7 @@ namespace calrivio.FileSystem
 
             // Saves a copy of the data, which works for every buffer, exposable or not, and holds
             // exactly Length bytes.
-            CMemoryStream mem = new CMemoryStream((m_stream.ToArray()));
+            CMemoryStream mem = new CMemoryStream(m_stream.ToArray());
             return mem.Save(Path, newName);
         }
 

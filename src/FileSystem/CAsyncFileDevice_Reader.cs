@@ -18,7 +18,7 @@ namespace calrivio.FileSystem
             CAsyncFileResult result = (CAsyncFileResult)nResult;
             CAsyncIoBuffer buff = result.GetBufferList()[0];
 
-            FileStream fs = ((FileStream)m_pDevice.GetHandle());
+            FileStream fs = (FileStream)m_pDevice.GetHandle();
 
             // The read lands at the continue offset inside the buffer and fills the rest of it,
             // from the result's file offset; the FileStream's own position is not used.

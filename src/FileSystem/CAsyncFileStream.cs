@@ -129,7 +129,7 @@ namespace calrivio.FileSystem
             if (m_stream == null)
                 return false;
 
-            CMemoryStream mem = new CMemoryStream((m_stream.GetBuffer()));
+            CMemoryStream mem = new CMemoryStream(m_stream.GetBuffer());
             return mem.Save(Path, newName);
         }
 

@@ -108,7 +108,7 @@ namespace calrivio.FileSystem
                 cstr.SetPath(pPath.str);
                 if (cstr.Open(flags))
                 {
-                    return (CStream)cstr;
+                    return cstr;
                 }
                 cstr.Release();
                 cstr = null;
@@ -123,7 +123,7 @@ namespace calrivio.FileSystem
             {
                 if (stream.Open(flags))
                 {
-                    return (CStream)stream;
+                    return stream;
                 }
                 stream.Release();
                 stream = null;
@@ -213,7 +213,7 @@ namespace calrivio.FileSystem
                 CStdFileSystem cfs = new CStdFileSystem();
                 if (cfs != null)
                     cfs.SetEncode(isEncode);
-                pSystem = (IFileSystem)cfs;
+                pSystem = cfs;
             }
             else if (CPath.IsFile(pPath.str))
             {
@@ -222,7 +222,7 @@ namespace calrivio.FileSystem
                     String extension = pPath.str.Substring(pPath.str.Length - 4, 4);
                     if (String.Compare(extension, ".mpk") == 0)
                     {
-                        pSystem = (IFileSystem)new CPkgFileSystem();
+                        pSystem = new CPkgFileSystem();
                     }
             }
             // Open on the new system is called only here, and a failure releases it and logs the
@@ -254,7 +254,7 @@ namespace calrivio.FileSystem
                 return null;
             }
 
-            return (IFileSystem)pSystem;
+            return pSystem;
         }
 
         /// <summary>

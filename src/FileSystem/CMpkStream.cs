@@ -353,8 +353,8 @@ namespace calrivio.FileSystem
                 byte[] bufPtr       = m_memStream.GetBuffer();
                 uint bufSize        = size;
 
-                uint compMask   = (uint)( encodeFlags & ( uint)EMBlockFlag.BLOCK_COMPRESS_MASK ) >> 8;
-                uint cryptMask  = ( uint)( encodeFlags & ( uint)EMBlockFlag.BLOCK_CRYPT_MASK ) >> 12;
+                uint compMask   = ( encodeFlags & ( uint)EMBlockFlag.BLOCK_COMPRESS_MASK ) >> 8;
+                uint cryptMask  = ( encodeFlags & ( uint)EMBlockFlag.BLOCK_CRYPT_MASK ) >> 12;
                 
                 if( 0 != bufSize )
                 {
@@ -395,7 +395,7 @@ namespace calrivio.FileSystem
                     }
                     if( 0 != cryptMask )
                     {
-                        if ( !Encrypt.encrypt( ref bufPtr, bufSize, (uint)StringHash.hashString( EMPkgStruct_Def.KEY_BLOCK_BUFFER,3), cryptMask ) )
+                        if ( !Encrypt.encrypt( ref bufPtr, bufSize, StringHash.hashString( EMPkgStruct_Def.KEY_BLOCK_BUFFER,3), cryptMask ) )
                         {
                             Help_Update.WarningLn("encrypt failed, stream:" + m_path.str + ", size:" + bufSize.ToString());
                             compBuf = null;
@@ -470,8 +470,8 @@ namespace calrivio.FileSystem
                 byte[] bufPtr = m_memStream.GetBuffer();
                 uint bufSize = size;
 
-                uint compMask = (uint)(encodeFlags & (uint)EMBlockFlag.BLOCK_COMPRESS_MASK) >> 8;
-                uint cryptMask = (uint)(encodeFlags & (uint)EMBlockFlag.BLOCK_CRYPT_MASK) >> 12;
+                uint compMask = (encodeFlags & (uint)EMBlockFlag.BLOCK_COMPRESS_MASK) >> 8;
+                uint cryptMask = (encodeFlags & (uint)EMBlockFlag.BLOCK_CRYPT_MASK) >> 12;
 
                 if (0 != bufSize)
                 {
@@ -510,7 +510,7 @@ namespace calrivio.FileSystem
                     }
                     if (0 != cryptMask)
                     {
-                        if (!Encrypt.encrypt(ref bufPtr, bufSize, (uint)StringHash.hashString(EMPkgStruct_Def.KEY_BLOCK_BUFFER, 3), cryptMask))
+                        if (!Encrypt.encrypt(ref bufPtr, bufSize, StringHash.hashString(EMPkgStruct_Def.KEY_BLOCK_BUFFER, 3), cryptMask))
                         {
                             Help_Update.WarningLn("encrypt failed, stream:" + m_path.str + ", size:" + bufSize.ToString());
                             compBuf = null;

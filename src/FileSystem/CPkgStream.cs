@@ -51,14 +51,14 @@ namespace calrivio.FileSystem
             }
 
             // offset must
-            if ((UInt32)block.fOffset < Marshal.SizeOf(typeof(PkgHeader)))
+            if (block.fOffset < Marshal.SizeOf(typeof(PkgHeader)))
             {
                 return false;
             }
 
             // Compressed entries only need a non-negative stored size; uncompressed ones must
             // store exactly fSize bytes.
-            if (((block.flags & EMPkgStruct_Def.EMPKG_COM_MASK) > 0 ? block.cSize < 0 : block.cSize != block.fSize))
+            if ((block.flags & EMPkgStruct_Def.EMPKG_COM_MASK) > 0 ? block.cSize < 0 : block.cSize != block.fSize)
             {
                 return false;
             }
@@ -84,7 +84,7 @@ namespace calrivio.FileSystem
             {
                 return false;
             }
-            if ((UInt32)m_block.fOffset < Api.Size(typeof(PkgHeader)))
+            if (m_block.fOffset < Api.Size(typeof(PkgHeader)))
             {
                 return false;
             }
@@ -103,17 +103,17 @@ namespace calrivio.FileSystem
             m_stream.Read(ref m_blkInfo);
             // The first block of a chain must have no predecessor and be at least as large as its
             // own header.
-            if (m_blkInfo.prevPos != 0 || (UInt32)m_blkInfo.size < Api.Size(typeof(BlockInfo)))
+            if (m_blkInfo.prevPos != 0 || m_blkInfo.size < Api.Size(typeof(BlockInfo)))
             {
                 return false;
             }
-            if ((UInt32)m_blkInfo.size - Api.Size(typeof(BlockInfo)) > m_block.cSize)
+            if (m_blkInfo.size - Api.Size(typeof(BlockInfo)) > m_block.cSize)
             {
                 return false;
             }
             // A block with a successor must carry fewer than cSize payload bytes; a lone block
             // must carry exactly cSize.
-            if (!(m_blkInfo.nextPos > 0 ? (UInt32)(m_blkInfo.size) - Api.Size(typeof(BlockInfo)) < m_block.cSize : (UInt32)m_blkInfo.size - Api.Size(typeof(BlockInfo)) == m_block.cSize))
+            if (!(m_blkInfo.nextPos > 0 ? m_blkInfo.size - Api.Size(typeof(BlockInfo)) < m_block.cSize : m_blkInfo.size - Api.Size(typeof(BlockInfo)) == m_block.cSize))
             {
                 return false;
             }
@@ -121,7 +121,7 @@ namespace calrivio.FileSystem
             // A mismatch here is only warned about; the read still goes on while size and cSize
             // differ by at most 256 either way, e.g. a chain's first block of size 112 with cSize
             // 140 gives -28 and passes.
-            if ((UInt32)m_blkInfo.size != Marshal.SizeOf(m_blkInfo) + m_block.cSize )
+            if (m_blkInfo.size != Marshal.SizeOf(m_blkInfo) + m_block.cSize )
             {
                 Help_Update.WarningLn("Data error, size:"+m_blkInfo.size.ToString()+",actual size:"+( Marshal.SizeOf(m_blkInfo)+m_block.cSize ).ToString()+","+m_path.str);
                 if(Math.Abs((Int64)m_blkInfo.size-m_block.cSize) > 0x100)
@@ -131,7 +131,7 @@ namespace calrivio.FileSystem
                 }
             }
 
-            Int32 nextBlockPos      = (Int32)(m_block.fOffset);
+            Int32 nextBlockPos      = (Int32)m_block.fOffset;
             BlockInfo blkInfo       = m_blkInfo;
             Byte[] curBuf           = m_memStream.GetBuffer();
             Int32 nIndex            = 0;
@@ -180,14 +180,14 @@ namespace calrivio.FileSystem
 					Byte[] buff = decompStream.GetBuffer();
 					// The key is the entry's seek value; the algorithm comes from the cipher bits
 					// shifted down by 12.
-					Encrypt.decrypt( ref buff, (UInt32)decompStream.Length, (UInt32)m_block.seek, ( m_block.flags & EMPkgStruct_Def.EMPKG_CRY_MASK ) >> 12 );
+					Encrypt.decrypt( ref buff, (UInt32)decompStream.Length, m_block.seek, ( m_block.flags & EMPkgStruct_Def.EMPKG_CRY_MASK ) >> 12 );
                     decompStream.Write(buff, 0, (Int32)decompStream.Length);
                     decompStream.Flush();
                 }
                 else
                 {
                     Byte[] buff = m_memStream.GetBuffer();
-					Encrypt.decrypt( ref buff, (UInt32)m_memStream.Length, (UInt32)m_block.seek, ( m_block.flags & EMPkgStruct_Def.EMPKG_CRY_MASK ) >> 12 );
+					Encrypt.decrypt( ref buff, (UInt32)m_memStream.Length, m_block.seek, ( m_block.flags & EMPkgStruct_Def.EMPKG_CRY_MASK ) >> 12 );
                     m_memStream.Write( buff, 0, (Int32)m_memStream.Length );
                     m_memStream.Flush();
                 }
@@ -222,7 +222,7 @@ namespace calrivio.FileSystem
                 m_bRet = false;
                 yield break;
             }
-            if ((UInt32)m_block.fOffset < Api.Size(typeof(PkgHeader)))
+            if (m_block.fOffset < Api.Size(typeof(PkgHeader)))
             {
                 m_bRet = false;
                 yield break;
@@ -239,22 +239,22 @@ namespace calrivio.FileSystem
 
             m_stream.Seek((Int32)m_block.fOffset, System.IO.SeekOrigin.Begin);
             m_stream.Read(ref m_blkInfo);
-            if (m_blkInfo.prevPos != 0 || (UInt32)m_blkInfo.size < Api.Size(typeof(BlockInfo)))
+            if (m_blkInfo.prevPos != 0 || m_blkInfo.size < Api.Size(typeof(BlockInfo)))
             {
                 m_bRet = false;
                 yield break;
             }
-            if ((UInt32)m_blkInfo.size - Api.Size(typeof(BlockInfo)) > m_block.cSize)
+            if (m_blkInfo.size - Api.Size(typeof(BlockInfo)) > m_block.cSize)
             {
                 m_bRet = false;
                 yield break;
             }
-            if (!(m_blkInfo.nextPos > 0 ? (UInt32)(m_blkInfo.size) - Api.Size(typeof(BlockInfo)) < m_block.cSize : (UInt32)m_blkInfo.size - Api.Size(typeof(BlockInfo)) == m_block.cSize))
+            if (!(m_blkInfo.nextPos > 0 ? m_blkInfo.size - Api.Size(typeof(BlockInfo)) < m_block.cSize : m_blkInfo.size - Api.Size(typeof(BlockInfo)) == m_block.cSize))
             {
                 m_bRet = false;
                 yield break;
             }
-            if ((UInt32)m_blkInfo.size != Marshal.SizeOf(m_blkInfo) + m_block.cSize)
+            if (m_blkInfo.size != Marshal.SizeOf(m_blkInfo) + m_block.cSize)
             {
                 Help_Update.WarningLn("Data error, size:" + m_blkInfo.size.ToString() + ",actual size:" + (Marshal.SizeOf(m_blkInfo) + m_block.cSize).ToString() + "," + m_path.str);
                 if (Math.Abs((Int64)m_blkInfo.size - m_block.cSize) > 0x100)
@@ -265,7 +265,7 @@ namespace calrivio.FileSystem
                 }
             }
 
-            Int32 nextBlockPos = (Int32)(m_block.fOffset);
+            Int32 nextBlockPos = (Int32)m_block.fOffset;
             BlockInfo blkInfo   = m_blkInfo;
             Byte[] curBuf       = m_memStream.GetBuffer();
             Int32 nIndex        = 0;
@@ -305,21 +305,21 @@ namespace calrivio.FileSystem
                 if ((m_block.flags & EMPkgStruct_Def.EMPKG_COM_MASK) != 0)
                 {
                     Byte[] buff = decompStream.GetBuffer();
-                    Encrypt.decrypt(ref buff, (UInt32)decompStream.Length, (UInt32)m_block.seek, (m_block.flags & EMPkgStruct_Def.EMPKG_CRY_MASK) >> 12);
+                    Encrypt.decrypt(ref buff, (UInt32)decompStream.Length, m_block.seek, (m_block.flags & EMPkgStruct_Def.EMPKG_CRY_MASK) >> 12);
                     decompStream.Write(buff, 0, (Int32)decompStream.Length);
                     decompStream.Flush();
                 }
                 else
                 {
                     Byte[] buff = m_memStream.GetBuffer();
-                    Encrypt.decrypt(ref buff, (UInt32)m_memStream.Length, (UInt32)m_block.seek, (m_block.flags & EMPkgStruct_Def.EMPKG_CRY_MASK) >> 12);
+                    Encrypt.decrypt(ref buff, (UInt32)m_memStream.Length, m_block.seek, (m_block.flags & EMPkgStruct_Def.EMPKG_CRY_MASK) >> 12);
                     m_memStream.Write(buff, 0, (Int32)m_memStream.Length);
                     m_memStream.Flush();
                 }
             }
             if ((m_block.flags & EMPkgStruct_Def.EMPKG_COM_MASK) != 0)
             {
-                float fFps      = ((calrivio.UpdateEngine.CUpdateEngine)(object)Api.GetUpdateEngine()).GetFps();
+                float fFps      = ((calrivio.UpdateEngine.CUpdateEngine)Api.GetUpdateEngine()).GetFps();
 
                 // 根据最小时间间隔和当前fps动态调整
                 int nMaxTick    = (int)Math.Max(m_MinTick, (1.0 / m_TargetFrame - 1.0 / fFps) * 1000);
@@ -399,7 +399,7 @@ namespace calrivio.FileSystem
             // The write is judged by how much the file grew, not by a returned count.
             Boolean bIsWrite = (nAfter - nBefore == (Int32)m_memStream.Length);
             bool bIsClose = fs.Close();
-            bool result = (ret) & (bIsWrite);
+            bool result = ret & bIsWrite;
             fs.Close();
             return result;
         }

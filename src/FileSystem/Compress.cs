@@ -172,7 +172,7 @@ namespace calrivio.FileSystem
 	        };
             object[] properties = 
 	        {
-		        (Int32)(23), 2, 3, 2, (Int32)(1), (Int32)(32), "bt4", true
+		        23, 2, 3, 2, 1, 32, "bt4", true
 	        };
 
             if (outBuffer == null || inBuffer == null)
@@ -192,7 +192,7 @@ namespace calrivio.FileSystem
         /// </summary>
         private System.Collections.IEnumerator Asyndecompress_lzma(MemoryStream outBuffer, MemoryStream inBuffer, Int32 nMaxTick)
         {
-            if ((outBuffer == null || inBuffer == null))
+            if (outBuffer == null || inBuffer == null)
             {
                 m_bRet = false;
                 yield break;
@@ -205,16 +205,16 @@ namespace calrivio.FileSystem
             dec.SetDecoderProperties(prop);
 
             // Skips the property header so the decoder starts at the compressed payload.
-            inBuffer.Seek((Int64)(LZMA_PROP_SIZE), SeekOrigin.Begin);
+            inBuffer.Seek(LZMA_PROP_SIZE, SeekOrigin.Begin);
 
-            yield return new WaitForIEnumerator(dec.AsynCode(inBuffer, outBuffer, inBuffer.Length, outBuffer.Length, (ICodeProgress)null, nMaxTick));
+            yield return new WaitForIEnumerator(dec.AsynCode(inBuffer, outBuffer, inBuffer.Length, outBuffer.Length, null, nMaxTick));
 
             m_bRet = true;
         }
 
         private bool decompress_lzma(MemoryStream outBuffer, MemoryStream inBuffer)
         {
-            if ((outBuffer == null || inBuffer == null))
+            if (outBuffer == null || inBuffer == null)
             {
                 return false;
             }
@@ -223,10 +223,10 @@ namespace calrivio.FileSystem
             Array.Copy(inBuffer.GetBuffer(), prop, LZMA_PROP_SIZE);
             dec.SetDecoderProperties(prop);
 
-            inBuffer.Seek((Int64)(LZMA_PROP_SIZE), SeekOrigin.Begin);
+            inBuffer.Seek(LZMA_PROP_SIZE, SeekOrigin.Begin);
             // The output length passed is outBuffer's current length, not a decompressed size
             // taken from the stream.
-            dec.Code(inBuffer, outBuffer, inBuffer.Length, outBuffer.Length, (ICodeProgress)null);
+            dec.Code(inBuffer, outBuffer, inBuffer.Length, outBuffer.Length, null);
 
             return true;
         }

@@ -96,14 +96,14 @@ namespace calrivio.FileSystem
         private const UInt32 CRYPT_TYPE_USER_MASK = (0x0F << (Int32)CRYPT_TYPE_USER_INDEX);
        
         static CryptFunsTable[] g_cryptFuncTable = {
-                new CryptFunsTable{mask = (UInt32)0, encrypt = null, decrypt = null},
+                new CryptFunsTable{mask = 0, encrypt = null, decrypt = null},
                 new CryptFunsTable{mask = CRYPT_TYPE_MAP, encrypt = encode_map, decrypt=decode_map},
                 new CryptFunsTable{mask = CRYPT_TYPE_XOR, encrypt = StringHash.makeMap, decrypt = StringHash.makeMap},
-                new CryptFunsTable{mask = (UInt32)0, encrypt = null, decrypt = null},
-                new CryptFunsTable{mask = (UInt32)0, encrypt = null, decrypt = null},
-                new CryptFunsTable{mask = (UInt32)0, encrypt = null, decrypt = null},
-                new CryptFunsTable{mask = (UInt32)0, encrypt = null, decrypt = null},
-                new CryptFunsTable{mask = (UInt32)0, encrypt = null, decrypt = null},
+                new CryptFunsTable{mask = 0, encrypt = null, decrypt = null},
+                new CryptFunsTable{mask = 0, encrypt = null, decrypt = null},
+                new CryptFunsTable{mask = 0, encrypt = null, decrypt = null},
+                new CryptFunsTable{mask = 0, encrypt = null, decrypt = null},
+                new CryptFunsTable{mask = 0, encrypt = null, decrypt = null},
         };
         #region other function
 
@@ -121,7 +121,7 @@ namespace calrivio.FileSystem
                 if (g_cryptFuncTable[i].encrypt == null
                     && g_cryptFuncTable[i].decrypt == null)
                 {
-                    g_cryptFuncTable[i].mask = ((UInt32)1) << i;
+                    g_cryptFuncTable[i].mask = (UInt32)1 << i;
                     g_cryptFuncTable[i].encrypt = encryptFuns;
                     g_cryptFuncTable[i].decrypt = decryptFuns;
 

@@ -47,8 +47,8 @@ namespace calrivio.FileSystem
             m_workPath = new CPath(Api.GetWorkDir(), true, 0, 0);
             m_workPath.isFile(false);
             m_header = new PkgHeader();
-            m_cryptMask = (uint)(EMCryptType.CRYPT_TYPE_DEFAULT);
-            m_compressMask = (uint)(EMCompressType.COMP_TYPE_EMPTY);
+            m_cryptMask = (uint)EMCryptType.CRYPT_TYPE_DEFAULT;
+            m_compressMask = (uint)EMCompressType.COMP_TYPE_EMPTY;
             m_optimization = true;
             m_isRestore = false;
             m_RatioWaterLine = 1.0f;
@@ -114,8 +114,8 @@ namespace calrivio.FileSystem
         {
             Clear();
 
-            m_cryptMask = (uint)(cryptMask);
-            m_compressMask = (uint)(compressMask);
+            m_cryptMask = (uint)cryptMask;
+            m_compressMask = (uint)compressMask;
 
             PkgHash hashItem = new PkgHash(new PkgHashKey(EMPkgStruct_Def.PKG_LIST_FILE_NAME), 0);
 
@@ -133,9 +133,9 @@ namespace calrivio.FileSystem
             m_workPath.str = m_workPath.str + m_fsPkg.GetPath().getFileTitle();
 
             m_header = new PkgHeader();
-            byte[] bytesId = (new System.Text.UTF8Encoding()).GetBytes(EMPkgStruct_Def.PKG_ID);
+            byte[] bytesId = new System.Text.UTF8Encoding().GetBytes(EMPkgStruct_Def.PKG_ID);
             uint id = System.BitConverter.ToUInt32(bytesId, 0);
-            byte[] bytesVer = (new System.Text.UTF8Encoding()).GetBytes(EMPkgStruct_Def.PKG_VER);
+            byte[] bytesVer = new System.Text.UTF8Encoding().GetBytes(EMPkgStruct_Def.PKG_VER);
             uint ver = System.BitConverter.ToUInt32(bytesVer, 0);
             m_header.id = id;
             m_header.ver = ver;
@@ -145,7 +145,7 @@ namespace calrivio.FileSystem
             // tables are written.
             m_fsPkg.Write(pHead, 0, pHead.Length);
 
-            m_filePos += (uint)(pHead.Length);
+            m_filePos += (uint)pHead.Length;
             m_header.lstOff = m_filePos;
 
             AddNameToFileList(EMPkgStruct_Def.PKG_LIST_FILE_NAME);
@@ -188,7 +188,7 @@ namespace calrivio.FileSystem
                 return false;
             }
 
-            m_filePos += (uint)(Api.Size(typeof(PkgHeader)));
+            m_filePos += (uint)Api.Size(typeof(PkgHeader));
 
             // A non-zero low byte of reserved is the updating flag set by SetUpdatingFlag; the
             // tables are then taken from the .bak file instead.
@@ -261,7 +261,7 @@ namespace calrivio.FileSystem
                 return false;
             }
 
-            m_filePos += (uint)(Api.Size(typeof(PkgHeader)));
+            m_filePos += (uint)Api.Size(typeof(PkgHeader));
 
             if ((m_header.reserved & 0xff) != 0)
             {
@@ -328,7 +328,7 @@ namespace calrivio.FileSystem
 
             CPath.CreateDirectoryRecursive(extPath.str);
 
-            uint n = (uint)(m_aBlock.Count);
+            uint n = (uint)m_aBlock.Count;
             // Index 0 is the name-list block, so extraction starts at 1. m_aFileList[i] is the
             // name of block i.
             for (int i = 1; i < n; ++i)
@@ -385,7 +385,7 @@ namespace calrivio.FileSystem
 
             PkgHashKey key = new PkgHashKey(name);
             int index = SearchHashPos(key);
-            return (index < 0) ? (-1) : index;
+            return (index < 0) ? -1 : index;
         }
 
         public PkgBlock GetStreamInfo(string name)
@@ -393,7 +393,7 @@ namespace calrivio.FileSystem
             int index = FindStream(name);
             if (index >= 0)
             {
-                int BlockIndex = (int)(m_aHash[index].blkIndex);
+                int BlockIndex = (int)m_aHash[index].blkIndex;
                 if (BlockIndex >= m_aBlock.Count)
                 {
                     return new PkgBlock();
@@ -411,7 +411,7 @@ namespace calrivio.FileSystem
             int index = FindStream(name);
             if (index >= 0)
             {
-                int BlockIndex = (int)(m_aHash[index].blkIndex);
+                int BlockIndex = (int)m_aHash[index].blkIndex;
                 if (BlockIndex >= m_aBlock.Count)
                 {
                     return null;
@@ -1225,7 +1225,7 @@ namespace calrivio.FileSystem
                     MemoryStream compressBuffer = new MemoryStream();
                     compressBuffer.SetLength((int)tSize);
                     Compress compress = new Compress();
-                    if (!(compress.Docompress(compressBuffer, buffer, compressMask)))
+                    if (!compress.Docompress(compressBuffer, buffer, compressMask))
                     {
                         Help_Update.WarningLn("compress failed, stream:" + name + ", size:" + cSize.ToString());
                         tBuffer = null;
@@ -1279,7 +1279,7 @@ namespace calrivio.FileSystem
                 HashIndex = FindStream(name);
                 if (HashIndex >= 0)
                 {
-                    index = (int)(m_aHash[HashIndex].blkIndex);
+                    index = (int)m_aHash[HashIndex].blkIndex;
                     if (index >= m_aBlock.Count)
                     {
                         return false;
@@ -1323,7 +1323,7 @@ namespace calrivio.FileSystem
                 // marked after its data is replaced.
                 if ((pflags & (uint)EMPKG.PKG_BLOCK_DELETE) != 0)
                 {
-                    block.flags |= (uint)(EMPKG.PKG_BLOCK_DELETE);
+                    block.flags |= (uint)EMPKG.PKG_BLOCK_DELETE;
                 }
 
                 block.fSize = (uint)cSize;
@@ -1359,8 +1359,8 @@ namespace calrivio.FileSystem
                 // over its delete marker, as the in-place path does.
                 if (HashIndex >= 0)
                 {
-                    block.flags |= (uint)(EMPKG.PKG_BLOCK_FIRST_UPDATE);
-                    block.flags |= (m_aBlock[index].flags & (uint)(EMPKG.PKG_BLOCK_DELETE));
+                    block.flags |= (uint)EMPKG.PKG_BLOCK_FIRST_UPDATE;
+                    block.flags |= (m_aBlock[index].flags & (uint)EMPKG.PKG_BLOCK_DELETE);
                 }
 
                 block.fOffset = m_filePos;
@@ -1388,7 +1388,7 @@ namespace calrivio.FileSystem
                     // list grows in step with the block list.
                     if (HashIndex < 0)
                     {
-                        PkgHash hashItem = new PkgHash(new PkgHashKey(name), (uint)(m_aBlock.Count));
+                        PkgHash hashItem = new PkgHash(new PkgHashKey(name), (uint)m_aBlock.Count);
                         m_aBlock.Add(block);
                         AddHashItem(hashItem);
                     }
@@ -1411,7 +1411,7 @@ namespace calrivio.FileSystem
             else
             {
                 //数据大小 + 数据头大小
-                m_filePos += ((uint)size + (uint)Api.Size(typeof(BlockInfo)));
+                m_filePos += size + (uint)Api.Size(typeof(BlockInfo));
                 if (!isFileList) m_header.lstOff = m_filePos;
             }
 
@@ -1597,13 +1597,13 @@ namespace calrivio.FileSystem
             int index = FindStream(name);
             if (index >= 0)
             {
-                int BlockIndex = (int)(m_aHash[index].blkIndex);
+                int BlockIndex = (int)m_aHash[index].blkIndex;
                 if (BlockIndex >= m_aBlock.Count)
                 {
                     return false;
                 }
 
-                if ((m_aBlock[BlockIndex].flags & (uint)(EMPKG.PKG_BLOCK_EXIST)) != 0)
+                if ((m_aBlock[BlockIndex].flags & (uint)EMPKG.PKG_BLOCK_EXIST) != 0)
                 {
                     if (m_aFileList.Count <= 0)
                     {
@@ -1620,7 +1620,7 @@ namespace calrivio.FileSystem
                     // would resolve to the same block.
                     m_aHash.Remove(m_aHash[index]);
 
-                    PkgHash hashItem = new PkgHash(new PkgHashKey(newName), (uint)(BlockIndex));
+                    PkgHash hashItem = new PkgHash(new PkgHashKey(newName), (uint)BlockIndex);
                     AddHashItem(hashItem);
 
                     if (refresh)
@@ -1653,14 +1653,14 @@ namespace calrivio.FileSystem
             int index = FindStream(name);
             if (index >= 0)
             {
-                int BlockIndex = (int)(m_aHash[index].blkIndex);
+                int BlockIndex = (int)m_aHash[index].blkIndex;
                 if (BlockIndex >= m_aBlock.Count)
                 {
                     return false;
                 }
 
                 PkgBlock block = m_aBlock[BlockIndex];
-                block.flags &= ~(uint)(EMPKG.PKG_BLOCK_EXIST);
+                block.flags &= ~(uint)EMPKG.PKG_BLOCK_EXIST;
                 m_aBlock[BlockIndex] = block;
                 m_needFlush = true;
 
@@ -1705,7 +1705,7 @@ namespace calrivio.FileSystem
             if (index < 0) return false;
 
             string name = "";
-            if ((m_aHash[index].blkIndex) >= m_aBlock.Count)
+            if (m_aHash[index].blkIndex >= m_aBlock.Count)
             {
                 return false;
             }
@@ -1764,7 +1764,7 @@ namespace calrivio.FileSystem
             {
                 string str = m_aFileList[i];
 
-                byte[] pstr = (new System.Text.UTF8Encoding()).GetBytes(str);
+                byte[] pstr = new System.Text.UTF8Encoding().GetBytes(str);
                 buffer.Write(pstr, 0, pstr.Length);
                 buffer.Write(end, 0, end.Length);
             }
@@ -1795,11 +1795,11 @@ namespace calrivio.FileSystem
 
             // The entry count is btSize divided by the entry size. IsValidHeader already requires
             // btSize to be an exact multiple of it.
-            uint nBlocks = header.btSize / (uint)(Api.Size(typeof(PkgBlock)));
+            uint nBlocks = header.btSize / (uint)Api.Size(typeof(PkgBlock));
             byte[] pTemp = new byte[header.btSize];
             // The table is decrypted as a whole with the block-table key before any entry is
             // parsed. WriteBlockTable encrypts with the same key and type.
-            if (!(stream.Read(pTemp, 0, (int)header.btSize) > 0) || !Encrypt.decrypt(ref pTemp, header.btSize, StringHash.hashString(EMPkgStruct_Def.KEY_BLOCK_TABLE), (uint)(EMCryptType.CRYPT_TYPE_BLOCKTABLE)))
+            if (!(stream.Read(pTemp, 0, (int)header.btSize) > 0) || !Encrypt.decrypt(ref pTemp, header.btSize, StringHash.hashString(EMPkgStruct_Def.KEY_BLOCK_TABLE), (uint)EMCryptType.CRYPT_TYPE_BLOCKTABLE))
             {
                 return false;
             }
@@ -1858,14 +1858,14 @@ namespace calrivio.FileSystem
                 j += step;
             }
 
-            if (!Encrypt.encrypt(ref pTemp, size, StringHash.hashString(EMPkgStruct_Def.KEY_BLOCK_TABLE), (uint)(EMCryptType.CRYPT_TYPE_BLOCKTABLE)))
+            if (!Encrypt.encrypt(ref pTemp, size, StringHash.hashString(EMPkgStruct_Def.KEY_BLOCK_TABLE), (uint)EMCryptType.CRYPT_TYPE_BLOCKTABLE))
             {
                 return false;
             }
 
             m_fsPkg.Write(pTemp, 0, (int)size);
 
-            m_filePos += (uint)size;
+            m_filePos += size;
             return true;
         }
 
@@ -1944,9 +1944,9 @@ namespace calrivio.FileSystem
             stream.Seek((int)header.htOff, SeekOrigin.Begin);
 
             // The hash table uses its own key but the same crypt type as the block table.
-            uint nHashs = header.htSize / (uint)(Api.Size(typeof(PkgHash)));
+            uint nHashs = header.htSize / (uint)Api.Size(typeof(PkgHash));
             byte[] pTemp = new byte[header.htSize];
-            if ((!(stream.Read(pTemp, 0, (int)header.htSize) > 0)) || !Encrypt.decrypt(ref pTemp, header.htSize, StringHash.hashString(EMPkgStruct_Def.KEY_HASH_TABLE), (uint)(EMCryptType.CRYPT_TYPE_BLOCKTABLE)))
+            if (!(stream.Read(pTemp, 0, (int)header.htSize) > 0) || !Encrypt.decrypt(ref pTemp, header.htSize, StringHash.hashString(EMPkgStruct_Def.KEY_HASH_TABLE), (uint)EMCryptType.CRYPT_TYPE_BLOCKTABLE))
             {
                 return false;
             }
@@ -2002,14 +2002,14 @@ namespace calrivio.FileSystem
                 j += step;
             }
 
-            if (!Encrypt.encrypt(ref pTemp, size, StringHash.hashString(EMPkgStruct_Def.KEY_HASH_TABLE), (uint)(EMCryptType.CRYPT_TYPE_BLOCKTABLE)))
+            if (!Encrypt.encrypt(ref pTemp, size, StringHash.hashString(EMPkgStruct_Def.KEY_HASH_TABLE), (uint)EMCryptType.CRYPT_TYPE_BLOCKTABLE))
             {
                 return false;
             }
 
             m_fsPkg.Write(pTemp, 0, (int)size);
 
-            m_filePos += (uint)size;
+            m_filePos += size;
             return true;
         }
 
@@ -2021,9 +2021,9 @@ namespace calrivio.FileSystem
         /// </summary>
         private bool IsValidHeader(PkgHeader header)
         {
-            byte[] bytesId = (new System.Text.UTF8Encoding()).GetBytes(EMPkgStruct_Def.PKG_ID);
+            byte[] bytesId = new System.Text.UTF8Encoding().GetBytes(EMPkgStruct_Def.PKG_ID);
             uint id = System.BitConverter.ToUInt32(bytesId, 0);
-            byte[] bytesVer = (new System.Text.UTF8Encoding()).GetBytes(EMPkgStruct_Def.PKG_VER);
+            byte[] bytesVer = new System.Text.UTF8Encoding().GetBytes(EMPkgStruct_Def.PKG_VER);
             uint ver = System.BitConverter.ToUInt32(bytesVer, 0);
 
             return
@@ -2045,16 +2045,16 @@ namespace calrivio.FileSystem
                 return false;
             }
 
-            byte[] bytesID = (new System.Text.UTF8Encoding()).GetBytes(EMPkgStruct_Def.PKG_ID);
+            byte[] bytesID = new System.Text.UTF8Encoding().GetBytes(EMPkgStruct_Def.PKG_ID);
             uint id = System.BitConverter.ToUInt32(bytesID, 0);
-            byte[] bytesVer = (new System.Text.UTF8Encoding()).GetBytes(EMPkgStruct_Def.PKG_VER);
+            byte[] bytesVer = new System.Text.UTF8Encoding().GetBytes(EMPkgStruct_Def.PKG_VER);
             uint ver = System.BitConverter.ToUInt32(bytesVer, 0);
 
             m_header.id = id;
             m_header.ver = ver;
             // pkgSize is the end of the hash table, which is the last thing FlushPackage writes.
             m_header.pkgSize = m_filePos;
-            m_header.blockOff = (uint)(Api.Size(typeof(PkgHeader)));
+            m_header.blockOff = (uint)Api.Size(typeof(PkgHeader));
             m_header.reserved = 0;
 
             m_fsPkg.SeekToBegin();
@@ -2104,7 +2104,7 @@ namespace calrivio.FileSystem
                 maxsize += (int)block.cSize;
             }
             //暂时以文件大小作为有用字节大小。
-            float nSegmentRatio = (float)((m_header.pkgSize - maxsize)) / (float)(m_header.pkgSize);
+            float nSegmentRatio = (float)(m_header.pkgSize - maxsize) / (float)m_header.pkgSize;
             return nSegmentRatio;
         }
 
@@ -2230,8 +2230,8 @@ namespace calrivio.FileSystem
 
                 // −1 means the stream keeps its own current mask; any other value is applied to
                 // every stream.
-                uint relCryptMask = (uint)((cryptMask == -1) ? ((int)cmask) : cryptMask);
-                uint relCompressMask = (uint)((compressMask == -1) ? ((int)comask) : compressMask);
+                uint relCryptMask = (uint)((cryptMask == -1) ? (int)cmask : cryptMask);
+                uint relCompressMask = (uint)((compressMask == -1) ? (int)comask : compressMask);
 
                 if (relCompressMask != 0)
                 {

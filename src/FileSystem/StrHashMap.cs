@@ -36,7 +36,7 @@ namespace calrivio.FileSystem
     /// </summary>
     internal class StrHashMap<T> : SortedDictionary<StrHashKeyType, T>
     {
-        public StrHashMap():base((IComparer<StrHashKeyType>)new my_less())
+        public StrHashMap():base(new my_less())
         {
 
         }

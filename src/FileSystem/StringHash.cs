@@ -40,15 +40,15 @@ namespace calrivio.FileSystem
 
                 for (UInt32 i = 0; i < 5; i++, index2 += 0x100)
                 {
-                    UInt32 temp1, temp2;
+                    UInt32 high, low;
 
                     seed = (seed * 125 + 3) % 0x2AAAAB;
-                    temp1 = (seed & 0xFFFF) << 0x10;
+                    high = (seed & 0xFFFF) << 0x10;
 
                     seed = (seed * 125 + 3) % 0x2AAAAB;
-                    temp2 = (seed & 0xFFFF);
+                    low = seed & 0xFFFF;
 
-                    gHashBuffer[index2] = (UInt32)(temp1 | temp2);
+                    gHashBuffer[index2] = high | low;
                 }
             }
 
@@ -71,10 +71,10 @@ namespace calrivio.FileSystem
                 ch = gLower[arrStr[i]];
                 // type picks the table, so it must be 0 to 4; a larger value goes outside
                 // gHashBuffer.
-                seed1 = (UInt32)(gHashBuffer[(type << 8) + (int)ch] ^ (seed1 + seed2));
+                seed1 = gHashBuffer[(type << 8) + (int)ch] ^ (seed1 + seed2);
                 seed2 = ch + seed1 + seed2 + (seed2 << 5) + 3;
             }
-            return (seed1);
+            return seed1;
         }
 
         /// <summary>

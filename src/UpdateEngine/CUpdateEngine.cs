@@ -338,7 +338,7 @@ namespace calrivio.UpdateEngine
         /// </summary>
         public Int32 GetTotalProgress()
         {
-            UInt64 progress = ((UInt64)m_DownloadedBytes + (UInt64)m_CompletedBytes) * 100 / (m_totalBytesNeedDownload + 1);
+            UInt64 progress = (m_DownloadedBytes + m_CompletedBytes) * 100 / (m_totalBytesNeedDownload + 1);
             return (Int32)(progress >= 100 ? 100 : progress);
         }
 
@@ -1111,7 +1111,7 @@ namespace calrivio.UpdateEngine
                     continue;
                 }
 
-                if (remoteVer.nVersion > (Int64)GetLastestVersion())//比较版本高低
+                if (remoteVer.nVersion > GetLastestVersion())//比较版本高低
                 {
                     TRACE.ErrorLn(String.Format("CUpdateEngine GetNeedUpdate: remoteVer.nVersion={0},GetLastestVersion()={1}", remoteVer.nVersion, GetLastestVersion()));
                     return true;

@@ -31,9 +31,9 @@ namespace calrivio.UpdateEngine
 
                     // Each registered ICommand must derive from Command, or this cast throws
                     // InvalidCastException.
-                    m_Output += ((Command)(cmd)).GetCommandName();
+                    m_Output += ((Command)cmd).GetCommandName();
                     m_Output += "\t\t";
-                    m_Output += ((Command)(cmd)).GetCommandDesc();
+                    m_Output += ((Command)cmd).GetCommandDesc();
                     m_Output += "\r\n";
                 }
 
@@ -51,7 +51,7 @@ namespace calrivio.UpdateEngine
                 return false;
             }
 
-            m_Output = ((Command)(item)).GetCommandDescDetail();
+            m_Output = ((Command)item).GetCommandDescDetail();
 
             return true;
         }

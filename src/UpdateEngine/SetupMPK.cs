@@ -230,7 +230,7 @@ namespace calrivio.UpdateEngine
 
                 //注释：由于命令行参数压缩选项默认为1完全压缩，战斗里面的脚本在单位创建模块中log4的会产生一些文件，
                 // 如果没有压缩，这其中部分文件需要打包时直接跳过，非压缩模式会失败，故添加是否支持压缩选项
-                pMpk.SetCompressMask((uint)(Singleton<UpdateIni>.Instance.GetInt("Update", "compress", 0)));
+                pMpk.SetCompressMask((uint)Singleton<UpdateIni>.Instance.GetInt("Update", "compress", 0));
 
                 pMpk.SetOptimization(true);
                 pMpk.SetRatioWaterLine(0.95f);
@@ -443,7 +443,7 @@ namespace calrivio.UpdateEngine
                 pMpk.ClosePackage();
                 yield break;
             }
-            int LatestVersion = (int)pProject.nLocalVersion;
+            int LatestVersion = pProject.nLocalVersion;
             int curr_time = Api.GetTickCount();
 
             CPath setup_dir = new CPath(g_setup_dir);
@@ -465,7 +465,7 @@ namespace calrivio.UpdateEngine
 
                 String szMsg = "";
 
-                szMsg = String.Format(Api._GT("正在安装({0}/{1})，请勿关闭！"), (int)curr_streams, (int)res_list.Count);
+                szMsg = String.Format(Api._GT("正在安装({0}/{1})，请勿关闭！"), (int)curr_streams, res_list.Count);
                 Help_Update.GetUpdateEngine().OutputMsg(szMsg);
 
                 // Upper-cased once so the ".MPK" and patch-name tests below ignore case.
@@ -581,7 +581,7 @@ namespace calrivio.UpdateEngine
                     ++curr_streams;
 
                     //set progress, notify updateEngine progress bound
-                    int progress = (int)(((float)(curr_streams) * (1.0f / (total_streams * 1.0f))) * 100);
+                    int progress = (int)(((float)curr_streams * (1.0f / (total_streams * 1.0f))) * 100);
                     Help_Update.GetUpdateEngine().SetProgress(progress);
                 }
             }
@@ -630,7 +630,7 @@ namespace calrivio.UpdateEngine
             }
 
             string value = "用时:";
-            TRACE.WarningLn(value + ((int)(Api.GetTickCount() - curr_time)));
+            TRACE.WarningLn(value + (Api.GetTickCount() - curr_time));
             TRACE.TraceLn("结束安装:" + g_mpk_path);
             Help_Update.GetUpdateEngine().OutputMsg(Api._GT("安装完成..."));
             Help_Update.GetUpdateEngine().SetProgress(100);
@@ -666,7 +666,7 @@ namespace calrivio.UpdateEngine
             {
                 string szMsg = "";
 
-                szMsg = String.Format(Api._GT("正在验证 ({0}/{1})，请勿关闭，否则将造成无法正常运行游戏，此过程不消耗任何流量...."), (int)curr_streams, (int)res_list.Count);
+                szMsg = String.Format(Api._GT("正在验证 ({0}/{1})，请勿关闭，否则将造成无法正常运行游戏，此过程不消耗任何流量...."), (int)curr_streams, res_list.Count);
                 Help_Update.GetUpdateEngine().OutputMsg(szMsg);
                 string szName = res_list[i];
                 string szSrcFileName = szName.Replace("\\", "/");
@@ -695,7 +695,7 @@ namespace calrivio.UpdateEngine
 
                 ++curr_streams;
 
-                int progress = (int)(((float)(curr_streams) * (1.0f / (total_streams * 1.0f))) * 100);
+                int progress = (int)(((float)curr_streams * (1.0f / (total_streams * 1.0f))) * 100);
                 Help_Update.GetUpdateEngine().SetProgress(progress);
 
                 yield return new WaitForOneFrame();

@@ -119,7 +119,7 @@ namespace calrivio.UpdateEngine
             Dictionary<int, REMOTE_VERSION> lstVersion = Help_Update.GetUpdateEngine().GetRemoteVersionList();
             foreach (KeyValuePair<int, REMOTE_VERSION> item in lstVersion)
             {
-                REMOTE_VERSION ver = item.Value as REMOTE_VERSION;
+                REMOTE_VERSION ver = item.Value;
                 if (ver.nVersion > Help_Update.GetUpdateEngine().GetLastestVersion())
                 {
                     Help_Update.GetUpdateEngine().SetLastestVersion((uint)ver.nVersion);

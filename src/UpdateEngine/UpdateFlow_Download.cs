@@ -144,7 +144,7 @@ namespace calrivio.UpdateEngine
                 Help_Update.GetDownloadEngine().DeleteDownloadTask(m_dwTaskID);
                 m_dwTaskID = UInt32.MaxValue;
             }
-            Help_Update.GetTimerAxis().RemoveTimer(this as ITimerHandler,0);
+            Help_Update.GetTimerAxis().RemoveTimer(this,0);
         }
         public void SetFlag(EMUpateFlowFlag flag, bool bState)
         {
@@ -168,7 +168,7 @@ namespace calrivio.UpdateEngine
                                 break;
                             }
                             string szMsg = "";
-                            int nPercent = (int)((pInfo.nCompleteBytes) * 100 / (pInfo.nTotalBytes + 1));
+                            int nPercent = (int)(pInfo.nCompleteBytes * 100 / (pInfo.nTotalBytes + 1));
                             float fDownLoadSpeed = 0;
                             {
                                 if (m_nCompleteBytes != 0)
@@ -199,7 +199,7 @@ namespace calrivio.UpdateEngine
                                     nPercent = (int)(60 + nPercent * 0.4);
                                     if (nPercent > 100) { nPercent = 100; }
                                 }
-                                m_nCompleteBytes = ((ulong)pInfo.nTotalBytes * (ulong)nPercent) / 100;
+                                m_nCompleteBytes = (pInfo.nTotalBytes * (ulong)nPercent) / 100;
                             }
                             szMsg = string.Format(Api._GT("正在下载资源，请勿关闭({1}/{0})"), Help_Update.GetUpdateEngine().FormatByteValue(pInfo.nTotalBytes), Help_Update.GetUpdateEngine().FormatByteValue(m_nCompleteBytes));
 

@@ -101,7 +101,7 @@ namespace calrivio.UpdateEngine
                 {
                     Command_Run pRun = (Command_Run)cmd;
                     pRun.SetProcessHandle(this);
-                    m_hWaitProcess = ((Command_Run)cmd).GetProcessHandle();
+                    m_hWaitProcess = pRun.GetProcessHandle();
                     pRun.Execute();
                     return;
                 }
@@ -109,7 +109,7 @@ namespace calrivio.UpdateEngine
                 {
                     Command_Exec pExec = (Command_Exec)cmd;
                     pExec.SetProcessHandle(this);
-                    m_hWaitProcess = ((Command_Exec)cmd).GetProcessHandle();
+                    m_hWaitProcess = pExec.GetProcessHandle();
                     pExec.Execute();
                     return;
                 }
@@ -117,7 +117,7 @@ namespace calrivio.UpdateEngine
                 {
                     Command_Replace pReplace = (Command_Replace)cmd;
                     pReplace.SetProcessHandle(this);
-                    m_hWaitProcess = ((Command_Replace)cmd).GetProcessHandle();
+                    m_hWaitProcess = pReplace.GetProcessHandle();
                     pReplace.Execute();
                     return;
                 }
@@ -125,7 +125,7 @@ namespace calrivio.UpdateEngine
                 {
                     Command_Setup pSetup = (Command_Setup)cmd;
                     pSetup.SetProcessHandle(this);
-                    m_hWaitProcess = ((Command_Setup)cmd).GetProcessHandle();
+                    m_hWaitProcess = pSetup.GetProcessHandle();
                     pSetup.Execute();
                     return;
                 }
