@@ -81,24 +81,24 @@ namespace calrivio.FileSystem
                     // Bits 8 to 11 of flags give the compression mode, and bits 12 to 15 give the
                     // encryption mode. For example, flags 0x2100 means compression mode 1 and
                     // encryption mode 2.
-                    if ((flags & 0x0f00) > 0)
+                    if ((flags & EMPkgStruct_Def.EMPKG_COM_MASK) > 0)
                     {
                         ms.SetLength(size);
                         d = ms.GetBuffer();
                     }
                     Buffer.BlockCopy(data, Marshal.SizeOf(header), d, 0, size);
-                    if ((flags & 0x0f000) > 0)
+                    if ((flags & EMPkgStruct_Def.EMPKG_CRY_MASK) > 0)
                     {
                         // The decryption key is a hash of a fixed name, so every encoded file is
                         // decoded with the same key.
                         uint key = StringHash.hashString(EMPkgStruct_Def.KEY_BLOCK_BUFFER);
 
-                        if ((flags & 0x0f00) > 0)
+                        if ((flags & EMPkgStruct_Def.EMPKG_COM_MASK) > 0)
                         {
                             byte[] data1 = ms.GetBuffer();
                             // Decryption runs on whichever buffer holds the payload. It must
                             // finish before decompression, because decompression reads from ms.
-                            Encrypt.decrypt(ref data1, (uint)ms.Length, key, (flags & 0x0f000) >> 12);
+                            Encrypt.decrypt(ref data1, (uint)ms.Length, key, (flags & EMPkgStruct_Def.EMPKG_CRY_MASK) >> 12);
                             ms.Write(data1, 0, (int)ms.Length);
                             ms.Flush();
                             ms.Seek(0, SeekOrigin.Begin);
@@ -106,16 +106,16 @@ namespace calrivio.FileSystem
                         else
                         {
                             byte[] data1 = m_stream.GetBuffer();
-                            Encrypt.decrypt(ref data1, (uint)m_stream.Length, key, (flags & 0x0f000) >> 12);
+                            Encrypt.decrypt(ref data1, (uint)m_stream.Length, key, (flags & EMPkgStruct_Def.EMPKG_CRY_MASK) >> 12);
                             m_stream.Write(data1, 0, (int)m_stream.Length);
                             m_stream.Flush();
                         }
                     }
 
-                    if ((flags & 0x0f00) > 0)
+                    if ((flags & EMPkgStruct_Def.EMPKG_COM_MASK) > 0)
                     {
                         Compress Cmprs = new Compress();
-                        Cmprs.Decompress(m_stream, ms, (flags & 0x0f00) >> 8);
+                        Cmprs.Decompress(m_stream, ms, (flags & EMPkgStruct_Def.EMPKG_COM_MASK) >> 8);
                     }
                     // must be do
                     m_stream.Seek(0, SeekOrigin.Begin);
@@ -161,7 +161,7 @@ namespace calrivio.FileSystem
         {
         }
         #region /// IStreamOperator
-        public override bool Open(uint flags = 0x0111)
+        public override bool Open(uint flags = (CFileEX.FILEF_READ | CFileEX.FILEF_SHAREREAD | CFileEX.FILEF_OPENONLY))
         {
             return false;
         }

@@ -84,7 +84,7 @@ namespace calrivio.FileSystem
 
 
         #region /// IStreamOperator
-        public override bool Open(uint flags = 0x0111)
+        public override bool Open(uint flags = (CFileEX.FILEF_READ | CFileEX.FILEF_SHAREREAD | CFileEX.FILEF_OPENONLY))
         {
             return false;
         }

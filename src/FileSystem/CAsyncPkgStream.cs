@@ -92,7 +92,7 @@ namespace calrivio.FileSystem
             return m_asynfile.Read(m_block.fOffset, (int)m_block.cSize + Marshal.SizeOf(new BlockInfo()), this);
         }
         #region /// IStreamOperator
-        public override bool Open(uint flags = 0x0111)
+        public override bool Open(uint flags = (CFileEX.FILEF_READ | CFileEX.FILEF_SHAREREAD | CFileEX.FILEF_OPENONLY))
         {
             return false;
         }

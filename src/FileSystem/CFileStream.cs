@@ -45,7 +45,7 @@ namespace calrivio.FileSystem
         /// Opening an already open stream succeeds without reopening it. Every successful open
         /// leaves the position at the start.
         /// </summary>
-        public override bool Open(uint flags = 0x0111)
+        public override bool Open(uint flags = (CFileEX.FILEF_READ | CFileEX.FILEF_SHAREREAD | CFileEX.FILEF_OPENONLY))
         {
             if (IsOpen()) return true;
             if (m_path == null || m_path.str.Length <= 0)
@@ -121,7 +121,7 @@ namespace calrivio.FileSystem
             // position restored afterwards, and a stream opened only for the save is closed again.
             bool bWasOpen = IsOpen();
 
-            FileStream tmpFile = CFileEX.Open(SavePathName, 0x0202);
+            FileStream tmpFile = CFileEX.Open(SavePathName, CFileEX.FILEF_WRITE | CFileEX.FILEF_CREATEONLY);
 
             bool bOk = (tmpFile != null);
 

@@ -33,7 +33,7 @@ namespace calrivio.FileSystem
         /// A memory stream is always usable, so Open and IsOpen report true even after Close has
         /// dropped the buffer.
         /// </summary>
-        public override bool Open(UInt32 flags = 0x0111)
+        public override bool Open(UInt32 flags = (CFileEX.FILEF_READ | CFileEX.FILEF_SHAREREAD | CFileEX.FILEF_OPENONLY))
         {
             return true;
         }
@@ -80,7 +80,7 @@ namespace calrivio.FileSystem
                 }
                 CFileStream dbf = new CFileStream(tmpString);
 
-                bool bOpen = dbf.Open(0x0202);
+                bool bOpen = dbf.Open(CFileEX.FILEF_WRITE | CFileEX.FILEF_CREATEONLY);
 
                 // GetBuffer may be longer than the data, so only Length bytes are written.
                 byte[] _buf = m_sysms.GetBuffer();

@@ -38,7 +38,7 @@ namespace calrivio.FileSystem
             if (null == stream) return false;
             if (0 == (block.flags & (uint)EMPkgBlockFlag.BLOCK_EXIST)) return false;
             if (block.fOffset < Marshal.SizeOf(typeof(PkgHeader))) return false;
-            if (0 < (block.flags & 0xf00)) //压缩标记需要解压缩
+            if (0 < (block.flags & (uint)EMBlockFlag.BLOCK_COMPRESS_MASK)) //压缩标记需要解压缩
             {
                 if (block.cSize < 0) return false; //压缩大小检查
             }
@@ -60,7 +60,7 @@ namespace calrivio.FileSystem
             if (null == m_stream) return false;
             if (0 == ( m_block.flags & (uint)EMPkgBlockFlag.BLOCK_EXIST )) return false;
             if ( m_block.fOffset < Api.Size( typeof( PkgHeader ) ) ) return false;
-            if (!(( (m_block.flags & 0xf00) > 0) ? (m_block.cSize > 0) : m_block.cSize == m_block.fSize)) return false;
+            if (!(( (m_block.flags & (uint)EMBlockFlag.BLOCK_COMPRESS_MASK) > 0) ? (m_block.cSize > 0) : m_block.cSize == m_block.fSize)) return false;
 
             m_memStream.SetLength(m_block.fSize);
             MemoryStream decompStream = new MemoryStream();
@@ -83,7 +83,7 @@ namespace calrivio.FileSystem
             BlockInfo blkInfo = m_blkInfo;
             byte[] curBuf = m_memStream.GetBuffer ();
             int nIndex = 0;
-            if( ( m_block.flags & 0xf00 ) != 0 )
+            if( ( m_block.flags & (uint)EMBlockFlag.BLOCK_COMPRESS_MASK ) != 0 )
             {
                 decompStream.SetLength(m_block.cSize);
                 curBuf = decompStream.GetBuffer();
@@ -102,7 +102,7 @@ namespace calrivio.FileSystem
             
             if( ( m_block.flags & (uint)EMBlockFlag.BLOCK_CRYPT_MASK ) != 0 )
             {
-                if (( m_block.flags & 0xf00 ) != 0)
+                if (( m_block.flags & (uint)EMBlockFlag.BLOCK_COMPRESS_MASK ) != 0)
                 {
                     byte[] buff = decompStream.GetBuffer();
                     Encrypt.decrypt(ref buff, (uint)decompStream.Length, m_block.seek, ( m_block.flags & (uint)EMBlockFlag.BLOCK_CRYPT_MASK ) >> 12 );
@@ -118,10 +118,10 @@ namespace calrivio.FileSystem
                 }
             }
 
-            if( ( m_block.flags & 0xf00 ) != 0 )
+            if( ( m_block.flags & (uint)EMBlockFlag.BLOCK_COMPRESS_MASK ) != 0 )
             {
                 Compress com = new Compress(  );
-                com.Decompress( m_memStream, decompStream, ( m_block.flags & 0xf00 ) >> 8 );
+                com.Decompress( m_memStream, decompStream, ( m_block.flags & (uint)EMBlockFlag.BLOCK_COMPRESS_MASK ) >> 8 );
 
                 m_memStream.Flush();
             }
@@ -136,7 +136,7 @@ namespace calrivio.FileSystem
             if (null == m_stream) { m_bRet = false; yield break; }
             if (0 == (m_block.flags & (uint)EMPkgBlockFlag.BLOCK_EXIST)) { m_bRet = false; yield break; }
             if (m_block.fOffset < Api.Size(typeof(PkgHeader))) { m_bRet = false; yield break; }
-            if (!((m_block.flags & 0xf00) > 0 ? m_block.cSize > 0 : m_block.cSize == m_block.fSize)) { m_bRet = false; yield break; }
+            if (!((m_block.flags & (uint)EMBlockFlag.BLOCK_COMPRESS_MASK) > 0 ? m_block.cSize > 0 : m_block.cSize == m_block.fSize)) { m_bRet = false; yield break; }
 
             m_memStream.SetLength(m_block.fSize);
             MemoryStream decompStream = new MemoryStream();
@@ -160,7 +160,7 @@ namespace calrivio.FileSystem
             BlockInfo blkInfo = m_blkInfo;
             byte[] curBuf = m_memStream.GetBuffer ();
             int nIndex = 0;
-            if ((m_block.flags & 0xf00) != 0)
+            if ((m_block.flags & (uint)EMBlockFlag.BLOCK_COMPRESS_MASK) != 0)
             {
                 decompStream.SetLength(m_block.cSize);
                 curBuf = decompStream.GetBuffer();
@@ -179,7 +179,7 @@ namespace calrivio.FileSystem
 
             if ((m_block.flags & (uint)EMBlockFlag.BLOCK_CRYPT_MASK) != 0)
             {
-                if ((m_block.flags & 0xf00) != 0)
+                if ((m_block.flags & (uint)EMBlockFlag.BLOCK_COMPRESS_MASK) != 0)
                 {
                     byte[] buff = decompStream.GetBuffer();
                     Encrypt.decrypt(ref buff, (uint)decompStream.Length, m_block.seek, (m_block.flags & (uint)EMBlockFlag.BLOCK_CRYPT_MASK) >> 12);
@@ -194,12 +194,12 @@ namespace calrivio.FileSystem
                     m_memStream.Flush();
                 }
             }
-            if ((m_block.flags & 0xf00) != 0)
+            if ((m_block.flags & (uint)EMBlockFlag.BLOCK_COMPRESS_MASK) != 0)
             {
                 float fFps = ((CUpdateEngine)Api.GetUpdateEngine()).GetFps();
                 int nMaxTick = (int)Math.Max(m_MinTick, ( 1.0 / m_TargetFrame - 1.0 / fFps ) * 1000);
                 Compress com = new Compress();
-                yield return new WaitForIEnumerator(com.AsynDecompress(m_memStream, decompStream, (m_block.flags & 0xf00) >> 8,nMaxTick));
+                yield return new WaitForIEnumerator(com.AsynDecompress(m_memStream, decompStream, (m_block.flags & (uint)EMBlockFlag.BLOCK_COMPRESS_MASK) >> 8,nMaxTick));
                 m_memStream.Flush();
             }
 
@@ -408,7 +408,7 @@ namespace calrivio.FileSystem
                 hdr.id = 72;
                 hdr.ver = 1;
                 hdr.fsize = size;
-                hdr.flags = ( ( 0xf000 & ( cryptMask << 12 ) ) | ( 0xf00 & ( compMask << 8 ) ) );
+                hdr.flags = ( ( (uint)EMBlockFlag.BLOCK_CRYPT_MASK & ( cryptMask << 12 ) ) | ( (uint)EMBlockFlag.BLOCK_COMPRESS_MASK & ( compMask << 8 ) ) );
 
                 if (!IsWithinBase(Path, newName))
                 {
@@ -524,7 +524,7 @@ namespace calrivio.FileSystem
                 hdr.id = 72;
                 hdr.ver = 1;
                 hdr.fsize = size;
-                hdr.flags = ((0xf000 & (cryptMask << 12)) | (0xf00 & (compMask << 8)));
+                hdr.flags = (((uint)EMBlockFlag.BLOCK_CRYPT_MASK & (cryptMask << 12)) | ((uint)EMBlockFlag.BLOCK_COMPRESS_MASK & (compMask << 8)));
 
                 if (!IsWithinBase(Path, newName))
                 {

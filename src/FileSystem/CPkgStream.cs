@@ -74,7 +74,7 @@ namespace calrivio.FileSystem
             return true;
         }
 
-        public override bool Open(UInt32 flags = 273)
+        public override bool Open(UInt32 flags = (UInt32)(EMOpenFlag.READ | EMOpenFlag.BINARY))
         {
             if (m_stream == null)
             {
@@ -210,7 +210,7 @@ namespace calrivio.FileSystem
         /// </summary>
         /// <param name="flags"></param>
         /// <returns></returns>
-        public override System.Collections.IEnumerator AsynOpen(UInt32 flags = 273)
+        public override System.Collections.IEnumerator AsynOpen(UInt32 flags = (UInt32)(EMOpenFlag.READ | EMOpenFlag.BINARY))
         {
             if (m_stream == null)
             {
@@ -386,7 +386,7 @@ namespace calrivio.FileSystem
             bool ret = false;
             try
             {
-                ret = fs.Open(514);
+                ret = fs.Open((UInt32)(EMOpenFlag.WRITE | EMOpenFlag.TRUNC));
             }
             catch (Exception e)
             {
@@ -494,7 +494,7 @@ namespace calrivio.FileSystem
             }
 
             CFileStream fs = new CFileStream(szFileName);
-            bool ret = fs.Open(514);
+            bool ret = fs.Open((UInt32)(EMOpenFlag.WRITE | EMOpenFlag.TRUNC));
             if (ret)
             {
                 Int32 nBefore = (Int32)fs.Length;
@@ -671,7 +671,7 @@ namespace calrivio.FileSystem
                 CFile.Delete(szFileName);
             }
             CFileStream fs = new CFileStream(szFileName);
-            bool bIsOpen = fs.Open(514);
+            bool bIsOpen = fs.Open((UInt32)(EMOpenFlag.WRITE | EMOpenFlag.TRUNC));
             Int32 nBefore = (Int32)fs.Length;
             fs.Write(m_memStream.GetBuffer(), 0, (Int32)m_memStream.Length);
             Int32 nAfter = (Int32)fs.Length;
@@ -776,7 +776,7 @@ namespace calrivio.FileSystem
                 }
 
                 CFileStream fs = new CFileStream(szFileName);
-                bool ret = fs.Open(514);
+                bool ret = fs.Open((UInt32)(EMOpenFlag.WRITE | EMOpenFlag.TRUNC));
                 if (ret)
                 {
                     Int32 nBefore = (Int32)fs.Length;

@@ -1317,7 +1317,7 @@ namespace calrivio.FileSystem
 
                 // version
                 // crypt
-                block.flags = (uint)(EMPKG.PKG_BLOCK_EXIST | EMPKG.PKG_BLOCK_FIRST_UPDATE | EMPKG.PKG_BLOCK_NEXT_UPDATE) | major | minor | ((0x0000f000 & cryptMask << 12)) | ((0x00000f00 & compressMask << 8));
+                block.flags = (uint)(EMPKG.PKG_BLOCK_EXIST | EMPKG.PKG_BLOCK_FIRST_UPDATE | EMPKG.PKG_BLOCK_NEXT_UPDATE) | major | minor | (EMPkgStruct_Def.EMPKG_CRY_MASK & cryptMask << 12) | (EMPkgStruct_Def.EMPKG_COM_MASK & compressMask << 8);
 
                 // The delete marker survives an update, so a stream marked for deletion stays
                 // marked after its data is replaced.
@@ -1353,7 +1353,7 @@ namespace calrivio.FileSystem
                 block.cSize = size;
                 // version
                 // crypt
-                block.flags = (uint)(EMPKG.PKG_BLOCK_EXIST | EMPKG.PKG_BLOCK_NEXT_UPDATE) | 0x01000000 | ((0x0000f000 & cryptMask << 12)) | ((0x00000f00 & compressMask << 8));
+                block.flags = (uint)(EMPKG.PKG_BLOCK_EXIST | EMPKG.PKG_BLOCK_NEXT_UPDATE) | 0x01000000 | (EMPkgStruct_Def.EMPKG_CRY_MASK & cryptMask << 12) | (EMPkgStruct_Def.EMPKG_COM_MASK & compressMask << 8);
 
                 // Appending a replacement for an existing name marks it as an update and carries
                 // over its delete marker, as the in-place path does.
@@ -1556,7 +1556,7 @@ namespace calrivio.FileSystem
                 stream.SetStreamInfo(m_fsPkg, ref Block);
                 m_aBlock[(int)index] = Block;
 
-                uint encodeFlags = ((0x0000f000 & cryptMask << 12) | ((0x00000f00 & compressMask << 8)));
+                uint encodeFlags = ((EMPkgStruct_Def.EMPKG_CRY_MASK & cryptMask << 12) | (EMPkgStruct_Def.EMPKG_COM_MASK & compressMask << 8));
 
                 yield return new WaitForIEnumerator(stream.AsynOpen((uint)(EMFileModels.FM_READ | EMFileModels.FM_BINARY)));
                 bool bOpen = stream.GetRet();
@@ -2209,8 +2209,8 @@ namespace calrivio.FileSystem
                 PkgBlock block = pOldPkg.GetStreamInfo(streamName);
                 // The stream's current crypt and compress masks, taken from bits 12–15 and 8–11 of
                 // its flags.
-                uint cmask = (block.flags & 0x0000f000) >> 12;
-                uint comask = (block.flags & 0x00000f00) >> 8;
+                uint cmask = (block.flags & EMPkgStruct_Def.EMPKG_CRY_MASK) >> 12;
+                uint comask = (block.flags & EMPkgStruct_Def.EMPKG_COM_MASK) >> 8;
 
                 if (!inStream.Open((uint)(EMFileModels.FM_READ | EMFileModels.FM_BINARY)))
                 {

@@ -9,7 +9,7 @@ namespace calrivio.FileSystem
         /// </summary>
         public static UInt32 GetFileID(string path)
         {
-            return StringHash.hashString(path, 0);
+            return StringHash.hashString(path, (UInt32)FSysHashType.FS_STRING_HASH_NAME_0);
         }
     }
 }

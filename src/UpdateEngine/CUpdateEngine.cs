@@ -1048,7 +1048,7 @@ namespace calrivio.UpdateEngine
             msg.szUrl = strUrl;
             msg.bQuit = true;
             msg.bLoc = true;
-            Help_Update.GetEventEngine().FireExecute(1, (byte)UpdateMessageType.SHOW_CONFIRM_ERROR_MESSAGE, 0, msg);
+            Help_Update.GetEventEngine().FireExecute((ushort)Net_Event_MsgId.Net_MsgID_Client_R, (byte)UpdateMessageType.SHOW_CONFIRM_ERROR_MESSAGE, 0, msg);
         }
 
 
@@ -1149,14 +1149,14 @@ namespace calrivio.UpdateEngine
         {
             // Setup type 3 follows the entry. A mini-pack maps to 1 (incremental), otherwise 0
             // (full). The result must equal the version's update type exactly.
-            int setup_type = Singleton<UpdateIni>.Instance.GetInt("Update", "SetupType", 3);
+            int setup_type = Singleton<UpdateIni>.Instance.GetInt("Update", "SetupType", (int)EMUpdateType.UT_BOTH);
 
-            if (setup_type == 3)       // 跟随入口
+            if (setup_type == (int)EMUpdateType.UT_BOTH)       // 跟随入口
             {
                 if (false == Help_Update.GetUpdateEngine().GetMinipackinfo())
-                    setup_type = 0;      // 全量
+                    setup_type = (int)EMUpdateType.UT_INSTALLPACK;      // 全量
                 else
-                    setup_type = 1;      // 增量
+                    setup_type = (int)EMUpdateType.UT_MINIPACK;      // 增量
             }
 
             return ver.nUpdateType == setup_type;

@@ -126,7 +126,7 @@ namespace calrivio.UpdateEngine
                 if (patch_is_nm_status(patch_dir.str))
                 {
                     msg = string.Format(Api._GT("系统检测到网吧同步过程还未结束，此时不能进行更新操作，请稍等再试，或找网吧管理员进行更新！[{0}]"), target_file);
-                    Help_Update.GetUpdateEngine().OutputErrorMsg(msg, 1);
+                    Help_Update.GetUpdateEngine().OutputErrorMsg(msg, C_ERROR_CODE._DEFAULT_ERROR);
                     Help_Update.ErrorLn("CheckMPK failed:" + target_file);
 
                     m_bRet = false;
@@ -139,7 +139,7 @@ namespace calrivio.UpdateEngine
                 {
                     String szmsg = "";
                     szmsg = String.Format(Api._GT("安装资源文件失败!请确定文件是否被占用或重起后再更新![{0}/{1}]"), target_path, target_file);
-                    Help_Update.GetUpdateEngine().OutputErrorMsg(szmsg, 1);
+                    Help_Update.GetUpdateEngine().OutputErrorMsg(szmsg, C_ERROR_CODE._DEFAULT_ERROR);
                     Help_Update.ErrorLn("extractStreamToDir failed:" + target_file);
 
                     m_bRet = false;
@@ -159,7 +159,7 @@ namespace calrivio.UpdateEngine
                 {
                     String msg = "";
                     msg = String.Format(Api._GT("读取流文件{0}失败!"), mpk_name);
-                    Help_Update.GetUpdateEngine().OutputErrorMsg(msg, 1);
+                    Help_Update.GetUpdateEngine().OutputErrorMsg(msg, C_ERROR_CODE._DEFAULT_ERROR);
                     Help_Update.ErrorLn(msg);
 
                     m_bRet = false;
@@ -171,7 +171,7 @@ namespace calrivio.UpdateEngine
                 {
                     String msg = "";
                     msg = String.Format(Api._GT("打开流文件{0}失败!"), mpk_name);
-                    Help_Update.GetUpdateEngine().OutputErrorMsg(msg, 1);
+                    Help_Update.GetUpdateEngine().OutputErrorMsg(msg, C_ERROR_CODE._DEFAULT_ERROR);
                     Help_Update.ErrorLn(msg);
 
                     m_bRet = false;
@@ -181,7 +181,7 @@ namespace calrivio.UpdateEngine
                 IPkgOperation pMpk = PkgOperation.CreatePkgOperation();
                 if (pMpk == null)
                 {
-                    Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("创建资源文件对象失败,请联系官网客服!"), 1);
+                    Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("创建资源文件对象失败,请联系官网客服!"), C_ERROR_CODE._DEFAULT_ERROR);
                     Help_Update.ErrorLn("createPkgOperation failed");
 
                     m_bRet = false;
@@ -192,7 +192,7 @@ namespace calrivio.UpdateEngine
                 if (!pMpk.OpenPackage(target_file))
                 {
                     String msg = String.Format(Api._GT("打开资源包出错,客户端安装不完整![{0}]"), target_file);
-                    Help_Update.GetUpdateEngine().OutputErrorMsg(msg, 1);
+                    Help_Update.GetUpdateEngine().OutputErrorMsg(msg, C_ERROR_CODE._DEFAULT_ERROR);
                     Help_Update.ErrorLn("openPackage failed:" + target_file);
 
                     //打开文件失败后检查是否存在Dump程序
@@ -217,7 +217,7 @@ namespace calrivio.UpdateEngine
                 if (pData == null || !(pStream.Read(pData, 0, (int)len) > 0))
                 {
                     String msg = String.Format(Api._GT("读取资源文件{0}失败!len={1:d}"), mpk_name, len);
-                    Help_Update.GetUpdateEngine().OutputErrorMsg(msg, 1);
+                    Help_Update.GetUpdateEngine().OutputErrorMsg(msg, C_ERROR_CODE._DEFAULT_ERROR);
                     Help_Update.ErrorLn(msg);
 
                     m_bRet = false;
@@ -239,7 +239,7 @@ namespace calrivio.UpdateEngine
                 // one.
                 if (!pMpk.AddMemoryMpk(pData, (uint)len, true, SetupCallback))
                 {
-                    Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("合并资源文件失败,请检查是否拥有足够磁盘空间,另可查看log.html文件中的错误日志,并联系官网客服!"), 1);
+                    Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("合并资源文件失败,请检查是否拥有足够磁盘空间,另可查看log.html文件中的错误日志,并联系官网客服!"), C_ERROR_CODE._DEFAULT_ERROR);
                     Help_Update.ErrorLn("addMemoryMpk failed");
 
                     m_bRet = false;
@@ -373,7 +373,7 @@ namespace calrivio.UpdateEngine
             else if (free_space < 200 * 1024 * 1024)	//剩余空间低于200M
             {
                 //对于空间不够的情况统一提示很小的空间不够，比如200m, 不区分是服务器还是本地磁盘空间剩余不够
-                Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("磁盘剩余空间低于200M,更新过程可能会失败,请腾出更多空间后重试！"), 1);
+                Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("磁盘剩余空间低于200M,更新过程可能会失败,请腾出更多空间后重试！"), C_ERROR_CODE._DEFAULT_ERROR);
                 Help_Update.ErrorLn(Api._NGT("磁盘剩余空间低于200M,当前容量：") + free_space);
 
                 Help_Update.GetUpdateEngine().SetProgress(0);
@@ -389,11 +389,11 @@ namespace calrivio.UpdateEngine
                     // its files are incomplete.
                     if (this.has_nm_file())
                     {
-                        Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("客户端文件还在同步中可尝试重起客户端!"), 1);
+                        Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("客户端文件还在同步中可尝试重起客户端!"), C_ERROR_CODE._DEFAULT_ERROR);
                     }
                     else
                     {
-                        Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("客户端文件不完整,可尝试重起客户端!"), 1);
+                        Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("客户端文件不完整,可尝试重起客户端!"), C_ERROR_CODE._DEFAULT_ERROR);
                     }
                     yield break;
                 }
@@ -407,7 +407,7 @@ namespace calrivio.UpdateEngine
             IPkgOperation pMpk = PkgOperation.CreatePkgOperation();
             if (pMpk == null)
             {
-                Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("创建资源文件对象失败,请联系官网客服!"), 1);
+                Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("创建资源文件对象失败,请联系官网客服!"), C_ERROR_CODE._DEFAULT_ERROR);
                 pMpk = null;
                 yield break;
             }
@@ -417,7 +417,7 @@ namespace calrivio.UpdateEngine
             // else holds it.
             if (!pMpk.OpenPackage(g_mpk_path))
             {
-                Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("打开临时资源文件失败,请联系官网客服!"), 1);
+                Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("打开临时资源文件失败,请联系官网客服!"), C_ERROR_CODE._DEFAULT_ERROR);
                 pMpk.ClosePackage();
                 pMpk.Release();
                 pMpk = null;
@@ -439,7 +439,7 @@ namespace calrivio.UpdateEngine
             UPDATE_PROJECT pProject = Singleton<UpdateScheme>.Instance.GetProjectInfo(nCurProjectIndex);
             if (pProject == null)
             {
-                Help_Update.GetUpdateEngine().OutputErrorMsg(string.Format(UpdateDef.UPDATE_MSG_EXECUTE_ERROR, Api._GT("数据丢失")), 1);
+                Help_Update.GetUpdateEngine().OutputErrorMsg(string.Format(UpdateDef.UPDATE_MSG_EXECUTE_ERROR, Api._GT("数据丢失")), C_ERROR_CODE._DEFAULT_ERROR);
                 pMpk.ClosePackage();
                 yield break;
             }
@@ -571,7 +571,7 @@ namespace calrivio.UpdateEngine
                     // A failed extraction ends the install, as a failed merge does.
                     if (!pMpk.GetRet())
                     {
-                        Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("安装资源文件失败!"), 1);
+                        Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("安装资源文件失败!"), C_ERROR_CODE._DEFAULT_ERROR);
                         Console.WriteLine(string.Format("安装资源文件失败!请确定文件是否被占用或重起后再更新![{0}/{1}]", setup_dir.str, res_name));
                         pMpk.ClosePackage();
                         yield break;
@@ -618,7 +618,7 @@ namespace calrivio.UpdateEngine
             yield return new WaitForIEnumerator(Singleton<ResourceConfigManager>.Instance.ReloadAssetBundleInfo());
             if (!Singleton<ResourceConfigManager>.Instance.GetReloadSucc())
             {
-                Help_Update.GetUpdateEngine().OutputErrorMsg(UpdateDef.UPDATE_MSG_VALIDITY_ERROR, 1);
+                Help_Update.GetUpdateEngine().OutputErrorMsg(UpdateDef.UPDATE_MSG_VALIDITY_ERROR, C_ERROR_CODE._DEFAULT_ERROR);
                 Help_Update.ErrorLn("SetupMPK ReloadAssetBundleInfo Fail , szMpkName=" + szMpkName);
                 yield break;
             }
@@ -778,7 +778,7 @@ namespace calrivio.UpdateEngine
             yield return new WaitForIEnumerator(pMpk.ExtractStreamToDir(stream, szAssetBundleListAddFileName, szPath, cryptMask, compMask));
             if (!pMpk.GetRet())
             {
-                Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("安装资源文件失败!"), 1);
+                Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("安装资源文件失败!"), C_ERROR_CODE._DEFAULT_ERROR);
                 Console.WriteLine(string.Format("安装资源文件失败!请确定文件是否被占用或重起后再更新![{0}/{1}]", szPath, szAssetBundleListAddFileName));
             }
         }

@@ -166,7 +166,7 @@ namespace calrivio.UpdateEngine
             }
             if (Help_Update.GetUpdateEngine().GetLastestVersion() == 0)
             {
-                Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("警告:未取得服务器版本信息!"), 1);
+                Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("警告:未取得服务器版本信息!"), C_ERROR_CODE._DEFAULT_ERROR);
                 return false;
             }
             return true;
@@ -278,7 +278,7 @@ namespace calrivio.UpdateEngine
                 msg.Type = EMMessageType.MBT_OK;
                 msg.szMessage = szText;
                 msg.szUrl = string.Empty;
-                Help_Update.GetEventEngine().FireExecute(2, 26, 0u, msg);
+                Help_Update.GetEventEngine().FireExecute(2, (byte)UltNetUpdateEvent.MessageUpdate, 0u, msg);
                 Help_Update.GetUpdateEngine().SetProgress(100);
             }
         }

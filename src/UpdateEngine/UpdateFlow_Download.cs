@@ -116,7 +116,7 @@ namespace calrivio.UpdateEngine
                 {
                     CDownloadInfo pInfo = Help_Update.GetDownloadEngine().GetDownloadInfo(m_dwTaskID);
                     string strInfo = string.Format(UpdateDef.UPDATE_MSG_DOWNLOAD_ERROR, pInfo.szErrorMsg);
-                    Help_Update.GetUpdateEngine().OutputErrorMsg(strInfo, 1);
+                    Help_Update.GetUpdateEngine().OutputErrorMsg(strInfo, C_ERROR_CODE._DEFAULT_ERROR);
                     kill_process("yzonline_update.exe");
                     return false;
                 }
@@ -233,12 +233,12 @@ namespace calrivio.UpdateEngine
                             int nVersion = null == pRemoteVer ? 0 : pRemoteVer.nVersion;
 
                             string strMsg = string.Format(UpdateDef.UPDATE_MSG_DOWNLOAD_ERROR, Api._GT("\\n请检查网络连接是否正常点击确认重试"));
-                            Help_Update.GetUpdateEngine().OutputErrorMsg(string.Format(UpdateDef.UPDATE_MSG_DOWNLOAD_ERROR, Api._GT(",请检查网络连接是否正常点击确认重试")), 1);
+                            Help_Update.GetUpdateEngine().OutputErrorMsg(string.Format(UpdateDef.UPDATE_MSG_DOWNLOAD_ERROR, Api._GT(",请检查网络连接是否正常点击确认重试")), C_ERROR_CODE._DEFAULT_ERROR);
 
                             SUpdateMessage msg = new SUpdateMessage();
                             msg.Type = EMMessageType.MBT_YESNO;
                             msg.szMessage = strMsg;
-                            Help_Update.GetEventEngine().FireExecute(1, 26, 0u, msg);
+                            Help_Update.GetEventEngine().FireExecute((ushort)Net_Event_MsgId.Net_MsgID_Client_R, (byte)UltNetUpdateEvent.MessageUpdate, 0u, msg);
                         }
                         break;
                 }

@@ -35,14 +35,14 @@ namespace calrivio.UpdateEngine
             if (null == project)
             {
                 string strMsg = string.Format(UpdateDef.UPDATE_MSG_EXECUTE_ERROR, Api._GT("数据丢失"));
-                Help_Update.GetUpdateEngine().OutputErrorMsg(strMsg, 1);
+                Help_Update.GetUpdateEngine().OutputErrorMsg(strMsg, C_ERROR_CODE._DEFAULT_ERROR);
                 return;
             }
             REMOTE_VERSION pRemoteVer = Help_Update.GetUpdateEngine().GetRemoteVersion();
             if (null == pRemoteVer)
             {
                 Help_Update.ErrorLn("UpdateFlow_Execute OnEvent pRemoteVer==null");
-                Help_Update.GetUpdateEngine().OutputErrorMsg(string.Format(UpdateDef.UPDATE_MSG_EXECUTE_ERROR, Api._GT("数据丢失")), 1);
+                Help_Update.GetUpdateEngine().OutputErrorMsg(string.Format(UpdateDef.UPDATE_MSG_EXECUTE_ERROR, Api._GT("数据丢失")), C_ERROR_CODE._DEFAULT_ERROR);
                 return;
             }
             if (pRemoteVer.bPartnerJump)
@@ -92,7 +92,7 @@ namespace calrivio.UpdateEngine
                 if (cmd == null || (cmd.Parse(szCommand) == false))
                 {
                     string strMsg = string.Format(UpdateDef.UPDATE_MSG_EXECUTE_ERROR, Api._GT("命令格式不合法!"));
-                    Help_Update.GetUpdateEngine().OutputErrorMsg(strMsg, 1);
+                    Help_Update.GetUpdateEngine().OutputErrorMsg(strMsg, C_ERROR_CODE._DEFAULT_ERROR);
                     Help_Update.ErrorLn(strMsg + "szCommand=" + szCommand);
                     return;
                 }
@@ -132,7 +132,7 @@ namespace calrivio.UpdateEngine
                 else if (cmd.GetCommandName() == "exit")
                 {
                     Help_Update.GetUpdateEngine().SetProgress(100);
-                    Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("系统重启！！"), 1);
+                    Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("系统重启！！"), C_ERROR_CODE._DEFAULT_ERROR);
                     Command_Exit pExit = (Command_Exit)cmd;
                     pExit.Execute();
                     return;
@@ -155,7 +155,7 @@ namespace calrivio.UpdateEngine
                 else if (cmd.Execute() == false)
                 {
                     string strMsg = string.Format(UpdateDef.UPDATE_MSG_EXECUTE_ERROR, cmd.GetError());
-                    Help_Update.GetUpdateEngine().OutputErrorMsg(strMsg,1);
+                    Help_Update.GetUpdateEngine().OutputErrorMsg(strMsg, C_ERROR_CODE._DEFAULT_ERROR);
                     Help_Update.ErrorLn(strMsg + "szCommand=" + szCommand);
                     return;
                 }

@@ -330,8 +330,8 @@ namespace calrivio.UpdateEngine
             TRACE.TraceLn("UpdateFlow_Init: DoReStart   EMMessageType_ReStart");
             // Fires event id 1 with sub id 26; the message box type tells the receiver to offer a
             // restart.
-            Help_Update.GetEventEngine().FireExecute((ushort)1,
-                                    (byte)26, 0, msg);
+            Help_Update.GetEventEngine().FireExecute((ushort)Net_Event_MsgId.Net_MsgID_Client_R,
+                                    (byte)UltNetUpdateEvent.MessageUpdate, 0, msg);
         }
 
         private IEnumerator InitDlls()
