@@ -43,9 +43,7 @@ namespace calrivio.FileSystem
 
         public void OnReadSuccess(byte[] data, int len)
         {
-            BlockInfo bf = new BlockInfo();
-
-            bf = (BlockInfo)Api.BytesToStruct(data, typeof(BlockInfo));
+            BlockInfo bf = (BlockInfo)Api.BytesToStruct(data, typeof(BlockInfo));
             // The block header is followed by the payload. bf.size includes the header, so the
             // payload length is bf.size minus the header size.
             int iDataLen = (int)bf.size - Marshal.SizeOf(bf);

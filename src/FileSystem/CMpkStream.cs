@@ -240,7 +240,6 @@ namespace calrivio.FileSystem
             if (!IsWithinBase(Path, newName)) return false;
 
             string szName = newName.Replace("\\", "/");
-            string szTempName = szName.Substring(szName.IndexOf("/") + 1);
             string szFileName = Path + szName;
             CPath path = new CPath(szFileName, true, 0, 0);
             string parent = path.getParentDir();
@@ -254,12 +253,9 @@ namespace calrivio.FileSystem
 
 
             bool ret = false;
-            int nTick = Api.GetTickCount();
             string szPatch = string.Format("{0}.new", szFileName);
             string szTmp = string.Format("{0}.temp", szFileName);
-            nTick = Api.GetTickCount();
             CFile.WriteAllBytes(szPatch, m_memStream.GetBuffer(), 0, -1);
-            nTick = Api.GetTickCount();
             bool bFailed = false;
             try
             {
@@ -289,7 +285,6 @@ namespace calrivio.FileSystem
             }
 
             CFile.Delete(szPatch);
-            nTick = Api.GetTickCount();
             return ret;
         }
 
@@ -299,7 +294,6 @@ namespace calrivio.FileSystem
             if (!IsWithinBase(Path, newName)) { m_bRet = false; yield break; }
 
             string szName = newName.Replace("\\", "/");
-            string szTempName = szName.Substring(szName.IndexOf("/") + 1);
             string szFileName = Path + szName;
             CPath path = new CPath(szFileName, true, 0, 0);
             string parent = path.getParentDir();

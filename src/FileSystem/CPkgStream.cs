@@ -398,7 +398,7 @@ namespace calrivio.FileSystem
             Int32 nAfter = (Int32)fs.Length;
             // The write is judged by how much the file grew, not by a returned count.
             Boolean bIsWrite = (nAfter - nBefore == (Int32)m_memStream.Length);
-            bool bIsClose = fs.Close();
+            fs.Close();
             bool result = ret & bIsWrite;
             fs.Close();
             return result;
@@ -676,7 +676,7 @@ namespace calrivio.FileSystem
             fs.Write(m_memStream.GetBuffer(), 0, (Int32)m_memStream.Length);
             Int32 nAfter = (Int32)fs.Length;
             Boolean bIsWrite = (nAfter - nBefore == (Int32)m_memStream.Length);
-            bool bIsClose = fs.Close();
+            fs.Close();
             m_bRet = bIsOpen & bIsWrite;
             if (!bIsOpen)
             {

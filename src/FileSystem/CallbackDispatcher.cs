@@ -129,9 +129,8 @@ namespace calrivio.FileSystem
                 }
                 
                 uint size = 1;
-                uint priority = 0;
                 // A positive handle priority is passed as 128 and any other as 10.
-                priority = (uint) (worker.GetHandlePriority() > 0 ? 128 : 10);
+                uint priority = (uint) (worker.GetHandlePriority() > 0 ? 128 : 10);
 
                 if (!worker.HandleCallback(size, priority))
                 {

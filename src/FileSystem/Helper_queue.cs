@@ -92,7 +92,6 @@ namespace calrivio.FileSystem
             {
                 m_nPopCount++;
 
-                NODE node = m_pHead;
                 m_pHead = m_pHead.next;
 
                 data = m_pHead.data;

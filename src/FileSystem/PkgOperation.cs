@@ -941,11 +941,8 @@ namespace calrivio.FileSystem
                 yield return new WaitForIEnumerator(ExtractPackage(saveDir));
             }
 
-            string mydir;
-            mydir = dir;
-
             int i = 0;
-            int length = mydir.Length;
+            int length = dir.Length;
             for (; i < m_aFileList.Count; ++i)
             {
                 string strfile;
@@ -959,7 +956,7 @@ namespace calrivio.FileSystem
 
                     // A name belongs to dir only if it starts with dir followed by '/'. This keeps
                     // "ab/x" from matching dir "a".
-                    if (str == mydir && strfile[0 + length] == '/')
+                    if (str == dir && strfile[0 + length] == '/')
                     {
                         yield return new WaitForIEnumerator(ExtractStreamToDir(stream, m_aFileList[i], saveDir, cryptMask, compressMask));
                         if (!GetRet())
@@ -2160,9 +2157,6 @@ namespace calrivio.FileSystem
             oldFilename += ".old.mpk";
             string tempFilename = oldPartFilename;
             tempFilename += ".seg.mpk";
-
-            CFileStream oldFile = new CFileStream(filename);
-            CFileStream tempFile = new CFileStream(tempFilename);
 
             string ignoreFile = "";
             if (ignoreCompExtList != string.Empty)

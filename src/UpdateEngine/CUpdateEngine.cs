@@ -1040,12 +1040,11 @@ namespace calrivio.UpdateEngine
 
         public void PopMessage(String errorMsg)
         {
-            string strUrl = string.Empty;
             SUpdateMessage msg;
             msg = new SUpdateMessage();
             msg.Type = EMMessageType.OK_CANCEL;
             msg.szMessage = errorMsg;
-            msg.szUrl = strUrl;
+            msg.szUrl = string.Empty;
             msg.bQuit = true;
             msg.bLoc = true;
             Help_Update.GetEventEngine().FireExecute((ushort)Net_Event_MsgId.Net_MsgID_Client_R, (byte)UpdateMessageType.SHOW_CONFIRM_ERROR_MESSAGE, 0, msg);

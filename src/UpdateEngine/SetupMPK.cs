@@ -71,11 +71,9 @@ namespace calrivio.UpdateEngine
             if (isFile)
             {
                 // .nm文件表示网吧文件同步中，此时不能进行更新操作
-                string file_path = relativePath;
-
-                if (file_path.Length > 4)
+                if (relativePath.Length > 4)
                 {
-                    if (file_path.IndexOf(".nm!") > 0)
+                    if (relativePath.IndexOf(".nm!") > 0)
                     {
                         return DFP_RESULT.DFP_ABORT;
                     }
@@ -629,8 +627,7 @@ namespace calrivio.UpdateEngine
                 IniHelper.PlayerPrefSetInt("AppFristRun", 1);
             }
 
-            string value = "用时:";
-            TRACE.WarningLn(value + (Api.GetTickCount() - curr_time));
+            TRACE.WarningLn("用时:" + (Api.GetTickCount() - curr_time));
             TRACE.TraceLn("结束安装:" + g_mpk_path);
             Help_Update.GetUpdateEngine().OutputMsg(Api._GT("安装完成..."));
             Help_Update.GetUpdateEngine().SetProgress(100);

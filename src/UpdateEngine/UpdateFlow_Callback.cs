@@ -27,7 +27,6 @@ namespace calrivio.UpdateEngine
 
         void CallbackThreadProc(Object pParam)
         {
-            UpdateFlow_Callback pFlow = (UpdateFlow_Callback)pParam;
             OnExecute();
         }
 

@@ -46,8 +46,6 @@ namespace calrivio.UpdateEngine
                 Help_Update.ErrorLn("UpdateFlow_Download Run pRemoteVer==null");
                 return false;
             }
-            int nVersion = pRemoteVer.nVersion;
-
             CPath path = new CPath(project.strTempDir);
             path.normalize();
             project.strTempDir = path.str;
@@ -230,7 +228,6 @@ namespace calrivio.UpdateEngine
                             {
                                 Help_Update.ErrorLn("UpdateFlow_Execute OnTimer pRemoteVer==null");
                             }
-                            int nVersion = null == pRemoteVer ? 0 : pRemoteVer.nVersion;
 
                             string strMsg = string.Format(UpdateDef.UPDATE_MSG_DOWNLOAD_ERROR, Api._GT("\\n请检查网络连接是否正常点击确认重试"));
                             Help_Update.GetUpdateEngine().OutputErrorMsg(string.Format(UpdateDef.UPDATE_MSG_DOWNLOAD_ERROR, Api._GT(",请检查网络连接是否正常点击确认重试")), C_ERROR_CODE._DEFAULT_ERROR);

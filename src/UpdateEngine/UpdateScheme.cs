@@ -661,8 +661,6 @@ namespace calrivio.UpdateEngine
         public string GetFileVersion(string szFileName)
         {
 
-            uint dwVerInfoSize = 0;
-
             FileInfo fileInfo = new FileInfo(szFileName);
             long nVerInfoSize = fileInfo.Length;
 
