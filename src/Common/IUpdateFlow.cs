@@ -8,11 +8,11 @@ namespace calrivio.Common
         bool CanExit();
         bool Run();
         void Release();
-        void SetFlag(EMUpateFlowFlag flag, bool bState);
-        bool GetFlag(EMUpateFlowFlag flag);
+        void SetFlag(EMUpdateFlowFlag flag, bool bState);
+        bool GetFlag(EMUpdateFlowFlag flag);
     }
 
-    public enum EMUpateFlowFlag
+    public enum EMUpdateFlowFlag
     {
         CheckConfirm,                               ///< 取得版本后是否继续检查并确认更新
         EM_FLOW_TIMEOUT,                            ///< 确认等待结束

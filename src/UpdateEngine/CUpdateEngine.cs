@@ -63,7 +63,7 @@ namespace calrivio.UpdateEngine
 
         private bool m_bProjectChanger = false;
 
-        private Dictionary<Int32, bool> m_ForeceSetup;
+        private Dictionary<Int32, bool> m_ForceSetup;
 
         private string m_szUpdateSchemeName;
         private bool m_bIsUpdate;
@@ -137,7 +137,7 @@ namespace calrivio.UpdateEngine
 
             m_bNeedReStart = false;
 
-            m_ForeceSetup = new Dictionary<int, bool>();
+            m_ForceSetup = new Dictionary<int, bool>();
 
             m_bProjectChanger = false;					// true if cur project has been changed.
 
@@ -830,15 +830,15 @@ namespace calrivio.UpdateEngine
             OnUpdate();
         }
 
-        public void SetForeceSetup(Int32 nVersion, bool bForeceSetup)
+        public void SetForceSetup(Int32 nVersion, bool bForceSetup)
         {
-            m_ForeceSetup[nVersion] = bForeceSetup;
+            m_ForceSetup[nVersion] = bForceSetup;
         }
 
-        public bool GetForeceSetup(Int32 nVersion)
+        public bool GetForceSetup(Int32 nVersion)
         {
             bool bSetup;
-            if (m_ForeceSetup.TryGetValue(nVersion, out bSetup))
+            if (m_ForceSetup.TryGetValue(nVersion, out bSetup))
             {
                 return bSetup;
             }
@@ -1078,7 +1078,7 @@ namespace calrivio.UpdateEngine
             {
                 return;
             }
-            pCurFlow.SetFlag(EMUpateFlowFlag.EM_FLOW_TIMEOUT, true);
+            pCurFlow.SetFlag(EMUpdateFlowFlag.EM_FLOW_TIMEOUT, true);
         }
 
         /// <summary>
@@ -1088,7 +1088,7 @@ namespace calrivio.UpdateEngine
         public void CheckNewVersion(Action CallBack = null)
         {
             UpdateFlow_GetLast pCheckNew = new UpdateFlow_GetLast(m_nCurProject, CallBack);
-            pCheckNew.SetFlag(EMUpateFlowFlag.CheckConfirm, false);
+            pCheckNew.SetFlag(EMUpdateFlowFlag.CheckConfirm, false);
             AddFlow(pCheckNew);
             NextFlow();
         }

@@ -103,12 +103,12 @@ namespace calrivio.UpdateEngine
             }
         }
 
-        // IUpateFlowFlagInterface.
-        public void SetFlag(EMUpateFlowFlag flag, bool bState)
+        // IUpdateFlowFlagInterface.
+        public void SetFlag(EMUpdateFlowFlag flag, bool bState)
         {
 
         }
-        public bool GetFlag(EMUpateFlowFlag flag)
+        public bool GetFlag(EMUpdateFlowFlag flag)
         {
             return false;
         }

@@ -29,9 +29,9 @@ namespace calrivio.UpdateEngine
         public void Release()
         {
         }
-        public void SetFlag(EMUpateFlowFlag flag, bool bState)
+        public void SetFlag(EMUpdateFlowFlag flag, bool bState)
         {
-            if (flag != EMUpateFlowFlag.EM_FLOW_TIMEOUT)
+            if (flag != EMUpdateFlowFlag.EM_FLOW_TIMEOUT)
                 return;
             REMOTE_VERSION pRemoteVer = Help_Update.GetUpdateEngine().GetRemoteVersion();
             if (null == pRemoteVer)
@@ -59,7 +59,7 @@ namespace calrivio.UpdateEngine
             // A torrent cannot be downloaded here: the update fails instead of waiting.
             Help_Update.GetUpdateEngine().OutputErrorMsg(UpdateDef.UPDATE_MSG_FAILED, C_ERROR_CODE._DEFAULT_ERROR);
         }
-        public bool GetFlag(EMUpateFlowFlag flag)
+        public bool GetFlag(EMUpdateFlowFlag flag)
         {
             return true;
         }

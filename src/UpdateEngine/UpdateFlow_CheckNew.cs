@@ -42,7 +42,7 @@ namespace calrivio.UpdateEngine
             {
                 TRACE.TraceLn("正在更新到..." + pRemoteVer.nVersion);
                 //如果是强制更新的版本，需要弹框告之，确认后进行更新
-                bool bForceSetUp = Help_Update.GetUpdateEngine().GetForeceSetup(pRemoteVer.nVersion);
+                bool bForceSetUp = Help_Update.GetUpdateEngine().GetForceSetup(pRemoteVer.nVersion);
                 if (bForceSetUp)
                 {
                     pRemoteVer.bPartnerJump = false;
@@ -157,7 +157,7 @@ namespace calrivio.UpdateEngine
 
             bool bGM = Singleton<GameIni>.Instance.GetInt("ReleaseVer", 0) == 1;
             //编辑器的无视所有-GM-Test设置一律显示提示
-            if (Help_Update.GetUpdateEngine().GetProjectChanger() && !Help_Update.GetUpdateEngine().GetForeceSetup(pRemoteVer.nVersion) && bGM && !bTask)
+            if (Help_Update.GetUpdateEngine().GetProjectChanger() && !Help_Update.GetUpdateEngine().GetForceSetup(pRemoteVer.nVersion) && bGM && !bTask)
             {
                 if (totalFileSize != 0)
                 {
@@ -260,10 +260,10 @@ namespace calrivio.UpdateEngine
         public void Release()
         {
         }
-        public void SetFlag(EMUpateFlowFlag flag, bool bState)
+        public void SetFlag(EMUpdateFlowFlag flag, bool bState)
         {
         }
-        public bool GetFlag(EMUpateFlowFlag flag)
+        public bool GetFlag(EMUpdateFlowFlag flag)
         {
             return false;
         }

@@ -144,10 +144,10 @@ namespace calrivio.UpdateEngine
             }
             Help_Update.GetTimerAxis().RemoveTimer(this,0);
         }
-        public void SetFlag(EMUpateFlowFlag flag, bool bState)
+        public void SetFlag(EMUpdateFlowFlag flag, bool bState)
         {
         }
-        public bool GetFlag(EMUpateFlowFlag flag)
+        public bool GetFlag(EMUpdateFlowFlag flag)
         {
             return false;
         }

@@ -175,10 +175,10 @@ namespace calrivio.UpdateEngine
                 m_hWaitThread = null;
             }
         }
-        public void SetFlag(EMUpateFlowFlag flag, bool bState)
+        public void SetFlag(EMUpdateFlowFlag flag, bool bState)
         {
         }
-        public bool GetFlag(EMUpateFlowFlag flag)
+        public bool GetFlag(EMUpdateFlowFlag flag)
         {
             return false;
         }

@@ -79,17 +79,17 @@ namespace calrivio.UpdateEngine
             }
         }
 
-        public void SetFlag(EMUpateFlowFlag flag, bool bState)
+        public void SetFlag(EMUpdateFlowFlag flag, bool bState)
         {
-            if (flag == EMUpateFlowFlag.CheckConfirm)
+            if (flag == EMUpdateFlowFlag.CheckConfirm)
             {
                 m_bCheckConfirm = bState;
             }
         }
 
-        public bool GetFlag(EMUpateFlowFlag flag)
+        public bool GetFlag(EMUpdateFlowFlag flag)
         {
-            if (flag == EMUpateFlowFlag.CheckConfirm)
+            if (flag == EMUpdateFlowFlag.CheckConfirm)
             {
                 return m_bCheckConfirm;
             }
@@ -231,7 +231,7 @@ namespace calrivio.UpdateEngine
 
                 int nForce = 0;
                 xn.GetXmlChildAttributeInt(node + "@" + UpdateDef.UPDATE_LIST_FORCE, ref nForce);
-                pEngine.SetForeceSetup(ver.nVersion, nForce == 1);
+                pEngine.SetForceSetup(ver.nVersion, nForce == 1);
 
                 lstVersion.Add(ver);
                 nMaxVersion = Math.Max(nMaxVersion, ver.nVersion);

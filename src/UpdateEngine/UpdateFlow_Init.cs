@@ -48,9 +48,9 @@ namespace calrivio.UpdateEngine
 
         public void Release() { }
 
-        public void SetFlag(EMUpateFlowFlag flag, bool bState) { }
+        public void SetFlag(EMUpdateFlowFlag flag, bool bState) { }
 
-        public bool GetFlag(EMUpateFlowFlag flag) { return false; }
+        public bool GetFlag(EMUpdateFlowFlag flag) { return false; }
 
 
 

@@ -15,7 +15,7 @@ namespace calrivio.Tests.UpdateEngine
             Assert.False(new UpdateFlow_CheckNew(0).Run());
             Assert.True(new UpdateFlow_Execute(0).Run());
             Assert.Equal(string.Format(UpdateDef.UPDATE_MSG_EXECUTE_ERROR, Api._GT("数据丢失")), scope.m_engine.GetLastErrorMsg());
-            new UpdateFlow_CheckConfirm(0).SetFlag(EMUpateFlowFlag.EM_FLOW_TIMEOUT, true);
+            new UpdateFlow_CheckConfirm(0).SetFlag(EMUpdateFlowFlag.EM_FLOW_TIMEOUT, true);
             Assert.Equal(UpdateDef.UPDATE_MSG_FAILED, scope.m_engine.GetLastErrorMsg());
         }
 
