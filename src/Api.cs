@@ -163,7 +163,7 @@ namespace calrivio
 
         public static int Size(Type t)
         {
-            return System.Runtime.InteropServices.Marshal.SizeOf(t);
+            return Marshal.SizeOf(t);
         }
 
         public static Dictionary<Type, int> s_Dict = new Dictionary<Type, int>();
@@ -174,31 +174,30 @@ namespace calrivio
         }
 
         static object s_UpdateEngine = null;
-        public static void SetUpdateEngine(System.Object ob)
+        public static void SetUpdateEngine(object ob)
         {
             s_UpdateEngine = ob;
         }
 
-        public static System.Object GetUpdateEngine()
+        public static object GetUpdateEngine()
         {
             return s_UpdateEngine;
         }
 
         static object s_MicroClient = null;
-        public static void SetMicroClient(System.Object ob)
+        public static void SetMicroClient(object ob)
         {
             s_MicroClient = ob;
         }
 
-        public static System.Object GetMicroClient()
+        public static object GetMicroClient()
         {
             return s_MicroClient;
         }
 
         public static String GetWorkDir()
         {
-            string strExecPath = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
-            return strExecPath;
+            return AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
         }
 
         /// <summary>
@@ -417,7 +416,7 @@ namespace calrivio
 
             // Existence is checked on szPath plus ".xml", but the file parsed is the one
             // CPath.GetXmlFileByPath resolves.
-            if (!System.IO.File.Exists(szPath + ".xml"))
+            if (!File.Exists(szPath + ".xml"))
             {
                 TRACE.ErrorLn("GetXmlReaderByPath Non-Existent :" + szPath);
                 return null;
@@ -476,9 +475,7 @@ namespace calrivio
         {
             long lgByTime = DateTime.Now.Ticks - m_startDataTimeTick;
 
-            int dwTime = (int)(lgByTime / 10000);
-
-            return dwTime;
+            return (int)(lgByTime / 10000);
         }
 
         public static string GetCurTimeString()
@@ -497,8 +494,7 @@ namespace calrivio
         public static int GetCurUtcTimeSec(double hours)
         {
             TimeSpan curSpan = DateTime.UtcNow.AddHours(CDateTime.nServerTimeZone) - CDateTime.DateTime1970;
-            int curSec = (int)curSpan.TotalSeconds;
-            return curSec;
+            return (int)curSpan.TotalSeconds;
         }
 
         /// <summary>
@@ -509,14 +505,12 @@ namespace calrivio
         public static uint ConvertCurZoneTimeToUtcTimeSec(DateTime CurZoneTime)
         {
             double seconds_diff = CDateTime.nServerTimeZone * 60 * 60;
-            uint time_uint = Convert.ToUInt32((CurZoneTime - CDateTime.DateTime1970).TotalSeconds - seconds_diff);
-            return time_uint;
+            return Convert.ToUInt32((CurZoneTime - CDateTime.DateTime1970).TotalSeconds - seconds_diff);
         }
 
         public static uint ConvertCurZoneTimeToTimeSec(DateTime CurZoneTime)
         {
-            uint time_uint = Convert.ToUInt32((CurZoneTime - CDateTime.DateTime1970).TotalSeconds);
-            return time_uint;
+            return Convert.ToUInt32((CurZoneTime - CDateTime.DateTime1970).TotalSeconds);
         }
 
         /// <summary>
@@ -611,8 +605,7 @@ namespace calrivio
             int SECONDS_PER_DAY = 60 * 60 * 24;
             t1 -= (uint)(dt1.Hour*3600+dt1.Minute*60+dt1.Second);
             t2 -= (uint)(dt2.Hour*3600+dt2.Minute*60+dt2.Second);
-            int days = (int)((t2 - t1) / SECONDS_PER_DAY);
-            return days;
+            return (int)((t2 - t1) / SECONDS_PER_DAY);
         }
         static private StringBuilder gSbInt = null;
         static private StringBuilder gSbString = null;
@@ -802,13 +795,13 @@ namespace calrivio
                 }
                 gSbString.Append(strStringSource[j]);
             }
-            int a = gSbString.Length;
-            if (0 == a)
+            int nTailLen = gSbString.Length;
+            if (0 == nTailLen)
             {
                 return lstOut.Count;
             }
             //去掉最後端多余的分隔符, 刚才的方法没处理尾部" "
-            int k = a - 1;
+            int k = nTailLen - 1;
             for (; k >= 0; k--)
             {
                 if (gSbString[k] != ' ')
@@ -817,7 +810,7 @@ namespace calrivio
                 }
             }
             // nLeft is the number of trailing spaces. k is -1 when the remainder is all spaces.
-            int nLeft = a - k - 1;
+            int nLeft = nTailLen - k - 1;
             if (k != -1)
             {
                 gSbString.Remove(k + 1, nLeft);
@@ -908,7 +901,7 @@ namespace calrivio
             return 0f;
         }
 
-        public static TimeSpan GetDataTime(uint elapsedTicks)
+        public static TimeSpan GetDataTime(uint utcSeconds)
         {
             TimeSpan tsResult;
 
@@ -916,8 +909,7 @@ namespace calrivio
             DateTime currentTime = DateTime.Now;
             try
             {
-                long lgInteger = currentTime.Second - elapsedTicks;
-                tsResult = TimeSpan.FromSeconds(lgInteger);
+                tsResult = TimeSpan.FromSeconds(currentTime.Second - utcSeconds);
             }
             catch { }
             return tsResult;
@@ -927,11 +919,10 @@ namespace calrivio
         /// Turns epoch seconds into server-zone wall time. Example: 0 with zone 8 gives 1970-01-01
         /// 08:00.
         /// </summary>
-        public static DateTime GetDataTime2(uint elapsedTicks)
+        public static DateTime GetDataTime2(uint utcSeconds)
         {
-            DateTime dt = new DateTime(1970, 1, 1, 0, 0, 0, 0).
-             AddSeconds(elapsedTicks + (CDateTime.nServerTimeZone * 60 * 60));
-            return dt;
+            return new DateTime(1970, 1, 1, 0, 0, 0, 0).
+             AddSeconds(utcSeconds + (CDateTime.nServerTimeZone * 60 * 60));
 
         }
 
@@ -1309,7 +1300,7 @@ namespace calrivio
         public static int GetStringToByteLen(string text)
         {
             // Throws for null text, unlike the other string helpers here.
-            return System.Text.Encoding.UTF8.GetByteCount(text);
+            return Encoding.UTF8.GetByteCount(text);
         }
         /// <summary>
         /// 字符转成数据流
@@ -1356,13 +1347,13 @@ namespace calrivio
             {
                 bEnd[i] = bValue[i];
             }
-            return System.Text.Encoding.UTF8.GetString(bEnd).TrimEnd('\0');
+            return Encoding.UTF8.GetString(bEnd).TrimEnd('\0');
         }
 
 
         // 转换类type类型 (带内存操作)   
         // obj 到 Byte[]
-        static public Byte[] StructToBytes(System.Object obj)
+        static public Byte[] StructToBytes(object obj)
         {
             // Marshal.SizeOf needs a type with a marshalable layout. If copying fails, the
             // exception is swallowed and a zero-filled array comes back.
@@ -1388,10 +1379,10 @@ namespace calrivio
         }
 
         // Byte[] 到 obj
-        static public System.Object BytesToStruct(Byte[] buf, int len, Type type)
+        static public object BytesToStruct(Byte[] buf, int len, Type type)
         {
             if (null == buf) return null;
-            System.Object st = null;
+            object st = null;
             try
             {
                 // 分配结构体需要的空间
@@ -1412,7 +1403,7 @@ namespace calrivio
             return st;
         }
         // Byte[] 到 obj with out alloc
-        static public void BytesToStruct(Byte[] buf, int len, System.Object rtn)
+        static public void BytesToStruct(Byte[] buf, int len, object rtn)
         {
             if (null == buf) return;
             try
@@ -1440,15 +1431,15 @@ namespace calrivio
             BytesToStruct(buf, buf.Length, rtn);
         }
         // Byte[] 到 obj
-        static public System.Object BytesToStruct(Byte[] buf, Type type)
+        static public object BytesToStruct(Byte[] buf, Type type)
         {
             return BytesToStruct(buf, buf.Length, type);
         }
         // copy of struct
-        static public System.Object Structcpy(System.Object src_obj)
+        static public object Structcpy(object src_obj)
         {
             if (null == src_obj) return null;
-            System.Object des_obj = null;
+            object des_obj = null;
             try
             {
                 // obj转成Byte[],由于Type动态，无法使用泛型 
@@ -1475,7 +1466,7 @@ namespace calrivio
         /// caller must use the return value. On failure des_obj1 comes back as passed, and a null
         /// src_obj2 gives null.
         /// </summary>
-        static public System.Object Structcpy(System.Object des_obj1, System.Object src_obj2)
+        static public object Structcpy(object des_obj1, object src_obj2)
         {
             if (null == src_obj2) return null;
             try
@@ -1607,12 +1598,11 @@ namespace calrivio
         {
             if (string.IsNullOrEmpty(origStr))
                 return "";
-            int nByteSize = origStr.Length;
-            int nLen = nByteSize > endIndex ? endIndex : nByteSize;
+            int nCharCount = origStr.Length;
+            int nLen = nCharCount > endIndex ? endIndex : nCharCount;
             if (nLen < 0) nLen = 0;
 
-            String szString = origStr.Substring(0, nLen);
-            return szString;
+            return origStr.Substring(0, nLen);
         }
         /// <summary>
         /// Buffer.BlockCopy counts bytes, so copying nMinSize elements matches the element count
@@ -1683,16 +1673,16 @@ namespace calrivio
             if (list != null && list.Count > count && count > 0)
             {
                 //先随机，移除不在random内的map，避免被重复随机到，Distinct针对 Equals和GetHashCode操作
-                int nRandIndex = 0;
+                int nTotalWeight = 0;
                 for (int i = 0; i < list.Count; i++)
                 {
-                    nRandIndex += list[i].Weight + 1;
+                    nTotalWeight += list[i].Weight + 1;
                 }
-                Random randomIndex = new Random(GetRandomSeed());
+                Random random = new Random(GetRandomSeed());
                 List<KeyValuePair<int, int>> index_value = new List<KeyValuePair<int, int>>();
                 for (int i = 0; i < list.Count; ++i)
                 {
-                    int nValue = list[i].Weight + 1 + randomIndex.Next(0, nRandIndex);
+                    int nValue = list[i].Weight + 1 + random.Next(0, nTotalWeight);
                     index_value.Add(new KeyValuePair<int, int>(i, nValue));
                 }
 
@@ -1718,7 +1708,7 @@ namespace calrivio
         static int GetRandomSeed()
         {
             byte[] bytes = new byte[4];
-            System.Security.Cryptography.RNGCryptoServiceProvider rng = new System.Security.Cryptography.RNGCryptoServiceProvider();
+            RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
             rng.GetBytes(bytes);
             return BitConverter.ToInt32(bytes, 0);
         }

@@ -74,8 +74,8 @@ namespace calrivio
 
         public static DateTime ConvertCurZoneTimeToServerZoneTime(DateTime curZoneTime)
         {
-            double time = (DateTime.Now - DateTime.UtcNow).TotalHours + 0.0001f;
-            return curZoneTime.AddHours(nServerTimeZone - time);
+            double offsetHours = (DateTime.Now - DateTime.UtcNow).TotalHours + 0.0001f;
+            return curZoneTime.AddHours(nServerTimeZone - offsetHours);
         }
 
         public static string ConvertUtcTimeSecToCurZoneTimeString(UInt32 UtcTimeSec)

@@ -14,14 +14,14 @@ namespace calrivio
         private string m_filePath = "";
         private FileStream m_fileStream = null;
         private StreamWriter m_streamWriter = null;
-        private bool fileExists = false;
+        private bool m_bOpened = false;
 
         public bool Start(string fileName, string filePath)
         {
             m_fileName = fileName;
             m_filePath = filePath;
-            fileExists = OpenStreamWriter();
-            return fileExists;
+            m_bOpened = OpenStreamWriter();
+            return m_bOpened;
         }
 
         //写文件
@@ -64,7 +64,7 @@ namespace calrivio
                     return true;
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 TRACE.ErrorLn(ex.ToString());
             }
@@ -124,8 +124,7 @@ namespace calrivio
 
         public string GetTextInfo()
         {
-            string info = "";
-            return info;
+            return "";
         }
 
         public static void WriteAllBytes(string file, byte[] data, int offset = 0, int length = -1)
@@ -141,7 +140,7 @@ namespace calrivio
                 binaryWriter.Write(data, offset, length);
                 binaryWriter.Flush();
             }
-            catch (System.Exception)
+            catch (Exception)
             {
             }
             finally
@@ -170,7 +169,7 @@ namespace calrivio
                 binaryReader = new BinaryReader(fileStream);
                 data = binaryReader.ReadBytes((int) fileStream.Length);
             }
-            catch (System.Exception)
+            catch (Exception)
             {
                 data = null;
                 result = false;

@@ -76,7 +76,7 @@ namespace calrivio
             // 1000 ms, the 21st tick raises OnError(6). That is about 20 s after start with no
             // data, or about 21 s after the last chunk.
             m_Timer = new Timer(CheckTimeOut, null,0, REQUESTINTERVAL);
-            IAsyncResult result = request.BeginGetResponse(AsyncCallback, request);
+            IAsyncResult result = request.BeginGetResponse(OnGetResponse, request);
             if (result == null)
             {
                 TRACE.ErrorLn(string.Format("CHTTPWebRequest BeginGetResponse Fail:m_strFileUrl={0}", m_strFileUrl));
@@ -93,7 +93,7 @@ namespace calrivio
             m_strFileUrl = string.Empty;
         }
 
-        public void AsyncCallback(IAsyncResult ar)
+        public void OnGetResponse(IAsyncResult ar)
         {
             try
             {
@@ -104,7 +104,7 @@ namespace calrivio
                 // Only 200 starts streaming. Other statuses, 408 included, go to OnError with code
                 // 0. Most non-success statuses make EndGetResponse throw a WebException, which the
                 // catch below reports the same way.
-                if (response != null && response.StatusCode == System.Net.HttpStatusCode.OK)
+                if (response != null && response.StatusCode == HttpStatusCode.OK)
                 {
                     m_nContentLength = response.ContentLength;
                     Stream stream = response.GetResponseStream();
@@ -112,7 +112,7 @@ namespace calrivio
                     // from it.
                     IAsyncResult iar = stream.BeginRead(_data, 0, BUFFER_SIZE, new AsyncCallback(this.ReceivedData), stream);
                 }
-                else if(response != null && response.StatusCode == System.Net.HttpStatusCode.RequestTimeout)
+                else if(response != null && response.StatusCode == HttpStatusCode.RequestTimeout)
                 {
                     if (m_pHandler != null)
                         m_pHandler.OnError(0, m_strFileUrl);
@@ -134,7 +134,7 @@ namespace calrivio
             {
                 if (m_pHandler != null)
                     m_pHandler.OnError(0, m_strFileUrl);
-                TRACE.ErrorLn(string.Format("CHTTPWebRequest AsyncCallback Fail:{0}, m_strFileUrl={1}",
+                TRACE.ErrorLn(string.Format("CHTTPWebRequest OnGetResponse Fail:{0}, m_strFileUrl={1}",
                     e.Message, m_strFileUrl));
                 m_Timer.Dispose();
                 this.Release();

@@ -51,7 +51,7 @@ namespace calrivio
         /// Counts live timers only: it is raised on add and lowered when a timer is flagged for
         /// removal, not when Dispatch unlinks it.
         /// </summary>
-        private System.UInt32 m_dwTimerCount = 0;
+        private uint m_dwTimerCount = 0;
 
         public CTimerManager()
         {
@@ -186,7 +186,7 @@ namespace calrivio
 		/// <summary>
 		/// 分发
 		/// </summary>
-		public void Dispatch(System.UInt32 dwTimeOut = 0)
+		public void Dispatch(uint dwTimeOut = 0)
 		{
 			// Dispatch ignores dwTimeOut; timing comes only from the tick count.
 			int currTick = Api.GetTickCount();

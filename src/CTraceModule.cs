@@ -35,7 +35,7 @@ namespace calrivio
                     System.IO.Directory.CreateDirectory(strPath);
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Console.WriteLine("Game::InitTrace--创建用户根目录失败！ " + ex.Message);
             }

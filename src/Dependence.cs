@@ -14,9 +14,9 @@ namespace calrivio
             long availableBytes = -1;
             long bytesOnDisk;
             long freeBytesOnDisk;
-            CPath str = new CPath(Api.GetWorkDir(), true, 0, 0);
-            CPath.ToggleFullPath(ref str);
-            string path = str.str;
+            CPath workPath = new CPath(Api.GetWorkDir(), true, 0, 0);
+            CPath.ToggleFullPath(ref workPath);
+            string path = workPath.str;
             int pos = path.IndexOf("/");
             if (pos < 0)
             {
@@ -37,8 +37,7 @@ namespace calrivio
 
         public float GetiOSVersion()
         {
-            float vercode = 0;
-            return vercode;
+            return 0;
         }
     }
 }

@@ -24,16 +24,16 @@ namespace calrivio
         {
             if (list == null)
                 throw new ArgumentNullException("List");
-            int num = list.Count;
-            if (startIndex < 0 || startIndex > num)
+            int listCount = list.Count;
+            if (startIndex < 0 || startIndex > listCount)
                 throw new ArgumentOutOfRangeException("ArgumentOutOfRange_Index");
-            if (count < 0 || count > (num - startIndex))
+            if (count < 0 || count > (listCount - startIndex))
                 throw new ArgumentOutOfRangeException("ArgumentOutOfRange_Count");
 
-            EnumEqualityComparer<T> def = EnumEqualityComparer<T>.Default;
+            EnumEqualityComparer<T> comparer = EnumEqualityComparer<T>.Default;
             for (int i = startIndex, endIndex = startIndex + count; i < endIndex; i++)
             {
-                if (def.Equals(list[i], item))
+                if (comparer.Equals(list[i], item))
                     return i;
             }
             return -1;
@@ -67,11 +67,11 @@ namespace calrivio
                     throw new ArgumentOutOfRangeException("ArgumentOutOfRange_Index");
                 if ((count < 0) || (((startIndex - count) + 1) < 0))
                     throw new ArgumentOutOfRangeException("ArgumentOutOfRange_Count");
-                EnumEqualityComparer<T> def = EnumEqualityComparer<T>.Default;
-                int num = startIndex - count + 1;
-                for (int i = startIndex; i >= num; i--)
+                EnumEqualityComparer<T> comparer = EnumEqualityComparer<T>.Default;
+                int endIndex = startIndex - count + 1;
+                for (int i = startIndex; i >= endIndex; i--)
                 {
-                    if (def.Equals(list[i], item))
+                    if (comparer.Equals(list[i], item))
                         return i;
                 }
                 return -1;

@@ -53,11 +53,11 @@ namespace calrivio
             m_nLevel = nLevel;
             // Indexed by (int)level, so this holds only while the level values stay within 0 to 4.
             m_color = new string[5];
-            m_color[0] = "<font color=\"#000000\">";
-            m_color[1] = "<font color=\"#0000FF\">";
-            m_color[2] = "<font color=\"#FF00FF\">";
-            m_color[3] = "<font color=\"#FF0000\">";
-            m_color[4] = "<font color=\"#FF8000\">";
+            m_color[(int)EMTraceLevel.Trace] = "<font color=\"#000000\">";
+            m_color[(int)EMTraceLevel.Emphasis] = "<font color=\"#0000FF\">";
+            m_color[(int)EMTraceLevel.Warning] = "<font color=\"#FF00FF\">";
+            m_color[(int)EMTraceLevel.Error] = "<font color=\"#FF0000\">";
+            m_color[(int)EMTraceLevel.Info] = "<font color=\"#FF8000\">";
 
             InitLogFile();
 
@@ -193,19 +193,19 @@ namespace calrivio
                 bExit = m_bThreadExit;
                 Thread.Sleep(20);
 
-                STraceMsg[] stackTraceMsgs = null;
+                STraceMsg[] pendingMsgs = null;
                 lock (m_msgInList)
                 {
                     // Unlike TraceThread, this takes every queued message with no cap and no
                     // dropping.
-                    stackTraceMsgs = m_msgInList.ToArray();
+                    pendingMsgs = m_msgInList.ToArray();
                     m_msgInList.Clear();
                 }
-                if (stackTraceMsgs != null)
+                if (pendingMsgs != null)
                 {
-                    for (var i = 0; i < stackTraceMsgs.Length; i++)
+                    for (var i = 0; i < pendingMsgs.Length; i++)
                     {
-                        traceMsg = stackTraceMsgs[i];
+                        traceMsg = pendingMsgs[i];
                         PopMsg(traceMsg.m_time, traceMsg.m_string, traceMsg.m_level);
                     }
                 }

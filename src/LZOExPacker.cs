@@ -87,7 +87,7 @@ namespace calrivio
                     // 混淆标记头 (0x8000)
                     dstLen |= 0x8000;
 
-                    byte[] arrayLen = System.BitConverter.GetBytes((short)dstLen);
+                    byte[] arrayLen = BitConverter.GetBytes((short)dstLen);
                     sendStream.Write(arrayLen, 0, arrayLen.Length);
                     nPackLen += 2;
 

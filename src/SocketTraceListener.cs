@@ -22,12 +22,12 @@ namespace calrivio
             m_nPort = port;
             m_sendQuene = new Queue<LogInfo>();
 
-            m_sendFlagLock = new System.Threading.Mutex();
+            m_sendFlagLock = new Mutex();
         }
 
         Queue<LogInfo> m_sendQuene = null;
         Boolean m_bIsSending = false;
-        System.Threading.Mutex m_sendFlagLock = null;
+        Mutex m_sendFlagLock = null;
 
 
         public struct LogInfo
@@ -101,7 +101,7 @@ namespace calrivio
                 SetSendFlag(true);
             }
 
-            byte[] buf = System.Text.Encoding.UTF8.GetBytes(info.text);
+            byte[] buf = Encoding.UTF8.GetBytes(info.text);
             SendLogMsg(buf, buf.Length, info.level);
         }
 

@@ -15,12 +15,12 @@ namespace calrivio
         /// <summary>
         /// Returning false stops dispatch to the remaining subscribers and makes Fire return false.
         /// </summary>
-        public abstract bool Start(IEventSink pSink, ushort wEventID, byte bSrcType, uint dwSrcID, System.Object pContext);
+        public abstract bool Start(IEventSink pSink, ushort wEventID, byte bSrcType, uint dwSrcID, object pContext);
     }
 
     internal class OnVoteObject : OnEventObject
     {
-        public override bool Start(IEventSink pSink, ushort wEventID, byte bSrcType, uint dwSrcID, System.Object pContext)
+        public override bool Start(IEventSink pSink, ushort wEventID, byte bSrcType, uint dwSrcID, object pContext)
         {
             if( pSink==null)
                 return false;
@@ -33,7 +33,7 @@ namespace calrivio
 
     internal class OnExecuteObject: OnEventObject
     {
-        public override bool Start(IEventSink pSink, ushort wEventID, byte bSrcType, uint dwSrcID, System.Object pContext)
+        public override bool Start(IEventSink pSink, ushort wEventID, byte bSrcType, uint dwSrcID, object pContext)
         {
             if( pSink==null)
                 return false;
@@ -309,7 +309,7 @@ namespace calrivio
         }
 
         // 触发事件
-        public bool Fire(ushort wEventID, byte bSrcType, uint dwSrcID, System.Object pContext)
+        public bool Fire(ushort wEventID, byte bSrcType, uint dwSrcID, object pContext)
         {
             SEventKey key = new SEventKey();
             key._key.m_wEventID = wEventID;

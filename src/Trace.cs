@@ -105,7 +105,7 @@ namespace calrivio
         /// <param name="szFormat"></param>
         static private void TraceByLevel(EMTraceLevel nTraceLevel, string szFormat)
         {
-            System.Console.WriteLine(szFormat);
+            Console.WriteLine(szFormat);
             // m_cTrace must already exist, meaning a TRACE has been constructed, or this call
             // throws.
             m_cTrace.Input(szFormat, nTraceLevel, DateTime.Now);
@@ -234,22 +234,22 @@ namespace calrivio
                     // producers wait only for the copy and never for listener I/O.
                     Thread.Sleep(20);
 
-                    STraceMsg[] stackTraceMsgs = null;
+                    STraceMsg[] pendingMsgs = null;
                     lock (m_msgInList)
                     {
                         // When 150 or more messages have built up since the last wake, the whole
                         // batch is cleared without being sent, which bounds the backlog under a
                         // flood of logging.
                         if (m_msgInList.Count < 150)
-                            stackTraceMsgs = m_msgInList.ToArray();
+                            pendingMsgs = m_msgInList.ToArray();
                         m_msgInList.Clear();
                     }
 
-                    if (stackTraceMsgs != null)
+                    if (pendingMsgs != null)
                     {
-                        for (int i = 0; i < stackTraceMsgs.Length; i++)
+                        for (int i = 0; i < pendingMsgs.Length; i++)
                         {
-                            traceMsg = stackTraceMsgs[i];
+                            traceMsg = pendingMsgs[i];
 
                             // Listeners run on this thread; each one filters by level itself and
                             // must cope with calls that do not come from the game thread.

@@ -39,9 +39,9 @@ namespace calrivio
         /// @value  secKey键名称
         /// @value  inputValue键值
         ///<summary>
-        public void SetString(string szStr, string szName, string szValue)
+        public void SetString(string szSection, string szKey, string szValue)
         {
-            IniHelper.PlayerPrefSetString(szStr + szName, szValue);
+            IniHelper.PlayerPrefSetString(szSection + szKey, szValue);
         }
         ///<summary>
         ///写入Ini文件
@@ -49,22 +49,22 @@ namespace calrivio
         /// @value  secKey键名称
         /// @value  inputValue键值
         ///<summary>
-        public void SetInt(string szStr, string szName, int nValue)
+        public void SetInt(string szSection, string szKey, int nValue)
         {
-            IniHelper.PlayerPrefSetInt(szStr + szName, nValue);
+            IniHelper.PlayerPrefSetInt(szSection + szKey, nValue);
         }
         ///<summary>
         ///读取Ini文件
         /// @value  secName键名称
         /// @value  secKey键名称
         ///<summary>
-        public int GetInt(string szStr, string szName, int nDefault)
+        public int GetInt(string szSection, string szKey, int nDefault)
         {
-            return IniHelper.PlayerPrefGetInt(szStr + szName, nDefault);
+            return IniHelper.PlayerPrefGetInt(szSection + szKey, nDefault);
         }
-        public string GetString(string szStr, string szName, string def)
+        public string GetString(string szSection, string szKey, string def)
         {
-            return IniHelper.PlayerPrefGetString(szStr + szName, def);
+            return IniHelper.PlayerPrefGetString(szSection + szKey, def);
         }
     }
 }

@@ -54,7 +54,7 @@ namespace calrivio
 
 		public mo()
 		{
-			calrivio.TRACE.TraceLn("mo :mo");
+			TRACE.TraceLn("mo :mo");
 			Init();
 		}
 
@@ -75,7 +75,7 @@ namespace calrivio
 
 		public void Release()
 		{
-			calrivio.TRACE.TraceLn("mo Release");
+			TRACE.TraceLn("mo Release");
 			// Only m_bInit is reset; m_initialised and m_bHaveMo keep their values, so a later
 			// Init skips reloading and lookups report a catalogue against empty maps.
 			m_bInit = false;
@@ -94,12 +94,12 @@ namespace calrivio
 
 		public void Init()
 		{
-			calrivio.TRACE.TraceLn("mo :Init");
+			TRACE.TraceLn("mo :Init");
 			// Init runs from the constructor; a second call is refused until Release clears
 			// m_bInit.
 			if (m_bInit)
 			{
-				calrivio.TRACE.ErrorLn("mo :m_bInit");
+				TRACE.ErrorLn("mo :m_bInit");
 				return;
 			}
 			byte[] tmo = Encoding.UTF8.GetBytes("BCMO");
@@ -125,10 +125,10 @@ namespace calrivio
 				// tried; if it is absent, szMoPath stays set and load then returns false on its
 				// own existence check.
 				szMoPath = string.Format("{0}/{1}", Folder.str, "888888");
-				calrivio.TRACE.TraceLn("Load mo file :szMoPath=" + szMoPath);
+				TRACE.TraceLn("Load mo file :szMoPath=" + szMoPath);
 				if(!File.Exists(szMoPath))
 				{
-					calrivio.TRACE.ErrorLn("Load mo file fail: File Not Exists;szMoPath=" + szMoPath);
+					TRACE.ErrorLn("Load mo file fail: File Not Exists;szMoPath=" + szMoPath);
 					szPath = string.Empty;
 				}
 			}
@@ -136,12 +136,12 @@ namespace calrivio
 			{
 				if(load(szMoPath))
 				{
-					calrivio.TRACE.TraceLn("Load mo file successed: " + szMoPath);
+					TRACE.TraceLn("Load mo file successed: " + szMoPath);
 					m_bHaveMo = true;
 				}
 				else
 				{
-					calrivio.TRACE.ErrorLn("Load mo file fail: " + szMoPath);
+					TRACE.ErrorLn("Load mo file fail: " + szMoPath);
 				}
 			}
 
@@ -172,7 +172,7 @@ namespace calrivio
 			FileStream fs = new FileStream(mofile, FileMode.Open, FileAccess.Read, FileShare.Read);
 			if(null == fs)
 			{
-				calrivio.TRACE.ErrorLn("Open mofile failed: " + mofile);
+				TRACE.ErrorLn("Open mofile failed: " + mofile);
 				fs.Dispose();
 				return false;
 			}
@@ -191,7 +191,7 @@ namespace calrivio
 			if (mo_hdr.id != MO_BOM || mo_hdr.num == 0 ||
 				mo_hdr.num >= 0x00ffffff)
 			{
-				calrivio.TRACE.ErrorLn("Invalid mo header: " + mofile);
+				TRACE.ErrorLn("Invalid mo header: " + mofile);
 				fs.Dispose();
 				return false;
 			}
@@ -271,7 +271,7 @@ namespace calrivio
 					// keep the entries already added.
 					if (len <= 0)
 					{
-						calrivio.TRACE.ErrorLn("mo load:nLen<=0");
+						TRACE.ErrorLn("mo load:nLen<=0");
 						return false;
 					}
 
@@ -281,7 +281,7 @@ namespace calrivio
 					len = StrLen(m_msgid_list, (Int32)md.msgid_offset);
 					if (len <= 0)
 					{
-						calrivio.TRACE.ErrorLn("mo load:nLen<=0 szStr=" + szStr);
+						TRACE.ErrorLn("mo load:nLen<=0 szStr=" + szStr);
 						return false;
 					}
 					string id = Encoding.UTF8.GetString(m_msgid_list, (Int32)oset, len);
@@ -301,7 +301,7 @@ namespace calrivio
 					len = StrLen(m_msgid_list, (Int32)md.msgid_offset);
 					if (len <= 0)
 					{
-						calrivio.TRACE.ErrorLn("mo load:nLen<=0");
+						TRACE.ErrorLn("mo load:nLen<=0");
 						return false;
 					}
 					string id = Encoding.UTF8.GetString(m_msgid_list, (Int32)oset, len);
@@ -310,7 +310,7 @@ namespace calrivio
 					len = StrLen(m_msgstr_list, (Int32)oset);
 					if (len <= 0)
 					{
-						calrivio.TRACE.ErrorLn("mo load:nLen<=0 szStr=" + id);
+						TRACE.ErrorLn("mo load:nLen<=0 szStr=" + id);
 						return false;
 					}
 					string szStr = Encoding.UTF8.GetString(m_msgstr_list, (Int32)oset, len);
@@ -333,7 +333,7 @@ namespace calrivio
 					len = StrLen(m_msgid_list, (Int32)md.msgid_offset);
 					if (len <= 0)
 					{
-						calrivio.TRACE.ErrorLn("mo load:nLen<=0");
+						TRACE.ErrorLn("mo load:nLen<=0");
 						return false;
 					}
 					string id = Encoding.UTF8.GetString(m_msgid_list, (Int32)oset, len);
@@ -342,7 +342,7 @@ namespace calrivio
 					len = StrLen(m_msgstr_list, (Int32)oset);
 					if (len <= 0)
 					{
-						calrivio.TRACE.ErrorLn("mo load:nLen<=0 szStr=" + id);
+						TRACE.ErrorLn("mo load:nLen<=0 szStr=" + id);
 						return false;
 					}
 					string szStr = Encoding.UTF8.GetString(m_msgstr_list, (Int32)oset, len);
@@ -379,7 +379,7 @@ namespace calrivio
 							continue;
 						}
 					}
-					calrivio.TRACE.ErrorLn(Item.Key + " " + Item.Value.str);
+					TRACE.ErrorLn(Item.Key + " " + Item.Value.str);
 				}
 				return;
 			}
@@ -402,7 +402,7 @@ namespace calrivio
 							continue;
 						}
 					}
-					calrivio.TRACE.ErrorLn(Item.Key.str + " " + Item.Key.len + " " + Item.Value);
+					TRACE.ErrorLn(Item.Key.str + " " + Item.Key.len + " " + Item.Value);
 				}
 			}
 		}
@@ -456,12 +456,11 @@ namespace calrivio
 			{
 				// Misses are cached with need_delete set, so later calls return the same text
 				// without another lookup and the map grows with each distinct untranslated string.
-				string s1 = ucs2_str;
-				trans_item s2;
-				s2.need_delete = true;
-				s2.str = s1;
-				m_ucs2map[ucs2_str] = s2;
-				return s1;
+				trans_item newItem;
+				newItem.need_delete = true;
+				newItem.str = ucs2_str;
+				m_ucs2map[ucs2_str] = newItem;
+				return ucs2_str;
 			}
 		}
 
