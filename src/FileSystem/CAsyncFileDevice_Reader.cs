@@ -13,16 +13,16 @@ namespace calrivio.FileSystem
             m_pDevice = device;
         }
 
-        public bool Read(IAsyncIoResult nResult, IAsyncIoHandler handler)
+        public bool Read(IAsyncIoResult pResult, IAsyncIoHandler handler)
         {
-            CAsyncFileResult result = (CAsyncFileResult)nResult;
+            CAsyncFileResult result = (CAsyncFileResult)pResult;
             CAsyncIoBuffer buff = result.GetBufferList()[0];
 
             FileStream fs = (FileStream)m_pDevice.GetHandle();
 
             // The read lands at the continue offset inside the buffer and fills the rest of it,
             // from the result's file offset; the FileStream's own position is not used.
-            IAsyncResult r = TaskToAsyncResult.Begin(RandomAccess.ReadAsync(fs.SafeFileHandle,
+            TaskToAsyncResult.Begin(RandomAccess.ReadAsync(fs.SafeFileHandle,
                 new Memory<byte>(buff.buf, result.GetContinueReadOffset(), buff.len - result.GetContinueReadOffset()),
                 (long)result.GetOffsetBytes()).AsTask(), AsyncReadCallback, result);
 

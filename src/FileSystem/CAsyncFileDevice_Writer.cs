@@ -29,7 +29,7 @@ namespace calrivio.FileSystem
             result.SetUserData(userdata);
 
             // Written at the result's file offset; the FileStream's own position is not used.
-            IAsyncResult r = TaskToAsyncResult.Begin(RandomAccess.WriteAsync(((FileStream)m_pDevice.GetHandle()).SafeFileHandle,
+            TaskToAsyncResult.Begin(RandomAccess.WriteAsync(((FileStream)m_pDevice.GetHandle()).SafeFileHandle,
                 new ReadOnlyMemory<byte>(buff.buf, 0, buff.len), (long)result.GetOffsetBytes()).AsTask(), AsyncWriteCallback, result);
             return true;
         }

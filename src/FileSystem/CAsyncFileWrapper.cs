@@ -98,8 +98,7 @@ namespace calrivio.FileSystem
 
             m_pDevice.SeekTo(pos);
 
-            bool bret = m_pDevice.GetWriter().Write(data, len, this, userdata);
-            return bret;
+            return m_pDevice.GetWriter().Write(data, len, this, userdata);
         }
 
         public void Release()

@@ -22,7 +22,7 @@ namespace calrivio.FileSystem
         /// Counts data-size mismatches across all instances. Only the first mismatch would reach
         /// the empty branch below.
         /// </summary>
-        static int sMsgbox = 0;
+        static int s_nSizeMismatchCount = 0;
         public CAsyncPkgStream()
         {
         }
@@ -56,7 +56,7 @@ namespace calrivio.FileSystem
                 Help_Update.WarningLn("Data error, size:" + bf.size.ToString() + ",actual size:" + len.ToString() + "," + m_path.str);
                 bf.size = (uint)len;
                 iDataLen = len - Marshal.SizeOf(bf);
-                if (sMsgbox++ == 0)
+                if (s_nSizeMismatchCount++ == 0)
                 {
                 }
             }

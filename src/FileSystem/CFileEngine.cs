@@ -104,14 +104,14 @@ namespace calrivio.FileSystem
             CPath.ToggleFullPath(ref pPath);
             if (CPath.IsFile(pPath.str))
             {
-                CFileStream cstr = new CFileStream();
-                cstr.SetPath(pPath.str);
-                if (cstr.Open(flags))
+                CFileStream fileStream = new CFileStream();
+                fileStream.SetPath(pPath.str);
+                if (fileStream.Open(flags))
                 {
-                    return cstr;
+                    return fileStream;
                 }
-                cstr.Release();
-                cstr = null;
+                fileStream.Release();
+                fileStream = null;
             }
             return null;
         }

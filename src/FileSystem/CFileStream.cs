@@ -121,9 +121,9 @@ namespace calrivio.FileSystem
             // position restored afterwards, and a stream opened only for the save is closed again.
             bool bWasOpen = IsOpen();
 
-            FileStream tmpFile = CFileEX.Open(SavePathName, CFileEX.FILEF_WRITE | CFileEX.FILEF_CREATEONLY);
+            FileStream destFile = CFileEX.Open(SavePathName, CFileEX.FILEF_WRITE | CFileEX.FILEF_CREATEONLY);
 
-            bool bOk = (tmpFile != null);
+            bool bOk = (destFile != null);
 
             if (bOk)
             {
@@ -152,14 +152,14 @@ namespace calrivio.FileSystem
                         // The bytes read are not checked. A short read still writes _fileSize
                         // bytes, and the tail of those bytes is zero.
                         Read(tmpBuf, 0, _fileSize);
-                        tmpFile.Write(tmpBuf, 0, _fileSize);
+                        destFile.Write(tmpBuf, 0, _fileSize);
                     }
                 }
             }
 
             if (bOk)
             {
-                tmpFile.Close();
+                destFile.Close();
 
                 if (bWasOpen) Seek(nOldSeekPos, SeekOrigin.Begin);
                 else Close();
@@ -171,8 +171,8 @@ namespace calrivio.FileSystem
             // always closed.
             if (!bWasOpen && IsOpen())
                 Close();
-            if (tmpFile != null)
-                tmpFile.Close();
+            if (destFile != null)
+                destFile.Close();
             return false;
 
         }

@@ -67,33 +67,33 @@ namespace calrivio.FileSystem
         {
             if (m_sysms != null)
             {
-                string tmpString = Path + newName;
-                CPath cpath = new CPath(tmpString);
+                string szFullName = Path + newName;
+                CPath cpath = new CPath(szFullName);
                 string dirName = cpath.getParentDir();
                 // Parent directories are created first, and an existing file is deleted, so the
                 // write starts from an empty file.
                 if (dirName != string.Empty)
                     CPath.CreateDirectoryRecursive(dirName);
-                if (CFile.Exists(tmpString) == true)
+                if (CFile.Exists(szFullName) == true)
                 {
-                    CFile.Delete(tmpString);
+                    CFile.Delete(szFullName);
                 }
-                CFileStream dbf = new CFileStream(tmpString);
+                CFileStream fs = new CFileStream(szFullName);
 
-                bool bOpen = dbf.Open(CFileEX.FILEF_WRITE | CFileEX.FILEF_CREATEONLY);
+                bool bOpen = fs.Open(CFileEX.FILEF_WRITE | CFileEX.FILEF_CREATEONLY);
 
                 // GetBuffer may be longer than the data, so only Length bytes are written.
                 byte[] _buf = m_sysms.GetBuffer();
-                int _spos = (int)dbf.Length;
-                dbf.Write(_buf, 0, (int)m_sysms.Length);
-                int _epos = (int)dbf.Length;
+                int _spos = (int)fs.Length;
+                fs.Write(_buf, 0, (int)m_sysms.Length);
+                int _epos = (int)fs.Length;
                 // Success requires the file to have grown by exactly the data length. This catches
                 // a failed open, where Write does nothing and Length stays 0.
                 bool bLen = (_epos - _spos == m_sysms.Length);
-                bool bClose = dbf.Close();
-                bool bB = bOpen && bLen && bLen;
-                dbf.Close();
-                if (bB == true)
+                bool bClose = fs.Close();
+                bool bOk = bOpen && bLen && bLen;
+                fs.Close();
+                if (bOk == true)
                 {
                     return true;
                 }

@@ -13,13 +13,13 @@ namespace calrivio.FileSystem
         /// Indexed directly by the mask value, so entry order must match COMPRESS_TYPE: slot 0
         /// none, 1 LZMA, 2 BZIP2.
         /// </summary>
-        CompressFunsTable[] g_compressFuncTable;
-        CMutex s_mutex;
+        CompressFunsTable[] m_compressFuncTable;
+        CMutex m_mutex;
         bool m_bRet;
         int LZMA_PROP_SIZE = 5;
         public Compress()
         {
-            g_compressFuncTable = new CompressFunsTable[]{
+            m_compressFuncTable = new CompressFunsTable[]{
                 new CompressFunsTable
                 {
                     mask = (UInt32)COMPRESS_TYPE.COMPRESS_TYPE_NONE,
@@ -45,7 +45,7 @@ namespace calrivio.FileSystem
 
                 },
 	        };
-            s_mutex = new CMutex();
+            m_mutex = new CMutex();
         }
         public bool Docompress(MemoryStream outBuffer, MemoryStream inBuffer, uint mask)
         {            
@@ -56,7 +56,7 @@ namespace calrivio.FileSystem
                 return false;
             }
             inBuffer.Seek(0, SeekOrigin.Begin);
-            return g_compressFuncTable[mask].compress(outBuffer, inBuffer);
+            return m_compressFuncTable[mask].compress(outBuffer, inBuffer);
 
         }
 
@@ -66,18 +66,17 @@ namespace calrivio.FileSystem
         public bool Decompress(MemoryStream outBuffer, MemoryStream inBuffer, uint mask)
         {
             if ((outBuffer == null || inBuffer == null) || mask >= 3) return false;
-            COMPRESS_FUNS decompressFuns = g_compressFuncTable[mask].decompress;
+            COMPRESS_FUNS decompressFuns = m_compressFuncTable[mask].decompress;
             if (decompressFuns != null)
             {
-                s_mutex.Lock();
+                m_mutex.Lock();
                 
-                var ret = decompressFuns(outBuffer, inBuffer);
-                if (ret)
+                if (decompressFuns(outBuffer, inBuffer))
                 {
-                    s_mutex.Unlock();
+                    m_mutex.Unlock();
                     return true;
                 }
-                s_mutex.Unlock();
+                m_mutex.Unlock();
             }
             return false;
         }
@@ -94,14 +93,14 @@ namespace calrivio.FileSystem
                 yield break;
             }
 
-            ASYNDECOMPRESS_FUNS decompressFuns = g_compressFuncTable[mask].Asyndecompress;
+            ASYNDECOMPRESS_FUNS decompressFuns = m_compressFuncTable[mask].Asyndecompress;
             if (decompressFuns != null)
             {
-                s_mutex.Lock();
-                // s_mutex stays held across the yield, so it is locked for the whole time the
+                m_mutex.Lock();
+                // m_mutex stays held across the yield, so it is locked for the whole time the
                 // nested enumerator runs.
                 yield return new WaitForIEnumerator(decompressFuns(outBuffer, inBuffer, nMaxTick));
-                s_mutex.Unlock();
+                m_mutex.Unlock();
                 m_bRet = true;
             }
         }

@@ -44,18 +44,18 @@ namespace calrivio.FileSystem
                 return false;
             if (mask == 0)
                 return true;
-            bool flag = false;
+            bool bMatched = false;
             for (Int32 i = 1; i < g_cryptFuncTable.Length; ++i)
             {
                 if ((mask & g_cryptFuncTable[i].mask) == g_cryptFuncTable[i].mask)
                 {
-                    flag = true;
+                    bMatched = true;
                     CRYPT_FUNS encryptFuns = g_cryptFuncTable[i].encrypt;
                     if (encryptFuns != null && !encryptFuns(ref buffer, size, key))
                         return false;
                 }
             }
-            return flag;
+            return bMatched;
 
         }
 
@@ -70,18 +70,18 @@ namespace calrivio.FileSystem
             if (mask == 0)
                 return true;
 
-            bool flag = false;
+            bool bMatched = false;
             for (Int32 i = g_cryptFuncTable.Length - 1; i >= 1; --i)
             {
                 if ((mask & g_cryptFuncTable[i].mask) == g_cryptFuncTable[i].mask)
                 {
-                    flag = true;
+                    bMatched = true;
                     CRYPT_FUNS decryptFuns = g_cryptFuncTable[i].decrypt;
                     if (decryptFuns != null && !decryptFuns(ref buffer, size, key))
                         return false;
                 }
             }
-            return flag;
+            return bMatched;
 
         }
         #endregion

@@ -719,13 +719,13 @@ namespace calrivio.FileSystem
                 return false;
             }
 
-            CPkgStream stream2 = new CPkgStream();
+            CPkgStream listStream = new CPkgStream();
             string name = "";
             // Block 0 describes the name list; only its offset is redirected to the list's
             // position inside the backup.
             PkgBlock Block = m_aBlock[0];
             Block.fOffset = header.lstOff;
-            if (!stream2.SetStreamInfo(stream, ref Block) || !stream2.Open((uint)(EMFileModels.FM_READ | EMFileModels.FM_BINARY)))
+            if (!listStream.SetStreamInfo(stream, ref Block) || !listStream.Open((uint)(EMFileModels.FM_READ | EMFileModels.FM_BINARY)))
             {
                 Help_Update.WarningLn("onRestore, setStreamInfo or open error:" + backupFilename);
                 stream.Close();
@@ -735,12 +735,12 @@ namespace calrivio.FileSystem
             // At most one name per block is read. A false return from ReadString stops the loop
             // and becomes the result.
             int listCount = m_aBlock.Count;
-            bool endFlag = true;
-            for (uint i = 0; i < listCount && endFlag; ++i)
+            bool bReadOk = true;
+            for (uint i = 0; i < listCount && bReadOk; ++i)
             {
                 name = "";
                 int dsize = 512;
-                endFlag = stream2.ReadString(out name, ref dsize);
+                bReadOk = listStream.ReadString(out name, ref dsize);
                 int dwSize = name.Length;
                 if (!(dwSize > 0))
                 {
@@ -759,7 +759,7 @@ namespace calrivio.FileSystem
 
             stream.Close();
 
-            return endFlag;
+            return bReadOk;
         }
 
         /// <summary>
@@ -835,15 +835,15 @@ namespace calrivio.FileSystem
                     else
                     {
                         // 计算是否有足够的磁盘空间
-                        long ld = Api.Size(typeof(PkgBlock)) + Api.Size(typeof(PkgHash)) + filename.Length + 2 + Api.Size(typeof(BlockInfo)) + size;
-                        if (ldFreeSpace < ld)
+                        long ldNeedSpace = Api.Size(typeof(PkgBlock)) + Api.Size(typeof(PkgHash)) + filename.Length + 2 + Api.Size(typeof(BlockInfo)) + size;
+                        if (ldFreeSpace < ldNeedSpace)
                         {
                             Help_Update.WarningLn("innerAddMpk, disk full, stream:" + filename);
                             ret = false;
                             stream.Release();
                             break;
                         }
-                        ldFreeSpace -= ld;
+                        ldFreeSpace -= ldNeedSpace;
 
                         if (!stream.Open((uint)(EMFileModels.FM_READ | EMFileModels.FM_BINARY)))
                         {
@@ -1203,7 +1203,7 @@ namespace calrivio.FileSystem
             // later writes are limited by size, not by the array length.
             byte[] pBuffer = buffer.GetBuffer();
             uint size = (uint)buffer.Length;
-            int cSize = (int)buffer.Length;
+            int nSrcSize = (int)buffer.Length;
             // An empty payload is stored uncompressed, and its flags say so, since readers want a
             // non-zero stored size for a compressed entry.
             uint compressMask = (size != 0) ? m_compressMask : 0;
@@ -1217,14 +1217,14 @@ namespace calrivio.FileSystem
                 {
                     // Output capacity is set to twice the input plus 1024 bytes before
                     // compressing.
-                    tSize = (uint)(cSize * 2 + 1024);
+                    tSize = (uint)(nSrcSize * 2 + 1024);
                     tBuffer = new byte[(int)tSize];
                     MemoryStream compressBuffer = new MemoryStream();
                     compressBuffer.SetLength((int)tSize);
                     Compress compress = new Compress();
                     if (!compress.Docompress(compressBuffer, buffer, compressMask))
                     {
-                        Help_Update.WarningLn("compress failed, stream:" + name + ", size:" + cSize.ToString());
+                        Help_Update.WarningLn("compress failed, stream:" + name + ", size:" + nSrcSize.ToString());
                         tBuffer = null;
                         tSize = 0;
                         compressMask = 0;
@@ -1234,7 +1234,7 @@ namespace calrivio.FileSystem
                         // The compressed length is where the compressor stopped writing.
                         tSize = (uint)compressBuffer.Position;
                         tBuffer = compressBuffer.GetBuffer();
-                        if (m_optimization && tSize >= (uint)(cSize * m_RatioWaterLine))
+                        if (m_optimization && tSize >= (uint)(nSrcSize * m_RatioWaterLine))
                         {
                             tBuffer = null;
                             tSize = 0;
@@ -1323,7 +1323,7 @@ namespace calrivio.FileSystem
                     block.flags |= (uint)EMPKG.PKG_BLOCK_DELETE;
                 }
 
-                block.fSize = (uint)cSize;
+                block.fSize = (uint)nSrcSize;
                 block.cSize = size;
 
                 BlockInfo info = new BlockInfo();
@@ -1346,7 +1346,7 @@ namespace calrivio.FileSystem
             }
             else
             {
-                block.fSize = (uint)cSize;
+                block.fSize = (uint)nSrcSize;
                 block.cSize = size;
                 // version
                 // crypt
@@ -1531,9 +1531,9 @@ namespace calrivio.FileSystem
                 yield break;
             }
 
-            CPath Path = new CPath(path, true, 0, 0);
-            Path.normalize();
-            path = Path.str;
+            CPath fullPath = new CPath(path, true, 0, 0);
+            fullPath.normalize();
+            path = fullPath.str;
 
             if (!CPath.IsAbsolutePath(path))
             {
@@ -1716,12 +1716,12 @@ namespace calrivio.FileSystem
             // At most one name is read per block, matching the rule that the list and block table
             // have the same length.
             int listCount = m_aBlock.Count;
-            bool endFlag = true;
-            for (uint i = 0; i < listCount && endFlag; ++i)
+            bool bReadOk = true;
+            for (uint i = 0; i < listCount && bReadOk; ++i)
             {
                 name = "";
                 int dsize = 512;
-                endFlag = stream.ReadString(out name, ref dsize);
+                bReadOk = stream.ReadString(out name, ref dsize);
                 int dwSize = name.Length;
                 if (!(dwSize > 0))
                 {
@@ -1738,7 +1738,7 @@ namespace calrivio.FileSystem
                 m_aFileList.Add(name);
             }
 
-            return endFlag;
+            return bReadOk;
         }
 
         private void AddNameToFileList(string name)
@@ -1759,9 +1759,7 @@ namespace calrivio.FileSystem
             bool ret = true;
             for (int i = 0; i < m_aFileList.Count && ret; i++)
             {
-                string str = m_aFileList[i];
-
-                byte[] pstr = new System.Text.UTF8Encoding().GetBytes(str);
+                byte[] pstr = new System.Text.UTF8Encoding().GetBytes(m_aFileList[i]);
                 buffer.Write(pstr, 0, pstr.Length);
                 buffer.Write(end, 0, end.Length);
             }
@@ -2058,13 +2056,13 @@ namespace calrivio.FileSystem
 
             byte[] pHead = Api.StructToBytes(m_header);
 
-            int pHeadPosOld = (int)m_fsPkg.Length;
+            int nLenBefore = (int)m_fsPkg.Length;
 
             m_fsPkg.Write(pHead, 0, pHead.Length);
 
-            int pHeadPosNew = (int)m_fsPkg.Length;
+            int nLenAfter = (int)m_fsPkg.Length;
 
-            return ((pHeadPosNew - pHeadPosOld) == pHead.Length);
+            return ((nLenAfter - nLenBefore) == pHead.Length);
         }
 
         private bool DIRPROC(string absoluteDir, string relativeDir, object userdata)
@@ -2083,8 +2081,7 @@ namespace calrivio.FileSystem
                 return false;
             }
 
-            PkgOperation temp = (PkgOperation)(userdata);
-            return temp.InnerAddStream(relativeDir, absoluteDir, true, false);
+            return ((PkgOperation)userdata).InnerAddStream(relativeDir, absoluteDir, true, false);
         }
 
         /// <summary>
@@ -2094,15 +2091,14 @@ namespace calrivio.FileSystem
         /// </summary>
         public float CalcSegmentRatio()
         {
-            int maxsize = 0;
+            int usedSize = 0;
             for (int i = 0; i < m_aBlock.Count; ++i)
             {
                 PkgBlock block = m_aBlock[i];
-                maxsize += (int)block.cSize;
+                usedSize += (int)block.cSize;
             }
             //暂时以文件大小作为有用字节大小。
-            float nSegmentRatio = (float)(m_header.pkgSize - maxsize) / (float)m_header.pkgSize;
-            return nSegmentRatio;
+            return (float)(m_header.pkgSize - usedSize) / (float)m_header.pkgSize;
         }
 
         /// <summary>
@@ -2203,8 +2199,8 @@ namespace calrivio.FileSystem
                 PkgBlock block = pOldPkg.GetStreamInfo(streamName);
                 // The stream's current crypt and compress masks, taken from bits 12–15 and 8–11 of
                 // its flags.
-                uint cmask = (block.flags & EMPkgStruct_Def.EMPKG_CRY_MASK) >> 12;
-                uint comask = (block.flags & EMPkgStruct_Def.EMPKG_COM_MASK) >> 8;
+                uint oldCryptMask = (block.flags & EMPkgStruct_Def.EMPKG_CRY_MASK) >> 12;
+                uint oldCompressMask = (block.flags & EMPkgStruct_Def.EMPKG_COM_MASK) >> 8;
 
                 if (!inStream.Open((uint)(EMFileModels.FM_READ | EMFileModels.FM_BINARY)))
                 {
@@ -2224,8 +2220,8 @@ namespace calrivio.FileSystem
 
                 // −1 means the stream keeps its own current mask; any other value is applied to
                 // every stream.
-                uint relCryptMask = (uint)((cryptMask == -1) ? (int)cmask : cryptMask);
-                uint relCompressMask = (uint)((compressMask == -1) ? (int)comask : compressMask);
+                uint relCryptMask = (uint)((cryptMask == -1) ? (int)oldCryptMask : cryptMask);
+                uint relCompressMask = (uint)((compressMask == -1) ? (int)oldCompressMask : compressMask);
 
                 if (relCompressMask != 0)
                 {
