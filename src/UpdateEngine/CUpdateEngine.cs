@@ -765,30 +765,25 @@ namespace calrivio.UpdateEngine
             try
             {
                 float value = 0;
-                string str = "";
                 if (nByte > 1024UL * 1024 * 1024)
                 {
                     value = (float)nByte / (1024 * 1024 * 1024);
-                    str = string.Format("{0:f2}GB", value);
-                    return str;
+                    return string.Format("{0:f2}GB", value);
                 }
                 else if (nByte > 1024UL * 1024)
                 {
                     value = (float)nByte / (1024 * 1024);
-                    str = string.Format("{0:f2}MB", value);
-                    return str;
+                    return string.Format("{0:f2}MB", value);
                 }
                 else if (nByte > 1024)
                 {
                     value = (float)nByte / (1024 * 1024);
-                    str = string.Format("{0:f2}MB", value);
-                    return str;
+                    return string.Format("{0:f2}MB", value);
                 }
                 else
                 {
                     value = (float)nByte / (1024 * 1024 * 1024);
-                    str = string.Format("{0:f2}MB", value);
-                    return str;
+                    return string.Format("{0:f2}MB", value);
                 }
             }
             catch (Exception)
@@ -848,8 +843,7 @@ namespace calrivio.UpdateEngine
         //需要下载大小
         public String GetNeedDownloadSize()
         {
-            UInt64 nSize = GetTotalBytesNeedDownload();
-            return FormatByteValue(nSize);
+            return FormatByteValue(GetTotalBytesNeedDownload());
         }
 
         //已经下载大小
@@ -1087,9 +1081,9 @@ namespace calrivio.UpdateEngine
         /// </summary>
         public void CheckNewVersion(Action CallBack = null)
         {
-            UpdateFlow_GetLast pCheckNew = new UpdateFlow_GetLast(m_nCurProject, CallBack);
-            pCheckNew.SetFlag(EMUpdateFlowFlag.CheckConfirm, false);
-            AddFlow(pCheckNew);
+            UpdateFlow_GetLast pGetLast = new UpdateFlow_GetLast(m_nCurProject, CallBack);
+            pGetLast.SetFlag(EMUpdateFlowFlag.CheckConfirm, false);
+            AddFlow(pGetLast);
             NextFlow();
         }
         /// <summary>

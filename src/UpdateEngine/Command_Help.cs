@@ -31,7 +31,7 @@ namespace calrivio.UpdateEngine
 
                     // Each registered ICommand must derive from Command, or this cast throws
                     // InvalidCastException.
-                    m_Output += ((Command)cmd).GetCommandName();
+                    m_Output += cmd.GetCommandName();
                     m_Output += "\t\t";
                     m_Output += ((Command)cmd).GetCommandDesc();
                     m_Output += "\r\n";

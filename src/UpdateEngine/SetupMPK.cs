@@ -53,9 +53,7 @@ namespace calrivio.UpdateEngine
             {
                 s_dwLastTick = (uint)Api.GetTickCount();
 
-                String szMsg = "";
-                szMsg = String.Format(Api._GT("正在安装资源文件[{0}]...{1:d}%"), g_setup_mpk, progress);
-                Help_Update.GetUpdateEngine().OutputMsg(szMsg);
+                Help_Update.GetUpdateEngine().OutputMsg(String.Format(Api._GT("正在安装资源文件[{0}]...{1:d}%"), g_setup_mpk, progress));
             }
 
             return true;
@@ -135,9 +133,7 @@ namespace calrivio.UpdateEngine
                 yield return new WaitForIEnumerator(pkg.ExtractStreamToDir(stream, mpk_name, target_path));
                 if (!pkg.GetRet())
                 {
-                    String szmsg = "";
-                    szmsg = String.Format(Api._GT("安装资源文件失败!请确定文件是否被占用或重起后再更新![{0}/{1}]"), target_path, target_file);
-                    Help_Update.GetUpdateEngine().OutputErrorMsg(szmsg, C_ERROR_CODE._DEFAULT_ERROR);
+                    Help_Update.GetUpdateEngine().OutputErrorMsg(String.Format(Api._GT("安装资源文件失败!请确定文件是否被占用或重起后再更新![{0}/{1}]"), target_path, target_file), C_ERROR_CODE._DEFAULT_ERROR);
                     Help_Update.ErrorLn("extractStreamToDir failed:" + target_file);
 
                     m_bRet = false;
@@ -165,7 +161,7 @@ namespace calrivio.UpdateEngine
                 }
 
                 TRACE.WarningLn("open stream:" + mpk_name);
-                if (!pStream.Open(273u))
+                if (!pStream.Open((uint)(EMOpenFlag.READ | EMOpenFlag.BINARY)))
                 {
                     String msg = "";
                     msg = String.Format(Api._GT("打开流文件{0}失败!"), mpk_name);
@@ -270,11 +266,11 @@ namespace calrivio.UpdateEngine
         /// 启动安装
         /// </summary>
         /// <returns></returns>
-        public object StartSetupThread(String mpk_name, String setup_dir, bool bOverwrite)
+        public object StartSetupThread(String mpk_path, String setup_dir, bool bOverwrite)
         {
             TRACE.TraceLn("SetupMPK StartSetupThread!");
 
-            g_mpk_path = mpk_name;
+            g_mpk_path = mpk_path;
             g_setup_dir = setup_dir;
             m_bOverwrite = bOverwrite;
 
@@ -316,19 +312,19 @@ namespace calrivio.UpdateEngine
             // 这里检查带扩展名的mpk文件是否存在
             string full_name = mpk_path;
 
-            CPath patch_dir = new CPath(full_name);
+            CPath mpk_file = new CPath(full_name);
 
-            string fileName = patch_dir.getParentDir();
-            fileName += "/";
-            fileName += patch_dir.getFileTitle();
+            string path_no_ext = mpk_file.getParentDir();
+            path_no_ext += "/";
+            path_no_ext += mpk_file.getFileTitle();
             if (!CPath.IsFile(full_name))
             {
-                string seg_mpk = fileName;
+                string seg_mpk = path_no_ext;
                 seg_mpk += ".seg.mpk";
 
                 if (!CPath.IsFile(seg_mpk))
                 {
-                    string old_mpk = fileName;
+                    string old_mpk = path_no_ext;
                     old_mpk += ".old.mpk";
 
                     if (!CPath.IsFile(old_mpk))
@@ -461,10 +457,7 @@ namespace calrivio.UpdateEngine
                 if (res_name == EMPkgStruct_Def.PKG_LIST_FILE_NAME)
                     continue;
 
-                String szMsg = "";
-
-                szMsg = String.Format(Api._GT("正在安装({0}/{1})，请勿关闭！"), (int)curr_streams, res_list.Count);
-                Help_Update.GetUpdateEngine().OutputMsg(szMsg);
+                Help_Update.GetUpdateEngine().OutputMsg(String.Format(Api._GT("正在安装({0}/{1})，请勿关闭！"), (int)curr_streams, res_list.Count));
 
                 // Upper-cased once so the ".MPK" and patch-name tests below ignore case.
                 string szName = res_name.ToUpper();
@@ -520,8 +513,8 @@ namespace calrivio.UpdateEngine
                 }
                 else
                 {
-                    uint exFlag = 0;
-                    uint comFlag = 0;
+                    uint cryptMask = 0;
+                    uint compressMask = 0;
 
                     bool bIsYaCe = szName.IndexOf("DATA/YACE") >= 0;
                     bool bIsNeiCe = szName.IndexOf("DATA/NEICE") >= 0;
@@ -531,8 +524,8 @@ namespace calrivio.UpdateEngine
                     // flags, 2 and 1.
                     if (bIsYaCeOrNeiCe)
                     {
-                        exFlag = 2u;
-                        comFlag = 1u;
+                        cryptMask = 2u;
+                        compressMask = 1u;
                     }
 
                     //always extract directly
@@ -565,7 +558,7 @@ namespace calrivio.UpdateEngine
                     }
 
                     //内容异步化
-                    yield return new WaitForIEnumerator(pMpk.ExtractStreamToDir(pStream, res_name, setup_dir.str, exFlag, comFlag));
+                    yield return new WaitForIEnumerator(pMpk.ExtractStreamToDir(pStream, res_name, setup_dir.str, cryptMask, compressMask));
                     // A failed extraction ends the install, as a failed merge does.
                     if (!pMpk.GetRet())
                     {
@@ -661,10 +654,7 @@ namespace calrivio.UpdateEngine
             //对于增量Mpk
             for (int i = 0; i < res_list.Count; ++i)
             {
-                string szMsg = "";
-
-                szMsg = String.Format(Api._GT("正在验证 ({0}/{1})，请勿关闭，否则将造成无法正常运行游戏，此过程不消耗任何流量...."), (int)curr_streams, res_list.Count);
-                Help_Update.GetUpdateEngine().OutputMsg(szMsg);
+                Help_Update.GetUpdateEngine().OutputMsg(String.Format(Api._GT("正在验证 ({0}/{1})，请勿关闭，否则将造成无法正常运行游戏，此过程不消耗任何流量...."), (int)curr_streams, res_list.Count));
                 string szName = res_list[i];
                 string szSrcFileName = szName.Replace("\\", "/");
 

@@ -623,15 +623,15 @@ namespace calrivio.UpdateEngine
 
         public override bool Execute()
         {
-            string szAppName = string.Empty;
-            if (!GetStrParam("unnamed0", ref szAppName))
+            string szPath = string.Empty;
+            if (!GetStrParam("unnamed0", ref szPath))
             {
                 Help_Update.ErrorLn("Command_SetCurDir unnamed0 Error");
                 return false;
             }
 
-            // The expanded path is only computed here; the shown code sets no directory with it.
-            FilloutPath(ref szAppName);
+            // The expanded path is only computed here; no directory is set with it.
+            FilloutPath(ref szPath);
 
             return true;
         }
@@ -776,8 +776,7 @@ namespace calrivio.UpdateEngine
 
             // After the message event, a confirm flow is queued and the engine advanced, so the
             // update waits on the player's answer.
-            UpdateFlow_CheckConfirm flow = new UpdateFlow_CheckConfirm(0, true);
-            Help_Update.GetUpdateEngine().AddFlow(flow);
+            Help_Update.GetUpdateEngine().AddFlow(new UpdateFlow_CheckConfirm(0, true));
             Help_Update.GetUpdateEngine().NextFlow();
 
             // The message text is returned through GetError even on success.
@@ -854,8 +853,7 @@ namespace calrivio.UpdateEngine
             msg.bLoc = (1 == iLoc) ? true : false;
             Help_Update.GetEventEngine().FireExecute((ushort)Net_Event_MsgId.Net_MsgID_Client_R, (byte)UltNetUpdateEvent.MessageUpdate, 0, msg);
 
-            UpdateFlow_CheckConfirm flow = new UpdateFlow_CheckConfirm(0, true);
-            Help_Update.GetUpdateEngine().AddFlow(flow);
+            Help_Update.GetUpdateEngine().AddFlow(new UpdateFlow_CheckConfirm(0, true));
             Help_Update.GetUpdateEngine().NextFlow();
 
             m_Output = szMessage;
@@ -943,8 +941,7 @@ namespace calrivio.UpdateEngine
             msg.bLoc = (1 == iLoc) ? true : false;
             Help_Update.GetEventEngine().FireExecute((ushort)Net_Event_MsgId.Net_MsgID_Client_R, (byte)UltNetUpdateEvent.MessageUpdate, 0, msg);
 
-            UpdateFlow_CheckConfirm flow = new UpdateFlow_CheckConfirm(0, true);
-            Help_Update.GetUpdateEngine().AddFlow(flow);
+            Help_Update.GetUpdateEngine().AddFlow(new UpdateFlow_CheckConfirm(0, true));
             Help_Update.GetUpdateEngine().NextFlow();
 
             m_Output = szMessage;
@@ -1297,7 +1294,7 @@ namespace calrivio.UpdateEngine
 
         public override bool Execute()
         {
-            int iSetupType = 3;
+            int iSetupType = (int)EMUpdateType.UT_BOTH;
             if (!GetIntParam("unnamed0", ref iSetupType))
             {
                 Help_Update.ErrorLn("Command_SetSetupType unnamed0 Error");

@@ -56,8 +56,7 @@ namespace calrivio.UpdateEngine
                     ulong totalBytes = Help_Update.GetUpdateEngine().GetTotalBytesNeedDownload();
                     if (Help_Update.GetUpdateEngine().GetProjectChanger() && bGM && totalBytes > 0 && bTest == false)
                     {
-                        UpdateFlow_CheckConfirm pFlow = new UpdateFlow_CheckConfirm(m_nProject, false);
-                        Help_Update.GetUpdateEngine().AddFlow(pFlow);
+                        Help_Update.GetUpdateEngine().AddFlow(new UpdateFlow_CheckConfirm(m_nProject, false));
                         Help_Update.GetUpdateEngine().NextFlow();
                     }
                     else

@@ -9,7 +9,7 @@ namespace calrivio.UpdateEngine
         uint m_dwTaskID;
         ulong m_nCompleteBytes;
         ulong m_nDownloadedBytes;
-        uint m_dwGetTickCount;
+        uint m_dwLastTick;
         bool m_bAppFristRun;
 
         private void kill_process(string exename)
@@ -20,7 +20,7 @@ namespace calrivio.UpdateEngine
             m_nProject = id;
             m_dwTaskID = UInt32.MaxValue;
             m_nCompleteBytes = 0;
-            m_dwGetTickCount = 0;
+            m_dwLastTick = 0;
             m_nDownloadedBytes = 0;
             m_bAppFristRun = false;
         }
@@ -128,8 +128,7 @@ namespace calrivio.UpdateEngine
             }
             for (int i = 0; i < pRemoteVer.strHttpResources.Count; i++)
             {
-                string HTTP = pRemoteVer.strHttpResources[i];
-                Help_Update.GetDownloadEngine().AddSourceToTask(m_dwTaskID, EMSourceType.enSourceTypeHTTP, HTTP, "", 0, 0);
+                Help_Update.GetDownloadEngine().AddSourceToTask(m_dwTaskID, EMSourceType.enSourceTypeHTTP, pRemoteVer.strHttpResources[i], "", 0, 0);
             }
             Help_Update.GetUpdateEngine().SetIsHaveNewVer(true);
             Help_Update.GetTimerAxis().AddTimer(this, 0, 500, "UpdateFlow_Download");
@@ -171,15 +170,15 @@ namespace calrivio.UpdateEngine
                             {
                                 if (m_nCompleteBytes != 0)
                                 {
-                                    fDownLoadSpeed = (float)((pInfo.nCompleteBytes - m_nCompleteBytes) * 1000 / (ulong)(Api.GetTickCount() + 1 - m_dwGetTickCount));//更新进度条的时间间隔为500毫秒，对应下载速度1000为秒数
+                                    fDownLoadSpeed = (float)((pInfo.nCompleteBytes - m_nCompleteBytes) * 1000 / (ulong)(Api.GetTickCount() + 1 - m_dwLastTick));//更新进度条的时间间隔为500毫秒，对应下载速度1000为秒数
                                 }
                                 if (m_nDownloadedBytes != 0)
                                 {
-                                    float fDownLoadSpeed2 = (float)(((pInfo.nP2PBytes + pInfo.nP2SBytes) - m_nDownloadedBytes) * 1000 / (ulong)(Api.GetTickCount() + 1 - m_dwGetTickCount));//更新进度条的时间间隔为500毫秒，对应下载速度1000为秒数
+                                    float fDownLoadSpeed2 = (float)(((pInfo.nP2PBytes + pInfo.nP2SBytes) - m_nDownloadedBytes) * 1000 / (ulong)(Api.GetTickCount() + 1 - m_dwLastTick));//更新进度条的时间间隔为500毫秒，对应下载速度1000为秒数
                                     fDownLoadSpeed = fDownLoadSpeed > fDownLoadSpeed2 ? fDownLoadSpeed : fDownLoadSpeed2;
                                 }
                             }
-                            m_dwGetTickCount = (uint)Api.GetTickCount();
+                            m_dwLastTick = (uint)Api.GetTickCount();
                             m_nCompleteBytes = pInfo.nCompleteBytes;
                             m_nDownloadedBytes = pInfo.nP2PBytes + pInfo.nP2SBytes;
 

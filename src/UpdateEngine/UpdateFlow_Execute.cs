@@ -133,15 +133,13 @@ namespace calrivio.UpdateEngine
                 {
                     Help_Update.GetUpdateEngine().SetProgress(100);
                     Help_Update.GetUpdateEngine().OutputErrorMsg(Api._GT("系统重启！！"), C_ERROR_CODE._DEFAULT_ERROR);
-                    Command_Exit pExit = (Command_Exit)cmd;
-                    pExit.Execute();
+                    cmd.Execute();
                     return;
                 }
                 else if (cmd.GetCommandName() == "message")
                 {
                     Help_Update.GetUpdateEngine().SetProgress(100);
-                    Command_Message pMessage = (Command_Message)cmd;
-                    pMessage.Execute();
+                    cmd.Execute();
                     return;
                 }
                 else if (cmd.GetCommandName() == "updateBuiltIn")

@@ -102,37 +102,37 @@ namespace calrivio.UpdateEngine
             TRACE.TraceLn("UpdateFlow_CheckNew onVersionNotMatch ,nVersion=" + nVersion.ToString());
 
             //强制当前版本回退一个版本，以便强制更新
-            UPDATE_PROJECT update = Singleton<UpdateScheme>.Instance.GetProjectInfo(m_nProject);
-            if (update != null)
+            UPDATE_PROJECT project = Singleton<UpdateScheme>.Instance.GetProjectInfo(m_nProject);
+            if (project != null)
             {
                 // A version equal to the verified one, or one never verified, has no known good
                 // value to fall back to, so it is pushed back by arithmetic and verification is
                 // reset to 0.
-                if (update.nLocalVersion == update.nVerifiedVersion || update.nVerifiedVersion == 0)
+                if (project.nLocalVersion == project.nVerifiedVersion || project.nVerifiedVersion == 0)
                 {
-                    update.nVerifiedVersion = 0;
+                    project.nVerifiedVersion = 0;
                     // The version is read as digits of the form ...XXYY; this takes the XX pair,
                     // e.g. 12345 / 100 = 123, then 123 % 100 = 23.
-                    int value = update.nLocalVersion / 100;
+                    int value = project.nLocalVersion / 100;
                     value %= 100;
                     if (value > 30)
                     {
                         // Above 30 the pair is cut down to 30, e.g. 14512 has pair 45 and becomes
                         // 14512 - 1500 = 13012; the lower digits stay.
-                        update.nLocalVersion -= (value - 30) * 100;
+                        project.nLocalVersion -= (value - 30) * 100;
                     }
                     else
                     {
                         // At 30 or below the pair drops by 7 instead, so a pair of 5 borrows from
                         // the digits above it, e.g. 10512 - 700 = 9812.
-                        update.nLocalVersion -= 7 * 100;
+                        project.nLocalVersion -= 7 * 100;
                     }
                 }
                 else
                 {
                     // Otherwise the last version that passed verification is restored, so the next
                     // update starts from it.
-                    update.nLocalVersion = update.nVerifiedVersion;
+                    project.nLocalVersion = project.nVerifiedVersion;
                 }
 
                 Singleton<UpdateScheme>.Instance.Save();

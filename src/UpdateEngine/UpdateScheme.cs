@@ -54,10 +54,9 @@ namespace calrivio.UpdateEngine
             m_SchemeVariables[UpdateDef.SCHEME_WINDOW_DIR] = WindowsDir;
             m_SchemeVariables[UpdateDef.SCHEME_SYSTEM_DIR] = dataBaseDir;
 
-            string file_ = UpdateBaseDir + m_szName;
-            CPath schemefilepath = new CPath("", true);
-            CPath.ToggleFullPath(ref schemefilepath);
-            m_szPath = string.Format("{0}/{1}", schemefilepath.str, file_);
+            CPath workDir = new CPath("", true);
+            CPath.ToggleFullPath(ref workDir);
+            m_szPath = string.Format("{0}/{1}", workDir.str, UpdateBaseDir + m_szName);
         }
 
         public int GetProjectNum()
@@ -332,9 +331,9 @@ namespace calrivio.UpdateEngine
             string schemeFile = string.Format("{0}{1}", m_szName, ".xml");
 
 
-            CPath schemefilepath = new CPath("", true);
-            CPath.ToggleFullPath(ref schemefilepath);
-            schemeDir = string.Format("{0}{1}", schemefilepath.str, schemeDir);
+            CPath workDir = new CPath("", true);
+            CPath.ToggleFullPath(ref workDir);
+            schemeDir = string.Format("{0}{1}", workDir.str, schemeDir);
             string scheme_file = string.Format("{0}/{1}", schemeDir, schemeFile);
 
             SecurityElement rootNode = new SecurityElement(UpdateDef.UPDATE_ROOT_NAME);
@@ -409,8 +408,7 @@ namespace calrivio.UpdateEngine
 
             CFile xml = new CFile();
             xml.Start(schemeFile, schemeDir);
-            string data = rootNode.ToString();
-            xml.WriteFile(data);
+            xml.WriteFile(rootNode.ToString());
             xml.CloseStreamWriter();
             return true;
         }
@@ -532,8 +530,8 @@ namespace calrivio.UpdateEngine
             }
             else
             {
-                CPath schemefilepath = new CPath("", true);
-                CPath.ToggleFullPath(ref schemefilepath);
+                CPath workDir = new CPath("", true);
+                CPath.ToggleFullPath(ref workDir);
                 path = m_szPath;
                 xn = Api.GetXmlReaderByPath(path);
             }
@@ -662,7 +660,7 @@ namespace calrivio.UpdateEngine
         {
 
             FileInfo fileInfo = new FileInfo(szFileName);
-            long nVerInfoSize = fileInfo.Length;
+            long nFileSize = fileInfo.Length;
 
             System.Diagnostics.FileVersionInfo iFileVer = System.Diagnostics.FileVersionInfo.GetVersionInfo(szFileName);
             if (iFileVer == null)
@@ -671,13 +669,11 @@ namespace calrivio.UpdateEngine
             }
 
             // FileVersionInfo reads the version info whole; there is no buffer whose size limits it.
-            if (nVerInfoSize <= 0)
+            if (nFileSize <= 0)
             {
                 return "";
             }
-            string szFileVersion = iFileVer.FileVersion;
-
-            return szFileVersion;
+            return iFileVer.FileVersion;
 
         }
 
